@@ -1,0 +1,56 @@
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Drawing;
+using System.Globalization;
+using System.Resources;
+
+namespace orui_classic.Properties;
+
+[GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "17.0.0.0")]
+[DebuggerNonUserCode]
+internal class Resources
+{
+    private static ResourceManager resourceMan;
+
+    private static CultureInfo resourceCulture;
+
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal static ResourceManager ResourceManager
+    {
+        get
+        {
+            if (resourceMan == null)
+            {
+                resourceMan = new ResourceManager("orui_classic.Properties.Resources", typeof(Resources).Assembly);
+            }
+
+            return resourceMan;
+        }
+    }
+
+    [EditorBrowsable(EditorBrowsableState.Advanced)]
+    internal static CultureInfo Culture
+    {
+        get
+        {
+            return resourceCulture;
+        }
+        set
+        {
+            resourceCulture = value;
+        }
+    }
+
+    internal static Bitmap warning
+    {
+        get
+        {
+            return (Bitmap)ResourceManager.GetObject("warning", resourceCulture);
+        }
+    }
+
+    internal Resources()
+    {
+    }
+}
