@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
-using LordaRio.UI_Common;
 using TinyPG.Sql.Parser;
 
 namespace TinyPG.Controls

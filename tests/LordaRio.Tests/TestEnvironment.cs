@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+
+namespace System.Runtime.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute
+    {
+    }
+}
+
+namespace LordaRio.Tests
+{
+    /// <summary>
+    /// Points the per-user settings of the program at a fresh folder for this test run, and
+    /// starts the program as a user does.
+    /// </summary>
+    internal static class TestEnvironment
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "lordario-tests-" + Guid.NewGuid().ToString("N"));
+
+        [ModuleInitializer]
+        internal static void Initialize()
+        {
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        }
+
+        public static string ProgramPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LordaRio.exe");
+
+        /// <summary>
+        /// Runs the program with the given arguments and its own empty user folder; returns the
+        /// exit code and what it wrote.
+        /// </summary>
+        public static int Run(string arguments, out string output, string home = null)
+        {
+            var start = new ProcessStartInfo("mono", "\"" + ProgramPath + "\" " + arguments)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            home = home ?? Path.Combine(Home, Guid.NewGuid().ToString("N"));
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(home, "config");
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(start))
+            {
+                string stderr = process.StandardError.ReadToEndAsync().Result;
+                output = process.StandardOutput.ReadToEnd() + stderr;
+                process.WaitForExit();
+                return process.ExitCode;
+            }
+        }
+    }
+}
