@@ -1,7 +1,10 @@
 using System;
 using System.Windows.Forms;
+using LordaRio.LicenseManager;
 using LordaRio.Protection;
+using LordaRio.Resources;
 using LordaRio.ServiceClasses;
+using LordaRio.UI;
 using LordaRio.UI.Common;
 
 namespace LordaRio
@@ -34,31 +37,112 @@ namespace LordaRio
 
         public static bool ShowBannerPanel { get; set; }
 
+        /// <summary>
+        /// True while a file is being closed in the background; opening waits for CloseProcessEvent.
+        /// </summary>
+        public static bool IsCloseThreadRunning { get; set; }
+
+        /// <summary>
+        /// Raised when the background close has ended.
+        /// </summary>
+        public static event EventHandler CloseProcessEvent;
+
         #endregion
 
         /// <summary>
-        /// Checks the licence key; with no valid key the start ends in the licence refusal.
+        /// Starts the updater. This build ships no updater, so the request is only logged.
+        /// </summary>
+        public static void LaunchUpdateProcess(bool showResult)
+        {
+            Logger.Log(LogType.Info, "[Program]LaunchUpdateProcess: no updater in this build (show result: " + showResult + ")");
+        }
+
+        /// <summary>
+        /// Reads the command line, then dispatches: console recovery (arguments, behind the
+        /// console licence check), the licence manager ("mode:a|d|l" with a licence), or the
+        /// window. The exit code is the recovery's result, or non-zero after a refusal.
         /// </summary>
         [STAThread]
         private static int Main()
         {
-            KeyErrors result;
-            string error = "";
+            string[] args = UGStartup.ParseCommandLine();
+            UGStartup.ProcessCommandLine(ref args);
+            if (UGStartup.SetLanguageAndCloseApp)
+            {
+                return 0;
+            }
+
+            ConsoleRecoverer recoverer;
             try
             {
-                result = CommonUtils.GetKeyWorker().ProductSerialProcessing(ProductManager.GetDateTime(), ref error, false);
+                recoverer = new ConsoleRecovererEsr(args);
             }
             catch (InvalidSignException e)
             {
-                Console.Error.WriteLine(e.Message);
-                return 1;
+                Logger.Log(LogType.Error, "[Program]" + e.Message);
+                ConsoleRecoverer.InitConsole();
+                Console.WriteLine(CommandLine.InvalidSign);
+                return (int)BinReturnValue.Error;
             }
-            if (result != KeyErrors.Ok)
+
+            MainMode mode = MainMode.mmGUI;
+            ConsoleResult result = recoverer.DetectRunParams(ref mode);
+            if (mode == MainMode.Console)
+            {
+                UGStartup.RunMode = MainMode.Console;
+                if (result == ConsoleResult.Help)
+                {
+                    recoverer.ShowHelp();
+                    return 0;
+                }
+                if (result != ConsoleResult.Ok)
+                {
+                    recoverer.ShowError(result, mode);
+                    return (int)BinReturnValue.Error;
+                }
+                return recoverer.StartRecover();
+            }
+            if (result == ConsoleResult.KeyError || result == ConsoleResult.CommandLineNotSupported)
+            {
+                // Arguments without a usable licence: ShowError's KeyError case prints the refusal.
+                ConsoleRecoverer.InitConsole();
+                recoverer.ShowError(ConsoleResult.KeyError, MainMode.Console);
+                return (int)BinReturnValue.Error;
+            }
+            // Windows Forms needs a display, so it is set up only once a window is to be shown.
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            if (mode != MainMode.Wizard)
+            {
+                using (var wizard = new WizardMainForm(mode))
+                {
+                    wizard.ShowDialog();
+                }
+                return 0;
+            }
+            return StartWindow();
+        }
+
+        /// <summary>
+        /// The window start (no arguments, or "mode:" without a licence). The main window checks
+        /// the licence in its constructor; without a valid key the start ends in that refusal and
+        /// the licence manager, and the window is not run.
+        /// </summary>
+        private static int StartWindow()
+        {
+            var form = new DbMainForm();
+            if (form.IsLicenseInvalid)
             {
                 Console.Error.WriteLine(string.Format(ProductManager.ReadResource("App/Strings/LicenseManager/Key/LicenseRefused"),
-                    ProductManager.ProductName, result));
+                    ProductManager.ProductName, form.LicenseError));
+                using (var wizard = new WizardMainForm(MainMode.Wizard))
+                {
+                    wizard.ShowDialog();
+                }
                 return 1;
             }
+            ProductManager.WriteTerminationInfo(false);
+            Application.Run(form);
             return 0;
         }
     }

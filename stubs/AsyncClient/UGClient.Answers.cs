@@ -667,7 +667,7 @@ namespace AsyncClient
             {
                 Action = action,
                 Percent = percent,
-                ReadAverage = (int)((writer.Messages + writer.Rows) / Math.Max(0.001, watch.Elapsed.TotalSeconds)),
+                ReadAverage = (uint)((writer.Messages + writer.Rows) / Math.Max(0.001, watch.Elapsed.TotalSeconds)),
                 Report = Report(writer)
             }));
             string error = null;

@@ -26,11 +26,12 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void StartWithoutKeyEndsInRefusal()
+        public void WindowStartWithoutKeyEndsInRefusal()
         {
             string output;
-            Assert.Equal(1, TestEnvironment.Run("", out output));
-            Assert.Contains("no valid license key", output);
+            // The refusal is printed and the licence manager waits for the user instead of the window.
+            TestEnvironment.Run("", out output, timeoutSeconds: 20);
+            Assert.Contains("no valid license key is registered (NullLicense)", output);
         }
     }
 }

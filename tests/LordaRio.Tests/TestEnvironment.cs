@@ -32,9 +32,10 @@ namespace LordaRio.Tests
 
         /// <summary>
         /// Runs the program with the given arguments and its own empty user folder; returns the
-        /// exit code and what it wrote.
+        /// exit code and what it wrote. A program still running after the time-out (a window it
+        /// waits on) is ended and gives -1.
         /// </summary>
-        public static int Run(string arguments, out string output, string home = null)
+        public static int Run(string arguments, out string output, string home = null, int timeoutSeconds = 60)
         {
             var start = new ProcessStartInfo("mono", "\"" + ProgramPath + "\" " + arguments)
             {
@@ -47,10 +48,16 @@ namespace LordaRio.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var process = Process.Start(start))
             {
-                string stderr = process.StandardError.ReadToEndAsync().Result;
-                output = process.StandardOutput.ReadToEnd() + stderr;
-                process.WaitForExit();
-                return process.ExitCode;
+                var stdout = process.StandardOutput.ReadToEndAsync();
+                var stderr = process.StandardError.ReadToEndAsync();
+                bool ended = process.WaitForExit(timeoutSeconds * 1000);
+                if (!ended)
+                {
+                    process.Kill();
+                    process.WaitForExit();
+                }
+                output = stdout.Result + stderr.Result;
+                return ended ? process.ExitCode : -1;
             }
         }
     }

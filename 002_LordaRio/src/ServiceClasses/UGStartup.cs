@@ -6,11 +6,8 @@ using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using AsyncClient.DataTypes.Full;
-using LordaRio.Model.Exceptions;
 using LordaRio.UI;
-using LordaRio.UI.BaseUI;
 using LordaRio.UI.Common;
-using LordaRio.UI.MsgBox;
 using ZetaLongPaths;
 
 namespace LordaRio.ServiceClasses

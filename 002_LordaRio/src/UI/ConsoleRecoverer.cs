@@ -1748,7 +1748,7 @@ namespace LordaRio.UI
             // collect it while native code still holds it. Any console control event (Ctrl+C,
             // close, logoff) kills the process at once.
             handlerRoutine = new HandlerRoutine(ConsoleCtrlCheck);
-            SetConsoleCtrlHandler(handlerRoutine, true);
+            try { SetConsoleCtrlHandler(handlerRoutine, true); } catch (DllNotFoundException) { } // no kernel32 off Windows
             Console.WriteLine();
 
             ConsoleInited = true;

@@ -3,7 +3,7 @@ using AsyncClient.DataTypes;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 using AsyncClient.SearchSystem;
-using LordaRio.ExchRecover;
+using FileInfo = AsyncClient.DataTypes.Full.FileInfo;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;

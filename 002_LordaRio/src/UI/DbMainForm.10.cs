@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
-using LordaRio.Properties;
 using System.Drawing;
 using LordaRio;
 using LordaRio.ServiceClasses;
@@ -90,7 +89,7 @@ namespace LordaRio.UI
 				{
 					this._controller.PstPassword = pr.Password;
 					this._controller.ReopenPasswordProtectionPstAfterClose = true;
-					DRPResult rez = this._controller.CloseFile();
+					this._controller.CloseFile(false);
 				}
 				else
 				{
@@ -98,7 +97,7 @@ namespace LordaRio.UI
 					// closed.
 					this._controller.PstPassword = string.Empty;
 					this._controller.ReopenPasswordProtectionPstAfterClose = false;
-					DRPResult rez = this._controller.CloseFile();
+					this._controller.CloseFile(false);
 				}
 			}));
 		}

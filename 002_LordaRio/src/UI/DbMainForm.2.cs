@@ -13,6 +13,7 @@ namespace LordaRio.UI
     using ServiceClasses;
     using UserControls;
     using UserForms;
+    using Control = System.Windows.Forms.Control;
 
     public partial class DbMainForm : Form, IContainer, IMessageFilter, UiCommon.src.IAutoUpdateMainForm
     {
@@ -52,7 +53,7 @@ namespace LordaRio.UI
                             // Destination is ignored. An empty target applies to this form.
                             if (!string.IsNullOrEmpty(toElement) && toElement != ControlOwned.Main.ToString() && toElement != ControlOwned.Destination.ToString())
                                 break;
-                            MethodInvoker method = () => SetTreeAndItemListSplittersPosition(splitterInfo.Workspace, splitterInfo.TreeSplitter, splitterInfo.ListSplitter, true);
+                            MethodInvoker method = () => SetSplitterInfoNotify(splitterInfo);
                             InvokeIfRequired(method);
                         }
                         break;
@@ -115,21 +116,16 @@ namespace LordaRio.UI
 
                     case UGCommand.EnableNotificationPanel:
                         bool enableNotificationPanel = (bool)obj;
-                        MethodInvoker showProgressMethod = () => panelNotify.ShowProgress = enableNotificationPanel;
-                        InvokeIfRequired(showProgressMethod);
+                        BeginInvokeMessagePanel(enableNotificationPanel);
                         break;
 
                     case UGCommand.ShowNotificationPanel:
-                        {
-                            MethodInvoker method = () => panelNotify.Visible = true;
-                            InvokeIfRequired(method);
-                        }
+                        InvokeShowWindow();
                         break;
 
                     case UGCommand.EnableExtendedLog:
                         bool enableLog = (bool)obj;
-                        MethodInvoker showInLogMethod = () => panelNotify.ShowInLog = enableLog;
-                        InvokeIfRequired(showInLogMethod);
+                        BeginInvokeExtendedLog(enableLog);
                         break;
 
                     case UGCommand.ExtendedLog:
@@ -307,7 +303,7 @@ namespace LordaRio.UI
                         {
                             _controller.ExportMode = state;
                             serviceButtons1.SetExportMode(_controller);
-                            foreach (UGWorkspace workspace in GetWorkspaces())
+                            foreach (UGWorkspace workspace in GetWorkspaceList())
                             {
                                 // The export-mode toggle on each tree is synced only for live
                                 // sources. Every workspace's toolbox is enabled only when export
@@ -338,8 +334,9 @@ namespace LordaRio.UI
                         break;
 
                     case UGCommand.CurrentStateChanged:
-                        MethodInvoker method1 = new MethodInvoker(OnCurrentStateChanged);
-                        InvokeIfRequired(method1);
+                        // The controller's constructor already sets a state, before this form has it.
+                        if (_controller != null)
+                            InvokeStateChanged(obj);
                         break;
 
                     case UGCommand.CurrentDllChanged:
@@ -378,7 +375,7 @@ namespace LordaRio.UI
                             var tabPage = GetTabPageByControlOwned(Convert.ToInt32(toElement));
                             if (tabPage != null)
                             {
-                                MethodInvoker method = () => tabPage.TextEx = caption;
+                                MethodInvoker method = () => tabPage.Text = caption;
                                 InvokeIfRequired(method);
                             }
                         }
@@ -457,53 +454,7 @@ namespace LordaRio.UI
                         break;
 
                     case UGCommand.RequestPassword:
-                        {
-                            MethodInvoker requestPassMethod = () =>
-                           {
-                               RequestPasswordDialog dialog = new RequestPasswordDialog();
-                               // Centres the dialog on the form. With the form at screen x 100,
-                               // width 800 and dialog width 400, x comes out as 100 + 400 - 200 =
-                               // 300.
-                               Point screenPoint = PointToScreen(Location);
-                               int x = screenPoint.X + Width / 2 - dialog.Width / 2;
-                               int y = screenPoint.Y + Height / 2 - dialog.Height / 2;
-                               dialog.Location = new Point(x, y);
-                               if (LicenseCache.IsEncrypted && !string.IsNullOrEmpty(LicenseCache.StringFromFile))
-                               {
-                                   dialog.FillFromString(LicenseCache.UnencryptString());
-                               }
-                               DialogResult result = dialog.ShowDialog();
-                               if (result == DialogResult.OK && dialog.Valid)
-                               {
-                                   LicenseCache.SaveCache(dialog.ToString());
-                                   // A license that is saved and then found expired has its cache
-                                   // deleted, so the reload steps run only for a current license.
-                                   if (LicenseCache.IsExpired)
-                                   {
-                                       LicenseCache.DeleteCache();
-                                   }
-                                   else
-                                   {
-                                       var barcodes = dialog.LicenseInfo.GetLicenses();
-                                       // A license holding several licenses adds a license page
-                                       // when a page and workspace are active; otherwise the
-                                       // single license data is applied directly.
-                                       if (barcodes.Count > 1 && dialog.ActivePage != null && dialog.ActiveWorkspace != null)
-                                           dialog.ActiveWorkspace.AddLicensePage(barcodes);
-                                       else
-                                           DataForCompareHelper.SetFromLicenseInfo(dialog.LicenseInfo);
-                                       if (dialog.ActivePage != null)
-                                           dialog.ActivePage.WasActive = true;
-
-                                       ClickConnectNewMailbox();
-                                       LoadInfoFromLicense();
-                                       ReloadFromLicense();
-                                   }
-                               }
-                           };
-                            InvokeIfRequired(requestPassMethod);
-                        }
-
+                        BeginInvokeRequestPassword();
                         break;
 
                     case UGCommand.SaveFocusedControlBeforeShowSearch:
@@ -571,6 +522,31 @@ namespace LordaRio.UI
         #endregion
 
         #region privates
+
+        /// <summary>
+        /// Where the data of the main window comes from.
+        /// </summary>
+        private enum InputDataType
+        {
+            File,
+            Live
+        }
+
+        /// <summary>
+        /// The main window always shows a file (or a file stream) opened through the engine; live
+        /// servers are only ever export destinations.
+        /// </summary>
+        private InputDataType DataProviderType => InputDataType.File;
+
+        /// <summary>
+        /// Once the controller is up, the menus follow the engines it loaded. The notification can
+        /// come while the controller is still being built, before _controller is set.
+        /// </summary>
+        private void OnControllerInitialized()
+        {
+            if (_controller == null) return;
+            SetMenuItemsByProduct();
+        }
 
         private void DisableMenuItem(ToolStripMenuItem item)
         {

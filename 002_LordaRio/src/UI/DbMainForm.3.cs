@@ -4,7 +4,6 @@ using AsyncClient.DataTypes.Enums;
 using LordaRio.ServiceClasses;
 using LordaRio.Resources;
 using LordaRio.UI.Common;
-using LordaRio.UI.Common.XmlManager;
 using LordaRio.UI.Controls;
 using LordaRio.UI.UserControls;
 using LordaRio.UI.UserForms;
@@ -20,13 +19,10 @@ using uicommon.src;
 using UiCommon.src;
 using ContentAlignment = System.Drawing.ContentAlignment;
 using FindQuery = AsyncClient.DataTypes.Full.FindQuery;
-using Mailbox = AsyncClient.DataTypes.Full.Mailbox;
 using Message = System.Windows.Forms.Message;
 using Notify = AsyncClient.DataTypes.Full.Notify;
 using NotifyCode = AsyncClient.DataTypes.Enums.NotifyCode;
 using ObjId = AsyncClient.DataTypes.Full.ObjId;
-using OrganizationInfo = AsyncClient.DataTypes.Full.OrganizationInfo;
-using UGController = LordaRio.UI.Common.UGController;
 using Utils = LordaRio.ServiceClasses.Utils;
 
 namespace LordaRio.UI
@@ -490,7 +486,7 @@ namespace LordaRio.UI
             if (info.Priority == StatusMessagePriority.MP_PARSE)
             {
                 // This update of the parse file-name text is not marshalled to the UI thread.
-                if (info.Text == UGStatusBar.StGetFileText)
+                if (info.Text == Resources.UGStatusBar.StGetFileText)
                 {
                     _progressDialog.UpdateStatus(info);
                 }
@@ -577,7 +573,7 @@ namespace LordaRio.UI
             ws.TotalItemsCount = foundCount;
             ws.ViewedItemsCount = foundCount;
             if (ws.SearchQuery == null) return;
-            var tabCaption = UGSearchControl.GetSearchTabCaption(ws.Id, ws.SearchQuery, ws.TotalItemsCount);
+            var tabCaption = UGEsrSearchControl.GetSearchTabCaption(ws.Id, ws.SearchQuery, ws.TotalItemsCount);
             this.Invoke((MethodInvoker)delegate
             {
                 tabPage.Text = tabCaption;
@@ -609,7 +605,7 @@ namespace LordaRio.UI
                             var ws = ctrl as UGWorkspace;
                             if (ws != null)
                             {
-                                string searchTabCaption = UGSearchControl.GetSearchTabCaption(ws.Id, ws.SearchQuery, ws.TotalItemsCount);
+                                string searchTabCaption = UGEsrSearchControl.GetSearchTabCaption(ws.Id, ws.SearchQuery, ws.TotalItemsCount);
                                 tabPage.Text = searchTabCaption;
                             }
                         }

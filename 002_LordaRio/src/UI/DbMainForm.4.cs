@@ -15,6 +15,7 @@ using System.Drawing;
 using System.Collections.Generic;
 using UiCommon.src;
 using System.Threading;
+using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.UI
 {
@@ -681,7 +682,7 @@ namespace LordaRio.UI
 
                 // During a running operation the window is hidden at once, so the user sees it
                 // close while the controller finishes.
-                if (_controller.CurrentState == CurrentState.Working && Visible)
+                if (_controller.CurrentState == State.ST_WORK && Visible)
                 {
                     Hide();
 

@@ -10,6 +10,7 @@ using LordaRio.ServiceClasses;
 using LordaRio.Resources;
 using LordaRio.UI.UserControls;
 using LordaRio.UI.Common;
+using LordaRio.LicenseManager;
 
 namespace LordaRio.UI
 {
@@ -94,7 +95,7 @@ namespace LordaRio.UI
             mCloseFile.Text = ProductManager.ReadResource("App/Strings/MenuStrings/FileMenu/CloseFile");
             // The same Recent caption is assigned to both the main-menu item and menuRecent.
             mRecentConnections.Text = menuRecent.Text = MenuStrings.Recent;
-            mRecentConnectionsClear.Text = UGSearchControl.ClearAll;
+            mRecentConnectionsClear.Text = Resources.UGSearchControl.ClearAll;
             menuRecentEmpty.Text = MenuStrings.MenuRecentEmptyText;
             mShowFilterPanel.Text = MenuStrings.ShowFilteringPanel;
             mSearchEDBs.Text = ProductManager.ReadResource("App/Strings/MenuStrings/FileMenu/SearchForEdbs");
@@ -106,11 +107,11 @@ namespace LordaRio.UI
 
             mRecentEs.Text = ProductManager.ReadResource("App/Strings/MenuStrings/FileMenu/ExchangeServer");
             mRecentSql.Text = ProductManager.ReadResource("App/Strings/MenuStrings/FileMenu/SqlServer");
-            mRecentEsClear.Text = UGSearchControl.ClearAll;
+            mRecentEsClear.Text = Resources.UGSearchControl.ClearAll;
             // The Tag marks the Clear entries, so the loop below can find them and relabel them
             // after a language change.
             mRecentEsClear.Tag = ClearTagString;
-            mRecentSqlClear.Text = UGSearchControl.ClearAll;
+            mRecentSqlClear.Text = Resources.UGSearchControl.ClearAll;
             mRecentSqlClear.Tag = ClearTagString;
             // update client context menu
             foreach (var item in _connectedMenuItems)
@@ -140,7 +141,7 @@ namespace LordaRio.UI
                 // connections keep their own text.
                 if (item.Tag is string && ClearTagString.Equals((string)item.Tag))
                 {
-                    item.Text = UGSearchControl.ClearAll;
+                    item.Text = Resources.UGSearchControl.ClearAll;
                 }
             }
 

@@ -724,7 +724,7 @@ namespace LordaRio.UI
                         ugcomboboxContainsMouse = (bool)r2;
                     }
 
-                    if (_controller.CurrentState == UGState.Ready && _controller.Client.IsConnected)
+                    if (_controller.CurrentState == State.ST_NONE && _controller.Client.IsConnected)
                     {
                         // The same rule as for clicks applies: advanced search stays open only
                         // while the query has focus and the mouse is over the combo box, and only
@@ -932,7 +932,7 @@ namespace LordaRio.UI
             ProductManager.SetUserResource("Language", XmlManager.CurrentLanguage);
 
             // The None mode is not saved, so the previously stored value stays.
-            if (_controller.ShowDeletedItems != UGShowDeletedItemMode.UGSDIM_None)
+            if (_controller.ShowDeletedItems != UGController.ShowDeletedItemsMode.None)
             {
                 ProductManager.SetUserResource("ShowDeletedItems", Convert.ToInt32(_controller.ShowDeletedItems).ToString());
             }

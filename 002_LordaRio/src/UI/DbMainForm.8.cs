@@ -1,9 +1,6 @@
-using LordaRio.Properties;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
-using LordaRio.UI.Export;
-using LordaRio.UI.Tabs;
 using LordaRio.UI.UserControls;
 using LordaRio.UI.UserForms;
 using UiCommon.src;
@@ -27,9 +24,7 @@ using System.Windows.Forms;
 using System.Windows.Forms.VisualStyles;
 using System.Xml;
 using System.Xml.Serialization;
-using SL = SourceLibrary.Classes;
 using AsyncClient.DataTypes.Full;
-using LordaRio.UI.Forms;
 
 namespace LordaRio.UI
 {
@@ -39,6 +34,9 @@ namespace LordaRio.UI
         {
             try
             {
+                // The panels finish their start (reopening the last file or offering the open
+                // dialog) once the window is up and the controller is known to it.
+                _controller.Notify(UGCommand.ControllerInitialized);
                 // The search form opens before the update checks, and it is skipped when file
                 // opening is disabled.
                 if (UGStartup.ShowSearchEdbForm && !Program.IsFileOpenDisabled)
@@ -809,7 +807,7 @@ namespace LordaRio.UI
         {
             if (_controller == null)
                 return;
-            if (_controller.DemoMode == DemoModeType.None)
+            if (_controller.DemoMode == UGController.DemoModes.None)
                 return;
             // Invoke marshals the banner update to the UI thread. It blocks the caller and
             // requires the handle to exist.

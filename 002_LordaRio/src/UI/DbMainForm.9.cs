@@ -23,7 +23,6 @@ namespace LordaRio.UI
 
     // ServiceClasses
     using LordaRio.ServiceClasses;
-    using LordaRio.ServiceClasses.ExceptionsClasses;
 
     // Protection
     using LordaRio.Protection;
@@ -470,7 +469,7 @@ namespace LordaRio.UI
             standardSaveToES.Available = isEsr;
             // The deleted-items item is left untouched when the mode forbids showing them; a
             // non-empty ShowDeletedItemsMode option hides it regardless.
-            if (_controller.ShowDeletedItems != UGController.ShowDeletedItemsMode.noCanNotShow)
+            if (_controller.ShowDeletedItems != UGController.ShowDeletedItemsMode.None)
             {
                 mShowDeletedItems.Available = isEsr;
             }
@@ -569,7 +568,7 @@ namespace LordaRio.UI
         private ToolStripMenuItemEx GetRecentMenuByType(InjectionTypes injectionTypes)
         {
             // With live server mode enabled, all types share one recent-connections menu.
-            if (_controller.LiveServerMode == UGController.LiveServerModes.Disabled)
+            if (_controller.LiveServerMode == LiveServerMode.None)
                 return injectionTypes == InjectionTypes.Extends ? this.mRecentSql : this.mRecentEs;
 
             return this.mRecentConnections;

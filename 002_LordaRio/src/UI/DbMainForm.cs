@@ -44,7 +44,7 @@
   	private LicenseVersion _license;
 
   	private HookProc _keyboardHook;
-  	private UGTreeControl _searchDialogTree;
+  	private UserControls.UGTreeControl _searchDialogTree;
   	private SqlInjectionForm _sqlInjectionForm;
   	/// <summary>
   	/// Created on first use and kept for the life of the form.
@@ -57,7 +57,7 @@
   	private Control _ctrlFocusBeforeSplitter;
 
   	private readonly UGProgressDialog _progressDialog = new UGProgressDialog();
-  	private readonly UGTreeControl _destinationDialogTree = new UGTreeControl();
+  	private readonly UserControls.UGTreeControl _destinationDialogTree = new UserControls.UGTreeControl();
   	private readonly List<ToolStripMenuItem> _disconnectItemsList = new List<ToolStripMenuItem>();
   	private UGMenuItems _currentCancelOperation;
 
@@ -417,7 +417,7 @@
 
   	private void InitializeSearchDialogTree()
   	{
-  		_searchDialogTree = new UGTreeControl()
+  		_searchDialogTree = new UserControls.UGTreeControl()
   		{
   			IsSearchInTree = true,
   			Name = "searchDialogTree",

@@ -7,11 +7,10 @@ using AsyncClient.DataTypes;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 using LordaRio.ServiceClasses;
-using LordaRio.ServiceClasses.AsyncClientWrapper;
+using AsyncClient;
 using LordaRio.UI.Controls;
 using LordaRio.UI.UserControls;
 using LordaRio.UI.Common;
-using LordaRio.UI.Forms;
 using injector.sqlwrapper;
 
 namespace LordaRio.UI

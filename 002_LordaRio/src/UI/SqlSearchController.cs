@@ -932,11 +932,11 @@ namespace LordaRio.UI
             {
                 get
                 {
-                    foreach (var field in Fields)
+                    foreach (var @field in Fields)
                     {
                         // SourceField is set only from SrcID; a Field element without one leaves
                         // it null, and this line then throws.
-                        if (field.SourceField.IsCalculated)
+                        if (@field.SourceField.IsCalculated)
                             return true;
                     }
                     return false;

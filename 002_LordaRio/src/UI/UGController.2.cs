@@ -15,7 +15,6 @@ using System;
 using AsyncClient.DataTypes.Full;
 using injector.eswrapper;
 using injector.sqlwrapper;
-using LordaRio.ServiceClasses.O365;
 
 namespace LordaRio.UI
 {
@@ -826,18 +825,6 @@ namespace LordaRio.UI
         public string LastLogsFolderName { get; private set; }
 
         public LiveServerMode LiveServerMode { get; private set; }
-
-        public enum DemoModes
-        {
-            ByMemory,
-            ByPage,
-            No
-        }
-        #endregion
-
-        #region Events
-        public delegate void OnNodesGot(List<NodeInfo> nodes, string control);
-        public delegate void OnNodeGot(NodeInfo node, string control);
         #endregion
     }
 }

@@ -20,6 +20,8 @@ using Control = System.Windows.Forms.Control;
 using GuiControl = AsyncClient.DataTypes.Full.Control;
 using Timer = System.Threading.Timer;
 using FileInfo = AsyncClient.DataTypes.Full.FileInfo;
+using Icon = System.Drawing.Icon;
+using UGStatusBar = LordaRio.Resources.UGStatusBar;
 
 namespace LordaRio.UI
 {
@@ -277,7 +279,7 @@ namespace LordaRio.UI
                 if (Client != null)
                 {
                     Thread.Sleep(300);
-                    Application.DoEvents();
+                    if (MainForm != null) Application.DoEvents();
                     Client.Close();
                 }
                 Logger.Log(LogType.FileInfo, "[UGController]Internal close end");
@@ -476,7 +478,7 @@ namespace LordaRio.UI
                 var msg = string.Format(Dialogs.DemoLimitMessageText, ProductManager.OrderUrl);
                 // In worker mode there is no UI, so the limit text goes to the console instead of
                 // a dialog.
-                if (UGStartup.RunMode == RunModes.Worker)
+                if (UGStartup.RunMode == MainMode.Worker)
                 {
                     Console.WriteLine(msg);
                     return true;

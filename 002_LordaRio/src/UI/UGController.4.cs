@@ -9,9 +9,10 @@ using AsyncClient.SearchSystem;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
-using LordaRio.UI.UserControls.ServiceButtons;
+using static LordaRio.UI.UserControls.ServiceButtons;
 using LordaRio.UI.UserForms;
 using Utils = LordaRio.ServiceClasses.Utils;
+using Icon = System.Drawing.Icon;
 
 namespace LordaRio.UI
 {

@@ -45,7 +45,8 @@ namespace LordaRio.UI
 			public enum IndexLevels : byte
 			{
 				Disable,
-				Enable
+				Enable,
+				UNMODIFIED
 			}
 
 			protected delegate void Initialize(Init init);
@@ -100,7 +101,9 @@ namespace LordaRio.UI
 			{
 				Esr,
 				Olr,
-				DrSql
+				DrSql,
+				Es,
+				EsrLive
 			}
 
 			public enum PstEncodings
@@ -129,7 +132,8 @@ namespace LordaRio.UI
 			public enum TimeZones
 			{
 				Local,
-				Gmt
+				Gmt,
+				LocalToUtc = Local
 			}
 
 			#endregion
@@ -871,7 +875,7 @@ namespace LordaRio.UI
 				                                                              38
 			                                                              };
 
-			public static UGTextBoxContextMenu TextBoxMenu = new UGTextBoxContextMenu();
+			public static UGTextBoxContextMenu TextBoxMenu => _textBoxMenu ?? (_textBoxMenu = new UGTextBoxContextMenu());
 	}
 
 	public struct DragDropItemsStruct
@@ -942,6 +946,13 @@ namespace LordaRio.UI
 		public ObjId StandardInjectionId;
 		public ControlOwned ControlOwned;
 		public bool DragAndDrop;
+
+		// What the destination tree reads when it adds the created node (UGCommand.AddNodeInTreeRoot).
+		public DataId HItem => CreatedNode.NodeId;
+		public CheckState NodeCheckedState => CheckState.Unchecked;
+		public ObjId ObjectId => CreatedNode.NodeInfo.Description.obj_id;
+		public string RootName => CreatedNode.Text;
+		public ControlOwned Direction => ControlOwned.Destination;
 
 		public InjectionNodeStruct()
 		{

@@ -7,7 +7,7 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Diagnostics;
 using LordaRio.ServiceClasses;
-
+using Control = System.Windows.Forms.Control;
 using LordaRio.UI.Controls;
 
 namespace LordaRio.UI

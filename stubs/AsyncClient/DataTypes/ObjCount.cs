@@ -7,6 +7,6 @@ namespace AsyncClient.DataTypes
     public class ObjCount
     {
         public ObjId ObjId;
-        public int Count;
+        public long Count;
     }
 }

@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using System.Xml;
 using LordaRio.ServiceClasses;
+using ORDllWrapper;
+using uicommon.src;
 
 namespace LordaRio.UI.Common
 {
@@ -192,6 +197,21 @@ namespace LordaRio.UI.Common
         public static string ProductNumber => ReadResourceDefault("App/ProductNumber", "0");
         public static string CompanyShortName => ReadResourceDefault("App/CompanyShortName", "LordaRio");
         public static string SupportEmail => ReadResourceDefault("App/SupportEmail", "");
+        public static string OrderUrl => ReadResourceDefault("App/OrderUrl", "");
+        public static string SiteUrl => ReadResourceDefault("App/SiteUrl", "");
+        public static string SupportUrl => ReadResourceDefault("App/SupportUrl", "");
+        public static string ProductUrl => ReadResourceDefault("App/ProductUrl", "");
+        public static string NdrUrl => ReadResourceDefault("App/NdrUrl", "");
+
+        /// <summary>
+        /// The program's version as major.minor.build.
+        /// </summary>
+        public static string ShortBuildVersion => typeof(ProductManager).Assembly.GetName().Version.ToString(3);
+
+        /// <summary>
+        /// How engine texts are mapped to resource paths (0: as they are).
+        /// </summary>
+        public static int DllStringsPathMode => 0;
 
         /// <summary>
         /// Demo and custom licence modes are off in this build: the key check always runs.
@@ -204,6 +224,220 @@ namespace LordaRio.UI.Common
         public static bool UseCustomLicenseMode => false;
 
         public static bool CheckActivationServerResponse => CheckBooleanResource("Options/CheckActivationServerResponse");
+        public static bool CheckSupportCmdByLicenseVersion => CheckBooleanResource("Options/CheckSupportCmdByLicenseVersion");
+        public static bool AutoUpdatesEnable => CheckBooleanResource("Options/AutoUpdatesEnable");
+        public static bool CanReloadFile => CheckBooleanResource("Options/CanReloadFile");
+        public static bool CreateNewMailboxEnabled => CheckBooleanResource("Options/CreateNewMailboxEnabled");
+        public static bool EnableO365Connection => CheckBooleanResource("Options/EnableO365Connection");
+        public static bool RecoveryToSubfolderCmd => CheckBooleanResource("Options/RecoveryToSubfolderCmd");
+        public static bool RequestPstFilesPassword => CheckBooleanResource("Options/RequestPstFilesPassword");
+        public static bool SearchByAttachmentsMenuDefaultValue => CheckBooleanResource("Options/SearchByAttachmentsMenuDefaultValue");
+        public static bool ShowAutoStartCheckBox => CheckBooleanResource("Options/ShowAutoStartCheckBox");
+        public static bool ShowBannerPanel => CheckBooleanResource("Options/ShowBannerPanel");
+        public static bool ShowBrowseTabIcon => CheckBooleanResource("Options/ShowBrowseTabIcon");
+        public static bool ShowDbNameInTitle => CheckBooleanResource("Options/ShowDbNameInTitle");
+        public static bool ShowExtendedSearchMenu => CheckBooleanResource("Options/ShowExtendedSearchMenu");
+        public static bool ShowIncompleteMessagesByDefalut => CheckBooleanResource("Options/ShowIncompleteMessagesByDefault");
+        public static bool ShowIncompleteMessagesMenu => CheckBooleanResource("Options/ShowIncompleteMessagesMenu");
+        public static bool ShowSearchByAttachmentsMenu => CheckBooleanResource("Options/ShowSearchByAttachmentsMenu");
+        public static bool ShowVersionInFormCaption => CheckBooleanResource("Options/ShowVersionInFormCaption");
+        public static bool UseCustomStatusImagesInList => CheckBooleanResource("Options/UseCustomStatusImagesInList");
+
+        /// <summary>
+        /// Set after an error that stops searching for the rest of the run.
+        /// </summary>
+        public static bool CriticalErrorOccured { get; set; }
+
+        /// <summary>
+        /// "1" when the user asked not to be warned again about the extended log.
+        /// </summary>
+        public static string DontShowDebugWarning
+        {
+            get { return ReadResourceDefault("User/DontShowDebugWarning", "0"); }
+            set { SetUserResource("DontShowDebugWarning", value); }
+        }
+
+        public static string LastOpenDirectory
+        {
+            get { return ReadResourceDefault("User/LastOpenDirectory", ""); }
+            set { SetUserResource("LastOpenDirectory", value); }
+        }
+
+        public static string LastSaveDirectory
+        {
+            get { return ReadResourceDefault("User/LastSaveDirectory", ""); }
+            set { SetUserResource("LastSaveDirectory", value); }
+        }
+
+        public static string LastAddedDirectory
+        {
+            get { return ReadResourceDefault("User/LastAddedDirectory", ""); }
+            set { SetUserResource("LastAddedDirectory", value); }
+        }
+
+        #endregion
+
+        #region Languages
+
+        /// <summary>
+        /// A language the product's texts are available in.
+        /// </summary>
+        public class Language
+        {
+            public string Name { get; set; }
+            public string Abbreviation { get; set; }
+        }
+
+        /// <summary>
+        /// The languages of App/Languages in the product XML.
+        /// </summary>
+        public static List<Language> Languages
+        {
+            get
+            {
+                return ProductRoot.SelectNodes("App/Languages/Language").OfType<XmlElement>()
+                    .Select(e => new Language { Abbreviation = e.GetAttribute("abbr"), Name = e.GetAttribute("name") }).ToList();
+            }
+        }
+
+        #endregion
+
+        #region Engines and licence
+
+        /// <summary>
+        /// The engine of a product handle in a folder. The engines of this build are stand-ins
+        /// compiled into the program, so the named file does not exist.
+        /// </summary>
+        public static string GetDllName(string handle, string folder)
+        {
+            return Path.Combine(folder, handle + "dll.dll");
+        }
+
+        /// <summary>
+        /// The engine of the current product.
+        /// </summary>
+        public static string GetDllName()
+        {
+            return GetDllName(InternalProductHandle, ProductPath());
+        }
+
+        /// <summary>
+        /// Version of a product's engine; never 0 (a demo engine) in this build.
+        /// </summary>
+        public static int GetDllVersion(string handle)
+        {
+            return AsyncClient.UGClient.EngineVersion;
+        }
+
+        /// <summary>
+        /// Version of the console engine; false when it reports none.
+        /// </summary>
+        public static bool GetProductVersion(out int dllVersion, string product, ORWrapperBase wrapper)
+        {
+            dllVersion = wrapper.GetDllVersion();
+            return dllVersion != 0;
+        }
+
+        /// <summary>
+        /// The engines are release engines, so the key is always checked.
+        /// </summary>
+        public static LicenseVersion GetDllLicenseVersion()
+        {
+            return LicenseVersion.Standard;
+        }
+
+        /// <summary>
+        /// True when the stored key covers the product (its days left are above zero).
+        /// </summary>
+        public static bool IsLicensedProduct(string handle)
+        {
+            var key = CommonUtils.GetKeyWorker();
+            int code = key.ProductStringToCode(handle);
+            int[] days = key.ProductDays;
+            return code >= 0 && days != null && code < days.Length && days[code] > 0;
+        }
+
+        #endregion
+
+        #region Run state
+
+        private static string _previousTermination;
+
+        /// <summary>
+        /// True when the previous run did not end normally.
+        /// </summary>
+        public static bool WasTerminationAbnormal
+        {
+            get { return PreviousTermination == "0"; }
+        }
+
+        /// <summary>
+        /// Marks the run as running (false, at start) or ended normally (true).
+        /// </summary>
+        public static void WriteTerminationInfo(bool normal)
+        {
+            _previousTermination = PreviousTermination;
+            SetUserResource("NormalTermination", normal ? "1" : "0");
+        }
+
+        private static string PreviousTermination
+        {
+            get { return _previousTermination ?? (_previousTermination = ReadResourceDefault("User/NormalTermination", "1")); }
+        }
+
+        /// <summary>
+        /// Logs a file's date and size.
+        /// </summary>
+        public static void LogFileDate(string path)
+        {
+            if (File.Exists(path))
+            {
+                var info = new FileInfo(path);
+                Logger.Log(LogType.Information, string.Format("[ProductManager]{0}: {1:yyyy-MM-dd HH:mm}, {2} bytes", path, info.LastWriteTime, info.Length));
+            }
+        }
+
+        /// <summary>
+        /// The recent files, newest first.
+        /// </summary>
+        public static List<RecentFile> GetRecentFileList()
+        {
+            return XmlManager.GetRecentFiles();
+        }
+
+        /// <summary>
+        /// Deletes the engine's temporary database.
+        /// </summary>
+        public static void RemoveTempDatabase()
+        {
+            foreach (string entry in Directory.GetFileSystemEntries(WorkDir))
+            {
+                try
+                {
+                    if (Directory.Exists(entry))
+                    {
+                        Directory.Delete(entry, true);
+                    }
+                    else
+                    {
+                        File.Delete(entry);
+                    }
+                }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+                {
+                    Logger.Log(LogType.Warning, "[ProductManager]RemoveTempDatabase: " + e.Message);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Deletes the engine's temporary database and the old log files.
+        /// </summary>
+        public static void RemoveLogAndTempDatabase()
+        {
+            RemoveTempDatabase();
+            Logger.RemoveLogs();
+        }
 
         /// <summary>
         /// Set once the expiry notice has been shown in this run.
@@ -270,6 +504,11 @@ namespace LordaRio.UI.Common
         {
             return AppDataPath;
         }
+
+        /// <summary>
+        /// The engine's working folder (its temporary database), created on first use.
+        /// </summary>
+        public static string WorkDir => CreatedFolder(Path.Combine(GetTempPath(), "work"));
 
         /// <summary>
         /// The time the licence check uses.

@@ -22,6 +22,7 @@ using orui_classic.src.WELVATOR.UGControls;
 using TAFactory.IconPack;
 using Point = System.Drawing.Point;
 using Timer = System.Windows.Forms.Timer;
+using Control = System.Windows.Forms.Control;
 using LordaRio.Resources;
 
 namespace LordaRio.UI.Controls
@@ -2400,7 +2401,7 @@ namespace LordaRio.UI.Controls
             if (ListItemsHashTable.Count > 0)
             {
                 UGStatusInfo info = new UGStatusInfo(StatusMessagePriority.MP_GETITEMS, ListItemsHashTable.Count,
-                    (int) node.TotalItemsCount, UGStatusBar.StGetItemsText, false, (int) ControlOwned);
+                    (int) node.TotalItemsCount, Resources.UGStatusBar.StGetItemsText, false, (int) ControlOwned);
                 mPublisher.SetStatus(info);
             }
 
@@ -3185,7 +3186,7 @@ namespace LordaRio.UI.Controls
             }
         }
 
-        public bool SelectItem(int index, UGListItem it)
+        public bool SelectItem(int index, UGListItem it = null)
         {
             if (index >= 0 && index < ListItems.Count)
             {

@@ -15,6 +15,7 @@ using AsyncClient.DataTypes;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 using MyVisualStyleApp;
+using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.UI.Controls
 {
@@ -2764,6 +2765,117 @@ namespace LordaRio.UI.Controls
 
             Win32.SetScrollPos(Handle, Orientation.Vertical, scrollPos, false);
         }
+
+        #region Members for the tree control
+
+        private ImageList _detachedStateImageList;
+
+        /// <summary>When set, the next CheckSelection expands the selected node (used once).</summary>
+        public bool ExpandNewlySelectedNode { get; set; }
+
+        /// <summary>Hides the check boxes, keeping their images for AttachStateImageList.</summary>
+        public void DetachStateImageList()
+        {
+            _detachedStateImageList = StateImageList ?? _detachedStateImageList;
+            StateImageList = null;
+        }
+
+        public void AttachStateImageList()
+        {
+            if (_detachedStateImageList != null)
+            {
+                StateImageList = _detachedStateImageList;
+            }
+            else if (StateImageList == null)
+            {
+                CreateStateImageList();
+            }
+        }
+
+        /// <summary>Selects the root when the selected node left the tree; expands it when asked.</summary>
+        public void CheckSelection()
+        {
+            if (SelectedNode == null || SelectedNode.TreeView != this)
+            {
+                SelectedNode = RootNode != null && RootNode.TreeView == this ? RootNode : null;
+            }
+            if (ExpandNewlySelectedNode && SelectedNode != null)
+            {
+                SelectedNode.Expand();
+            }
+            ExpandNewlySelectedNode = false;
+        }
+
+        /// <summary>Collapses every node below node, and node itself when includeNode is set.</summary>
+        public void CollapseSubtree(UGTreeNode node, bool includeNode)
+        {
+            foreach (TreeNode child in node.Nodes)
+            {
+                child.Collapse(false);
+            }
+            if (includeNode)
+            {
+                node.Collapse();
+            }
+        }
+
+        /// <summary>The mailbox that holds the node with the id (the node itself when it is one).</summary>
+        public UGTreeNode GetMailboxNodeFromObjId(ObjId id)
+        {
+            for (var node = FindNode((BaseId)id); node != null; node = node.Parent as UGTreeNode)
+            {
+                if (NodeIsMailbox(node))
+                {
+                    return node;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>Drops the loaded item with the id from its node.</summary>
+        public void RemoveItemFromNodeCache(ObjId id)
+        {
+            var node = FindNode(id.Parent);
+            if (node == null)
+            {
+                return;
+            }
+            lock (node.NodeInfo.Items)
+            {
+                if (node.NodeInfo.Items.Remove(new IdSubId(id.Id, id.SubId)) && node.ItemsCount > 0)
+                {
+                    node.ItemsCount--;
+                }
+            }
+        }
+
+        /// <summary>Removes the node with the id, and its subtree, from the tree and the cache.</summary>
+        public void RemoveNode(ObjId id)
+        {
+            var node = FindNode((BaseId)id);
+            if (node == null)
+            {
+                return;
+            }
+            RemoveNodeFromCache(node);
+            node.Remove();
+            if (node == RootNode)
+            {
+                RootNode = null;
+            }
+        }
+
+        /// <summary>Removes the node and its subtree from the cache.</summary>
+        public void RemoveNodeFromCache(UGTreeNode node)
+        {
+            NodeCache.Remove(node.NodeId);
+            foreach (UGTreeNode child in node.Nodes)
+            {
+                RemoveNodeFromCache(child);
+            }
+        }
+
+        #endregion
 
         private void InitializeComponent()
         {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 using LordaRio.UI.Controls;
-using AsyncClient.DataTypes.Full;
 using LordaRio.ServiceClasses;
 
 using System.Timers;

@@ -188,7 +188,8 @@ namespace LordaRio.UI.UserControls
         {
             Query,
             Simplified,
-            Related
+            Related,
+            SearchForm
         }
         public static SqlSearchMods SqlSearchMode = SqlSearchMods.Simplified;
         public const string Asterisk = "*";

@@ -211,7 +211,7 @@ namespace LordaRio.UI.UserControls
             }
         }
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         private Label lbToolTip;
         private Label lbTitle;
         private TextBox tbAlias;

@@ -14,7 +14,10 @@ namespace LordaRio.UI.UserControls
         {
             InProgress,
             Completed,
-            Cancelled
+            Cancelled,
+            NotStarted,
+            SearchAndRestoreFinished,
+            Running = InProgress
         }
 
         public bool BreakFlag = false;

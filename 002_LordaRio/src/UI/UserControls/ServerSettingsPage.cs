@@ -149,7 +149,7 @@ namespace LordaRio.UI.UserControls
             GetHost();
         }
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         private Label lbTitle;
         private Label lbToolTip;
         private TextBox tbHost;

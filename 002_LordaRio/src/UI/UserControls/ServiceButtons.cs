@@ -12,7 +12,6 @@ using orui_classic.src.WELVATOR.UserControls.FileDlgExtenders;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 using Microsoft.API;
-using LordaRio.Properties;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
@@ -1775,10 +1774,10 @@ namespace LordaRio.UI.UserControls
                             };
                             handlerWaiter.SetApartmentState(ApartmentState.STA);
                             handlerWaiter.Start();
-                            DialogResult result = _fileOpenDlg.ShowDialog(this);
+                            DialogResult dialogResult = _fileOpenDlg.ShowDialog(this);
                             handlerWaiter.Abort();
                             mPublisher.Notify(UGCommand.SetUpdateFormOwner);
-                            if (result == DialogResult.OK)
+                            if (dialogResult == DialogResult.OK)
                             {
                                 LastSelectedFilterIndex = _fileOpenDlg.FileDlgFilterIndex;
                                 string fname = _fileOpenDlg.FileDlgFileName;
@@ -3034,7 +3033,7 @@ namespace LordaRio.UI.UserControls
             ResumeLayout(false);
         }
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
 
         #region ***** Controls *****
         /// <summary>

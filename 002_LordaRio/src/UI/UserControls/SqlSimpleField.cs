@@ -71,7 +71,7 @@ namespace LordaRio.UI.UserControls
             this.Value = "";
         }
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         private TextBox tbValue;
         private Label lFieldName;
 

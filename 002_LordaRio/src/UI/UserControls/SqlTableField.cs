@@ -84,7 +84,7 @@ namespace LordaRio.UI.UserControls
             if (CheckChanged != null) CheckChanged(this, EventArgs.Empty);
         }
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         private CheckBox cbTableName;
 
         protected override void Dispose(bool disposing)

@@ -102,7 +102,7 @@ namespace LordaRio.UI.UserControls
             base.Dispose(disposing);
         }
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
 
         #region Component Designer generated code
 

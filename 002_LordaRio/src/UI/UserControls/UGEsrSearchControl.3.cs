@@ -1,4 +1,5 @@
 using System;
+using AsyncClient;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
@@ -116,7 +117,7 @@ namespace LordaRio.UI.UserControls
                 if (nodesItems.ContainsKey(((BaseId)node.NodeInfo.Description).Key))
                     retList.AddRange(nodesItems[((BaseId)node.NodeInfo.Description).Key]);
 				if (recursive)
-                    foreach (var child in node.Nodes)
+                    foreach (UGTreeNode child in node.Nodes)
                         retList.AddRange(GetNodeItemsList(child, nodesItems));
             }
             catch (Exception ex)
@@ -138,7 +139,7 @@ namespace LordaRio.UI.UserControls
                 if (nodesItems.ContainsKey(((BaseId)node.NodeInfo.Description).Key))
                     count += nodesItems[((BaseId)node.NodeInfo.Description).Key].Count;
                 if (recursive)
-                    foreach (var child in node.Nodes)
+                    foreach (UGTreeNode child in node.Nodes)
                         count += GetNodeItemsCount(child, nodesItems);
             }
             catch (Exception ex)
@@ -291,7 +292,7 @@ namespace LordaRio.UI.UserControls
         /// Returns null only after an error has been shown, which can only happen when
         /// supressErrors is false.
         /// </summary>
-        private FindQuery GetSearchQuery(bool supressErrors, bool addEmptyFields)
+        private FindQuery GetSearchQuery(bool supressErrors, bool addEmptyFields = false)
         {
             var query = new FindQuery();
             query.DateOrder = false;
@@ -695,5 +696,16 @@ namespace LordaRio.UI.UserControls
 
             return string.Format(UGSearchControl.SearchCompleteStatusMask, props.TotalFound.ToString("N0", CultureInfo.CurrentCulture));
         }
+    }
+
+    /// <summary>
+    /// Check state of a tree node or item, as the tree's state image index: 0 clear, 1 checked,
+    /// 2 partially checked.
+    /// </summary>
+    public enum CheckModes
+    {
+        Clear,
+        Checked,
+        Partially
     }
 }

@@ -5,13 +5,10 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Forms;
-using LordaRio.Common;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
-using LordaRio.UI.Forms;
-using LordaRio.Vocabulary;
 using AsyncClient;
 using AsyncClient.DataTypes.Full;
 using AsyncClient.SearchSystem;
@@ -127,7 +124,7 @@ namespace LordaRio.UI.UserControls
             return ret;
         }
 
-        private static string QueryToUserString(string text, bool truncate)
+        private static string QueryToUserString(string text, bool truncate = true)
         {
             // Only a phrase wrapped in two pairs of quotes matches, e.g. ""abc"" becomes «"abc"»:
             // the outer pair is swapped for guillemets and the inner quotes stay.

@@ -246,9 +246,9 @@ namespace LordaRio.UI.UserControls
                 }
                 txt += ")";
             }
-            // The trailing space keeps an unknown expression apart from the next free word when
-            // the word pass joins them.
-            if (node.Token.Type == TinyPG.Glike.TokenType.UnknownExpr && !addKeywords)
+            // The trailing space keeps an unknown or body expression apart from the next free word
+            // when the word pass joins them.
+            if ((node.Token.Type == TinyPG.Glike.TokenType.UnknownExpr || node.Token.Type == TinyPG.Glike.TokenType.BodyExpr) && !addKeywords)
             {
                 txt += " ";
             }

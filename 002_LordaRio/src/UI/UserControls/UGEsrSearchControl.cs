@@ -7,6 +7,7 @@ using AsyncClient.DataTypes.Full;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
+using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.UI.UserControls
 {
@@ -32,7 +33,7 @@ namespace LordaRio.UI.UserControls
 
         #region Designer Fields
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         private ToolTip bSortToolTip;
         private Panel panel1;
         private Panel SearchInPanel;

@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AsyncClient.DataTypes;
 using AsyncClient.DataTypes.Full;
+using Control = System.Windows.Forms.Control;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;

@@ -11,6 +11,7 @@ using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using LordaRio.Resources;
 using AsyncClient.DataTypes.Full;
+using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.UI.UserControls
 {
@@ -140,7 +141,7 @@ namespace LordaRio.UI.UserControls
         readonly object _lockAddItemObject = new object();
         readonly object _lockNodeCheckChangedObject = new object();
 
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         public UGList ItemList;
         private Label lNoItemsForPreview;
         private Panel pNoItems;
@@ -390,7 +391,7 @@ namespace LordaRio.UI.UserControls
 
                 // A node drop is rejected while another operation is running, unless that
                 // operation is itself an injection.
-                if (mPublisher.CurrentState != PublisherControlState.NoActivity && !mPublisher.IsInjection)
+                if (mPublisher.CurrentState != State.ST_NONE && !mPublisher.IsInjection)
                 {
                     String message = ProductManager.ReadResource("App/Strings/ESStrings/OperationIsNotAvailable");
                     mPublisher.Notify(UGCommand.AddMessage, new NotificationMessage(NotificationMessage.MessageTypes.Exclamation, message, ""), "");
@@ -2411,6 +2412,14 @@ namespace LordaRio.UI.UserControls
         {
             public string Name;
             public int Number;
+        }
+
+        /// <summary>Check state of a tree node, as its state image index.</summary>
+        private enum ItemCheckState
+        {
+            Unchecked = 0,
+            Checked = 1,
+            CheckStateIndeterminate = 2
         }
     }
 }

@@ -8,7 +8,6 @@ using System.Windows.Forms;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
-using LordaRio.UI.Common.Extensions;
 
 namespace LordaRio.UI.UserControls
 {
@@ -29,7 +28,7 @@ namespace LordaRio.UI.UserControls
         /// removing it.
         /// </summary>
         const int UpdateMessageShowTime = 5;
-        IContainer components;
+        System.ComponentModel.IContainer components;
         ContextMenuStrip ctxMenuBrowser;
         ToolStripMenuItem mCopy;
         PictureBox bCloseControl;

@@ -11,7 +11,7 @@ using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using Microsoft.API;
-using SourceLibrary.SystemToolsAndTypes;
+using Control = System.Windows.Forms.Control;
 using TinyPG.Controls;
 
 namespace LordaRio.UI.UserControls
@@ -964,7 +964,7 @@ namespace LordaRio.UI.UserControls
 		/// <summary> 
 		/// Required designer variable.
 		/// </summary>
-		private IContainer components = null;
+		private System.ComponentModel.IContainer components = null;
 
 		/// <summary> 
 		/// Clean up any resources being used.

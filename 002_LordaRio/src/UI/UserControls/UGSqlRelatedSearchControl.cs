@@ -9,7 +9,7 @@ using AsyncClient.DataTypes.Simplest;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Controls;
 using LordaRio.UI.Common;
-using SqlSearchController;
+using static LordaRio.UI.SqlSearchController;
 using TinyPG.Sql;
 
 namespace LordaRio.UI.UserControls
@@ -696,7 +696,7 @@ namespace LordaRio.UI.UserControls
 
         #region Component Designer generated code
 
-        private IContainer components = null;
+        private System.ComponentModel.IContainer components = null;
         private TableLayoutPanel tlpButtons;
         private Button btSearch;
         private Button btClose;

@@ -13,7 +13,7 @@ using AutoEllipsis;
 
 namespace LordaRio.UI.UserControls
 {
-    public class UGStatusBar : UGContainer
+    public partial class UGStatusBar : UGContainer
     {
         private const int StatusBarLeftOffset = 30;
         private const int SelectedLeftOffset = 40;

@@ -9,7 +9,6 @@ using System.Windows.Forms;
 using LordaRio.ServiceClasses;
 using LordaRio.UI;
 using LordaRio.UI.Controls;
-using LordaRio.UI.Dialog;
 using AsyncClient;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;

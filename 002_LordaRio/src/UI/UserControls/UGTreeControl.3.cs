@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using LordaRio.ServiceClasses;
-using LordaRio.Types;
 using LordaRio.UI.Controls;
-using LordaRio.Utils;
-using LordaRio.UI.ConsoleModel;
 using LordaRio.Resources;
 using System.ComponentModel;
 
@@ -13,8 +10,6 @@ using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 
 using static LordaRio.UI.UGController;
-using static LordaRio.UI.UGController.FillListReason;
-using static LordaRio.UI.UGModel;
 
 namespace LordaRio.UI.UserControls
 {

@@ -13,10 +13,7 @@ using AsyncClient.DataTypes.Full;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Controls;
-using LordaRio.UI.Dialogs;
-using LordaRio.UI.Properties;
 using Logger = LordaRio.ServiceClasses.Logger;
-using UGLog = AsyncClient.DataTypes.Log;
 
 #endregion
 
@@ -735,7 +732,7 @@ namespace LordaRio.UI.UserControls
                                 var itemCollection = new ItemCollection(NodeTree);
                                 foreach (ListViewItem item in itemCollection)
                                 {
-                                    var p = (UGListViewItem)item;
+                                    var p = (UGListItem)item;
                                     if (((BaseId)p.ItemInfo.Description.obj_id).Id == ((BaseId)ris.ObjId).Id)
                                     {
                                         item.Remove();

@@ -12,7 +12,6 @@ namespace LordaRio.UI.UserControls
     using AsyncClient.DataTypes;
     using AsyncClient.DataTypes.Full;
     using AsyncClient.DataTypes.Enums;
-    using ExceptionManagers;
     using ServiceClasses;
     using Resources;
     using UI.Common;
@@ -331,7 +330,7 @@ namespace LordaRio.UI.UserControls
             // then passes the total on through AddSubCount.
             node.ViewedItemsCount = node.TotalItemsCount;
             node.AdditionalItemsCount = 0;
-            NodeTree.AddSubCount(node, (int)node.TotalItemsCount);
+            NodeTree.AddSubCount(node, (int)node.TotalItemsCount, false);
         }
 
         public UGTreeNode GetItemParentNodeById(ObjId objId)

@@ -3,22 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
-using AsyncClient.Commands;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
-using AsyncClient.Extensions;
-using LordaRio.CopyService;
-using LordaRio.DataServices;
 using LordaRio.ServiceClasses;
-using LordaRio.Sql.Controller;
 using LordaRio.UI.Controls;
-using LordaRio.UI.Formes;
-using LordaRio.Utility;
-using LordaRio.Version;
 using injector.eswrapper;
 using LordaRio.Resources;
-using SourceLibrary.DataTypes;
-using ToolsLibrary.Sql;
 
 namespace LordaRio.UI.UserControls
 {
@@ -50,6 +40,12 @@ namespace LordaRio.UI.UserControls
                 NodeInfo = nodeInfo;
                 Name = name;
             }
+
+            // The names under which the tree's RenameFolder notification reads the rename.
+            public ObjId ObjId => NodeInfo.Description.obj_id;
+            public string NewName => Name;
+            public string NewComment => NodeInfo.Comment;
+            public DateTime UpdateTimeLocal => NodeInfo.UpdateTimeLocal;
         }
 
         public struct RemoveItemStruct
@@ -62,6 +58,12 @@ namespace LordaRio.UI.UserControls
                 NodeId = nodeId;
                 ItemId = itemId;
             }
+
+            /// <summary>True when the item is removed from a search list; the senders remove items of folders.</summary>
+            public bool Search;
+
+            /// <summary>The id of the removed item, with its folder as parent.</summary>
+            public ObjId ObjId => new ObjId { Id = ItemId.Id, SubId = ItemId.SubId, Parent = NodeId };
         }
         #endregion
 
@@ -221,9 +223,6 @@ namespace LordaRio.UI.UserControls
             }
         }
         #endregion
-
-        private UGTreeNode _lastContextMenuNode;
-        private UGTreeNode _lastRequestedPreviewNode;
 
         private void newMailboxToolStripMenuItem1_Click(object sender, EventArgs e)
         {

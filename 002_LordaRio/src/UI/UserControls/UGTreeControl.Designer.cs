@@ -9,7 +9,7 @@ namespace LordaRio.UI.UserControls
 {
     partial class UGTreeControl
     {
-        private IContainer components;
+        private System.ComponentModel.IContainer components;
         private ContextMenuStrip InjectionContextMenu;
         public LordaRio.UI.Controls.UGTree NodeTree;
         private ImageList CheckBoxStateList;
@@ -56,7 +56,7 @@ namespace LordaRio.UI.UserControls
             // NodeTree
             // 
             this.NodeTree.BorderStyle = System.Windows.Forms.BorderStyle.None;
-            this.NodeTree.CheckedItemsCount = 0L;
+            this.NodeTree.CheckedItemsCount = 0;
             this.NodeTree.ControlOwned = LordaRio.UI.ControlOwned.Main;
             this.NodeTree.DialogTree = false;
             this.NodeTree.Dock = System.Windows.Forms.DockStyle.Fill;

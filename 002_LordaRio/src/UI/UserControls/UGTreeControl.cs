@@ -6,18 +6,12 @@ using System.Threading;
 using System.Windows.Forms;
 using AsyncClient.DataTypes;
 using AsyncClient.DataTypes.Full;
-using AsyncClient.Helpers;
-using LordaRio.Controller;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
-using LordaRio.UI.Dialogs.NodePropDialog;
-using LordaRio.UI.Dialogs.OpenFileFolder;
 using LordaRio.Resources;
 using Microsoft.API;
-using Microsoft.ESAnalyze;
-using Microsoft.ESAnalyze.Advanced;
-using static AsyncClient.DataTypes.Enums;
+using AsyncClient.DataTypes.Enums;
 
 namespace LordaRio.UI.UserControls
 {
@@ -476,9 +470,9 @@ namespace LordaRio.UI.UserControls
 
 		private void DoDropInNode(UGTreeNode tn, IDataObject data)
 		{
-			// Drops are accepted only in ST_INIT or while an injection is already running. Any
-			// other state posts an error message instead.
-			if (mPublisher.CurrentState != State.ST_INIT && !mPublisher.IsInjection)
+			// Drops are accepted only while idle (ST_NONE) or while an injection is already running.
+			// Any other state posts an error message instead.
+			if (mPublisher.CurrentState != State.ST_NONE && !mPublisher.IsInjection)
 			{
 				var resourceMessage = ProductManager.ReadResource("App/Strings/ESStrings/OperationIsNotAvailable");
 				mPublisher.Notify(UGCommand.AddMessage, new NotificationMessage(NotificationMessage.MessageTypes.Error,
@@ -729,18 +723,5 @@ namespace LordaRio.UI.UserControls
 		private bool _imageListGot;
 		private UGTreeNode _lastRequestedPreviewNode;
 		private UGTreeNode _lastLoadedDataNode;
-        private IContainer components;
-        public UGTree NodeTree;
-        private ImageList CheckBoxStateList;
-        private ImageList ProcessImagelist;
-        private ContextMenuStrip InjectionContextMenu;
-        private ToolStripMenuItem createFolderToolStripMenuItem;
-        private ToolStripMenuItem renameFolderToolStripMenuItem;
-        private ToolStripMenuItem deleteFolderToolStripMenuItem;
-        private ToolStripMenuItem refreshToolStripMenuItem;
-        private ToolStripMenuItem disconnectToolStripMenuItem;
-        private ContextMenuStrip drSqlContextMenu;
-        private ToolStripMenuItem drSqlShowScriptToolStripMenuItem;
-        private ToolStripMenuItem newMailboxToolStripMenuItem;
     }
 }

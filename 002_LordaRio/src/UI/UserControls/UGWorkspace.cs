@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
+using AsyncClient;
 using AsyncClient.DataTypes.Full;
+using Control = System.Windows.Forms.Control;
 using LordaRio.ServiceClasses;
 using LordaRio.UI.Controls;
 using LordaRio.Resources;
@@ -58,6 +60,15 @@ namespace LordaRio.UI.UserControls
         public int ViewedItemsCount { get; set; }
 
         public SearchFormSettings SearchFormControlsSettings = new SearchFormSettings();
+
+        /// <summary>Whether the tools for a connected source are on (export mode).</summary>
+        public bool ToolboxEnabled { get; set; }
+
+        /// <summary>True while the workspace shows an opened source.</summary>
+        public bool IsSourceConnected
+        {
+            get { return TreeControl.GetRootItem() != null; }
+        }
 
         #endregion
 

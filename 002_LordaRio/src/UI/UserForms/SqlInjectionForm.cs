@@ -10,6 +10,7 @@ using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using injector.sqlwrapper;
+using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.UI.UserForms
 {
@@ -1625,5 +1626,16 @@ namespace LordaRio.UI.UserForms
         }
 
         #endregion
+    }
+
+    /// <summary>
+    /// Selection of a source tree node, as the tree's state image index: 1 selected, 2 selected
+    /// through some of its children.
+    /// </summary>
+    public enum ObjectState
+    {
+        NotSelected,
+        Selected,
+        SelectedInherited
     }
 }

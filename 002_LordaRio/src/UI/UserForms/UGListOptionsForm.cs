@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using AsyncClient.DataTypes.Constants;
 using LordaRio.ServiceClasses;
 
 namespace LordaRio.UI.UserForms

@@ -1,7 +1,6 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using AsyncClient.DataTypes.Constants;
 using AsyncClient.DataTypes.Full;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;

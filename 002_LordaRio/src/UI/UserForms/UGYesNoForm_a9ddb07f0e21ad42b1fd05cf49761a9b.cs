@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 using LordaRio.Resources;
 
@@ -77,7 +76,7 @@ namespace LordaRio.UI.UserForms
 
             if (form.IdDialog == 5)
             {
-                OpenFileDialog folderBrowser = new OpenFileDialog();
+                System.Windows.Forms.OpenFileDialog folderBrowser = new System.Windows.Forms.OpenFileDialog();
                 folderBrowser.Filter = GetFileFilter();
                 // Controls[0] is the title and Controls[1] the start folder. Controls[4] receives
                 // the chosen path, or "" on cancel.

@@ -10,19 +10,33 @@ namespace AsyncClient.DataTypes.Enums
     {
         Storage = 0,
         Source = Storage,
-        osSource = Storage,
+        MAPI = Storage,
         Access = Storage,
         Edb,
         File,
         LogsMergedFile,
         ST_ES,
-        MAPI = ST_ES,
         ObtMailboxExchange = ST_ES,
         ST_O365,
         ST_SQL,
         OST_SQL = ST_SQL,
+        osSource = ST_SQL,
         SqlServer = ST_SQL,
         SqlSearch = ST_SQL
+    }
+
+    /// <summary>Icon indexes of list fields with a special meaning (importance picture, file, check box).</summary>
+    public enum IconIndexes
+    {
+        ImpLvlByImag = 20,
+        ItemFile = 21,
+        ColumnCheck = 22
+    }
+
+    /// <summary>Ids the engine gives special nodes.</summary>
+    public enum SpecialNode : ulong
+    {
+        LOST_AND_FOUND = ulong.MaxValue - 1
     }
 
     /// <summary>Codes of the engine's notifications.</summary>

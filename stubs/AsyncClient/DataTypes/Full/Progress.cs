@@ -26,7 +26,7 @@ namespace AsyncClient.DataTypes.Full
     {
         public string Action = "";
         public int Percent;
-        public int ReadAverage;
+        public uint ReadAverage;
         public List<ReportRow> Report;
     }
 

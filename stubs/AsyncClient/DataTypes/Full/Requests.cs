@@ -58,7 +58,7 @@ namespace AsyncClient.DataTypes.Full
         /// <summary>Items left out of the saved nodes.</summary>
         public List<ObjId> ExcludeItems = new List<ObjId>();
         /// <summary>Extra values (the PST encoding); accepted and ignored.</summary>
-        public int[] Additional;
+        public byte[] Additional;
     }
 
     /// <summary>A mail search query.</summary>

@@ -20,7 +20,7 @@ public class CustomOpenFileDialog : FileDialogControlBase
 {
     private bool _locationInitialized;
 
-    private IContainer components;
+    private System.ComponentModel.IContainer components;
 
     private TableLayoutPanel tlpMain;
 

@@ -1,0 +1,426 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Windows.Forms;
+using AsyncClient;
+using AsyncClient.DataTypes.Enums;
+using AsyncClient.DataTypes.Full;
+using LordaRio.ServiceClasses;
+using LordaRio.UI.Common;
+using LordaRio.UI.Controls;
+using Control = System.Windows.Forms.Control;
+
+namespace LordaRio.UI.UserControls
+{
+    /// <summary>
+    /// The preview pane of a workspace. It asks the engine for the preview of the selected list
+    /// item (RequestItemPreview) and shows what arrives through DataPreviewGot: an item whose
+    /// view starts with a header table (th name / td value rows) goes into UGItemPreview (header
+    /// fields, body, attachments); every other HTML view, and each view of a node preview, gets
+    /// its own tab with a plain body.
+    /// </summary>
+    public class UGPreviewTab : UGContainer
+    {
+        private static readonly Regex HeaderRegex = new Regex(@"<table class=""header"">(.*?)</table>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+        private static readonly Regex HeaderRowRegex = new Regex(@"<th>(.*?)</th>\s*<td>(.*?)</td>", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+        private static readonly Regex TagRegex = new Regex("<[^>]*>");
+
+        private readonly TabControl _tabs = new TabControl { Dock = DockStyle.Fill };
+        private UGItemPreview _itemPreview;
+        private ObjId _pendingItem;
+        private ObjId _pendingNode;
+        private ObjId _lastNodeId;
+        private DataInfo _lastNodeData;
+
+        /// <summary>
+        /// Workspaces whose list always shows the item preview (for example SQL script view).
+        /// </summary>
+        public static Dictionary<int, bool> ShowListPreviewBySearchId = new Dictionary<int, bool>();
+
+        /// <summary>
+        /// Set when the tree asks to show a node preview that it would otherwise skip (SQL tables
+        /// and searches); cleared when an item preview is asked for.
+        /// </summary>
+        public static bool ShowTreePreview;
+
+        /// <summary>
+        /// Text shown while the items of a node are still on their way.
+        /// </summary>
+        public static string PendingNodeText
+        {
+            get { return ProductManager.ReadResource("App/Strings/UGPreviewTab/PendingNodeText"); }
+        }
+
+        public UGPreviewTab()
+        {
+            ContainerName = "UGPreviewTab";
+            Controls.Add(_tabs);
+        }
+
+        /// <summary>
+        /// Handle of the main window.
+        /// </summary>
+        public IntPtr MainFormHandle { get; set; }
+
+        /// <summary>
+        /// True when the pane shows (or waits for) a node preview rather than an item preview.
+        /// </summary>
+        public bool LastPreviewIsNode { get; private set; }
+
+        /// <summary>
+        /// The item preview when the pane shows an item, else null.
+        /// </summary>
+        public UGItemPreview CurrentItemPreview
+        {
+            get { return !LastPreviewIsNode && _itemPreview != null && _itemPreview.Parent != null ? _itemPreview : null; }
+        }
+
+        public TabControl GetTabControl()
+        {
+            return _tabs;
+        }
+
+        public static void AddShowListPreviewForWorkspace(int workspaceId, bool show)
+        {
+            ShowListPreviewBySearchId[workspaceId] = show;
+        }
+
+        public static void RemoveShowListPreviewForWorkspace(int workspaceId)
+        {
+            ShowListPreviewBySearchId.Remove(workspaceId);
+        }
+
+        /// <summary>
+        /// Selects a preview tab by its hot key (1126..1132 are tabs 1..7, 1137, 1146 and 1150 the
+        /// 8th to 10th).
+        /// </summary>
+        public void ActivateTab(int key)
+        {
+            var keys = new List<int> { 1126, 1127, 1128, 1129, 1130, 1131, 1132, 1137, 1146, 1150 };
+            var index = keys.IndexOf(key);
+            if (index >= 0 && index < _tabs.TabPages.Count)
+            {
+                _tabs.SelectedIndex = index;
+            }
+        }
+
+        public void SaveAllAttachments()
+        {
+            if (CurrentItemPreview != null)
+            {
+                CurrentItemPreview.Notification(UGCommand.SaveAllAttachments, null, ControlOwned.ToString());
+            }
+        }
+
+        public void SaveSelectedAttachments()
+        {
+            if (CurrentItemPreview != null)
+            {
+                CurrentItemPreview.Notification(UGCommand.SaveSelectedAttachments, null, ControlOwned.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Re-reads the texts of the pane (the pending text, when shown).
+        /// </summary>
+        public void InitializeStrings()
+        {
+            foreach (TabPage page in _tabs.TabPages)
+            {
+                if (page.Tag as string == "pending")
+                {
+                    page.Controls[0].Text = PendingNodeText;
+                }
+            }
+        }
+
+        protected override void InitDelegates()
+        {
+            mPublisher.DataPreviewGot -= OnDataPreviewGot;
+            mPublisher.DataPreviewGot += OnDataPreviewGot;
+        }
+
+        private void Log(LogType type, string text)
+        {
+            Logger.Log(type, string.Format("[UGPreviewTab][{0}]{1}", ControlOwned, text), false);
+        }
+
+        public override void Notification(UGCommand command, object obj, string toElement = "")
+        {
+            try
+            {
+                if (ControlOwned.ToString() != toElement && !string.IsNullOrEmpty(toElement))
+                {
+                    return;
+                }
+                switch (command)
+                {
+                    case UGCommand.RequestItemPreview:
+                        RequestItemPreview((ItemInfo)obj);
+                        break;
+                    case UGCommand.GettingPreviewNode:
+                        _pendingNode = obj as ObjId;
+                        LastPreviewIsNode = true;
+                        break;
+                    case UGCommand.ShowPreview:
+                        LastPreviewIsNode = true;
+                        InvokeIfRequired(() => ShowNode((DataInfo)obj));
+                        break;
+                    case UGCommand.SetTreePreview:
+                        if (_lastNodeData != null)
+                        {
+                            LastPreviewIsNode = true;
+                            InvokeIfRequired(() => ShowNode(_lastNodeData));
+                        }
+                        break;
+                    case UGCommand.ClearCtrl:
+                    case UGCommand.ClearList:
+                    case UGCommand.ClosePreview:
+                        if (obj == null || obj as string == ContainerName)
+                        {
+                            InvokeIfRequired(ClearTabs);
+                        }
+                        break;
+                    case UGCommand.ClearCurrentPreviewId:
+                        _pendingItem = null;
+                        _pendingNode = null;
+                        break;
+                    case UGCommand.ShowPreviewLable:
+                        InvokeIfRequired(() => ShowText(obj as string));
+                        break;
+                    case UGCommand.SelectPreviewTabByIndex:
+                        InvokeIfRequired(() =>
+                        {
+                            var index = (int)obj;
+                            if (index >= 0 && index < _tabs.TabPages.Count)
+                            {
+                                _tabs.SelectedIndex = index;
+                            }
+                        });
+                        break;
+                    case UGCommand.RefreshRootNodePreview:
+                        RefreshRootNodePreview();
+                        break;
+                    default:
+                        base.Notification(command, obj, toElement);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log(LogType.Error, "Notification Error: " + command + " " + ex.Message + " " + ex.StackTrace);
+            }
+        }
+
+        public override object Query(UGCommand command, object obj, string toElement = "")
+        {
+            if (command == UGCommand.GetLastPreviewIsNode && (ControlOwned.ToString() == toElement || string.IsNullOrEmpty(toElement)))
+            {
+                return LastPreviewIsNode;
+            }
+            return null;
+        }
+
+        private void RequestItemPreview(ItemInfo item)
+        {
+            ShowTreePreview = false;
+            LastPreviewIsNode = false;
+            _pendingItem = item.Description.obj_id;
+            InvokeIfRequired(() =>
+            {
+                if (!Visible)
+                {
+                    ShowAll();
+                }
+            });
+            mPublisher.GetDataItem(item.Description.obj_id, item.ObjectSource);
+        }
+
+        /// <summary>
+        /// The root node preview holds the parse results, so it is asked again when they change
+        /// while it is shown.
+        /// </summary>
+        private void RefreshRootNodePreview()
+        {
+            var root = mPublisher.Request(UGCommand.GetRootNode, null, ControlOwned.ToString()) as UGTreeNode;
+            if (root == null || !LastPreviewIsNode || !SameId(_lastNodeId, root.NodeInfo.Description.obj_id))
+            {
+                return;
+            }
+            mPublisher.GetDataNode(root.NodeInfo.Description.obj_id, true, false, root.NodeInfo.ObjectSource);
+        }
+
+        private QueryState OnDataPreviewGot(ObjId obj, DataInfo data, bool isNode, string toElement)
+        {
+            try
+            {
+                if (toElement != ControlOwned.ToString() || data == null)
+                {
+                    return QueryState.DELEGATION_COMPLETED;
+                }
+                if (isNode)
+                {
+                    if (_pendingNode == null || SameId(_pendingNode, obj))
+                    {
+                        _lastNodeId = obj;
+                        LastPreviewIsNode = true;
+                        InvokeIfRequired(() => ShowNode(data));
+                    }
+                }
+                else if (_pendingItem != null && SameId(_pendingItem, obj))
+                {
+                    LastPreviewIsNode = false;
+                    InvokeIfRequired(() => ShowItem(data));
+                }
+            }
+            catch (Exception ex)
+            {
+                Log(LogType.Error, "OnDataPreviewGot Error: " + ex.Message + " " + ex.StackTrace);
+            }
+            return QueryState.DELEGATION_COMPLETED;
+        }
+
+        private static bool SameId(ObjId a, ObjId b)
+        {
+            return a != null && b != null && a.Id == b.Id && a.SubId == b.SubId && a.RootId == b.RootId;
+        }
+
+        private void ShowNode(DataInfo data)
+        {
+            _lastNodeData = data;
+            ClearTabs();
+            foreach (var view in data.Views.Where(v => v.Type == ViewMode.Html))
+            {
+                AddTab(view.Caption, CreateBody(view.StringValue));
+            }
+        }
+
+        private void ShowItem(DataInfo data)
+        {
+            ClearTabs();
+            if (data.Description.DataState == DataState.DS_DATA_GONE && data.Views.Count == 0)
+            {
+                ShowText(ProductManager.ReadResource("App/Strings/UGPreviewTab/ItemNotFound"));
+                return;
+            }
+            var first = true;
+            foreach (var view in data.Views.Where(v => v.Type == ViewMode.Html))
+            {
+                var header = HeaderRegex.Match(view.StringValue ?? string.Empty);
+                if (first && header.Success)
+                {
+                    ShowMessage(view, header, data);
+                }
+                else
+                {
+                    AddTab(view.Caption, CreateBody(view.StringValue));
+                }
+                first = false;
+            }
+        }
+
+        /// <summary>
+        /// Fills the item preview: header fields from the header table, the rest of the view as
+        /// the body, and the attachments of the data.
+        /// </summary>
+        private void ShowMessage(Data view, Match header, DataInfo data)
+        {
+            if (_itemPreview == null)
+            {
+                _itemPreview = new UGItemPreview(mPublisher, ControlOwned) { Dock = DockStyle.Fill };
+            }
+            var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (Match row in HeaderRowRegex.Matches(header.Groups[1].Value))
+            {
+                fields[PlainText(row.Groups[1].Value).TrimEnd(':', ' ')] = PlainText(row.Groups[2].Value);
+            }
+            Func<string, string> field = name => fields.ContainsKey(name) ? fields[name] : string.Empty;
+            _itemPreview.CurrentObjId = data.Description.obj_id;
+            _itemPreview.SetSubject(field("Subject"));
+            _itemPreview.SetFrom(field("From"));
+            _itemPreview.SetTo(field("To"));
+            _itemPreview.SetCc(field("Cc"));
+            _itemPreview.SetBcc(field("Bcc"));
+            if (string.IsNullOrEmpty(field("Date")))
+            {
+                _itemPreview.SetNoneDate();
+            }
+            else
+            {
+                _itemPreview.SetDate(field("Date"));
+            }
+            AddTab(view.Caption, _itemPreview);
+
+            var oldBody = _itemPreview._bodyControl;
+            if (_itemPreview.IBodyControl != null)
+            {
+                _itemPreview.ReInitDelegate();
+            }
+            _itemPreview.AddBodyControl(CreateBody(view.StringValue.Remove(header.Index, header.Length)));
+            if (oldBody != null && oldBody != _itemPreview._bodyControl)
+            {
+                oldBody.Dispose();
+            }
+            _itemPreview.LoadAttachments(data);
+        }
+
+        private static string PlainText(string html)
+        {
+            return WebUtility.HtmlDecode(TagRegex.Replace(html, string.Empty)).Trim();
+        }
+
+        /// <summary>
+        /// A body control for HTML: the browser, or formatted text where the code takes its plain
+        /// path.
+        /// </summary>
+        private static Control CreateBody(string html)
+        {
+            if (CommonUtils.CheckServerCoreOs())
+            {
+                var text = new RichTextBox50W();
+                text.AppendHtml(html, SystemColors.WindowText);
+                return text;
+            }
+            return new UGWebBrowser { DocumentText = html ?? string.Empty };
+        }
+
+        private void AddTab(string caption, Control content)
+        {
+            var page = new TabPage(string.IsNullOrEmpty(caption) ? " " : caption) { BackColor = SystemColors.Window };
+            if (content != _itemPreview)
+            {
+                content.Dock = DockStyle.Fill;
+            }
+            page.Controls.Add(content);
+            _tabs.TabPages.Add(page);
+        }
+
+        private void ShowText(string text)
+        {
+            ClearTabs();
+            var label = new Label { Text = text, Dock = DockStyle.Fill, TextAlign = ContentAlignment.MiddleCenter };
+            AddTab(" ", label);
+            _tabs.TabPages[0].Tag = "pending";
+        }
+
+        /// <summary>
+        /// Removes the tabs; their controls are disposed except the reused item preview.
+        /// </summary>
+        private void ClearTabs()
+        {
+            var pages = _tabs.TabPages.Cast<TabPage>().ToList();
+            _tabs.TabPages.Clear();
+            foreach (var page in pages)
+            {
+                if (_itemPreview != null && page.Controls.Contains(_itemPreview))
+                {
+                    page.Controls.Remove(_itemPreview);
+                }
+                page.Dispose();
+            }
+        }
+    }
+}
