@@ -175,7 +175,7 @@ namespace AsyncClient
                 case SourceNodeKind.Folder:
                     info.IconId = FolderIcon;
                     info.CountType = SubView.Item;
-                    info.ListMode = ListMode.ListModePortion;
+                    info.ListMode = ListMode.List;
                     break;
                 default:
                     info.IconId = TableIcon;
@@ -198,7 +198,7 @@ namespace AsyncClient
                 info.Data.Add(new Field { Name = "", Type = (int)FieldType.Icon, Icon = item.Attachments.Count > 0 ? AttachmentMessageIcon : MessageIcon, ColumnMask = { (int)FieldType.Icon } });
                 info.Data.Add(TextField("From", item.From));
                 info.Data.Add(TextField("Subject", item.Subject));
-                info.Data.Add(new Field { Name = "Date", Type = (int)FieldType.Time, Time = item.Date.ToLocalTime(), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
+                info.Data.Add(new Field { Name = "Date", Type = (int)(FieldType.Text | FieldType.Time), Time = item.Date.ToLocalTime(), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
                 info.Data.Add(new Field
                 {
                     Name = "Size",

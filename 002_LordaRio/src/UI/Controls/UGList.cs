@@ -1623,7 +1623,9 @@ namespace LordaRio.UI.Controls
         {
             MethodInvoker mi = delegate
             {
-                Clear();
+                // The list is virtual: its rows are emptied below. Mono's ListView.Clear throws
+                // in virtual mode, so only the columns are cleared here.
+                Columns.Clear();
                 BeginUpdate();
                 ListColumns.Clear();
                 VirtualListSize = 0;

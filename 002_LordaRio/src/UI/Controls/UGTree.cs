@@ -986,9 +986,14 @@ namespace LordaRio.UI.Controls
                         var par = node.Parent;
                         if (par != null)
                         {
+                            // Inside an update Mono renumbers the rows from the top when it ends;
+                            // its own renumbering after a sorted remove or add below a collapsed
+                            // node starts from a stale row and draws later nodes over earlier ones.
+                            BeginUpdate();
                             node.Remove();
                             node.Text = text;
                             par.Nodes.Add(node);
+                            EndUpdate();
                         }
                     }
                 }
