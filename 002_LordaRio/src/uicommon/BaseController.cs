@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using AsyncClient.DataTypes.Full;
 using LordaRio.ServiceClasses;
@@ -119,7 +120,11 @@ namespace uicommon
             {
                 AddOneControl(container);
             }
-            foreach (Control child in control.Controls)
+            // Mono lists a split container's Panel2 before its Panel1. Panels register in the
+            // Windows order (Panel1 first), which handlers of one event rely on: the tree before
+            // the list.
+            var split = control as SplitContainer;
+            foreach (Control child in split != null ? new Control[] { split.Panel1, split.Panel2 } : control.Controls.Cast<Control>())
             {
                 AddControl(child);
             }
