@@ -72,6 +72,12 @@ namespace AsyncClient
                 return;
             }
             _showDeleted = parameters.FirstOrDefault(p => p.Key == "showdeleted")?.Value;
+            // A protected file opens only with its password.
+            if (source.Password != null && parameters.FirstOrDefault(p => p.Key == "pstpassword")?.Value != source.Password)
+            {
+                Notify(NotifyCode.PromptPassword);
+                return;
+            }
             ResetFile(source);
 
             Call(o => o.OnGotTreeRoot(Node(source.Root), init.Fname));

@@ -40,6 +40,9 @@ namespace AsyncClient.StandIn
         /// <summary>Items per page of a list.</summary>
         public int PageSize { get; private set; }
 
+        /// <summary>The password that opens the file; null when it has none.</summary>
+        public string Password { get; private set; }
+
         /// <summary>The root (Id 1).</summary>
         public SourceNode Root { get; private set; }
 
@@ -85,7 +88,8 @@ namespace AsyncClient.StandIn
                 IsSql = (string)top.Attribute("kind") == "sql" || top.Elements("Table").Any(),
                 Name = (string)top.Attribute("name") ?? fileName,
                 ServerVersion = (string)top.Attribute("serverVersion") ?? "Exchange Server 2013",
-                PageSize = Math.Max(1, (int?)top.Attribute("pageSize") ?? 100)
+                PageSize = Math.Max(1, (int?)top.Attribute("pageSize") ?? 100),
+                Password = (string)top.Attribute("password")
             };
             source.Root = source.AddNode(SourceNodeKind.Root, source.Name, null, 0);
             ulong rootIndex = 0;
