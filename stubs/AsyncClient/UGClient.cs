@@ -11,7 +11,6 @@ using System.Threading;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
 using AsyncClient.SearchSystem;
-using AsyncClient.StandIn;
 
 namespace AsyncClient
 {
@@ -127,19 +126,9 @@ namespace AsyncClient
         {
         }
 
-        /// <summary>
-        /// Sends the items of the mail folder whose items the user now wants (its id; 0 is none).
-        /// Tables are paged instead.
-        /// </summary>
+        /// <summary>Kept only: the stand-in lists every item of a node.</summary>
         public void SetFilter(ulong id)
         {
-            if (id != 0)
-                Enqueue(() =>
-                {
-                    var node = _source?.FindNode(id);
-                    if (node != null && node.Kind == SourceNodeKind.Folder)
-                        AllItems(NodeId(node));
-                });
         }
 
         public void SetDebugLevel(int level)

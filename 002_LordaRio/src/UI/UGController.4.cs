@@ -710,8 +710,10 @@ namespace LordaRio.UI
                 }
                 return 0;
             });
-            var obj = MainForm.BeginInvoke(ret);
-            MainForm.EndInvoke(obj);
+            // Invoke runs the call at once on the window's own thread, where Mono's EndInvoke
+            // would wait for ever.
+            IAsyncResult obj;
+            MainForm.Invoke(ret);
 
             // A two-control form (text plus one button) is not shown as a dialog. Its text goes to
             // the notification panel, typed by FormRole as 0 Information, 1 Error, 2 Warning. Its

@@ -1609,6 +1609,18 @@ namespace LordaRio.UI.Controls
             return path;
         }
 
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            // Mono leaves the column header blank when columns were added while the list was
+            // hidden, until the list ends an update.
+            if (Visible)
+            {
+                BeginUpdate();
+                EndUpdate();
+            }
+        }
+
         protected override void OnNotifyMessage(Message m)
         {
             // Background erase is suppressed to avoid flicker, since owner draw and double

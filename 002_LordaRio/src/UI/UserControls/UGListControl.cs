@@ -608,10 +608,6 @@ namespace LordaRio.UI.UserControls
 
                     ItemList.BringToFront();
                     ItemList.Visible = true;
-                    // Mono leaves the column header blank when columns were added while the list
-                    // was hidden, until the list ends an update.
-                    ItemList.BeginUpdate();
-                    ItemList.EndUpdate();
                     // The filter panel is reopened when it was visible, or when an active filter
                     // still has text. That keeps the filter on view after the list refills.
                     if (FilterPanel.Visible || (!string.IsNullOrEmpty(ItemList.FilterText) && ItemList.FilterActive))
