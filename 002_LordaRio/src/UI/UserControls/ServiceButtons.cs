@@ -2707,7 +2707,10 @@ namespace LordaRio.UI.UserControls
 
         public bool GetBtOpenFileState()
         {
-            if (btOpenFile.Enabled && btOpenFile.Visible)
+            // Mono disables the main window itself while a modal form (the file search) is open,
+            // and the button then reads as disabled with it; its own state is read instead.
+            var ownEnabled = typeof(ToolStripItem).GetField("enabled", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+            if ((ParentForm != null && !ParentForm.Enabled && ownEnabled != null ? (bool)ownEnabled.GetValue(btOpenFile) : btOpenFile.Enabled) && btOpenFile.Visible)
             {
                 return true;
             }
