@@ -66,9 +66,11 @@ namespace AsyncClient
             }
             catch (InvalidDataException e)
             {
+                // The parse ends before the no-data report: the window ignores the engine after
+                // that report, so the end must come first to bring the toolbar back.
                 Notify(NotifyCode.ErrInitStorage, e.Message);
-                Notify(NotifyCode.Nxdf, e.Message);
                 Notify(NotifyCode.ParsingInterrupted);
+                Notify(NotifyCode.Nxdf, e.Message);
                 return;
             }
             _showDeleted = parameters.FirstOrDefault(p => p.Key == "showdeleted")?.Value;

@@ -114,10 +114,13 @@ namespace LordaRio.UI
         }
 
         /// <summary>
-        /// Starts a session: clears the stop marks of the last one and hands the request to the engine.
+        /// Starts a session: empties the browse panes of the last file (the tree keeps the first
+        /// root it gets), clears the stop marks of the last session and hands the request to the
+        /// engine.
         /// </summary>
         protected void Connect(Init init)
         {
+            Notify(UGCommand.ClearCtrl, null, ControlOwned.Main.ToString());
             _mInit = init;
             StopActions = false;
             StopSaving = false;

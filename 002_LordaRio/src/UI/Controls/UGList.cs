@@ -1402,7 +1402,12 @@ namespace LordaRio.UI.Controls
                                 }
                             }
 
-                            listViewSubItem.ForeColor = foreColor;
+                            // Mono repaints the list on every colour set, even an unchanged one,
+                            // so setting it while drawing would repaint for ever.
+                            if (listViewSubItem.ForeColor != foreColor)
+                            {
+                                listViewSubItem.ForeColor = foreColor;
+                            }
                             using (StringFormat format = new StringFormat())
                             {
                                 format.LineAlignment = StringAlignment.Center;

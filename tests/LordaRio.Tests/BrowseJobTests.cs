@@ -1,0 +1,447 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Threading;
+using System.Windows.Forms;
+using LordaRio.ServiceClasses;
+using LordaRio.UI;
+using LordaRio.UI.Controls;
+using LordaRio.UI.UserControls;
+using Xunit;
+
+namespace LordaRio.Tests
+{
+    /// <summary>Open and browse a database (J9-J23) in the main window, on the StandInSource files.</summary>
+    public class BrowseJobTests
+    {
+        private static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "data");
+        private static readonly string Mail = Path.GetFullPath(Path.Combine(Data, "standin-mail.edb"));
+        private static readonly string Sales = Path.GetFullPath(Path.Combine(Data, "standin-sales.mdf"));
+
+        [Fact]
+        public void J09_FileOpenListsMailboxesFoldersAndCountsInTheTree()
+        {
+            Ui.Run(ui =>
+            {
+                ui.When("OpenDialog", d => Ui.Accept(d, Mail));
+                ui.Click("mOpenFile");
+                ui.Shows("Contoso mailboxes (2)");
+                Assert.Equal(new[] { "Alice Smith (2)", "Bob Jones (2)" }, ui.Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+                Assert.Equal("Contoso mailboxes (2)", ui.Tree.Nodes[0].Text);
+                Assert.Equal("Inbox (3)", ui.Node("Contoso/Alice/Inbox").Text);
+                Assert.Equal("Archive (0)", ui.Node("Contoso/Alice/Inbox/Projects/Archive").Text);
+                // Rows are drawn one below the other.
+                Assert.True(ui.Node("Contoso/Bob").Bounds.Top > ui.Node("Contoso/Alice").Bounds.Top);
+                Assert.Contains("standin-mail.edb", ui.Form.Text);
+            });
+        }
+
+        [Fact]
+        public void J10_RecentFileReopens()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Sales, "Sales (2)");
+                ui.Open(Mail);
+                var recent = ((ToolStripMenuItem)ui.Menu("menuRecent")).DropDownItems.Cast<ToolStripItem>();
+                recent.First(i => i.ToolTipText == Sales).PerformClick();
+                ui.Shows("Sales (2)");
+            });
+        }
+
+        [Fact]
+        public void J11_AutoStartSavesTheOpenedFileToTheChosenFolder()
+        {
+            var output = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "auto")).FullName;
+            Ui.Run(ui =>
+            {
+                ui.When("OpenDialog", d =>
+                {
+                    Ui.All(d).OfType<CheckBox>().First().Checked = true;
+                    Ui.Accept(d, Mail);
+                });
+                ui.When("Form", f => Ui.Accept(f, output));
+                ui.Click("mOpenFile");
+                ui.Until(() => File.Exists(Path.Combine(output, "recovery-report.txt")));
+            });
+            Assert.Contains("Lunch on Friday?", File.ReadAllText(Path.Combine(output, "Alice Smith", "Inbox", "0002_Lunch on Friday_.eml")));
+        }
+
+        [Fact]
+        public void J12_CancelOpeningStopsTheParse()
+        {
+            var big = Path.Combine(TestEnvironment.Home, "big.edb");
+            File.WriteAllText(big, "<StandInSource><Mailbox name=\"M\">" + string.Concat(Enumerable.Range(0, 3000).Select(i => "<Folder name=\"F" + i + "\"/>")) + "</Mailbox></StandInSource>");
+            Ui.Run(ui =>
+            {
+                ((ServiceButtons)ui.Form.Controls.Find("serviceButtons1", true)[0]).OpenFile(big, false, "");
+                ui.Until(() => ui.Controller.CurrentState == State.ST_PARSING && ui.Tree.Nodes.Count > 0);
+                ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
+                ui.Click("mCancelOperation");
+                ui.Until(() => ui.Controller.CurrentState == State.ST_NONE && ui.Tree.Nodes[0].Nodes.Count == 1 && ui.Tree.Nodes[0].Nodes[0].Text == "Cancelled");
+            });
+        }
+
+        [Fact]
+        public void J13_CloseFileDisconnectsAfterConfirming()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
+                ui.Click("mCloseFile");
+                ui.Until(() => !ui.Controller.Client.IsConnected);
+                Assert.Equal("", ui.Controller.LastOpenedFile);
+            });
+        }
+
+        [Fact]
+        public void J14_ReloadReadsTheFileAgain()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                var root = ui.Tree.Nodes[0];
+                ui.Click("mReloadFile");
+                ui.Until(() => ui.Tree.Nodes.Count > 0 && ui.Tree.Nodes[0] != root);
+                ui.Shows("Contoso mailboxes (2)");
+            });
+        }
+
+        [Fact]
+        public void J15_ReopenWithTransactionLogsAndWithout()
+        {
+            var logs = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "logs")).FullName;
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
+                ui.When("Form", f => Ui.Accept(f, logs));
+                ui.Click("mReopenDatabaseLogs");
+                ui.Until(() => ui.Controller.FileOpenedWithLogs && ui.Controller.CurrentState == State.ST_NONE && ui.Menu("mReopenDatabaseLogs").Available);
+                Assert.Equal(logs, ui.Controller.LastLogsFolderName);
+                Assert.Equal("Reopen without transaction logs", ui.Menu("mReopenDatabaseLogs").Text);
+                ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
+                ui.Click("mReopenDatabaseLogs");
+                ui.Until(() => !ui.Controller.FileOpenedWithLogs);
+            });
+        }
+
+        [Fact]
+        public void J16_FoundDatabaseFileOpensFromTheSearchForm()
+        {
+            LordaRio.UI.Common.XmlManager.SaveAddedDirectory(Path.GetFullPath(Data));
+            var args = new[] { UGStartup.ShowSearchEdbFormParam };
+            UGStartup.ProcessCommandLine(ref args);
+            try
+            {
+                Ui.Run(ui => ui.Shows("Sales (2)"), ui =>
+                {
+                    Func<Form, string, ListView> list = (f, name) => (ListView)f.Controls.Find(name, true)[0];
+                    ui.When("SearchFilesForm", f =>
+                    {
+                        foreach (ListViewItem i in list(f, "lvDrives").Items)
+                        {
+                            i.Checked = i.Text == Path.GetFullPath(Data);
+                        }
+                        ((Button)f.Controls.Find("bStartSearch", true)[0]).PerformClick();
+                    });
+                    ui.When("SearchFilesForm", f =>
+                    {
+                        list(f, "lvFoundFiles").Items.Cast<ListViewItem>().First(i => i.Text == Sales).Selected = true;
+                        ((Button)f.Controls.Find("bOpenFile", true)[0]).PerformClick();
+                    }, f => list(f, "lvFoundFiles").Items.Count == 2);
+                });
+            }
+            finally
+            {
+                typeof(UGStartup).GetProperty("ShowSearchEdbForm").SetValue(null, false);
+            }
+        }
+
+        [Fact]
+        public void J17_ProtectedFileOpensWithItsPassword()
+        {
+            var locked = Path.Combine(TestEnvironment.Home, "locked.pst");
+            File.WriteAllText(locked, "<StandInSource name=\"Archive\" password=\"s3cret\"><Folder name=\"Inbox\"><Message subject=\"Locked\"/></Folder></StandInSource>");
+            var warned = false;
+            Ui.Run(ui =>
+            {
+                ui.When("RequestPasswordForm", f => Ui.Accept(f, "wrong"));
+                ui.When("RequestPasswordForm", f =>
+                {
+                    warned = Ui.All(f).Any(c => c.Visible && c.Text == "The password is incorrect. Please try again.");
+                    Ui.Accept(f, "s3cret");
+                });
+                ui.Open(locked, "Archive (1)");
+                ui.Select("Archive/Inbox", 1);
+                Assert.Equal("Locked", ui.Rows(3)[0]);
+            });
+            Assert.True(warned);
+        }
+
+        [Fact]
+        public void J18_FolderListsItsMessages()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                ui.Select("Contoso/Alice/Inbox", 3);
+                Assert.Equal(new[] { "Budget Q3", "Invoice 1042", "Lunch on Friday?" }, ui.Rows(3).OrderBy(s => s));
+                Assert.Equal("dave@fabrikam.test", ui.Rows(2)[0]);
+                ui.Select("Contoso/Bob/Inbox", 1);
+                Assert.Equal("Re: Budget Q3", ui.Rows(3)[0]);
+            });
+        }
+
+        [Fact]
+        public void J19_TableRowsArriveInPages()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Sales, "Sales (2)");
+                ui.Select("Sales/dbo.Orders", 4);
+                Assert.Equal(new[] { "10", "11", "12", "13" }, ui.Rows(0));
+                Assert.Equal("NULL", ui.Rows(3)[1]);
+            });
+        }
+
+        [Fact]
+        public void J20_ItemsPerPageIsCappedAtTheMaximum()
+        {
+            Ui.Run(ui =>
+            {
+                var nav = ui.Main.PageNavigationControl;
+                var box = nav.Controls.OfType<ToolStrip>().First().Items["tItemsOnPage"];
+                Action<string> enter = text =>
+                {
+                    box.Text = text;
+                    typeof(PageNavigationControl).GetMethod("tItemsOnPage_KeyPress", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(nav, new object[] { box, new KeyPressEventArgs('\r') });
+                };
+                enter("25");
+                Assert.Equal(25, ui.Controller.ItemsOnPage);
+                enter("999999");
+                Assert.Equal(5000, ui.Controller.ItemsOnPage);
+                enter("0");
+                Assert.Equal(5000, nav.ItemsOnPage);
+            });
+        }
+
+        [Fact]
+        public void J21_FilterKeepsTheMatchingItems()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                ui.Select("Contoso/Alice/Inbox", 3);
+                ui.Click("mShowFilterPanel");
+                Ui.All(ui.Main.ListControl).OfType<orui_classic.src.WELVATOR.UserControls.FilterPanel>().First().FilterText.Text = "lunch";
+                ui.Until(() => ui.List.Items.Count == 1);
+                Assert.Equal("Lunch on Friday?", ui.Rows(3)[0]);
+            });
+        }
+
+        [Fact]
+        public void J22_HeaderClicksSortAndCheckAllItems()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                ui.Select("Contoso/Alice/Inbox", 3);
+                var click = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic);
+                click.Invoke(ui.List, new object[] { new ColumnClickEventArgs(2) });
+                Assert.Equal(new[] { "bob@contoso.test", "carol@contoso.test", "dave@fabrikam.test" }, ui.Rows(2));
+                click.Invoke(ui.List, new object[] { new ColumnClickEventArgs(0) });
+                Assert.All(Enumerable.Range(0, 3), i => Assert.True(ui.List.Items[i].Checked));
+                Assert.NotEqual(0, ui.Node("Contoso/Alice/Inbox").StateImageIndex);
+            });
+        }
+
+        [Fact]
+        public void J23_TreeMenuOffersSearchCollapseAndClear()
+        {
+            Ui.Run(ui =>
+            {
+                ui.Open(Mail);
+                var menu = (ContextMenuStrip)typeof(UGTreeControl).GetField("_nodeContextMenu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui.Main.TreeControl);
+                Func<string, string[]> rightClick = path =>
+                {
+                    typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ui.Tree, new object[] { new TreeNodeMouseClickEventArgs(ui.Node(path), MouseButtons.Right, 1, 0, 0) });
+                    return menu.Items.Cast<ToolStripItem>().Where(i => i.Available && i.Text != "").Select(i => i.Text).ToArray();
+                };
+                ui.Node("Contoso/Alice").Expand();
+                Assert.Equal("Search in this folder", rightClick("Contoso/Alice/Inbox")[0]);
+                Assert.Equal(new[] { "Search in this mailbox", "Collapse all mailboxes", "Clear all selections" }, rightClick("Contoso/Alice"));
+                menu.Show(ui.Tree, 0, 0);
+                menu.Items["collapseMenuItem"].PerformClick();
+                Assert.False(ui.Node("Contoso/Alice").IsExpanded);
+                ui.Tree.SetNextState((UGTreeNode)ui.Tree.Nodes[0]);
+                rightClick("Contoso/Alice");
+                menu.Show(ui.Tree, 0, 0);
+                menu.Items["clearMenuItem"].PerformClick();
+                Assert.Equal(0, ui.Tree.Nodes[0].StateImageIndex);
+            });
+        }
+
+        [Fact]
+        public void UnreadableFileGivesTheNoDataMessage()
+        {
+            var broken = Path.Combine(TestEnvironment.Home, "broken.edb");
+            File.WriteAllText(broken, "not a database");
+            var text = "";
+            Ui.Run(ui =>
+            {
+                ui.When("UGHyperLinkForm", f =>
+                {
+                    text = string.Join(" ", Ui.All(f).Select(c => c.Text));
+                    Ui.Press(f, "OK");
+                });
+                ((ServiceButtons)ui.Form.Controls.Find("serviceButtons1", true)[0]).OpenFile(broken, false, "");
+                ui.Until(() => text != "" && ui.Controller.CurrentState == State.ST_NONE);
+                Assert.True(ui.Tree.Nodes.Count == 0 || ui.Tree.Nodes[0].Nodes.Count == 0);
+                ui.Open(Mail);
+            });
+            Assert.Contains("no data that can be recovered", text);
+        }
+
+        /// <summary>
+        /// The main window behind the licence check on its own STA thread, bounded in time. The
+        /// start's open dialog is cancelled; When answers dialogs as they appear.
+        /// </summary>
+        private sealed class Ui
+        {
+            private readonly List<Tuple<string, Func<Form, bool>, Action<Form>>> _answers = new List<Tuple<string, Func<Form, bool>, Action<Form>>>();
+            private readonly HashSet<Form> _answered = new HashSet<Form>();
+            public DbMainForm Form;
+            public UGController Controller;
+            public UGWorkspace Main;
+            public UGTree Tree => Main.TreeControl.NodeTree;
+            public UGList List => Main.ListControl.ItemList;
+
+            public static void Run(Action<Ui> script, Action<Ui> atStart = null)
+            {
+                Exception error = null;
+                var thread = new Thread(() =>
+                {
+                    var ui = new Ui();
+                    try
+                    {
+                        TestLicence.PassedCheck();
+                        ui.Start(atStart);
+                        script(ui);
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                    finally
+                    {
+                        foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                        {
+                            f.Dispose();
+                        }
+                    }
+                });
+                thread.SetApartmentState(ApartmentState.STA);
+                thread.Start();
+                if (!thread.Join(90000))
+                {
+                    thread.Abort();
+                    throw new TimeoutException("The window did not finish the job.");
+                }
+                if (error != null)
+                {
+                    ExceptionDispatchInfo.Capture(error).Throw();
+                }
+            }
+
+            private void Start(Action<Ui> atStart)
+            {
+                Form = new DbMainForm();
+                Main = (UGWorkspace)Form.Controls.Find("workspaceMain", true)[0];
+                Controller = Main.GetPublisher();
+                Controller.LastOpenedFile = "";
+                var timer = new System.Windows.Forms.Timer { Interval = 50 };
+                timer.Tick += (s, e) => Answer();
+                timer.Start();
+                if (!UGStartup.ShowSearchEdbForm)
+                {
+                    When("OpenDialog", d => Press(d, "Cancel"));
+                }
+                atStart?.Invoke(this);
+                Form.Show();
+                Until(() => _answers.Count == 0);
+            }
+
+            /// <summary>Runs act once, when a visible form of that type is up (a new one, or one that is ready).</summary>
+            public void When(string type, Action<Form> act, Func<Form, bool> ready = null) => _answers.Add(Tuple.Create(type, ready ?? (f => !_answered.Contains(f)), act));
+
+            private void Answer()
+            {
+                foreach (var answer in _answers.ToList())
+                {
+                    var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && f.GetType().Name == answer.Item1 && answer.Item2(f));
+                    if (form != null)
+                    {
+                        _answers.Remove(answer);
+                        _answered.Add(form);
+                        form.BeginInvoke(new Action(() => answer.Item3(form)));
+                        return;
+                    }
+                }
+            }
+
+            public static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
+
+            public static void Press(Form form, string text) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
+
+            /// <summary>Types the text into the box beside the accept button (else the first box) and accepts.</summary>
+            public static void Accept(Form form, string text)
+            {
+                var accept = (Button)form.AcceptButton;
+                (accept.Parent.Controls.OfType<TextBox>().FirstOrDefault() ?? All(form).OfType<TextBox>().First()).Text = text;
+                accept.PerformClick();
+            }
+
+            public void Until(Func<bool> done, int seconds = 20)
+            {
+                var end = DateTime.Now.AddSeconds(seconds);
+                while (!done())
+                {
+                    Application.DoEvents();
+                    Thread.Sleep(10);
+                    if (DateTime.Now > end)
+                    {
+                        throw new TimeoutException("Timed out waiting in the window: " + Controller.CurrentState + " " + (Tree.Nodes.Count > 0 ? Tree.Nodes[0].Text + "/" + Tree.Nodes[0].Nodes.Count : "-") + " " + string.Join(",", Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.GetType().Name)));
+                    }
+                }
+            }
+
+            public ToolStripItem Menu(string name) => (ToolStripItem)typeof(DbMainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
+
+            public void Click(string menu) => Menu(menu).PerformClick();
+
+            public void Open(string file, string root = "Contoso mailboxes (2)")
+            {
+                ((ServiceButtons)Form.Controls.Find("serviceButtons1", true)[0]).OpenFile(file, false, "");
+                Shows(root);
+            }
+
+            /// <summary>Waits until the file is read and the tree shows its root with children.</summary>
+            public void Shows(string root) => Until(() => Controller.CurrentState == State.ST_NONE && Tree.Nodes.Count > 0 && Tree.Nodes[0].Text == root && Tree.Nodes[0].Nodes.Count > 0);
+
+            public TreeNode Node(string path) => path.Split('/').Aggregate((TreeNode)null, (n, p) => (n == null ? Tree.Nodes : n.Nodes).Cast<TreeNode>().First(x => x.Text.StartsWith(p)));
+
+            public string[] Rows(int column) => Enumerable.Range(0, List.Items.Count).Select(i => List.Items[i].SubItems[column].Text).ToArray();
+
+            public void Select(string path, int rows)
+            {
+                Tree.SelectedNode = Node(path);
+                Until(() => List.Visible && List.Items.Count == rows);
+            }
+        }
+    }
+}
