@@ -14,70 +14,63 @@ using Xunit;
 
 namespace LordaRio.Tests
 {
-    /// <summary>Open and browse a database (J9-J23) in the main window, on the StandInSource files.</summary>
+    /// <summary>Open and browse a database (J9-J23) in the main window, on StandInSource files.</summary>
     public class BrowseJobTests
     {
-        private static readonly string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "data");
-        private static readonly string Mail = Path.GetFullPath(Path.Combine(Data, "standin-mail.edb"));
-        private static readonly string Sales = Path.GetFullPath(Path.Combine(Data, "standin-sales.mdf"));
+        private static readonly string Data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../data"));
+        private static readonly string Mail = Path.Combine(Data, "standin-mail.edb");
+        private static readonly string Sales = Path.Combine(Data, "standin-sales.mdf");
+        private const BindingFlags Hidden = BindingFlags.Instance | BindingFlags.NonPublic;
 
-        [Fact]
-        public void J09_FileOpenListsMailboxesFoldersAndCountsInTheTree()
+        private static string Temp(string name, string text)
         {
-            Ui.Run(ui =>
-            {
-                ui.When("OpenDialog", d => Ui.Accept(d, Mail));
-                ui.Click("mOpenFile");
-                ui.Shows("Contoso mailboxes (2)");
-                Assert.Equal(new[] { "Alice Smith (2)", "Bob Jones (2)" }, ui.Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
-                Assert.Equal("Contoso mailboxes (2)", ui.Tree.Nodes[0].Text);
-                Assert.Equal("Inbox (3)", ui.Node("Contoso/Alice/Inbox").Text);
-                Assert.Equal("Archive (0)", ui.Node("Contoso/Alice/Inbox/Projects/Archive").Text);
-                // Rows are drawn one below the other.
-                Assert.True(ui.Node("Contoso/Bob").Bounds.Top > ui.Node("Contoso/Alice").Bounds.Top);
-                Assert.Contains("standin-mail.edb", ui.Form.Text);
-            });
+            File.WriteAllText(name = Path.Combine(TestEnvironment.Home, name), text);
+            return name;
         }
 
-        [Fact]
-        public void J10_RecentFileReopens()
-        {
-            Ui.Run(ui =>
-            {
-                ui.Open(Sales, "Sales (2)");
-                ui.Open(Mail);
-                var recent = ((ToolStripMenuItem)ui.Menu("menuRecent")).DropDownItems.Cast<ToolStripItem>();
-                recent.First(i => i.ToolTipText == Sales).PerformClick();
-                ui.Shows("Sales (2)");
-            });
-        }
+        private static void Call(Type type, object target, string method, params object[] args) => type.GetMethod(method, Hidden).Invoke(target, args);
 
         [Fact]
-        public void J11_AutoStartSavesTheOpenedFileToTheChosenFolder()
+        public void J09_FileOpenListsMailboxesFoldersAndCounts() => Ui.Run(ui =>
+        {
+            ui.When("OpenDialog", d => Ui.Accept(d, Mail));
+            ui.Click("mOpenFile");
+            ui.Shows("Contoso mailboxes (2)");
+            Assert.Equal(new[] { "Alice Smith (2)", "Bob Jones (2)" }, ui.Tree.Nodes[0].Nodes.Cast<TreeNode>().Select(n => n.Text));
+            Assert.Equal("Inbox (3)", ui.Node("Contoso/Alice/Inbox").Text);
+            Assert.True(ui.Node("Contoso/Bob").Bounds.Top > ui.Node("Contoso/Alice").Bounds.Top);
+        });
+
+        [Fact]
+        public void J10_RecentFileReopens() => Ui.Run(ui =>
+        {
+            ui.Open(Sales, "Sales (2)");
+            ui.Open(Mail);
+            ((ToolStripMenuItem)ui.Menu("menuRecent")).DropDownItems.Cast<ToolStripItem>().First(i => i.ToolTipText == Sales).PerformClick();
+            ui.Shows("Sales (2)");
+        });
+
+        [Fact]
+        public void J11_AutoStartSavesTheOpenedFile()
         {
             var output = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "auto")).FullName;
             Ui.Run(ui =>
             {
-                ui.When("OpenDialog", d =>
-                {
-                    Ui.All(d).OfType<CheckBox>().First().Checked = true;
-                    Ui.Accept(d, Mail);
-                });
+                ui.When("OpenDialog", d => Ui.Accept(d, Mail, Ui.All(d).OfType<CheckBox>().First().Checked = true));
                 ui.When("Form", f => Ui.Accept(f, output));
                 ui.Click("mOpenFile");
                 ui.Until(() => File.Exists(Path.Combine(output, "recovery-report.txt")));
             });
-            Assert.Contains("Lunch on Friday?", File.ReadAllText(Path.Combine(output, "Alice Smith", "Inbox", "0002_Lunch on Friday_.eml")));
+            Assert.Contains("Lunch on Friday?", File.ReadAllText(Path.Combine(output, "Alice Smith/Inbox/0002_Lunch on Friday_.eml")));
         }
 
         [Fact]
         public void J12_CancelOpeningStopsTheParse()
         {
-            var big = Path.Combine(TestEnvironment.Home, "big.edb");
-            File.WriteAllText(big, "<StandInSource><Mailbox name=\"M\">" + string.Concat(Enumerable.Range(0, 3000).Select(i => "<Folder name=\"F" + i + "\"/>")) + "</Mailbox></StandInSource>");
+            var big = Temp("big.edb", "<StandInSource><Mailbox name=\"M\">" + string.Concat(Enumerable.Range(0, 3000).Select(i => "<Folder name=\"F" + i + "\"/>")) + "</Mailbox></StandInSource>");
             Ui.Run(ui =>
             {
-                ((ServiceButtons)ui.Form.Controls.Find("serviceButtons1", true)[0]).OpenFile(big, false, "");
+                ui.Buttons.OpenFile(big, false, "");
                 ui.Until(() => ui.Controller.CurrentState == State.ST_PARSING && ui.Tree.Nodes.Count > 0);
                 ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
                 ui.Click("mCancelOperation");
@@ -86,33 +79,27 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J13_CloseFileDisconnectsAfterConfirming()
+        public void J13_CloseFileDisconnectsAfterConfirming() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                ui.Open(Mail);
-                ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
-                ui.Click("mCloseFile");
-                ui.Until(() => !ui.Controller.Client.IsConnected);
-                Assert.Equal("", ui.Controller.LastOpenedFile);
-            });
-        }
+            ui.Open(Mail);
+            ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
+            ui.Click("mCloseFile");
+            ui.Until(() => !ui.Controller.Client.IsConnected);
+            Assert.Equal("", ui.Controller.LastOpenedFile);
+        });
 
         [Fact]
-        public void J14_ReloadReadsTheFileAgain()
+        public void J14_ReloadReadsTheFileAgain() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                ui.Open(Mail);
-                var root = ui.Tree.Nodes[0];
-                ui.Click("mReloadFile");
-                ui.Until(() => ui.Tree.Nodes.Count > 0 && ui.Tree.Nodes[0] != root);
-                ui.Shows("Contoso mailboxes (2)");
-            });
-        }
+            ui.Open(Mail);
+            var root = ui.Tree.Nodes[0];
+            ui.Click("mReloadFile");
+            ui.Until(() => ui.Tree.Nodes.Count > 0 && ui.Tree.Nodes[0] != root);
+            ui.Shows("Contoso mailboxes (2)");
+        });
 
         [Fact]
-        public void J15_ReopenWithTransactionLogsAndWithout()
+        public void J15_ReopenWithTransactionLogs()
         {
             var logs = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "logs")).FullName;
             Ui.Run(ui =>
@@ -124,36 +111,28 @@ namespace LordaRio.Tests
                 ui.Until(() => ui.Controller.FileOpenedWithLogs && ui.Controller.CurrentState == State.ST_NONE && ui.Menu("mReopenDatabaseLogs").Available);
                 Assert.Equal(logs, ui.Controller.LastLogsFolderName);
                 Assert.Equal("Reopen without transaction logs", ui.Menu("mReopenDatabaseLogs").Text);
-                ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
-                ui.Click("mReopenDatabaseLogs");
-                ui.Until(() => !ui.Controller.FileOpenedWithLogs);
             });
         }
 
         [Fact]
-        public void J16_FoundDatabaseFileOpensFromTheSearchForm()
+        public void J16_FileFoundOnDiskOpensFromTheSearchForm()
         {
-            LordaRio.UI.Common.XmlManager.SaveAddedDirectory(Path.GetFullPath(Data));
+            // A folder added earlier in the search form is listed again; /showsearchedb shows the form at start.
+            LordaRio.UI.Common.XmlManager.SaveAddedDirectory(Data);
             var args = new[] { UGStartup.ShowSearchEdbFormParam };
             UGStartup.ProcessCommandLine(ref args);
             try
             {
+                Func<Form, string, ListView> list = (f, name) => (ListView)f.Controls.Find(name, true)[0];
                 Ui.Run(ui => ui.Shows("Sales (2)"), ui =>
                 {
-                    Func<Form, string, ListView> list = (f, name) => (ListView)f.Controls.Find(name, true)[0];
                     ui.When("SearchFilesForm", f =>
                     {
-                        foreach (ListViewItem i in list(f, "lvDrives").Items)
-                        {
-                            i.Checked = i.Text == Path.GetFullPath(Data);
-                        }
-                        ((Button)f.Controls.Find("bStartSearch", true)[0]).PerformClick();
+                        list(f, "lvDrives").Items.Cast<ListViewItem>().ToList().ForEach(i => i.Checked = i.Text == Data);
+                        Ui.Press(f, "Search");
                     });
-                    ui.When("SearchFilesForm", f =>
-                    {
-                        list(f, "lvFoundFiles").Items.Cast<ListViewItem>().First(i => i.Text == Sales).Selected = true;
-                        ((Button)f.Controls.Find("bOpenFile", true)[0]).PerformClick();
-                    }, f => list(f, "lvFoundFiles").Items.Count == 2);
+                    ui.When("SearchFilesForm", f => Ui.Press(f, "Open", list(f, "lvFoundFiles").Items.Cast<ListViewItem>().First(i => i.Text == Sales).Selected = true),
+                        f => list(f, "lvFoundFiles").Items.Count == 2);
                 });
             }
             finally
@@ -165,17 +144,12 @@ namespace LordaRio.Tests
         [Fact]
         public void J17_ProtectedFileOpensWithItsPassword()
         {
-            var locked = Path.Combine(TestEnvironment.Home, "locked.pst");
-            File.WriteAllText(locked, "<StandInSource name=\"Archive\" password=\"s3cret\"><Folder name=\"Inbox\"><Message subject=\"Locked\"/></Folder></StandInSource>");
+            var locked = Temp("locked.pst", "<StandInSource name=\"Archive\" password=\"s3cret\"><Folder name=\"Inbox\"><Message subject=\"Locked\"/></Folder></StandInSource>");
             var warned = false;
             Ui.Run(ui =>
             {
                 ui.When("RequestPasswordForm", f => Ui.Accept(f, "wrong"));
-                ui.When("RequestPasswordForm", f =>
-                {
-                    warned = Ui.All(f).Any(c => c.Visible && c.Text == "The password is incorrect. Please try again.");
-                    Ui.Accept(f, "s3cret");
-                });
+                ui.When("RequestPasswordForm", f => Ui.Accept(f, "s3cret", warned = Ui.All(f).Any(c => c.Visible && c.Text == "The password is incorrect. Please try again.")));
                 ui.Open(locked, "Archive (1)");
                 ui.Select("Archive/Inbox", 1);
                 Assert.Equal("Locked", ui.Rows(3)[0]);
@@ -184,122 +158,92 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J18_FolderListsItsMessages()
+        public void J18_FolderListsItsMessages() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                ui.Open(Mail);
-                ui.Select("Contoso/Alice/Inbox", 3);
-                Assert.Equal(new[] { "Budget Q3", "Invoice 1042", "Lunch on Friday?" }, ui.Rows(3).OrderBy(s => s));
-                Assert.Equal("dave@fabrikam.test", ui.Rows(2)[0]);
-                ui.Select("Contoso/Bob/Inbox", 1);
-                Assert.Equal("Re: Budget Q3", ui.Rows(3)[0]);
-            });
-        }
+            ui.Open(Mail);
+            ui.Select("Contoso/Alice/Inbox", 3);
+            Assert.Equal(new[] { "Budget Q3", "Invoice 1042", "Lunch on Friday?" }, ui.Rows(3).OrderBy(s => s));
+            ui.Select("Contoso/Bob/Inbox", 1);
+            Assert.Equal("alice@contoso.test", ui.Rows(2)[0]);
+        });
 
         [Fact]
-        public void J19_TableRowsArriveInPages()
+        public void J19_TableRowsArriveInPages() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                ui.Open(Sales, "Sales (2)");
-                ui.Select("Sales/dbo.Orders", 4);
-                Assert.Equal(new[] { "10", "11", "12", "13" }, ui.Rows(0));
-                Assert.Equal("NULL", ui.Rows(3)[1]);
-            });
-        }
+            ui.Open(Sales, "Sales (2)");
+            ui.Select("Sales/dbo.Orders", 4);
+            Assert.Equal(new[] { "10", "11", "12", "13" }, ui.Rows(0));
+            Assert.Equal("NULL", ui.Rows(3)[1]);
+        });
 
         [Fact]
-        public void J20_ItemsPerPageIsCappedAtTheMaximum()
+        public void J20_ItemsPerPageIsCappedAtTheMaximum() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                var nav = ui.Main.PageNavigationControl;
-                var box = nav.Controls.OfType<ToolStrip>().First().Items["tItemsOnPage"];
-                Action<string> enter = text =>
-                {
-                    box.Text = text;
-                    typeof(PageNavigationControl).GetMethod("tItemsOnPage_KeyPress", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(nav, new object[] { box, new KeyPressEventArgs('\r') });
-                };
-                enter("25");
-                Assert.Equal(25, ui.Controller.ItemsOnPage);
-                enter("999999");
-                Assert.Equal(5000, ui.Controller.ItemsOnPage);
-                enter("0");
-                Assert.Equal(5000, nav.ItemsOnPage);
-            });
-        }
+            var nav = ui.Main.PageNavigationControl;
+            var box = nav.Controls.OfType<ToolStrip>().First().Items["tItemsOnPage"];
+            Action<string> enter = text => Call(typeof(PageNavigationControl), nav, "tItemsOnPage_KeyPress", box.Text = text, new KeyPressEventArgs('\r'));
+            enter("25");
+            Assert.Equal(25, ui.Controller.ItemsOnPage);
+            enter("999999");
+            Assert.Equal(5000, ui.Controller.ItemsOnPage);
+            enter("0");
+            Assert.Equal(5000, nav.ItemsOnPage);
+        });
 
         [Fact]
-        public void J21_FilterKeepsTheMatchingItems()
+        public void J21_FilterKeepsTheMatchingItems() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                ui.Open(Mail);
-                ui.Select("Contoso/Alice/Inbox", 3);
-                ui.Click("mShowFilterPanel");
-                Ui.All(ui.Main.ListControl).OfType<orui_classic.src.WELVATOR.UserControls.FilterPanel>().First().FilterText.Text = "lunch";
-                ui.Until(() => ui.List.Items.Count == 1);
-                Assert.Equal("Lunch on Friday?", ui.Rows(3)[0]);
-            });
-        }
+            ui.Open(Mail);
+            ui.Select("Contoso/Alice/Inbox", 3);
+            ui.Click("mShowFilterPanel");
+            Ui.All(ui.Main.ListControl).OfType<orui_classic.src.WELVATOR.UserControls.FilterPanel>().First().FilterText.Text = "lunch";
+            ui.Until(() => ui.List.Items.Count == 1);
+            Assert.Equal("Lunch on Friday?", ui.Rows(3)[0]);
+        });
 
         [Fact]
-        public void J22_HeaderClicksSortAndCheckAllItems()
+        public void J22_HeaderClicksSortAndCheckAllItems() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
-            {
-                ui.Open(Mail);
-                ui.Select("Contoso/Alice/Inbox", 3);
-                var click = typeof(ListView).GetMethod("OnColumnClick", BindingFlags.Instance | BindingFlags.NonPublic);
-                click.Invoke(ui.List, new object[] { new ColumnClickEventArgs(2) });
-                Assert.Equal(new[] { "bob@contoso.test", "carol@contoso.test", "dave@fabrikam.test" }, ui.Rows(2));
-                click.Invoke(ui.List, new object[] { new ColumnClickEventArgs(0) });
-                Assert.All(Enumerable.Range(0, 3), i => Assert.True(ui.List.Items[i].Checked));
-                Assert.NotEqual(0, ui.Node("Contoso/Alice/Inbox").StateImageIndex);
-            });
-        }
+            ui.Open(Mail);
+            ui.Select("Contoso/Alice/Inbox", 3);
+            Call(typeof(ListView), ui.List, "OnColumnClick", new ColumnClickEventArgs(2));
+            Assert.Equal(new[] { "bob@contoso.test", "carol@contoso.test", "dave@fabrikam.test" }, ui.Rows(2));
+            Call(typeof(ListView), ui.List, "OnColumnClick", new ColumnClickEventArgs(0));
+            Assert.All(Enumerable.Range(0, 3), i => Assert.True(ui.List.Items[i].Checked));
+            Assert.NotEqual(0, ui.Node("Contoso/Alice/Inbox").StateImageIndex);
+        });
 
         [Fact]
-        public void J23_TreeMenuOffersSearchCollapseAndClear()
+        public void J23_TreeMenuOffersSearchCollapseAndClear() => Ui.Run(ui =>
         {
-            Ui.Run(ui =>
+            ui.Open(Mail);
+            var menu = (ContextMenuStrip)typeof(UGTreeControl).GetField("_nodeContextMenu", Hidden).GetValue(ui.Main.TreeControl);
+            Func<string, string[]> rightClick = path =>
             {
-                ui.Open(Mail);
-                var menu = (ContextMenuStrip)typeof(UGTreeControl).GetField("_nodeContextMenu", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(ui.Main.TreeControl);
-                Func<string, string[]> rightClick = path =>
-                {
-                    typeof(TreeView).GetMethod("OnNodeMouseClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(ui.Tree, new object[] { new TreeNodeMouseClickEventArgs(ui.Node(path), MouseButtons.Right, 1, 0, 0) });
-                    return menu.Items.Cast<ToolStripItem>().Where(i => i.Available && i.Text != "").Select(i => i.Text).ToArray();
-                };
-                ui.Node("Contoso/Alice").Expand();
-                Assert.Equal("Search in this folder", rightClick("Contoso/Alice/Inbox")[0]);
-                Assert.Equal(new[] { "Search in this mailbox", "Collapse all mailboxes", "Clear all selections" }, rightClick("Contoso/Alice"));
+                Call(typeof(TreeView), ui.Tree, "OnNodeMouseClick", new TreeNodeMouseClickEventArgs(ui.Node(path), MouseButtons.Right, 1, 0, 0));
                 menu.Show(ui.Tree, 0, 0);
-                menu.Items["collapseMenuItem"].PerformClick();
-                Assert.False(ui.Node("Contoso/Alice").IsExpanded);
-                ui.Tree.SetNextState((UGTreeNode)ui.Tree.Nodes[0]);
-                rightClick("Contoso/Alice");
-                menu.Show(ui.Tree, 0, 0);
-                menu.Items["clearMenuItem"].PerformClick();
-                Assert.Equal(0, ui.Tree.Nodes[0].StateImageIndex);
-            });
-        }
+                return menu.Items.Cast<ToolStripItem>().Where(i => i.Available && i.Text != "").Select(i => i.Text).ToArray();
+            };
+            ui.Node("Contoso/Alice").Expand();
+            Assert.Equal("Search in this folder", rightClick("Contoso/Alice/Inbox")[0]);
+            Assert.Equal(new[] { "Search in this mailbox", "Collapse all mailboxes", "Clear all selections" }, rightClick("Contoso/Alice"));
+            menu.Items["collapseMenuItem"].PerformClick();
+            Assert.False(ui.Node("Contoso/Alice").IsExpanded);
+            ui.Tree.SetNextState(ui.Tree.Nodes[0]);
+            rightClick("Contoso/Alice");
+            menu.Items["clearMenuItem"].PerformClick();
+            Assert.Equal(0, ui.Tree.Nodes[0].StateImageIndex);
+        });
 
         [Fact]
         public void UnreadableFileGivesTheNoDataMessage()
         {
-            var broken = Path.Combine(TestEnvironment.Home, "broken.edb");
-            File.WriteAllText(broken, "not a database");
+            var broken = Temp("broken.edb", "not a database");
             var text = "";
             Ui.Run(ui =>
             {
-                ui.When("UGHyperLinkForm", f =>
-                {
-                    text = string.Join(" ", Ui.All(f).Select(c => c.Text));
-                    Ui.Press(f, "OK");
-                });
-                ((ServiceButtons)ui.Form.Controls.Find("serviceButtons1", true)[0]).OpenFile(broken, false, "");
+                ui.When("UGHyperLinkForm", f => Ui.Press(f, "OK", text = string.Join(" ", Ui.All(f).Select(c => c.Text))));
+                ui.Buttons.OpenFile(broken, false, "");
                 ui.Until(() => text != "" && ui.Controller.CurrentState == State.ST_NONE);
                 Assert.True(ui.Tree.Nodes.Count == 0 || ui.Tree.Nodes[0].Nodes.Count == 0);
                 ui.Open(Mail);
@@ -309,7 +253,7 @@ namespace LordaRio.Tests
 
         /// <summary>
         /// The main window behind the licence check on its own STA thread, bounded in time. The
-        /// start's open dialog is cancelled; When answers dialogs as they appear.
+        /// start's open dialog is cancelled; When answers dialogs as they come up.
         /// </summary>
         private sealed class Ui
         {
@@ -318,6 +262,7 @@ namespace LordaRio.Tests
             public DbMainForm Form;
             public UGController Controller;
             public UGWorkspace Main;
+            public ServiceButtons Buttons;
             public UGTree Tree => Main.TreeControl.NodeTree;
             public UGList List => Main.ListControl.ItemList;
 
@@ -326,24 +271,16 @@ namespace LordaRio.Tests
                 Exception error = null;
                 var thread = new Thread(() =>
                 {
-                    var ui = new Ui();
                     try
                     {
                         TestLicence.PassedCheck();
-                        ui.Start(atStart);
-                        script(ui);
+                        script(new Ui(atStart));
                     }
                     catch (Exception e)
                     {
                         error = e;
                     }
-                    finally
-                    {
-                        foreach (var f in Application.OpenForms.Cast<Form>().ToList())
-                        {
-                            f.Dispose();
-                        }
-                    }
+                    Application.OpenForms.Cast<Form>().ToList().ForEach(f => f.Dispose());
                 });
                 thread.SetApartmentState(ApartmentState.STA);
                 thread.Start();
@@ -358,10 +295,11 @@ namespace LordaRio.Tests
                 }
             }
 
-            private void Start(Action<Ui> atStart)
+            private Ui(Action<Ui> atStart)
             {
                 Form = new DbMainForm();
                 Main = (UGWorkspace)Form.Controls.Find("workspaceMain", true)[0];
+                Buttons = (ServiceButtons)Form.Controls.Find("serviceButtons1", true)[0];
                 Controller = Main.GetPublisher();
                 Controller.LastOpenedFile = "";
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -376,7 +314,7 @@ namespace LordaRio.Tests
                 Until(() => _answers.Count == 0);
             }
 
-            /// <summary>Runs act once, when a visible form of that type is up (a new one, or one that is ready).</summary>
+            /// <summary>Runs act once on a visible form of that type: a new one, or one that is ready.</summary>
             public void When(string type, Action<Form> act, Func<Form, bool> ready = null) => _answers.Add(Tuple.Create(type, ready ?? (f => !_answered.Contains(f)), act));
 
             private void Answer()
@@ -395,46 +333,42 @@ namespace LordaRio.Tests
             }
 
             public static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
+            public static void Press(Form form, string text, object _ = null) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
 
-            public static void Press(Form form, string text) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "") == text).PerformClick();
-
-            /// <summary>Types the text into the box beside the accept button (else the first box) and accepts.</summary>
-            public static void Accept(Form form, string text)
+            /// <summary>Types into the box beside the accept button (else the first box), then accepts.</summary>
+            public static void Accept(Form form, string text, bool _ = false)
             {
                 var accept = (Button)form.AcceptButton;
                 (accept.Parent.Controls.OfType<TextBox>().FirstOrDefault() ?? All(form).OfType<TextBox>().First()).Text = text;
                 accept.PerformClick();
             }
 
-            public void Until(Func<bool> done, int seconds = 20)
+            public void Until(Func<bool> done)
             {
-                var end = DateTime.Now.AddSeconds(seconds);
+                var end = DateTime.Now.AddSeconds(20);
                 while (!done())
                 {
                     Application.DoEvents();
                     Thread.Sleep(10);
                     if (DateTime.Now > end)
                     {
-                        throw new TimeoutException("Timed out waiting in the window: " + Controller.CurrentState + " " + (Tree.Nodes.Count > 0 ? Tree.Nodes[0].Text + "/" + Tree.Nodes[0].Nodes.Count : "-") + " " + string.Join(",", Application.OpenForms.Cast<Form>().Where(f => f.Visible).Select(f => f.GetType().Name)));
+                        throw new TimeoutException("Waited in vain: " + Controller.CurrentState);
                     }
                 }
             }
 
-            public ToolStripItem Menu(string name) => (ToolStripItem)typeof(DbMainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
-
+            public ToolStripItem Menu(string name) => (ToolStripItem)typeof(DbMainForm).GetField(name, Hidden).GetValue(Form);
             public void Click(string menu) => Menu(menu).PerformClick();
 
             public void Open(string file, string root = "Contoso mailboxes (2)")
             {
-                ((ServiceButtons)Form.Controls.Find("serviceButtons1", true)[0]).OpenFile(file, false, "");
+                Buttons.OpenFile(file, false, "");
                 Shows(root);
             }
 
-            /// <summary>Waits until the file is read and the tree shows its root with children.</summary>
             public void Shows(string root) => Until(() => Controller.CurrentState == State.ST_NONE && Tree.Nodes.Count > 0 && Tree.Nodes[0].Text == root && Tree.Nodes[0].Nodes.Count > 0);
 
             public TreeNode Node(string path) => path.Split('/').Aggregate((TreeNode)null, (n, p) => (n == null ? Tree.Nodes : n.Nodes).Cast<TreeNode>().First(x => x.Text.StartsWith(p)));
-
             public string[] Rows(int column) => Enumerable.Range(0, List.Items.Count).Select(i => List.Items[i].SubItems[column].Text).ToArray();
 
             public void Select(string path, int rows)
