@@ -2,15 +2,15 @@ namespace LordaRio.UI
 {
     /// <summary>
     /// Which panel set a bus command is for; its name is the bus target. Main (the browse
-    /// workspace, also called Source) is 0, search workspaces use their positive search ids, and
-    /// every other owner is negative.
+    /// workspace, also called Source and GView) is 0, search workspaces use their positive search
+    /// ids, and every other owner is negative.
     /// </summary>
     public enum ControlOwned
     {
         Main = 0,
         Source = Main,
         Destination = -1,
-        GView = -3,
+        GView = Main,
         SearchDialogTree = -4,
         VSS_Control = -5,
         Unknown = -100

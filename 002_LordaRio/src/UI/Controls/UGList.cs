@@ -1402,7 +1402,9 @@ namespace LordaRio.UI.Controls
                                 }
                             }
 
-                            listViewSubItem.ForeColor = foreColor;
+                            // Mono repaints the item on every ForeColor set, so it is set only on a change.
+                            if (listViewSubItem.ForeColor != foreColor)
+                                listViewSubItem.ForeColor = foreColor;
                             using (StringFormat format = new StringFormat())
                             {
                                 format.LineAlignment = StringAlignment.Center;
@@ -1623,7 +1625,9 @@ namespace LordaRio.UI.Controls
         {
             MethodInvoker mi = delegate
             {
-                Clear();
+                // Mono's ListView.Clear throws in virtual mode; columns and items are cleared below.
+                if (!VirtualMode)
+                    Clear();
                 BeginUpdate();
                 ListColumns.Clear();
                 VirtualListSize = 0;

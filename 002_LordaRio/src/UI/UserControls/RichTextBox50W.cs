@@ -129,14 +129,19 @@ namespace LordaRio.UI.UserControls
             var links = new List<Tuple<int, int, string>>();
             string href = null;
             var linkStart = 0;
+            var pre = false;
             var source = SkippedRegex.Replace(html ?? string.Empty, string.Empty);
             var position = 0;
             foreach (Match tag in TagRegex.Matches(source))
             {
-                AppendText(text, source.Substring(position, tag.Index - position));
+                AppendText(text, source.Substring(position, tag.Index - position), pre);
                 position = tag.Index + tag.Length;
                 var name = tag.Groups[2].Value.ToLowerInvariant();
                 var closing = tag.Groups[1].Value == "/";
+                if (name == "pre")
+                {
+                    pre = !closing;
+                }
                 if (name == "a" && !closing)
                 {
                     var m = HrefRegex.Match(tag.Groups[3].Value);
@@ -174,10 +179,11 @@ namespace LordaRio.UI.UserControls
             Select(TextLength, 0);
         }
 
-        private static void AppendText(StringBuilder text, string html)
+        private static void AppendText(StringBuilder text, string html, bool pre = false)
         {
-            var plain = WebUtility.HtmlDecode(SpaceRegex.Replace(html, " "));
-            if (plain.StartsWith(" ") && (text.Length == 0 || char.IsWhiteSpace(text[text.Length - 1])))
+            // Preformatted text keeps its spaces and line breaks.
+            var plain = WebUtility.HtmlDecode(pre ? html : SpaceRegex.Replace(html, " "));
+            if (!pre && plain.StartsWith(" ") && (text.Length == 0 || char.IsWhiteSpace(text[text.Length - 1])))
             {
                 plain = plain.TrimStart(' ');
             }

@@ -1365,7 +1365,7 @@ namespace LordaRio.UI.UserControls
                 if (mPublisher.ShowPreviewBody && CanShowBody)
                 {
                     _bodyControl = value;
-                    _bodyControl.Anchor = AnchorStyles.None;
+                    _bodyControl.Anchor = AnchorStyles.Top | AnchorStyles.Left;
                     IBodyControl = _bodyControl as IBodyControl;
                     SetBodyControlSize();
                     _bodyControl.TabIndex = 0;
@@ -1456,7 +1456,8 @@ namespace LordaRio.UI.UserControls
                 // Suppresses RichTextBox50W_VisibleVScrollChanged while sizes change here, so that
                 // a visibility change caused by this resize does not call back in.
                 _skipVScrollVisibilityChangeEvent = true;
-                _bodyControl.Anchor = AnchorStyles.None;
+                // Pinned to the top left: a later resize of the panel must not move the body.
+                _bodyControl.Anchor = AnchorStyles.Top | AnchorStyles.Left;
                 _bodyControl.Location = new Point(0, 0);
 
                 if (IBodyControl.VerticalScrollBarVisible | vScrollVisibility)

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
@@ -12,6 +14,7 @@ using LordaRio.ServiceClasses;
 using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using Control = System.Windows.Forms.Control;
+using FileInfo = AsyncClient.DataTypes.Full.FileInfo;
 
 namespace LordaRio.UI.UserControls
 {
@@ -141,6 +144,58 @@ namespace LordaRio.UI.UserControls
         {
             mPublisher.DataPreviewGot -= OnDataPreviewGot;
             mPublisher.DataPreviewGot += OnDataPreviewGot;
+            mPublisher.FilteredWordsGot -= OnFilteredWordsGot;
+            mPublisher.FilteredWordsGot += OnFilteredWordsGot;
+        }
+
+        /// <summary>
+        /// Marks the words found by the item preview's find panel in its header fields and body;
+        /// an empty word clears the marks.
+        /// </summary>
+        private QueryState OnFilteredWordsGot(FindQuery query, HighlightedWords data, string toElement)
+        {
+            InvokeIfRequired(() =>
+            {
+                var preview = CurrentItemPreview;
+                if (toElement != ControlOwned.ToString() || preview == null || data == null)
+                {
+                    return;
+                }
+                var fields = new Dictionary<string, List<string>>
+                {
+                    { "tSubject", data.FoundInSubject }, { "tFrom", data.FoundInFrom }, { "tToList", data.FoundInTo },
+                    { "tCcList", data.FoundInCc }, { "tBccList", data.FoundInBcc }, { "tDateValue", data.FoundInSent }
+                };
+                foreach (var field in fields)
+                {
+                    Highlight(preview.Controls.Find(field.Key, true).FirstOrDefault() as RichTextBox, field.Value);
+                }
+                Highlight(preview._bodyControl as RichTextBox, data.FoundInBody);
+            });
+            return QueryState.DELEGATION_COMPLETED;
+        }
+
+        private static void Highlight(RichTextBox box, List<string> words)
+        {
+            if (box == null || words == null)
+            {
+                return;
+            }
+            box.SelectAll();
+            box.SelectionBackColor = box.BackColor;
+            box.SelectionColor = box.ForeColor;
+            foreach (var word in words.Where(w => !string.IsNullOrEmpty(w)))
+            {
+                for (var at = box.Text.IndexOf(word, StringComparison.OrdinalIgnoreCase); at >= 0;
+                     at = box.Text.IndexOf(word, at + word.Length, StringComparison.OrdinalIgnoreCase))
+                {
+                    box.Select(at, word.Length);
+                    // Mono draws no back colour in a rich text box, so the word is also coloured.
+                    box.SelectionBackColor = Color.Yellow;
+                    box.SelectionColor = Color.Red;
+                }
+            }
+            box.Select(0, 0);
         }
 
         private void Log(LogType type, string text)
@@ -182,6 +237,11 @@ namespace LordaRio.UI.UserControls
                         if (obj == null || obj as string == ContainerName)
                         {
                             InvokeIfRequired(ClearTabs);
+                            // Closing also folds the preview panel away, as HideCtrl does.
+                            if (command == UGCommand.ClosePreview)
+                            {
+                                mPublisher.Notify(UGCommand.HideCtrl, ContainerName, ControlOwned.ToString());
+                            }
                         }
                         break;
                     case UGCommand.ClearCurrentPreviewId:
@@ -203,6 +263,15 @@ namespace LordaRio.UI.UserControls
                         break;
                     case UGCommand.RefreshRootNodePreview:
                         RefreshRootNodePreview();
+                        break;
+                    case UGCommand.SaveAttachments:
+                        InvokeIfRequired(() => SaveAttachments((List<FileInfo>)obj));
+                        break;
+                    case UGCommand.OpenAttachment:
+                        InvokeIfRequired(() => OpenAttachment((FileInfo)obj));
+                        break;
+                    case UGCommand.DoDragDropAttachments:
+                        InvokeIfRequired(() => DragAttachments((List<FileInfo>)obj));
                         break;
                     default:
                         base.Notification(command, obj, toElement);
@@ -296,6 +365,15 @@ namespace LordaRio.UI.UserControls
             {
                 AddTab(view.Caption, CreateBody(view.StringValue));
             }
+            ShowPane();
+        }
+
+        /// <summary>
+        /// Opens the preview panel of the splitter and shows the pane, as ShowCtrl does.
+        /// </summary>
+        private void ShowPane()
+        {
+            mPublisher.Notify(UGCommand.ShowCtrl, ContainerName, ControlOwned.ToString());
         }
 
         private void ShowItem(DataInfo data)
@@ -304,6 +382,7 @@ namespace LordaRio.UI.UserControls
             if (data.Description.DataState == DataState.DS_DATA_GONE && data.Views.Count == 0)
             {
                 ShowText(ProductManager.ReadResource("App/Strings/UGPreviewTab/ItemNotFound"));
+                ShowPane();
                 return;
             }
             var first = true;
@@ -320,18 +399,17 @@ namespace LordaRio.UI.UserControls
                 }
                 first = false;
             }
+            ShowPane();
         }
 
         /// <summary>
-        /// Fills the item preview: header fields from the header table, the rest of the view as
-        /// the body, and the attachments of the data.
+        /// Fills a new item preview: header fields from the header table, the rest of the view as
+        /// the body, and the attachments of the data. UGItemPreview keeps its attachments, so
+        /// each message gets its own.
         /// </summary>
         private void ShowMessage(Data view, Match header, DataInfo data)
         {
-            if (_itemPreview == null)
-            {
-                _itemPreview = new UGItemPreview(mPublisher, ControlOwned) { Dock = DockStyle.Fill };
-            }
+            _itemPreview = new UGItemPreview(mPublisher, ControlOwned) { Dock = DockStyle.Fill };
             var fields = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (Match row in HeaderRowRegex.Matches(header.Groups[1].Value))
             {
@@ -353,18 +431,62 @@ namespace LordaRio.UI.UserControls
                 _itemPreview.SetDate(field("Date"));
             }
             AddTab(view.Caption, _itemPreview);
-
-            var oldBody = _itemPreview._bodyControl;
-            if (_itemPreview.IBodyControl != null)
-            {
-                _itemPreview.ReInitDelegate();
-            }
-            _itemPreview.AddBodyControl(CreateBody(view.StringValue.Remove(header.Index, header.Length)));
-            if (oldBody != null && oldBody != _itemPreview._bodyControl)
-            {
-                oldBody.Dispose();
-            }
             _itemPreview.LoadAttachments(data);
+            _itemPreview.AddBodyControl(CreateBody(view.StringValue.Remove(header.Index, header.Length)));
+        }
+
+        /// <summary>
+        /// Writes the attachments into the folder the user picks, each under its own name.
+        /// </summary>
+        private void SaveAttachments(List<FileInfo> files)
+        {
+            if (files == null || files.Count == 0)
+            {
+                return;
+            }
+            var folder = new UGFolderBrowser().SelectFolder(Resources.FolderBrowser.DialogTitle, ProductManager.LastSaveDirectory,
+                MainFormHandle, Resources.FolderBrowser.SelectDestinationFolder, UGController.PstEncodings.None, true);
+            if (string.IsNullOrEmpty(folder))
+            {
+                return;
+            }
+            ProductManager.LastSaveDirectory = folder;
+            foreach (var file in files)
+            {
+                UGController.SaveAttachFile(file, Path.Combine(folder, file.Name), mPublisher);
+            }
+            Log(LogType.Info, "Saved " + files.Count + " attachment(s) to " + folder);
+        }
+
+        /// <summary>
+        /// Writes the attachment to the temporary folder and opens it with its program.
+        /// </summary>
+        private void OpenAttachment(FileInfo file)
+        {
+            var path = Path.Combine(ProductManager.GetTempPath(), file.Name);
+            UGController.SaveAttachFile(file, path, mPublisher);
+            try
+            {
+                Process.Start(path);
+            }
+            catch (Exception ex)
+            {
+                Log(LogType.Error, "OpenAttachment Error: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Drags the attachments out of the item preview as virtual files.
+        /// </summary>
+        private void DragAttachments(List<FileInfo> files)
+        {
+            if (CurrentItemPreview == null || files == null || files.Count == 0)
+            {
+                return;
+            }
+            var data = new DataObjectEx();
+            data.SetFileList(files.Select(f => new DataObjectEx.DragFileInfo(f.Name, f.Body ?? new byte[0])).ToArray());
+            CurrentItemPreview.AttachmentsGrid.DoDragDrop(data, DragDropEffects.Copy);
         }
 
         private static string PlainText(string html)
@@ -390,10 +512,7 @@ namespace LordaRio.UI.UserControls
         private void AddTab(string caption, Control content)
         {
             var page = new TabPage(string.IsNullOrEmpty(caption) ? " " : caption) { BackColor = SystemColors.Window };
-            if (content != _itemPreview)
-            {
-                content.Dock = DockStyle.Fill;
-            }
+            content.Dock = DockStyle.Fill;
             page.Controls.Add(content);
             _tabs.TabPages.Add(page);
         }
@@ -407,18 +526,24 @@ namespace LordaRio.UI.UserControls
         }
 
         /// <summary>
-        /// Removes the tabs; their controls are disposed except the reused item preview.
+        /// Removes the tabs and disposes their controls; the item preview leaves the controller
+        /// first.
         /// </summary>
         private void ClearTabs()
         {
+            if (_itemPreview != null)
+            {
+                if (_itemPreview.IBodyControl != null)
+                {
+                    _itemPreview.RemoveEventHandlers();
+                }
+                mPublisher.RemoveControls(_itemPreview);
+                _itemPreview = null;
+            }
             var pages = _tabs.TabPages.Cast<TabPage>().ToList();
             _tabs.TabPages.Clear();
             foreach (var page in pages)
             {
-                if (_itemPreview != null && page.Controls.Contains(_itemPreview))
-                {
-                    page.Controls.Remove(_itemPreview);
-                }
                 page.Dispose();
             }
         }
