@@ -486,6 +486,7 @@ namespace LordaRio.UI.UserControls
             }
             var data = new DataObjectEx();
             data.SetFileList(files.Select(f => new DataObjectEx.DragFileInfo(f.Name, f.Body ?? new byte[0])).ToArray());
+            Log(LogType.Info, "Dragging " + files.Count + " attachment(s)");
             CurrentItemPreview.AttachmentsGrid.DoDragDrop(data, DragDropEffects.Copy);
         }
 
@@ -541,6 +542,8 @@ namespace LordaRio.UI.UserControls
                 _itemPreview = null;
             }
             var pages = _tabs.TabPages.Cast<TabPage>().ToList();
+            // Mono keeps the old selection after Clear and then fails to paint.
+            _tabs.SelectedIndex = -1;
             _tabs.TabPages.Clear();
             foreach (var page in pages)
             {
