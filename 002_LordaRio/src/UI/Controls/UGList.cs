@@ -1402,7 +1402,7 @@ namespace LordaRio.UI.Controls
                                 }
                             }
 
-                            // Mono repaints the item on every ForeColor set, so it is set only on a change.
+                            // Set only on a change: under Mono every set repaints the item, and a set while painting never ends.
                             if (listViewSubItem.ForeColor != foreColor)
                                 listViewSubItem.ForeColor = foreColor;
                             using (StringFormat format = new StringFormat())
@@ -1625,7 +1625,7 @@ namespace LordaRio.UI.Controls
         {
             MethodInvoker mi = delegate
             {
-                // Mono's ListView.Clear throws in virtual mode; columns and items are cleared below.
+                // Mono refuses to clear the items of a virtual list; its size is set to 0 below.
                 if (!VirtualMode)
                     Clear();
                 BeginUpdate();
