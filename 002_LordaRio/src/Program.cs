@@ -65,7 +65,14 @@ namespace LordaRio
         [STAThread]
         private static int Main()
         {
-            string[] args = UGStartup.ParseCommandLine();
+            return Run(UGStartup.ParseCommandLine());
+        }
+
+        /// <summary>
+        /// The start for arguments already split from the command line.
+        /// </summary>
+        internal static int Run(string[] args)
+        {
             UGStartup.ProcessCommandLine(ref args);
             if (UGStartup.SetLanguageAndCloseApp)
             {
