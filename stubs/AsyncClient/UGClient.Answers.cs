@@ -691,6 +691,8 @@ namespace AsyncClient
             Call(o => o.OnShowFormGot(form));
             Notify(NotifyCode.SaveProgress);
             Call(o => o.OnRecoverFinished());
+            // The end of an operation, as after opening: status Ready, the progress dialog counts down and closes.
+            Notify(NotifyCode.ParseProgress);
         }
 
         private static List<ReportRow> Report(RecoveryWriter writer)

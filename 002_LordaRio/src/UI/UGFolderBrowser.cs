@@ -35,29 +35,24 @@ namespace LordaRio.UI
             PstEncoding = UGController.PstEncodings.None;
             using (var form = new Form())
             {
-                var path = new TextBox { Text = startDir ?? string.Empty, Width = 300 };
-                var browse = new Button { Text = ProductManager.ReadResource("App/Strings/UGFolderBrowser/Browse"), AutoSize = true };
-                var ansi = new RadioButton { Text = MenuStrings.PstEncodingAnsiText, AutoSize = true, Checked = encoding == UGController.PstEncodings.Ansi };
-                var unicode = new RadioButton { Text = MenuStrings.PstEncodingUnicodeText, AutoSize = true, Checked = encoding != UGController.PstEncodings.Ansi };
-                var ok = new Button { Text = Dialogs.Ok, AutoSize = true, DialogResult = DialogResult.OK };
-                var cancel = new Button { Text = Dialogs.Cancel, AutoSize = true, DialogResult = DialogResult.Cancel };
-                var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Location = new Point(8, 8) };
-                var pathRow = new FlowLayoutPanel { AutoSize = true };
-                var buttons = new FlowLayoutPanel { AutoSize = true };
-                pathRow.Controls.AddRange(new Control[] { path, browse });
-                buttons.Controls.AddRange(new Control[] { ok, cancel });
-                layout.Controls.Add(new Label { Text = description, AutoSize = true, MaximumSize = new Size(400, 0) });
-                layout.Controls.Add(pathRow);
+                var label = new Label { Text = description, AutoSize = true, MaximumSize = new Size(400, 0), Location = new Point(8, 8) };
+                var top = label.Location.Y + label.GetPreferredSize(new Size(400, 0)).Height + 6;
+                var path = new TextBox { Text = startDir ?? string.Empty, Width = 320, Location = new Point(8, top) };
+                var browse = new Button { Text = ProductManager.ReadResource("App/Strings/UGFolderBrowser/Browse"), AutoSize = true, Location = new Point(336, top - 2) };
+                top += 32;
+                var ansi = new RadioButton { Text = MenuStrings.PstEncodingAnsiText, AutoSize = true, Checked = encoding == UGController.PstEncodings.Ansi, Location = new Point(8, top) };
+                var unicode = new RadioButton { Text = MenuStrings.PstEncodingUnicodeText, AutoSize = true, Checked = encoding != UGController.PstEncodings.Ansi, Location = new Point(8, top + 24) };
+                form.Controls.AddRange(new Control[] { label, path, browse });
                 if (encoding != UGController.PstEncodings.None)
                 {
-                    layout.Controls.Add(ansi);
-                    layout.Controls.Add(unicode);
+                    form.Controls.AddRange(new Control[] { ansi, unicode });
+                    top += 54;
                 }
-                layout.Controls.Add(buttons);
-                form.Controls.Add(layout);
+                var ok = new Button { Text = Dialogs.Ok, DialogResult = DialogResult.OK, Location = new Point(256, top) };
+                var cancel = new Button { Text = Dialogs.Cancel, DialogResult = DialogResult.Cancel, Location = new Point(336, top) };
+                form.Controls.AddRange(new Control[] { ok, cancel });
+                form.ClientSize = new Size(420, top + 34);
                 form.Text = title;
-                form.AutoSize = true;
-                form.AutoSizeMode = AutoSizeMode.GrowAndShrink;
                 form.FormBorderStyle = FormBorderStyle.FixedDialog;
                 form.MaximizeBox = form.MinimizeBox = form.ShowInTaskbar = false;
                 form.StartPosition = FormStartPosition.CenterParent;
