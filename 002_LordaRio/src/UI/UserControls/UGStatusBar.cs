@@ -37,7 +37,8 @@ namespace LordaRio.UI.UserControls
             ContainerName = "UGStatusBar";
             InitializeComponent();
             ClearStatusBar();   
-            stProgressBar.Click += StProgressBarOnDoubleClick;
+            // The bar's own click: Mono's tool strip host does not pass it on as the item's click.
+            stProgressBar.ProgressBar.Click += StProgressBarOnDoubleClick;
 
             BackColor = Colors.StatusBarBackColor;
             stStatusBar.BackColor = Colors.StatusBarBackColor;
