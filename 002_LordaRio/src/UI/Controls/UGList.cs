@@ -1402,18 +1402,9 @@ namespace LordaRio.UI.Controls
                                 }
                             }
 
-<<<<<<< HEAD
-                            // Mono repaints the list on every colour set, even an unchanged one,
-                            // so setting it while drawing would repaint for ever.
-                            if (listViewSubItem.ForeColor != foreColor)
-                            {
-                                listViewSubItem.ForeColor = foreColor;
-                            }
-=======
                             // Set only on a change: under Mono every set repaints the item, and a set while painting never ends.
                             if (listViewSubItem.ForeColor != foreColor)
                                 listViewSubItem.ForeColor = foreColor;
->>>>>>> main
                             using (StringFormat format = new StringFormat())
                             {
                                 format.LineAlignment = StringAlignment.Center;
@@ -1646,15 +1637,12 @@ namespace LordaRio.UI.Controls
         {
             MethodInvoker mi = delegate
             {
-<<<<<<< HEAD
-                // The list is virtual: its rows are emptied below. Mono's ListView.Clear throws
-                // in virtual mode, so only the columns are cleared here.
-                Columns.Clear();
-=======
-                // Mono refuses to clear the items of a virtual list; its size is set to 0 below.
-                if (!VirtualMode)
+                // Mono refuses to clear the items of a virtual list (its size is set to 0 below),
+                // so there only the columns are cleared.
+                if (VirtualMode)
+                    Columns.Clear();
+                else
                     Clear();
->>>>>>> main
                 BeginUpdate();
                 ListColumns.Clear();
                 VirtualListSize = 0;
