@@ -21,7 +21,10 @@ namespace AsyncClient
 {
     public partial class UGClient
     {
-        private const string SwitchList = "-showdeleted=NonDeletedOnly|DeletedOnly|Both  which messages to list (all when not given)";
+        private const string SwitchList = "-showdeleted=NonDeletedOnly|DeletedOnly|Both  which messages to list (all when not given)\n" +
+                                          "-showincomplete=True|False  list incomplete messages (True when not given)\n" +
+                                          "-timezone=Local|Gmt  dates in local time or GMT (Local when not given)\n" +
+                                          "-restoreprefix=<text>  put before the names of the top folders saved";
         private const int MessageIcon = 3, AttachmentMessageIcon = 4, RootIcon = 6, FolderIcon = 7, MailboxIcon = 9, TableIcon = 10;
         private const uint TableNodeType = 0x101;
 
@@ -31,6 +34,9 @@ namespace AsyncClient
         private StandInSource _source;
         private string _fileName;
         private string _showDeleted;
+        private bool _hideIncomplete;
+        private bool _gmt;
+        private string _restorePrefix;
 
         /// <summary>The hits of one SQL search, listed under their own node.</summary>
         private sealed class SqlSearchNode
@@ -72,6 +78,9 @@ namespace AsyncClient
                 return;
             }
             _showDeleted = parameters.FirstOrDefault(p => p.Key == "showdeleted")?.Value;
+            _hideIncomplete = parameters.FirstOrDefault(p => p.Key == "showincomplete")?.Value == "False";
+            _gmt = parameters.FirstOrDefault(p => p.Key == "timezone")?.Value == "Gmt";
+            _restorePrefix = parameters.FirstOrDefault(p => p.Key == "restoreprefix")?.Value ?? "";
             ResetFile(source);
 
             Call(o => o.OnGotTreeRoot(Node(source.Root), init.Fname));
@@ -118,8 +127,11 @@ namespace AsyncClient
 
         private bool Visible(SourceItem item)
         {
-            return _showDeleted == "DeletedOnly" ? item.Deleted : _showDeleted != "NonDeletedOnly" || !item.Deleted;
+            return (_showDeleted == "DeletedOnly" ? item.Deleted : _showDeleted != "NonDeletedOnly" || !item.Deleted) && !(_hideIncomplete && item.Incomplete);
         }
+
+        /// <summary>A UTC date as shown: in local time, or as it is in GMT mode.</summary>
+        private DateTime Shown(DateTime date) => _gmt ? date : date.ToLocalTime();
 
         /// <summary>The messages of a search scope: the given nodes and all below them; none or the root is the whole file.</summary>
         internal IEnumerable<SourceItem> Messages(List<ObjId> findIn)
@@ -198,7 +210,7 @@ namespace AsyncClient
                 info.Data.Add(new Field { Name = "", Type = (int)FieldType.Icon, Icon = item.Attachments.Count > 0 ? AttachmentMessageIcon : MessageIcon, ColumnMask = { (int)FieldType.Icon } });
                 info.Data.Add(TextField("From", item.From));
                 info.Data.Add(TextField("Subject", item.Subject));
-                info.Data.Add(new Field { Name = "Date", Type = (int)FieldType.Time, Time = item.Date.ToLocalTime(), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
+                info.Data.Add(new Field { Name = "Date", Type = (int)FieldType.Time, Time = Shown(item.Date), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
                 info.Data.Add(new Field
                 {
                     Name = "Size",
@@ -313,7 +325,7 @@ namespace AsyncClient
                 text.Append(Row("Items", ItemsOf(id).Count.ToString(CultureInfo.InvariantCulture)));
                 text.Append(Row("Items with subfolders", messages.Count.ToString(CultureInfo.InvariantCulture)));
                 if (messages.Count > 0 && !_source.IsSql)
-                    text.Append(Row("Dates", messages.Min(m => m.Date).ToLocalTime().ToString("g", CultureInfo.CurrentCulture) + " - " + messages.Max(m => m.Date).ToLocalTime().ToString("g", CultureInfo.CurrentCulture)));
+                    text.Append(Row("Dates", Shown(messages.Min(m => m.Date)).ToString("g", CultureInfo.CurrentCulture) + " - " + Shown(messages.Max(m => m.Date)).ToString("g", CultureInfo.CurrentCulture)));
                 data.Views.Add(Html("Folder", text.Append("</table>").ToString()));
             }
             else
@@ -345,7 +357,7 @@ namespace AsyncClient
                     if (!string.IsNullOrEmpty(value) || field == "From" || field == "Subject")
                         text.Append(Row(field + ":", value));
                 }
-                text.Append(Row("Date:", item.Date.ToLocalTime().ToString("F", CultureInfo.CurrentCulture)) + "</table>");
+                text.Append(Row("Date:", Shown(item.Date).ToString("F", CultureInfo.CurrentCulture)) + "</table>");
                 text.Append("<pre class=\"body\">" + Encode(item.Body) + "</pre>");
                 data.Views.Add(Html("Message", text.ToString()));
                 if (item.Attachments.Count > 0)
@@ -633,8 +645,8 @@ namespace AsyncClient
 
         #region Save
 
-        /// <summary>Saves whole nodes (search nodes: their hits) and single items, less the excluded items.</summary>
-        private void Save(string folder, List<ObjId> ids, List<ObjId> excluded)
+        /// <summary>Saves whole nodes (search nodes: their hits) and single items, less the excluded items; <paramref name="ansi"/> writes mail text in the ANSI code page.</summary>
+        private void Save(string folder, List<ObjId> ids, List<ObjId> excluded, bool ansi)
         {
             if (_source == null)
             {
@@ -661,7 +673,9 @@ namespace AsyncClient
             }
             items.RemoveWhere(i => excluded.Any(e => e.Id == i.Id));
 
-            var writer = new RecoveryWriter(_source) { IsCancelled = () => _cancelRecover };
+            var writer = new RecoveryWriter(_source) { IsCancelled = () => _cancelRecover, FolderPrefix = _restorePrefix };
+            if (ansi)
+                writer.TextEncoding = Encoding.GetEncoding(1252);
             var watch = Stopwatch.StartNew();
             writer.Progress = (percent, action) => Call(o => o.OnProgressExChanged(new ProgressEx
             {

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using AsyncClient.DataTypes.Enums;
 using AsyncClient.DataTypes.Full;
@@ -75,6 +76,9 @@ namespace AsyncClient
         /// <summary>Version of the stand-in engine (never 0, so the licence check always runs).</summary>
         public const int EngineVersion = 1;
 
+        /// <summary>File name of the debug log.</summary>
+        public const string DebugLogName = "engine-debug.log";
+
         private const int IconCount = 16;
         private readonly IUGClientOwner _owner;
         private readonly string _flavour;
@@ -83,6 +87,8 @@ namespace AsyncClient
         private volatile bool _connected;
         private volatile bool _cancelParse;
         private volatile bool _cancelRecover;
+        private volatile int _debugLevel;
+        private string _debugLog;
 
         /// <summary>Makes a client; no thread and no file is touched until a request comes.</summary>
         /// <param name="owner">Receives the callbacks.</param>
@@ -131,8 +137,10 @@ namespace AsyncClient
         {
         }
 
+        /// <summary>Level 1 or more makes the engine log each request into its debug log.</summary>
         public void SetDebugLevel(int level)
         {
+            _debugLevel = level;
         }
 
         public void LanguageChanged(ObjId obj)
@@ -186,8 +194,9 @@ namespace AsyncClient
         public void Init(Init init)
         {
             _connected = true;
+            _debugLog = string.IsNullOrEmpty(init.WorkDir) ? null : Path.Combine(StandIn.RecoveryWriter.LocalPath(init.WorkDir), DebugLogName);
             var stream = init.Fname == ":stream:" ? InputStream : null;
-            Enqueue(() => Open(init, stream));
+            Enqueue(() => Open(init, stream), false, "Init " + init.Fname + string.Concat(init.InitParams.Select(p => " -" + p.Key + "=" + p.Value)));
         }
 
         public void GetSubLayer(ObjId obj) => Request(obj, SubLayer);
@@ -245,27 +254,48 @@ namespace AsyncClient
 
         public void GetInjectionData(InjectionData data) => Enqueue(() => Injection(data));
 
-        /// <summary>Saves the selected nodes and items into <c>recover.Fname</c>, with progress, then OnRecoverFinished.</summary>
+        /// <summary>
+        /// Saves the selected nodes and items into <c>recover.Fname</c>, with progress, then
+        /// OnRecoverFinished. The last <c>Additional</c> value is the encoding: 1 ANSI, else Unicode.
+        /// </summary>
         public void Recover(Recover recover)
         {
             var items = recover.Items.Select(i => i.CreateCopy()).ToList();
             var excluded = (recover.ExcludeItems ?? new List<ObjId>()).Select(i => i.CreateCopy()).ToList();
             var folder = recover.Fname;
-            Enqueue(() => Save(folder, items, excluded));
+            var ansi = recover.Additional?.LastOrDefault() == 1;
+            Enqueue(() => Save(folder, items, excluded, ansi));
         }
 
         #endregion
 
         #region Worker
 
-        private void Request(ObjId obj, Action<ObjId> answer)
+        private void Request(ObjId obj, Action<ObjId> answer, [CallerMemberName] string request = null)
         {
             var id = obj.CreateCopy();
-            Enqueue(() => answer(id));
+            Enqueue(() => answer(id), false, request + " " + id.Id);
         }
 
-        private void Enqueue(Action job, bool first = false)
+        /// <summary>Appends a line to the debug log (in the working folder of the open) while the debug level is on.</summary>
+        private void Debug(string text)
         {
+            var log = _debugLog;
+            if (_debugLevel <= 0 || log == null)
+                return;
+            try
+            {
+                lock (_jobs)
+                    File.AppendAllText(log, DateTime.Now.ToString("s") + " " + text + "\n");
+            }
+            catch (IOException)
+            {
+            }
+        }
+
+        private void Enqueue(Action job, bool first = false, [CallerMemberName] string request = null)
+        {
+            Debug(request);
             lock (_jobs)
             {
                 if (first)
@@ -323,6 +353,7 @@ namespace AsyncClient
 
         private void Notify(NotifyCode code, string description = "")
         {
+            Debug("Notify " + code + " " + description);
             Call(o => o.OnGotNotify(new Notify { Code = code, Description = description }));
         }
 

@@ -527,7 +527,7 @@ namespace LordaRio.UI
                 return null;
             }
             CreateFolderIsProcessing = true;
-            NodeInfo createdFolder = GetInjector(destinationNode.NodeInfo.ObjectSource).CreateFolder(destinationNode.NodeInfo.Description.obj_id, node.NodeInfo.Name, imgIndex);
+            NodeInfo createdFolder = GetInjector(destinationNode.NodeInfo.ObjectSource).CreateFolder(destinationNode.NodeInfo.Description.obj_id, InjectionFolderName(node, root), imgIndex);
             if (createdFolder == null)
             {
                 CreateFolderErrors++;

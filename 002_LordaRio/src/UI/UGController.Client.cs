@@ -5,6 +5,7 @@ using AsyncClient;
 using AsyncClient.DataTypes.Full;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
+using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using LordaRio.UI.UserForms;
 using Control = System.Windows.Forms.Control;
@@ -137,8 +138,9 @@ namespace LordaRio.UI
         }
 
         /// <summary>
-        /// The engine parameters of an open: the start parameters (-key=value, /switchlist) and
-        /// the deleted-items mode unless a start parameter already gives one.
+        /// The engine parameters of an open: the start parameters (-key=value, /switchlist), then
+        /// the deleted-items mode, the time zone, the incomplete-messages mode and the restore prefix
+        /// of saved folders (Options > Restore prefix: when saving) unless a start parameter gives one.
         /// </summary>
         private List<InitParam> GetInitParams(string fileName, ShowDeletedItemsMode showDeletedItems, TimeZones timeZone)
         {
@@ -148,6 +150,12 @@ namespace LordaRio.UI
 
             if (showDeletedItems != ShowDeletedItemsMode.None && !initParams.Exists(p => p.Key == "showdeleted"))
                 initParams.Add(new InitParam { Key = "showdeleted", Value = showDeletedItems.ToString() });
+            if (!initParams.Exists(p => p.Key == "timezone"))
+                initParams.Add(new InitParam { Key = "timezone", Value = timeZone.ToString() });
+            if (!initParams.Exists(p => p.Key == "showincomplete"))
+                initParams.Add(new InitParam { Key = "showincomplete", Value = ShowIncompleteMessages.ToString() });
+            if ((RestorePrefixSelectedMenuItem == RestorePrefixMod.Pst || RestorePrefixSelectedMenuItem == RestorePrefixMod.Both) && !initParams.Exists(p => p.Key == "restoreprefix"))
+                initParams.Add(new InitParam { Key = "restoreprefix", Value = RestorePrefixOptions.RestorePrefix });
             return initParams;
         }
 
@@ -228,6 +236,16 @@ namespace LordaRio.UI
         public string RestorePrefixInjection { get { return "injection"; } }
         public string RestorePrefixPst { get { return "pst"; } }
         public string RestorePrefixBoth { get { return "both"; } }
+
+        /// <summary>
+        /// Name of a folder made by an export: the top folder gets the restore prefix when
+        /// Options > Restore prefix adds it on export.
+        /// </summary>
+        private string InjectionFolderName(UGTreeNode node, bool root)
+        {
+            bool prefix = root && (RestorePrefixSelectedMenuItem == RestorePrefixMod.Injection || RestorePrefixSelectedMenuItem == RestorePrefixMod.Both);
+            return prefix ? RestorePrefixOptions.RestorePrefix + node.NodeInfo.Name : node.NodeInfo.Name;
+        }
 
         /// <summary>
         /// Nodes whose items are being fetched before a save can start.

@@ -35,6 +35,12 @@ namespace AsyncClient.StandIn
         /// <summary>Told after each item: percent done and the action.</summary>
         public Action<int, string> Progress = (percent, action) => { };
 
+        /// <summary>Encoding of the mail text (UTF-8, or an ANSI code page).</summary>
+        public Encoding TextEncoding = Utf8;
+
+        /// <summary>Put before the name of each top folder (a folder not inside another folder).</summary>
+        public string FolderPrefix = "";
+
         public int Mailboxes, Folders, Messages, Attachments, Tables, Rows, Files;
 
         /// <summary>True when the work was stopped before the end.</summary>
@@ -90,7 +96,7 @@ namespace AsyncClient.StandIn
                     if (Cancelled = IsCancelled())
                         break;
                     var name = Path.Combine(store, NodeFolder(message.Node), string.Format(CultureInfo.InvariantCulture, "{0:0000}_{1}", message.Number, SafeName(message.Subject)));
-                    File.WriteAllText(name + ".eml", MailText.Eml(message, false), Utf8);
+                    File.WriteAllText(name + ".eml", MailText.Eml(message, false, TextEncoding.WebName), TextEncoding);
                     Files++;
                     if (message.Attachments.Count > 0)
                         Directory.CreateDirectory(name + ".attachments");
@@ -114,7 +120,7 @@ namespace AsyncClient.StandIn
             var directory = Path.GetDirectoryName(Path.GetFullPath(file));
             Directory.CreateDirectory(directory);
             _total = items.Count;
-            using (var writer = new StreamWriter(file, false, Utf8))
+            using (var writer = new StreamWriter(file, false, _source.IsSql ? Utf8 : TextEncoding))
             {
                 if (_source.IsSql)
                 {
@@ -131,7 +137,7 @@ namespace AsyncClient.StandIn
                         writer.Write(string.Format(CultureInfo.InvariantCulture, "From {0} {1:ddd MMM d HH:mm:ss yyyy}\n",
                                                    string.IsNullOrEmpty(message.From) ? "unknown" : message.From.Replace(' ', '_'), message.Date));
                         // Body lines that start with "From " are quoted, as mbox readers expect.
-                        writer.Write(MailText.Eml(message, true).Replace("\nFrom ", "\n>From ") + "\n");
+                        writer.Write(MailText.Eml(message, true, TextEncoding.WebName).Replace("\nFrom ", "\n>From ") + "\n");
                         Messages++;
                         Attachments += message.Attachments.Count;
                         Step("Saving " + message.Node.Path + "/" + message.Subject);
@@ -179,7 +185,13 @@ namespace AsyncClient.StandIn
 
         private static KeyValuePair<string, int> Pair(string name, int value) => new KeyValuePair<string, int>(name, value);
 
-        private static string NodeFolder(SourceNode node) => Path.Combine(node.Path.Split('/').Select(SafeName).ToArray());
+        private string NodeFolder(SourceNode node)
+        {
+            var names = new List<string>();
+            for (var n = node; n.Parent != null; n = n.Parent)
+                names.Insert(0, SafeName(n.Kind == SourceNodeKind.Folder && n.Parent.Kind != SourceNodeKind.Folder ? FolderPrefix + n.Name : n.Name));
+            return Path.Combine(names.ToArray());
+        }
 
         private static IEnumerable<SourceNode> TablesOf(IEnumerable<SourceNode> nodes, IEnumerable<SourceItem> items)
         {
@@ -254,8 +266,8 @@ namespace AsyncClient.StandIn
     /// <summary>Mail text of the messages of a StandInSource.</summary>
     public static class MailText
     {
-        /// <summary>A message as RFC 5322 text; with <paramref name="withAttachments"/> the attachments are MIME parts.</summary>
-        public static string Eml(SourceItem message, bool withAttachments)
+        /// <summary>A message as RFC 5322 text in <paramref name="charset"/>; with <paramref name="withAttachments"/> the attachments are MIME parts.</summary>
+        public static string Eml(SourceItem message, bool withAttachments, string charset = "utf-8")
         {
             var text = new StringBuilder();
             Header(text, "From", message.From);
@@ -267,7 +279,7 @@ namespace AsyncClient.StandIn
             if (!string.Equals(message.Importance, "normal", StringComparison.OrdinalIgnoreCase))
                 Header(text, "Importance", message.Importance);
             text.Append("MIME-Version: 1.0\n");
-            const string plain = "Content-Type: text/plain; charset=utf-8\nContent-Transfer-Encoding: 8bit\n\n";
+            var plain = "Content-Type: text/plain; charset=" + charset + "\nContent-Transfer-Encoding: 8bit\n\n";
             if (!withAttachments || message.Attachments.Count == 0)
                 return text.Append(plain).Append(message.Body).Append('\n').ToString();
 

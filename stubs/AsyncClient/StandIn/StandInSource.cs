@@ -209,6 +209,7 @@ namespace AsyncClient.StandIn
             message.Subject = (string)element.Attribute("subject") ?? "";
             message.Importance = (string)element.Attribute("importance") ?? "normal";
             message.Deleted = (bool?)element.Attribute("deleted") ?? false;
+            message.Incomplete = (bool?)element.Attribute("incomplete") ?? false;
             var date = (string)element.Attribute("date");
             if (date != null && !DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out message.Date))
                 throw new InvalidDataException("Bad date " + date + " in " + folder.Name + ".");
@@ -305,6 +306,8 @@ namespace AsyncClient.StandIn
         /// <summary>Sent date, UTC.</summary>
         public DateTime Date;
         public bool Deleted;
+        /// <summary>Only partly recovered.</summary>
+        public bool Incomplete;
         public List<SourceAttachment> Attachments { get; } = new List<SourceAttachment>();
         /// <summary>Row values by column; null is NULL.</summary>
         public string[] Values;
