@@ -50,11 +50,17 @@ namespace LordaRio
         #endregion
 
         /// <summary>
-        /// Starts the updater. This build ships no updater, so the request is only logged.
+        /// Starts the updater (Options > Updates > Check for updates, or the check at the start)
+        /// with the program's version, the version the update server offers (User/UpdateServerVersion)
+        /// and the "update automatically" choice. The window reports its result.
         /// </summary>
         public static void LaunchUpdateProcess(bool showResult)
         {
-            Logger.Log(LogType.Info, "[Program]LaunchUpdateProcess: no updater in this build (show result: " + showResult + ")");
+            string arguments = string.Format("/version={0} /latest=\"{1}\" /auto={2}", ProductManager.ShortBuildVersion,
+                ProductManager.ReadResourceDefault("User/UpdateServerVersion", ""),
+                ProductManager.ConvertResourceStringToBoolean(ProductManager.ReadResourceDefault("User/UpdateAutomatically", "true")) ? 1 : 0);
+            bool started = UiCommon.src.AutoUpdateCommonResources.StartUpdater(arguments);
+            Logger.Log(LogType.Info, "[Program]LaunchUpdateProcess " + arguments + " (show result: " + showResult + "): " + (started ? "started" : "not started"));
         }
 
         /// <summary>
@@ -142,6 +148,11 @@ namespace LordaRio
                 return 1;
             }
             ProductManager.WriteTerminationInfo(false);
+            // Options > Updates > Check for updates on start.
+            if (ProductManager.AutoUpdatesEnable && ProductManager.ConvertResourceStringToBoolean(ProductManager.ReadResourceDefault("User/AutoUpdateEnable", "true")))
+            {
+                LaunchUpdateProcess(false);
+            }
             Application.Run(form);
             return 0;
         }
