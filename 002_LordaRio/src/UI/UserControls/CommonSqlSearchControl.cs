@@ -329,6 +329,9 @@ namespace LordaRio.UI.UserControls
                     case UGCommand.HideAdvancedSearch:
                         HideForm();
                         break;
+                    case UGCommand.SelectNextTabInSearchControl:
+                        _tabs.SelectedIndex = (_tabs.SelectedIndex + 1) % _tabs.TabCount;
+                        break;
                 }
             }
             catch (Exception ex)
@@ -345,6 +348,8 @@ namespace LordaRio.UI.UserControls
                     return SearchFormVisible && _tabs.SelectedTab == _relatedPage;
                 case UGCommand.IsSqlQueryTabSelected:
                     return SearchFormVisible && _tabs.SelectedTab == _queryPage;
+                case UGCommand.IsSearchControlShow:
+                    return SearchFormVisible;
             }
             return null;
         }
