@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows.Forms;
@@ -134,9 +135,23 @@ namespace Microsoft.API
 
         #region Messages
 
+        /// <summary>
+        /// Elsewhere than Windows only the mouse wheel is delivered: to the window procedure of
+        /// the program's control.
+        /// </summary>
         public static IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam)
         {
-            return IsWindows ? Native.SendMessage(hWnd, msg, wParam, lParam) : IntPtr.Zero;
+            if (IsWindows)
+            {
+                return Native.SendMessage(hWnd, msg, wParam, lParam);
+            }
+            var control = Control.FromHandle(hWnd) ?? Control.FromChildHandle(hWnd);
+            if (msg == WM_MOUSEWHEEL && control != null)
+            {
+                typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .Invoke(control, new object[] { Message.Create(hWnd, msg, wParam, lParam) });
+            }
+            return IntPtr.Zero;
         }
 
         public static IntPtr SendMessage(IntPtr hWnd, uint msg, int wParam, int lParam)
@@ -286,9 +301,34 @@ namespace Microsoft.API
 
         #region Windows and input
 
+        /// <summary>
+        /// The window under a screen point. Elsewhere than Windows the wheel messages carry
+        /// coordinates relative to a window instead, so the program's innermost visible control
+        /// under the mouse pointer is given (IntPtr.Zero over no window of the program).
+        /// </summary>
         public static IntPtr WindowFromPoint(Point point)
         {
-            return IsWindows ? Native.WindowFromPoint(point) : IntPtr.Zero;
+            if (IsWindows)
+            {
+                return Native.WindowFromPoint(point);
+            }
+            var cursor = Cursor.Position;
+            for (var i = Application.OpenForms.Count - 1; i >= 0; i--)
+            {
+                Control control = Application.OpenForms[i];
+                if (!control.Visible || !control.Bounds.Contains(cursor))
+                {
+                    continue;
+                }
+                // Inner parts of the library's own controls (a list's item area) are not descended into.
+                Control child;
+                while ((child = control.GetChildAtPoint(control.PointToClient(cursor), GetChildAtPointSkip.Invisible)) != null && child.GetType().IsVisible)
+                {
+                    control = child;
+                }
+                return control.Handle;
+            }
+            return IntPtr.Zero;
         }
 
         public static Point GetCursorPosition()
