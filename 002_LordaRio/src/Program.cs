@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using LordaRio.LicenseManager;
 using LordaRio.Protection;
@@ -6,6 +7,7 @@ using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI;
 using LordaRio.UI.Common;
+using Microsoft.API;
 
 namespace LordaRio
 {
@@ -14,6 +16,10 @@ namespace LordaRio
     /// </summary>
     internal static class Program
     {
+        private const int HwndBroadcast = 0xFFFF;
+        private const uint WmActivateInstance = 2024;
+        private const int ActivateInstanceParam = 10;
+
         #region Process-wide state
 
         /// <summary>
@@ -140,6 +146,28 @@ namespace LordaRio
                     wizard.ShowDialog();
                 }
                 return 1;
+            }
+            // A second start asks the running window to come forward (DbMainForm.WndProc) and ends.
+            if (!CommonUtils.AcquireCloseMutex())
+            {
+                Win32.PostMessage(new HandleRef(null, (IntPtr)HwndBroadcast), WmActivateInstance, (IntPtr)ActivateInstanceParam, IntPtr.Zero);
+                form.Dispose();
+                return 0;
+            }
+            if (UGStartup.NeedClearTemp)
+            {
+                ProductManager.RemoveTempDatabase();
+            }
+            // The file and folders given at start are what the window opens first: the last file
+            // (reopened when the window is shown) and the folder of the open dialog.
+            if (!string.IsNullOrEmpty(UGStartup.InitDir))
+            {
+                ProductManager.LastOpenDirectory = UGStartup.InitDir;
+            }
+            if (UGStartup.InputFileSet)
+            {
+                ProductManager.SetUserResource("LastOpenedFile", UGStartup.InputFile);
+                ProductManager.SetUserResource("LastOpenedFileLogsFolder", UGStartup.TransactionLogsDir ?? "");
             }
             ProductManager.WriteTerminationInfo(false);
             Application.Run(form);

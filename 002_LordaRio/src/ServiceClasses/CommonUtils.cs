@@ -126,16 +126,25 @@ namespace LordaRio.ServiceClasses
         }
 
         /// <summary>
-        /// Takes the mutex that marks this process as running until it closes.
+        /// Takes the mutex that marks this process as running until it closes; false when another
+        /// run holds it. (Mono keeps named mutexes inside the process, so there it is always true.)
         /// </summary>
-        public static void AcquireCloseMutex()
+        public static bool AcquireCloseMutex()
         {
             lock (_sync)
             {
                 if (_closeMutex == null)
                 {
-                    _closeMutex = new Mutex(true, "LordaRio." + UI.Common.ProductManager.InternalProductHandle + ".close");
+                    bool createdNew;
+                    var mutex = new Mutex(true, "LordaRio." + UI.Common.ProductManager.InternalProductHandle + ".close", out createdNew);
+                    if (!createdNew)
+                    {
+                        mutex.Dispose();
+                        return false;
+                    }
+                    _closeMutex = mutex;
                 }
+                return true;
             }
         }
 

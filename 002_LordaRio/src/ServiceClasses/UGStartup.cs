@@ -304,9 +304,8 @@ namespace LordaRio.ServiceClasses
                     // the path or falls back to a file in another folder.
                     try
                     {
-                        // The stream returned by File.Create is not closed here, so the file stays
-                        // open until it is collected.
-                        File.Create(RedirectOutputPath);
+                        // Closed at once, so the output can open the file again.
+                        File.Create(RedirectOutputPath).Dispose();
                     }
                     catch (UnauthorizedAccessException)
                     {
@@ -340,7 +339,7 @@ namespace LordaRio.ServiceClasses
 
                         try
                         {
-                            File.Create(filename);
+                            File.Create(filename).Dispose();
                         }
                         catch (Exception e2)
                         {

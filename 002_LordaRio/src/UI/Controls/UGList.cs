@@ -1402,7 +1402,12 @@ namespace LordaRio.UI.Controls
                                 }
                             }
 
-                            listViewSubItem.ForeColor = foreColor;
+                            // Set only on a change: under Mono each set repaints the item, so a set while
+                            // drawing would repaint the list without end.
+                            if (listViewSubItem.ForeColor != foreColor)
+                            {
+                                listViewSubItem.ForeColor = foreColor;
+                            }
                             using (StringFormat format = new StringFormat())
                             {
                                 format.LineAlignment = StringAlignment.Center;
