@@ -46,7 +46,22 @@ namespace LordaRio.Tests
         private static void Bounded(Action job)
         {
             Exception error = null;
-            var thread = new Thread(() => { try { job(); } catch (Exception e) { error = e; } }) { IsBackground = true };
+            var thread = new Thread(() =>
+            {
+                try
+                {
+                    job();
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+                finally
+                {
+                    // A window left open by a failed job is dropped on its own thread.
+                    Application.OpenForms.OfType<DbMainForm>().ToList().ForEach(f => f.Dispose());
+                }
+            }) { IsBackground = true };
             thread.Start();
             Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "The window stopped answering.");
             if (error != null)
@@ -61,14 +76,9 @@ namespace LordaRio.Tests
         /// <summary>Shows the window as Program.StartWindow runs it, with the given last file.</summary>
         private static DbMainForm Show(string lastFile = null)
         {
-            if (lastFile == null)
+            if (!File.Exists(MailFile))
             {
-                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "data", "standin-mail.edb"), MailFile, true);
-            }
-            // A window left open by a failed test is dropped first.
-            foreach (var open in Application.OpenForms.OfType<DbMainForm>().ToList())
-            {
-                open.Dispose();
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "data", "standin-mail.edb"), MailFile);
             }
             ProductManager.SetUserResource("LastOpenedFile", lastFile ?? MailFile);
             TestLicence.PassedCheck();
@@ -193,7 +203,6 @@ namespace LordaRio.Tests
             var rootParam = new InitParam { Key = "liveroot", Value = root };
             UGStartup.InitParams.Add(rootParam);
             var form = Show();
-            UGStartup.InitParams.Remove(rootParam);
             var split = Get<SplitContainer>(form, "splitDBs");
             var grip = Get<Panel>(form, "splitPanel");
             int before = split.SplitterDistance;
@@ -213,6 +222,7 @@ namespace LordaRio.Tests
             Call(grip, "OnMouseDoubleClick", new MouseEventArgs(MouseButtons.Left, 2, 4, 100, 0));
             Assert.Equal(split.Width / 2 + grip.Width / 2, split.SplitterDistance);
             Close(form);
+            UGStartup.InitParams.Remove(rootParam);
         });
 
         [Fact]
