@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using LordaRio.LicenseManager;
 using LordaRio.Protection;
@@ -6,6 +7,7 @@ using LordaRio.Resources;
 using LordaRio.ServiceClasses;
 using LordaRio.UI;
 using LordaRio.UI.Common;
+using Microsoft.API;
 
 namespace LordaRio
 {
@@ -14,6 +16,10 @@ namespace LordaRio
     /// </summary>
     internal static class Program
     {
+        private const int HwndBroadcast = 0xFFFF;
+        private const uint WmActivateInstance = 2024;
+        private const int ActivateInstanceParam = 10;
+
         #region Process-wide state
 
         /// <summary>
@@ -50,11 +56,17 @@ namespace LordaRio
         #endregion
 
         /// <summary>
-        /// Starts the updater. This build ships no updater, so the request is only logged.
+        /// Starts the updater (Options > Updates > Check for updates, or the check at the start)
+        /// with the program's version, the version the update server offers (User/UpdateServerVersion)
+        /// and the "update automatically" choice. The window reports its result.
         /// </summary>
         public static void LaunchUpdateProcess(bool showResult)
         {
-            Logger.Log(LogType.Info, "[Program]LaunchUpdateProcess: no updater in this build (show result: " + showResult + ")");
+            string arguments = string.Format("/version={0} /latest=\"{1}\" /auto={2}", ProductManager.ShortBuildVersion,
+                ProductManager.ReadResourceDefault("User/UpdateServerVersion", ""),
+                ProductManager.ConvertResourceStringToBoolean(ProductManager.ReadResourceDefault("User/UpdateAutomatically", "true")) ? 1 : 0);
+            bool started = UiCommon.src.AutoUpdateCommonResources.StartUpdater(arguments);
+            Logger.Log(LogType.Info, "[Program]LaunchUpdateProcess " + arguments + " (show result: " + showResult + "): " + (started ? "started" : "not started"));
         }
 
         /// <summary>
@@ -148,7 +160,34 @@ namespace LordaRio
                 }
                 return 1;
             }
+            // A second start asks the running window to come forward (DbMainForm.WndProc) and ends.
+            if (!CommonUtils.AcquireCloseMutex())
+            {
+                Win32.PostMessage(new HandleRef(null, (IntPtr)HwndBroadcast), WmActivateInstance, (IntPtr)ActivateInstanceParam, IntPtr.Zero);
+                form.Dispose();
+                return 0;
+            }
+            if (UGStartup.NeedClearTemp)
+            {
+                ProductManager.RemoveTempDatabase();
+            }
+            // The file and folders given at start are what the window opens first: the last file
+            // (reopened when the window is shown) and the folder of the open dialog.
+            if (!string.IsNullOrEmpty(UGStartup.InitDir))
+            {
+                ProductManager.LastOpenDirectory = UGStartup.InitDir;
+            }
+            if (UGStartup.InputFileSet)
+            {
+                ProductManager.SetUserResource("LastOpenedFile", UGStartup.InputFile);
+                ProductManager.SetUserResource("LastOpenedFileLogsFolder", UGStartup.TransactionLogsDir ?? "");
+            }
             ProductManager.WriteTerminationInfo(false);
+            // Options > Updates > Check for updates on start.
+            if (ProductManager.AutoUpdatesEnable && ProductManager.ConvertResourceStringToBoolean(ProductManager.ReadResourceDefault("User/AutoUpdateEnable", "true")))
+            {
+                LaunchUpdateProcess(false);
+            }
             Application.Run(form);
             return 0;
         }
