@@ -195,7 +195,7 @@ namespace AsyncClient
                 case SourceNodeKind.Folder:
                     info.IconId = FolderIcon;
                     info.CountType = SubView.Item;
-                    info.ListMode = ListMode.List;
+                    info.ListMode = ListMode.ListModePortion;
                     break;
                 default:
                     info.IconId = TableIcon;

@@ -24,6 +24,7 @@ namespace LordaRio.UI.UserControls
 
         private readonly List<Tuple<int, int, string>> _links = new List<Tuple<int, int, string>>();
         private bool _lastVScrollVisible;
+        private bool _settingPosition;
 
         public event EventHandler VScrollEvent;
         public event EventHandler ScrollInfoChanged;
@@ -73,9 +74,18 @@ namespace LordaRio.UI.UserControls
                 var index = GetCharIndexFromPosition(new Point(1, value - VerticalPosition));
                 var start = SelectionStart;
                 var length = SelectionLength;
-                Select(Math.Max(0, index), 0);
-                ScrollToCaret();
-                Select(start, length);
+                // The moves below scroll the box more than once; the preview hears one scroll.
+                _settingPosition = true;
+                try
+                {
+                    Select(Math.Max(0, index), 0);
+                    ScrollToCaret();
+                    Select(start, length);
+                }
+                finally
+                {
+                    _settingPosition = false;
+                }
                 VScrollEvent?.Invoke(this, EventArgs.Empty);
             }
         }
@@ -192,6 +202,8 @@ namespace LordaRio.UI.UserControls
 
         private void OnBodyVScroll(object sender, EventArgs e)
         {
+            if (_settingPosition)
+                return;
             VScrollEvent?.Invoke(this, EventArgs.Empty);
         }
 
