@@ -72,15 +72,23 @@ namespace AsyncClient
             }
             catch (InvalidDataException e)
             {
+                // The parse ends before the no-data report: the window ignores the engine after
+                // that report, so the end must come first to bring the toolbar back.
                 Notify(NotifyCode.ErrInitStorage, e.Message);
-                Notify(NotifyCode.Nxdf, e.Message);
                 Notify(NotifyCode.ParsingInterrupted);
+                Notify(NotifyCode.Nxdf, e.Message);
                 return;
             }
             _showDeleted = parameters.FirstOrDefault(p => p.Key == "showdeleted")?.Value;
             _hideIncomplete = parameters.FirstOrDefault(p => p.Key == "showincomplete")?.Value == "False";
             _gmt = parameters.FirstOrDefault(p => p.Key == "timezone")?.Value == "Gmt";
             _restorePrefix = parameters.FirstOrDefault(p => p.Key == "restoreprefix")?.Value ?? "";
+            // A protected file opens only with its password.
+            if (source.Password != null && parameters.FirstOrDefault(p => p.Key == "pstpassword")?.Value != source.Password)
+            {
+                Notify(NotifyCode.PromptPassword);
+                return;
+            }
             ResetFile(source);
 
             Call(o => o.OnGotTreeRoot(Node(source.Root), init.Fname));
@@ -210,7 +218,7 @@ namespace AsyncClient
                 info.Data.Add(new Field { Name = "", Type = (int)FieldType.Icon, Icon = item.Attachments.Count > 0 ? AttachmentMessageIcon : MessageIcon, ColumnMask = { (int)FieldType.Icon } });
                 info.Data.Add(TextField("From", item.From));
                 info.Data.Add(TextField("Subject", item.Subject));
-                info.Data.Add(new Field { Name = "Date", Type = (int)FieldType.Time, Time = Shown(item.Date), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
+                info.Data.Add(new Field { Name = "Date", Type = (int)(FieldType.Text | FieldType.Time), Time = Shown(item.Date), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
                 info.Data.Add(new Field
                 {
                     Name = "Size",

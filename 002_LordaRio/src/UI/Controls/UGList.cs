@@ -1611,6 +1611,18 @@ namespace LordaRio.UI.Controls
             return path;
         }
 
+        protected override void OnVisibleChanged(EventArgs e)
+        {
+            base.OnVisibleChanged(e);
+            // Mono leaves the column header blank when columns were added while the list was
+            // hidden, until the list ends an update.
+            if (Visible)
+            {
+                BeginUpdate();
+                EndUpdate();
+            }
+        }
+
         protected override void OnNotifyMessage(Message m)
         {
             // Background erase is suppressed to avoid flicker, since owner draw and double
@@ -1625,8 +1637,11 @@ namespace LordaRio.UI.Controls
         {
             MethodInvoker mi = delegate
             {
-                // Mono refuses to clear the items of a virtual list; its size is set to 0 below.
-                if (!VirtualMode)
+                // Mono refuses to clear the items of a virtual list (its size is set to 0 below),
+                // so there only the columns are cleared.
+                if (VirtualMode)
+                    Columns.Clear();
+                else
                     Clear();
                 BeginUpdate();
                 ListColumns.Clear();
