@@ -161,6 +161,9 @@ namespace AsyncClient
         {
             var info = new NodeInfo { Name = node.Parent == null ? _source.Name : node.Name, ObjectSource = ObjectSourcesTypes.Storage };
             info.Description.obj_id = NodeId(node);
+            // The file is read whole, so the items of folders and tables are known when they are sent.
+            if (node.Kind == SourceNodeKind.Folder || node.Kind == SourceNodeKind.Table)
+                info.ObjectsCount = ItemsOf(info.Description.obj_id).Count;
             switch (node.Kind)
             {
                 case SourceNodeKind.Root:

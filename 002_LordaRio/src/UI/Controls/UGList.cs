@@ -1402,7 +1402,9 @@ namespace LordaRio.UI.Controls
                                 }
                             }
 
-                            listViewSubItem.ForeColor = foreColor;
+                            // Set only on a change: under Mono every set repaints the item, and a set while painting never ends.
+                            if (listViewSubItem.ForeColor != foreColor)
+                                listViewSubItem.ForeColor = foreColor;
                             using (StringFormat format = new StringFormat())
                             {
                                 format.LineAlignment = StringAlignment.Center;
@@ -1623,7 +1625,9 @@ namespace LordaRio.UI.Controls
         {
             MethodInvoker mi = delegate
             {
-                Clear();
+                // Mono refuses to clear the items of a virtual list; its size is set to 0 below.
+                if (!VirtualMode)
+                    Clear();
                 BeginUpdate();
                 ListColumns.Clear();
                 VirtualListSize = 0;

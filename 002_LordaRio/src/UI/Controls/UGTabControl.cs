@@ -40,12 +40,11 @@ namespace LordaRio.UI.Controls
             }
         }
 
-        /// <summary>Adds a closable search tab and selects it.</summary>
+        /// <summary>Adds a closable search tab; the caller selects it (SelectTab) once its workspace holds the query.</summary>
         public void AddSearchPage(TabPage page)
         {
             _closablePages.Add(page);
             TabPages.Add(page);
-            SelectedTab = page;
         }
 
         /// <summary>The page area with its border, in client coordinates.</summary>

@@ -560,7 +560,7 @@ namespace LordaRio.UI.UserControls
                 var rootNode = (UGTreeNode)mPublisher.Request(UGCommand.GetRootNode, null, ControlOwned.Main.ToString());
                 if (rootNode != null)
                 {
-                    var resultNode = new UGTreeNode(qCaption, rootNode.NodeInfo) { NodeInfo = { SearchNode = true, Name = GetSearchTabCaption(_searchIndex, query).TrimEnd(' ') } };
+                    var resultNode = new UGTreeNode(qCaption, new NodeInfo(rootNode.NodeInfo)) { NodeInfo = { SearchNode = true, Name = GetSearchTabCaption(_searchIndex, query).TrimEnd(' ') } };
 
                     resultNode.SearchNodes.AddRange(_selectedNodes);
                     resultNode.IsSearchScopeUserDefined = IsScopeUserDefined;
@@ -631,7 +631,7 @@ namespace LordaRio.UI.UserControls
                 var rootNode = (UGTreeNode)mPublisher.Request(UGCommand.GetRootNode, null, ControlOwned.Main.ToString());
                 if (rootNode != null)
                 {
-                    var resultNode = new UGTreeNode(qCaption, rootNode.NodeInfo) {NodeInfo = {SearchNode = true, Name = GetSearchTabCaption(_searchIndex, query).TrimEnd(' ')}};
+                    var resultNode = new UGTreeNode(qCaption, new NodeInfo(rootNode.NodeInfo)) {NodeInfo = {SearchNode = true, Name = GetSearchTabCaption(_searchIndex, query).TrimEnd(' ')}};
                     resultNode.SearchNodes.AddRange(_selectedNodes);
                     resultNode.IsSearchScopeUserDefined = IsScopeUserDefined;
                     resultNode.NodeInfo.PreviewText = GetSearchRootPreview(false, _selectedNodes);

@@ -159,8 +159,9 @@ namespace AsyncClient.DataTypes.Enums
         List,
         ListModePortion,
         lmObId,
-        massMode,
-        Search
+        Search = 5,
+        /// <summary>The folders of a search tab; their hits are paged like a portion list.</summary>
+        massMode = ListModePortion
     }
 
     /// <summary>State of an object's data; 0 is normal data.</summary>
