@@ -79,6 +79,7 @@ namespace AsyncClient
         private readonly IUGClientOwner _owner;
         private readonly string _flavour;
         private readonly LinkedList<Action> _jobs = new LinkedList<Action>();
+        private readonly HashSet<int> _stoppedIndexes = new HashSet<int>();
         private volatile Thread _worker;
         private volatile bool _connected;
         private volatile bool _cancelParse;
@@ -224,10 +225,34 @@ namespace AsyncClient
             Enqueue(() => Highlight(copy));
         }
 
+        /// <summary>
+        /// Indexes the scope of a search (the stand-in needs no index) and reports its end; level 0
+        /// stops the search's index that still waits in the queue and reports the stop first.
+        /// </summary>
         public void StartRealtimeIndex(IndexTask task)
         {
             var ended = new IndexTask { Id = task.Id.Select(i => i.CreateCopy()).ToList(), IndexLevel = task.IndexLevel == 0 ? 0 : 1, SearchId = task.SearchId };
-            Enqueue(() => Call(o => o.OnRealtimeIndexEnded(ended)));
+            lock (_jobs)
+            {
+                if (task.IndexLevel == 0)
+                    _stoppedIndexes.Add(task.SearchId);
+                else
+                    _stoppedIndexes.Remove(task.SearchId);
+            }
+            if (task.IndexLevel == 0)
+            {
+                Enqueue(() => Call(o => o.OnRealtimeIndexEnded(ended)), true);
+                return;
+            }
+            Enqueue(() =>
+            {
+                lock (_jobs)
+                {
+                    if (_stoppedIndexes.Remove(task.SearchId))
+                        return;
+                }
+                Call(o => o.OnRealtimeIndexEnded(ended));
+            });
         }
 
         public void StartSearch() => Enqueue(() => Call(o => o.OnStartedSearch(new Searcher(this))));

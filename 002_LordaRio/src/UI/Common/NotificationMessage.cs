@@ -48,9 +48,10 @@ namespace LordaRio.UI.Common
             ParseCanceled,
             ReOpenFileMessage,
             STR_ES_MSG_RCVD,
-            SearchInProgress,
-            SearchStopped,
-            UpdateMessage
+            UpdateMessage,
+            /// <summary>The running entry of search n is SearchInProgress + n; it is disabled as int.MinValue + n.</summary>
+            SearchInProgress = int.MinValue,
+            SearchStopped = int.MinValue / 2
         }
 
         private readonly string _prefix;
