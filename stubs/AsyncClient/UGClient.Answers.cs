@@ -31,6 +31,7 @@ namespace AsyncClient
         private StandInSource _source;
         private string _fileName;
         private string _showDeleted;
+        private bool _searchAttachments = true;
 
         /// <summary>The hits of one SQL search, listed under their own node.</summary>
         private sealed class SqlSearchNode
@@ -72,6 +73,7 @@ namespace AsyncClient
                 return;
             }
             _showDeleted = parameters.FirstOrDefault(p => p.Key == "showdeleted")?.Value;
+            _searchAttachments = parameters.FirstOrDefault(p => p.Key == "searchbyattachments")?.Value != "0";
             ResetFile(source);
 
             Call(o => o.OnGotTreeRoot(Node(source.Root), init.Fname));
@@ -120,6 +122,9 @@ namespace AsyncClient
         {
             return _showDeleted == "DeletedOnly" ? item.Deleted : _showDeleted != "NonDeletedOnly" || !item.Deleted;
         }
+
+        /// <summary>False when the file was opened with -searchbyattachments=0.</summary>
+        internal bool SearchAttachments => _searchAttachments;
 
         /// <summary>The messages of a search scope: the given nodes and all below them; none or the root is the whole file.</summary>
         internal IEnumerable<SourceItem> Messages(List<ObjId> findIn)

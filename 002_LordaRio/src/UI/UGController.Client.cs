@@ -137,8 +137,9 @@ namespace LordaRio.UI
         }
 
         /// <summary>
-        /// The engine parameters of an open: the start parameters (-key=value, /switchlist) and
-        /// the deleted-items mode unless a start parameter already gives one.
+        /// The engine parameters of an open: the start parameters (-key=value, /switchlist), and
+        /// the deleted-items mode and the search options (Options menu) unless a start parameter
+        /// already gives them.
         /// </summary>
         private List<InitParam> GetInitParams(string fileName, ShowDeletedItemsMode showDeletedItems, TimeZones timeZone)
         {
@@ -148,6 +149,10 @@ namespace LordaRio.UI
 
             if (showDeletedItems != ShowDeletedItemsMode.None && !initParams.Exists(p => p.Key == "showdeleted"))
                 initParams.Add(new InitParam { Key = "showdeleted", Value = showDeletedItems.ToString() });
+            if (!initParams.Exists(p => p.Key == "searchbyattachments"))
+                initParams.Add(new InitParam { Key = "searchbyattachments", Value = SearchByAttachmentsEnabled ? "1" : "0" });
+            if (!initParams.Exists(p => p.Key == "extendedsearch"))
+                initParams.Add(new InitParam { Key = "extendedsearch", Value = ExtendedSearchEnabled ? "1" : "0" });
             return initParams;
         }
 

@@ -31,6 +31,7 @@ namespace AsyncClient.SearchSystem
             try
             {
                 mailQuery = MailQuery.FromFindQuery(query);
+                mailQuery.SearchAttachments = _client.SearchAttachments;
             }
             catch (FormatException e)
             {

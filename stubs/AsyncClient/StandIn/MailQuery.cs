@@ -30,6 +30,9 @@ namespace AsyncClient.StandIn
         /// <summary>The words searched for, with their field (null for any field); excluded words are left out.</summary>
         public List<KeyValuePair<string, string>> Terms { get; } = new List<KeyValuePair<string, string>>();
 
+        /// <summary>False when the file was opened without searching attachments: has:attachment and filename: match nothing.</summary>
+        public bool SearchAttachments { get; set; } = true;
+
         /// <summary>Only messages with a greater index match.</summary>
         public ulong MinIndex { get; private set; }
 
@@ -64,7 +67,7 @@ namespace AsyncClient.StandIn
                         break;
                     case "haveatt":
                     case "hasattach":
-                        result.And(m => m.Attachments.Count > 0);
+                        result.And(m => result.SearchAttachments && m.Attachments.Count > 0);
                         break;
                     case "searchbymessageindexgreatherthan":
                         result.MinIndex = ulong.Parse(text, CultureInfo.InvariantCulture);
@@ -265,7 +268,7 @@ namespace AsyncClient.StandIn
                     return m => m.Date >= from && m.Date <= to;
                 case "has":
                     Next();
-                    return m => m.Attachments.Count > 0;
+                    return m => SearchAttachments && m.Attachments.Count > 0;
                 case "size":
                 case "larger":
                 case "smaller":
@@ -282,7 +285,7 @@ namespace AsyncClient.StandIn
         {
             if (collectTerms)
                 Terms.Add(new KeyValuePair<string, string>(field, word));
-            return m => FieldText(m, field).Any(text => Contains(text, word));
+            return m => (field != "filename" || SearchAttachments) && FieldText(m, field).Any(text => Contains(text, word));
         }
 
         private static Func<SourceItem, bool> After(DateTime date) => m => m.Date >= date;
