@@ -166,8 +166,8 @@ namespace AsyncClient
         {
             var info = new NodeInfo { Name = node.Parent == null ? _source.Name : node.Name, ObjectSource = ObjectSourcesTypes.Storage };
             info.Description.obj_id = NodeId(node);
-            // The file is read whole, so the items of folders and tables are known when they are sent.
-            if (node.Kind == SourceNodeKind.Folder || node.Kind == SourceNodeKind.Table)
+            // The file is read whole, so the number of messages of a folder is known when it is sent.
+            if (node.Kind == SourceNodeKind.Folder)
                 info.ObjectsCount = ItemsOf(info.Description.obj_id).Count;
             switch (node.Kind)
             {
@@ -498,12 +498,12 @@ namespace AsyncClient
             Call(o => o.OnGotParams(list));
         }
 
-        /// <summary>The fields, primary key and foreign keys of a table; field ids are the 1-based column numbers.</summary>
+        /// <summary>The fields (type names without length), primary key and foreign keys of a table; field ids are the 1-based column numbers.</summary>
         private static string KeysXml(SourceNode table)
         {
             int Number(SourceNode t, string column) => t.Columns.FindIndex(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase)) + 1;
             var fields = table.Columns.Select((c, i) => new XElement("Field",
-                new XElement("ID", i + 1), new XElement("Name", c.Name), new XElement("Type", c.Type),
+                new XElement("ID", i + 1), new XElement("Name", c.Name), new XElement("Type", c.Type.Split('(')[0].Trim()),
                 new XElement("Validation", !c.IsNumeric ? "No" : Regex.IsMatch(c.Type, "int|bit", RegexOptions.IgnoreCase) ? @"-?\d+" : @"-?\d+(\.\d+)?"),
                 new XElement("IsCalculated", 0), new XElement("IsNull", c.Nullable ? 1 : 0)));
             var key = table.Columns.Select((c, i) => c.Key ? new XElement("ID", i + 1) : null).Where(e => e != null).ToList();

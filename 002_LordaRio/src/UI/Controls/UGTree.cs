@@ -2702,6 +2702,9 @@ namespace LordaRio.UI.Controls
 
             newNode.SubnodesCountGot = true;
             newNode.TotalNodesCount = 0;
+            // The engine sends the number of rows found with the node.
+            if (node.ObjectsCount >= 0)
+                newNode.TotalItemsCount = node.ObjectsCount;
             newNode.StateImageIndex = 1;
 
             if (!NodeCache.Contains(newNode.NodeId))

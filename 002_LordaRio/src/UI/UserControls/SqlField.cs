@@ -94,7 +94,8 @@ namespace LordaRio.UI.UserControls
                 return string.Empty;
             }
             var value = Value.Trim();
-            if (KeyField.NeedsQuotes && !value.StartsWith("'"))
+            // NULL stays a bare word: it finds the rows without a value.
+            if (KeyField.NeedsQuotes && !value.StartsWith("'") && value != "NULL")
             {
                 value = "'" + value.Replace("\\", "\\\\").Replace("'", "\\'") + "'";
             }
