@@ -481,6 +481,13 @@ namespace LordaRio.UI.UserControls
                         }
                     }
                 }
+                // The root was selected before its first-level nodes came: its scope (all of
+                // them, with additional mailboxes) is taken again now that they are here.
+                if (ControlOwned == ControlOwned.GView && !IsDialogTree && addedElements.Any(UGTree.IsFirstLevelNode)
+                    && NodeTree.SelectedNode != null && NodeTree.SelectedNode == NodeTree.GetRootNode())
+                {
+                    this.InvokeIfRequired(() => SetSelectedNodes(NodeTree.GetRootNode()));
+                }
                 //test54353 wrong ObjCount
                 if (IsDialogTree)
                 {
@@ -636,7 +643,13 @@ namespace LordaRio.UI.UserControls
                 // For owner 0 the first root wins; later roots are ignored. This check runs after
                 // the Exchange version request, so that request is still sent.
                 if (NodeTree.GetRootNode() != null && ControlOwned == 0)
+                {
+                    // A reopen keeps the tree: the search scope, cleared by the open, is sent again.
+                    var selected = NodeTree.SelectedNode as UGTreeNode;
+                    if (selected != null)
+                        this.InvokeIfRequired(() => SetSelectedNodes(selected));
                     return QueryState.DELEGATION_COMPLETED;
+                }
                 UGTreeNode newRootNode = NodeTree.AddElement(root, FromEs);
                 if ((int) ControlOwned >= 0)
                 {

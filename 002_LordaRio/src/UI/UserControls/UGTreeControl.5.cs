@@ -2,6 +2,7 @@ namespace LordaRio.UI.UserControls
 {
     using System;
     using System.Collections.Generic;
+    using System.Linq;
     using System.ComponentModel;
     using System.Drawing;
     using System.Threading;
@@ -191,6 +192,10 @@ namespace LordaRio.UI.UserControls
                         return NodeTree.GetSelectedNode();
                     case UGCommand.GetRootNode:
                         return NodeTree.GetRootNode();
+                    case UGCommand.GetMailboxes:
+                        // The first-level nodes: the mailboxes of a database, the top folders of a file.
+                        var rootNode = NodeTree.GetRootNode();
+                        return rootNode == null ? new List<UGTreeNode>() : rootNode.Nodes.OfType<UGTreeNode>().Where(n => !n.IsFake).ToList();
                     case UGCommand.GetNodes:
                         if (obj != null)
                         {
