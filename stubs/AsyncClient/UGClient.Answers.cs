@@ -37,6 +37,7 @@ namespace AsyncClient
         private bool _hideIncomplete;
         private bool _gmt;
         private string _restorePrefix;
+        private bool _searchAttachments = true;
 
         /// <summary>The hits of one SQL search, listed under their own node.</summary>
         private sealed class SqlSearchNode
@@ -89,6 +90,7 @@ namespace AsyncClient
                 Notify(NotifyCode.PromptPassword);
                 return;
             }
+            _searchAttachments = parameters.FirstOrDefault(p => p.Key == "searchbyattachments")?.Value != "0";
             ResetFile(source);
 
             Call(o => o.OnGotTreeRoot(Node(source.Root), init.Fname));
@@ -140,6 +142,8 @@ namespace AsyncClient
 
         /// <summary>A UTC date as shown: in local time, or as it is in GMT mode.</summary>
         private DateTime Shown(DateTime date) => _gmt ? date : date.ToLocalTime();
+        /// <summary>False when the file was opened with -searchbyattachments=0.</summary>
+        internal bool SearchAttachments => _searchAttachments;
 
         /// <summary>The messages of a search scope: the given nodes and all below them; none or the root is the whole file.</summary>
         internal IEnumerable<SourceItem> Messages(List<ObjId> findIn)
@@ -181,6 +185,9 @@ namespace AsyncClient
         {
             var info = new NodeInfo { Name = node.Parent == null ? _source.Name : node.Name, ObjectSource = ObjectSourcesTypes.Storage };
             info.Description.obj_id = NodeId(node);
+            // The file is read whole, so the number of messages of a folder is known when it is sent.
+            if (node.Kind == SourceNodeKind.Folder)
+                info.ObjectsCount = ItemsOf(info.Description.obj_id).Count;
             switch (node.Kind)
             {
                 case SourceNodeKind.Root:
@@ -510,12 +517,12 @@ namespace AsyncClient
             Call(o => o.OnGotParams(list));
         }
 
-        /// <summary>The fields, primary key and foreign keys of a table; field ids are the 1-based column numbers.</summary>
+        /// <summary>The fields (type names without length), primary key and foreign keys of a table; field ids are the 1-based column numbers.</summary>
         private static string KeysXml(SourceNode table)
         {
             int Number(SourceNode t, string column) => t.Columns.FindIndex(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase)) + 1;
             var fields = table.Columns.Select((c, i) => new XElement("Field",
-                new XElement("ID", i + 1), new XElement("Name", c.Name), new XElement("Type", c.Type),
+                new XElement("ID", i + 1), new XElement("Name", c.Name), new XElement("Type", c.Type.Split('(')[0].Trim()),
                 new XElement("Validation", !c.IsNumeric ? "No" : Regex.IsMatch(c.Type, "int|bit", RegexOptions.IgnoreCase) ? @"-?\d+" : @"-?\d+(\.\d+)?"),
                 new XElement("IsCalculated", 0), new XElement("IsNull", c.Nullable ? 1 : 0)));
             var key = table.Columns.Select((c, i) => c.Key ? new XElement("ID", i + 1) : null).Where(e => e != null).ToList();

@@ -142,8 +142,9 @@ namespace LordaRio.UI
 
         /// <summary>
         /// The engine parameters of an open: the start parameters (-key=value, /switchlist), then
-        /// the deleted-items mode, the time zone, the incomplete-messages mode and the restore prefix
-        /// of saved folders (Options > Restore prefix: when saving) unless a start parameter gives one.
+        /// the deleted-items mode, the time zone, the incomplete-messages mode, the restore prefix
+        /// of saved folders (Options > Restore prefix: when saving) and the search options (Options
+        /// menu) unless a start parameter gives one.
         /// </summary>
         private List<InitParam> GetInitParams(string fileName, ShowDeletedItemsMode showDeletedItems, TimeZones timeZone)
         {
@@ -159,6 +160,10 @@ namespace LordaRio.UI
                 initParams.Add(new InitParam { Key = "showincomplete", Value = ShowIncompleteMessages.ToString() });
             if ((RestorePrefixSelectedMenuItem == RestorePrefixMod.Pst || RestorePrefixSelectedMenuItem == RestorePrefixMod.Both) && !initParams.Exists(p => p.Key == "restoreprefix"))
                 initParams.Add(new InitParam { Key = "restoreprefix", Value = RestorePrefixOptions.RestorePrefix });
+            if (!initParams.Exists(p => p.Key == "searchbyattachments"))
+                initParams.Add(new InitParam { Key = "searchbyattachments", Value = SearchByAttachmentsEnabled ? "1" : "0" });
+            if (!initParams.Exists(p => p.Key == "extendedsearch"))
+                initParams.Add(new InitParam { Key = "extendedsearch", Value = ExtendedSearchEnabled ? "1" : "0" });
             return initParams;
         }
 
