@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using AsyncClient.DataTypes.Full;
 using LordaRio.ServiceClasses;
 using LordaRio.UI;
 using Xunit;
@@ -12,8 +14,27 @@ namespace LordaRio.Tests
     /// console recovery sees the rest, and the licence refusal of a console start without a key.
     /// UGStartup keeps its state in statics, so each test fills other members.
     /// </summary>
-    public class StartupTests
+    public class StartupTests : IDisposable
     {
+        // UGStartup's statics as they were before the test: put back after it, so the window
+        // tests that run later in this process start without these switches.
+        private readonly FieldInfo[] _fields = typeof(UGStartup).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly).ToArray();
+        private readonly object[] _values;
+        private readonly InitParam[] _initParams = UGStartup.InitParams.ToArray();
+
+        public StartupTests()
+        {
+            _values = _fields.Select(f => f.GetValue(null)).ToArray();
+        }
+
+        public void Dispose()
+        {
+            for (int i = 0; i < _fields.Length; i++)
+                _fields[i].SetValue(null, _values[i]);
+            UGStartup.InitParams.Clear();
+            UGStartup.InitParams.AddRange(_initParams);
+        }
+
         [Fact]
         public void GroupsAreCutOutOfTheCommandLine()
         {

@@ -66,9 +66,11 @@ namespace LordaRio.UI.UserControls
         {
             get
             {
+                // The publisher's state is read without the lock: a setter on another thread holds
+                // it while the state's listeners wait for the UI thread, which would wait here.
+                if (mPublisher != null) return mPublisher.CurrentState;
                 lock (this)
                 {
-                    if (mPublisher != null) return mPublisher.CurrentState;
                     return _state;
                 }
             }
