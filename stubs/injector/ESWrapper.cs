@@ -40,7 +40,10 @@ namespace injector.eswrapper
         public override ConnectionResult Connect(ConnectionParameters parameters)
             => Connect(parameters.domain, parameters.userName, parameters.password, parameters.sourceName, false, false, false, false, null);
 
-        /// <summary>A named mailbox must exist; the user's own mailbox is made on first logon.</summary>
+        /// <summary>
+        /// A named mailbox must exist; the user's own mailbox is made on first logon, with the
+        /// default folders when it has none.
+        /// </summary>
         protected override IEnumerable<string> OpenRoots(string hostPath, string user, string sourceName, bool keepDomain)
         {
             if (!string.IsNullOrEmpty(sourceName))
@@ -51,6 +54,13 @@ namespace injector.eswrapper
             var name = keepDomain ? user : user.Substring(user.IndexOf('\\') + 1);
             var path = FindChild(hostPath, name) ?? Path.Combine(hostPath, SafeName(name));
             Directory.CreateDirectory(path);
+            if (SubFolders(path).Count == 0)
+            {
+                foreach (var folder in new[] { "Inbox", "Sent Items", "Deleted Items", "Drafts" })
+                {
+                    Directory.CreateDirectory(Path.Combine(path, folder));
+                }
+            }
             return new[] { path };
         }
 

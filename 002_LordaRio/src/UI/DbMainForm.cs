@@ -533,6 +533,8 @@
   		_destinationDialogTree.IsDialogTree = true;
   		_destinationDialogTree.Name = "SaveToESTreeControl";
   		tabPageDestination.Controls.Add(_destinationDialogTree);
+  		_controller.AddControl(_destinationDialogTree);
+  		_destinationDialogTree.Notification(UGCommand.SetPublisher, _controller);
 
   		DestinationTabControl.DisplayDisabled = true;
   		workspaceDestination.TreeSplitter.Panel2Collapsed = true;

@@ -33,6 +33,11 @@ namespace uicommon
         /// </summary>
         public void Notify(UGCommand command, object obj = null, string toElement = "")
         {
+            // Once the main window is shown all of its panels are registered.
+            if (command == UGCommand.ControllerInitialized)
+            {
+                InitialControlsCount = Controls.Count;
+            }
             foreach (IContainer container in Snapshot())
             {
                 try

@@ -33,6 +33,9 @@ namespace LordaRio.UI.UserForms
             Controls.Add(CbUnselectExported);
             Controls.Add(buttons);
             tree.NodeTree.AfterSelect += (s, e) => ok.Enabled = tree.NodeTree.SelectedNode != null;
+            // The tree leaves the dialog before it closes, so it keeps its window and selection
+            // (Mono destroys the windows of a closed dialog's controls); the caller puts it back.
+            FormClosing += (s, e) => Controls.Remove(tree);
             AcceptButton = ok;
             CancelButton = cancel;
         }
