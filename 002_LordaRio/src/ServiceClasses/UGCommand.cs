@@ -201,7 +201,6 @@ namespace LordaRio.ServiceClasses
         RemoveMailboxNode,
         RemoveNodeFromNodeCache,
         RemoveSavedConnection,
-        RemoveSource,
         RemoveWarningMessageFromSearchControl,
         RenameFolder,
         ReopenDatabaseWithLogs,
@@ -298,6 +297,11 @@ namespace LordaRio.ServiceClasses
         UpdateSearchControlLabelsText,
         UpdateSearchControlText,
         UpdateSearchTabFoundCount,
-        UpdateStatusRange
+        UpdateStatusRange,
+
+        /// <summary>
+        /// Removes a disconnected mailbox or database (and its server when it was the last one).
+        /// </summary>
+        RemoveSource = RemoveMailboxNode
     }
 }

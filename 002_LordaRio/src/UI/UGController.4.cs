@@ -710,8 +710,18 @@ namespace LordaRio.UI
                 }
                 return 0;
             });
-            var obj = MainForm.BeginInvoke(ret);
-            MainForm.EndInvoke(obj);
+            // On the UI thread the call runs at once: waiting there for its own queued call never
+            // ends under Mono.
+            IAsyncResult obj;
+            if (MainForm.InvokeRequired)
+            {
+                obj = MainForm.BeginInvoke(ret);
+                MainForm.EndInvoke(obj);
+            }
+            else
+            {
+                ret();
+            }
 
             // A two-control form (text plus one button) is not shown as a dialog. Its text goes to
             // the notification panel, typed by FormRole as 0 Information, 1 Error, 2 Warning. Its
