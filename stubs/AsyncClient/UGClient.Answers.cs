@@ -182,11 +182,15 @@ namespace AsyncClient
                     info.CountType = SubView.Item;
                     info.ListMode = ListMode.ListModePortion;
                     info.Type = TableNodeType;
-                    info.SpecificNames = new List<string> { _fileName, _source.Name };
+                    info.SpecificNames = SchemaAndName(node.Name);
                     break;
             }
             return info;
         }
+
+        /// <summary>The schema and the name of a table ("dbo.Orders"); a name without schema is in dbo.</summary>
+        private static List<string> SchemaAndName(string table)
+            => new List<string>(table.Contains(".") ? table.Split(new[] { '.' }, 2) : new[] { "dbo", table });
 
         private ItemInfo Item(SourceItem item, BaseId parent)
         {
@@ -539,7 +543,7 @@ namespace AsyncClient
                 ObjectSource = ObjectSourcesTypes.Storage,
                 SearchId = request.SqlRequestId,
                 Type = TableNodeType,
-                SpecificNames = new List<string> { _fileName, _source.Name }
+                SpecificNames = SchemaAndName(table.Name)
             };
             info.Description.obj_id = id;
             Call(o => o.OnGotNodes(new List<NodeInfo> { info }));

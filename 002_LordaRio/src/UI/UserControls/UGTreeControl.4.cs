@@ -519,6 +519,15 @@ namespace LordaRio.UI.UserControls
                     if (!_addNode)
                         break;
                     var insStr = (InjectionNodeStruct)obj;
+                    // A folder or SQL object made in a live server goes under its parent; another
+                    // destination tree (the export dialog's) gets its own copy of the node.
+                    if (insStr.SourceNode != null)
+                    {
+                        var createdParent = NodeTree.FindNode(insStr.SourceNode.NodeInfo.Description.base_id, NodeTree.Nodes);
+                        if (createdParent != null)
+                            NodeTree.ControlAdd(createdParent, new List<UGTreeNode> { insStr.SourceNode.TreeView == NodeTree ? insStr.CreatedNode : new UGTreeNode(insStr.CreatedNode.Text, insStr.CreatedNode.NodeInfo) }, false);
+                        break;
+                    }
                     this.InvokeIfRequired(
                          () =>
                          {
