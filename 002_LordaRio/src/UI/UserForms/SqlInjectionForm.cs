@@ -154,6 +154,12 @@ namespace LordaRio.UI.UserForms
 
         public void Initialize(UGTreeNode sourceRootNode, TreeNodeCollection destinationsNodes)
         {
+            // The checks below reach the form from worker threads; under Mono a closed dialog has
+            // lost its window, so it gets a new one before it is shown again.
+            if (!IsHandleCreated)
+            {
+                CreateHandle();
+            }
             _controlsLoaded = false;
             _selectedMode = InjectionModes.None;
             _controlsEnabled = true;
