@@ -230,11 +230,20 @@ namespace AsyncClient
             return new Field { Name = name, Text = text ?? "", Type = (int)FieldType.Text, ColumnMask = { (int)FieldType.Text } };
         }
 
+        /// <summary>The children of a node, each followed by its counts, then the end of the layer.</summary>
         private void SubLayer(ObjId id)
         {
             var node = FindNode(id);
             if (node != null && node.Nodes.Count > 0)
+            {
                 SendNodes(node);
+                foreach (var child in node.Nodes)
+                {
+                    var childId = NodeId(child);
+                    Call(o => o.OnGotSubCnt(childId, child.Nodes.Count));
+                    Call(o => o.OnGotItemsCnt(childId, ItemsOf(childId).Count));
+                }
+            }
             Call(o => o.OnGotSubLayer(id));
         }
 
