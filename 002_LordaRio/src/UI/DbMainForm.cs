@@ -661,6 +661,8 @@
   	{
   		InitializeMenuStrings();
   		InitializeMenuItems();
+  		// The trees' context menus (the folder types of "New folder") are built with the menu.
+  		_controller.Notify(UGCommand.ReinitializeMenu, null, "");
   	}
   	#endregion
   }

@@ -223,7 +223,7 @@ namespace LordaRio.UI.UserControls
                                 res = NodeTree.GetMailboxNodeFromObjId(id);
                             };
                             this.InvokeIfRequired(mi);
-                            return res;
+                            return res?.NodeInfo.Description.obj_id;
                         }
                     case UGCommand.GetExpandedOrCheckedMailboxes:
                         {
