@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Threading;
 using System.Windows.Forms;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
@@ -72,20 +73,34 @@ namespace LordaRio.UI.UserForms
                 _error.Text = DialogLayout.Text(Strings, "EnterHost");
                 return;
             }
+            // The connection runs off the UI thread (as the new-mailbox wizard's does): the trees
+            // take the connected nodes under their lock while count threads update them on this thread.
             Cursor = Cursors.WaitCursor;
-            try
+            Enabled = false;
+            new Thread(() =>
             {
-                _controller.ConnectToServer(ref ci);
-            }
-            catch (Exception ex)
+                Exception error = null;
+                try
+                {
+                    _controller.ConnectToServer(ref ci);
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+                BeginInvoke(new MethodInvoker(() => Connected(ci, error)));
+            }) { IsBackground = true, Name = "ConnectToServer" }.Start();
+        }
+
+        private void Connected(ConnectInfo ci, Exception error)
+        {
+            Cursor = Cursors.Default;
+            Enabled = true;
+            if (error != null)
             {
-                Logger.Log(LogType.Error, "[ConnectForm]Connect Error: " + ex.Message, false);
+                Logger.Log(LogType.Error, "[ConnectForm]Connect Error: " + error.Message, false);
                 _error.Text = string.Format(DialogLayout.Text(Strings, "ConnectionFailed"), ci.Host);
                 return;
-            }
-            finally
-            {
-                Cursor = Cursors.Default;
             }
             _controller.Notify(UGCommand.OnConnected, ci, "");
             DialogResult = DialogResult.OK;
