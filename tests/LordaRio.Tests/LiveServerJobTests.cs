@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -9,6 +8,7 @@ using System.Windows.Forms;
 using System.Xml.Linq;
 using LordaRio.ServiceClasses;
 using LordaRio.UI;
+using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using LordaRio.UI.UserControls;
 using LordaRio.UI.UserForms;
@@ -17,51 +17,48 @@ using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.Tests
 {
-    /// <summary>Export into live servers, J38-J49 (issue 14): the main window on the injector stand-in's own live root.</summary>
+    /// <summary>Export into live servers, J38-J49, on the injector stand-in's live root. Dialogs are answered from a
+    /// timer (On); one open for 10 s is closed.</summary>
     public class LiveServerJobTests : IDisposable
     {
+        private const string Alice = "Contoso mailboxes/Alice Smith/", Box = "mail/localhost/";
         private readonly string _root = Path.Combine(TestEnvironment.Home, "live-" + Guid.NewGuid().ToString("N"));
         private readonly List<Action> _acts = new List<Action>();
-        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 100 };
         private readonly Dictionary<Form, int> _seen = new Dictionary<Form, int>();
+        private readonly System.Windows.Forms.Timer _timer = new System.Windows.Forms.Timer { Interval = 100 };
         private DbMainForm _form;
-        private UGController _ctl;
 
-        private static T Get<T>(object o, string name, Type type = null)
-            => (T)((type ?? o.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(o) ?? Get<T>(o, name, (type ?? o.GetType()).BaseType));
+        private static T Get<T>(object o, string name, Type t = null)
+            => (T)((t = t ?? o.GetType()).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)?.GetValue(o) ?? Get<T>(o, name, t.BaseType));
 
-        private static void Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
-
-        private UGTree Tree(string ws = "workspaceDestination") => Get<UGWorkspace>(_form, ws).TreeControl.NodeTree;
+        private void Call(string method, params object[] args) => Dest.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Dest, args);
 
         private UGTreeControl Dest => Get<UGWorkspace>(_form, "workspaceDestination").TreeControl;
 
-        /// <summary>The main window on a live root with these host folders, the file typed into the open dialog it offers at start.</summary>
+        private UGTree Tree(bool source = false) => source ? Get<UGWorkspace>(_form, "workspaceMain").TreeControl.NodeTree : Dest.NodeTree;
+
+        private bool Idle => Get<UGController>(_form, "_controller").CurrentState == State.ST_NONE;
+
         private void Start(string file, params string[] hosts)
         {
-            foreach (var host in hosts)
-                Directory.CreateDirectory(Live(host));
+            hosts.ToList().ForEach(h => Directory.CreateDirectory(Live(h)));
             UGStartup.InitParams.RemoveAll(p => p.Key == "liveroot");
             UGStartup.InitParams.Add(new AsyncClient.DataTypes.Full.InitParam { Key = "liveroot", Value = _root });
             TestLicence.PassedCheck();
+            ProductManager.SetUserResource("LastOpenedFile", "");
             _form = new DbMainForm();
-            _ctl = Get<UGController>(_form, "_controller");
-            _ctl.LastOpenedFile = "";
-            _timer.Tick += (s, e) => Tick();
+            _timer.Tick += (s, e) =>
+            {
+                _acts.ToList().ForEach(a => a());
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _form && f.Visible).ToList())
+                    if ((_seen[f] = _seen.TryGetValue(f, out var n) ? n + 1 : 1) > 100)
+                        f.Close();
+            };
             _timer.Start();
-            On<Form>(d => { Get<TextBox>(d, "_fileName").Text = file; Press(d, "Open"); }, d => d.GetType().Name == "OpenDialog");
+            On<Form>(d => { Type(d, "_fileName", file); Press(d, "Open"); }, d => d.GetType().Name == "OpenDialog");
             _form.Show();
-            Pump(() => Tree("workspaceMain").Nodes.Count > 0 && _ctl.CurrentState == State.ST_NONE);
-            Tree("workspaceMain").ExpandAll();
-        }
-
-        /// <summary>Answers dialogs as they come; a dialog left open for 10 s is closed, so no test waits on one.</summary>
-        private void Tick()
-        {
-            _acts.ToList().ForEach(a => a());
-            foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != _form && f.Visible).ToList())
-                if ((_seen[f] = _seen.TryGetValue(f, out var n) ? n + 1 : 1) > 100)
-                    f.Close();
+            Pump(() => Tree(true).Nodes.Count > 0 && Idle);
+            Tree(true).ExpandAll();
         }
 
         public void Dispose()
@@ -73,16 +70,10 @@ namespace LordaRio.Tests
 
         private static void Pump(Func<bool> done)
         {
-            var watch = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(watch.Elapsed.TotalSeconds < 20, "timed out");
-                Application.DoEvents();
-                Thread.Sleep(20);
-            }
+            for (var end = DateTime.Now.AddSeconds(20); !done(); Thread.Sleep(20), Application.DoEvents())
+                Assert.True(DateTime.Now < end, "timed out");
         }
 
-        /// <summary>Acts once on the first shown dialog of type T that is ready.</summary>
         private void On<T>(Action<T> act, Func<T, bool> ready = null) where T : Form
         {
             Action once = null;
@@ -97,49 +88,53 @@ namespace LordaRio.Tests
 
         private static void Press(Control form, string text) => All(form).OfType<Button>().First(b => b.Text.Replace("&", "").StartsWith(text)).PerformClick();
 
-        private static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))).ToArray();
+        private static Control[] All(Control c) => c.Controls.Cast<Control>().SelectMany(x => All(x).Prepend(x)).ToArray();
 
-        private static void Type(Control c, string field, string text) => Get<Control>(c, field).Text = text;
+        private static void Type(Control c, params string[] fields)
+        {
+            for (var i = 0; i < fields.Length; i += 2)
+                Get<Control>(c, fields[i]).Text = fields[i + 1];
+        }
 
         private void Menu(string name) => Get<ToolStripMenuItem>(_form, name).PerformClick();
 
-        private void Connect(string menu, string host, string user)
+        private void Connect(string menu, string user, params string[] host)
         {
-            On<ConnectForm>(f =>
-            {
-                if (host != null)
-                    Type(f, "_host", host);
-                Type(f, "_user", user);
-                Type(f, "_password", "pw");
-                Press(f, "Connect");
-            });
+            On<ConnectForm>(f => { Type(f, host.Concat(new[] { "_user", user, "_password", "pw" }).ToArray()); Press(f, "Connect"); });
             if (menu != null)
                 Menu(menu);
         }
 
-        /// <summary>The Select, Refresh, Disconnect, Connect or Remove entry of a server in File > New connection (or Recent).</summary>
-        private void Entry(string text, string action, bool recent = false)
-            => Get<ToolStripMenuItem>(_form, recent ? "mRecentConnections" : "mNewConnection").DropDownItems.OfType<ToolStripMenuItem>()
-                .First(i => i.Text == text && i.Tag != null).DropDownItems.Cast<ToolStripItem>().First(i => i.Text == action).PerformClick();
+        /// <summary>Items of File > Recent (or New connection); with a text, clicks an action of that entry.</summary>
+        private IEnumerable<ToolStripItem> Recent(bool recent = true, string text = null, string action = null)
+        {
+            var items = Get<ToolStripMenuItem>(_form, recent ? "mRecentConnections" : "mNewConnection").DropDownItems.Cast<ToolStripItem>();
+            if (text != null)
+                ((ToolStripMenuItem)items.First(i => i.Text == text && i.Tag != null)).DropDownItems.Cast<ToolStripItem>().First(i => i.Text == action).PerformClick();
+            return items;
+        }
 
         private static UGTreeNode Node(TreeView tree, string path)
-            => (UGTreeNode)path.Split('/').Aggregate((TreeNode)null, (n, name) => (n == null ? tree.Nodes : n.Nodes).Cast<UGTreeNode>().First(x => x.NodeInfo.Name == name));
+            => (UGTreeNode)path.Split('/').Aggregate((TreeNode)null, (n, name) => (n?.Nodes ?? tree.Nodes).Cast<UGTreeNode>().First(x => x.NodeInfo.Name == name));
 
         private string[] Names(string path) => Node(Tree(), path).Nodes.Cast<UGTreeNode>().Select(n => n.NodeInfo.Name).Where(n => n != null).ToArray();
 
-        private void Check(string path) => Tree("workspaceMain").SetNodeState(Node(Tree("workspaceMain"), path), true);
+        private void Check(string path) => Tree(true).SetNodeState(Node(Tree(true), path), true);
 
         private string Live(string path) => Path.Combine(_root, path);
 
-        private string[] Subjects(string folder) => !Directory.Exists(Live(folder)) ? new string[0]
-            : Directory.GetFiles(Live(folder), "*.xml").Select(f => XDocument.Load(f).Root.Element("Subject").Value).OrderBy(s => s).ToArray();
+        /// <summary>Subjects of the items the stand-in server got in a folder.</summary>
+        private string[] Got(string folder) => (Directory.Exists(Live(folder)) ? Directory.GetFiles(Live(folder), "*.xml") : new string[0])
+            .Select(f => XDocument.Load(f).Root.Element("Subject").Value).OrderBy(s => s).ToArray();
 
-        private static string[] Source(string path) => path.Split('/').Aggregate(XDocument.Load(PreviewJobTests.Data("standin-mail.edb")).Root, (e, n) => e.Elements().First(x => (string)x.Attribute("name") == n))
-            .Elements("Message").Where(m => (string)m.Attribute("deleted") != "true").Select(m => (string)m.Attribute("subject")).OrderBy(s => s).ToArray();
+        /// <summary>Waits until the export ends with the server folder holding the messages of the input folder.</summary>
+        private void Same(string input, string folder) => Pump(() => Idle && Got(folder).SequenceEqual(input.Split('/').Skip(1)
+            .Aggregate(XDocument.Load(Mail).Root, (e, n) => e.Elements().First(x => (string)x.Attribute("name") == n))
+            .Elements("Message").Where(m => (string)m.Attribute("deleted") != "true").Select(m => (string)m.Attribute("subject")).OrderBy(x => x)));
 
-        private string Messages() => string.Join("\n", All(_form).OfType<UGMessageControl>().SelectMany(All).Select(c => c.Text));
+        private static string Mail => PreviewJobTests.Data("standin-mail.edb");
 
-        /// <summary>Export into a destination folder picked in the dialog, saying Yes to the mailbox mismatch warning.</summary>
+        /// <summary>Export (Ctrl+E) into the folder picked in the dialog, with Yes to the mailbox mismatch warning.</summary>
         private void ExportTo(string path)
         {
             On<DialogTreeForm>(f =>
@@ -152,145 +147,126 @@ namespace LordaRio.Tests
             Menu("saveToES");
         }
 
-        /// <summary>Right-clicks a destination node and clicks an entry of its menu.</summary>
-        private void Context(string path, string item)
+        /// <summary>Right-clicks a node of the new mailbox, clicks a menu entry, types the label asked for.</summary>
+        private void Context(string path, string item, string label = null)
         {
-            var node = Node(Tree(), path);
-            Call(Dest, "NodeTree_MouseUp", Tree(), new MouseEventArgs(MouseButtons.Right, 1, node.Bounds.X + 2, node.Bounds.Y + 2, 0));
-            Get<ToolStripMenuItem>(Dest, item).PerformClick();
+            var node = Node(Tree(), "localhost/dan" + path);
+            Call("NodeTree_MouseUp", Tree(), new MouseEventArgs(MouseButtons.Right, 1, node.Bounds.X + 2, node.Bounds.Y + 2, 0));
+            var entry = Get<ToolStripMenuItem>(Dest, item + "ToolStripMenuItem");
+            (entry.HasDropDownItems ? entry.DropDownItems[0] : entry).PerformClick();
+            if (label != null)
+            {
+                All(Tree()).OfType<TextBox>().Last().Text = label;
+                Tree().EditedNode.EndEdit(false);
+                Pump(() => Directory.Exists(Live(Box + "dan/" + label)) && Names("localhost/dan").Contains(label));
+            }
         }
 
-        /// <summary>Types a label into the tree's edit box and presses Enter.</summary>
-        private void Label(string text)
+        private void Step<T>(Func<T, bool> ready, params string[] fields) where T : WizardPage
         {
-            var node = Tree().EditedNode;
-            All(Tree()).OfType<TextBox>().Last().Text = text;
-            node.EndEdit(false);
-        }
-
-        private static string Mail => PreviewJobTests.Data("standin-mail.edb");
-
-        [Fact]
-        public void ConnectionsToExchangeAndOffice365AreSavedReusedAndRemoved()
-        {
-            Start(Mail, "mail/localhost", "cloud/outlook.office365.com");
-            Connect("mAttachToEs", "localhost", "erin");
-            Assert.Equal(new[] { "Deleted Items", "Drafts", "Inbox", "Sent Items" }, Names("localhost/erin"));
-            Assert.True(Directory.Exists(Live("mail/localhost/erin/Inbox")));
-            Connect("mAttachToO365", null, "carol@contoso.test");
-            Assert.Contains("Inbox", Names("outlook.office365.com/carol@contoso.test"));
-
-            Entry("erin", "Disconnect");
-            Connect(null, null, "erin");
-            Entry("erin", "Connect", true);
-            Assert.Contains("Inbox", Names("localhost/erin"));
-            Entry("erin", "Disconnect");
-            Entry("erin", "Remove", true);
-            Assert.DoesNotContain(Get<ToolStripMenuItem>(_form, "mRecentConnections").DropDownItems.Cast<ToolStripItem>(), i => i.Text == "erin");
-            Assert.Contains(Get<ToolStripMenuItem>(_form, "mRecentConnections").DropDownItems.Cast<ToolStripItem>(), i => i.Text == "carol@contoso.test");
+            Func<Form, T> page = f => All(f).OfType<T>().FirstOrDefault(p => p.Visible);
+            On<WizardForm>(f => { Type(page(f), fields); ((Button)f.AcceptButton).PerformClick(); }, f => page(f) != null && ready(page(f)));
         }
 
         [Fact]
-        public void AnUnreachableHostKeepsTheDialogOpenWithTheCodesMessage()
+        public void ConnectionsAreRefusedOpenedSavedRefreshedSelectedClosedAndReused()
         {
-            Start(Mail, "mail/localhost");
+            Start(Mail, Box, "cloud/outlook.office365.com");
             string error = null;
-            On<ConnectEsForm>(f => { Type(f, "_host", "exchange.contoso.test"); Press(f, "Connect"); });
-            On<ConnectEsForm>(f => { error = Get<Label>(f, "_error").Text; f.Close(); }, f => Get<Label>(f, "_error").Text != "");
+            Connect(null, "erin", "_host", "exchange.contoso.test");
+            On<ConnectEsForm>(f => { error = Get<Label>(f, "_error").Text; Type(f, "_host", "localhost"); Press(f, "Connect"); }, f => Get<Label>(f, "_error").Text != "");
             Menu("mAttachToEs");
-
             Assert.Equal("Could not connect to exchange.contoso.test. Check the server name and the credentials.", error);
-            Assert.Empty(Tree().Nodes);
-        }
+            Assert.Equal(new[] { "Deleted Items", "Drafts", "Inbox", "Sent Items" }, Names("localhost/erin"));
+            Connect("mAttachToO365", "carol@contoso.test");
+            Assert.Contains("Inbox", Names("outlook.office365.com/carol@contoso.test"));
+            Directory.CreateDirectory(Live(Box + "erin/Made elsewhere"));
+            Recent(false, "erin", "Refresh");
+            Pump(() => Names("localhost/erin").Contains("Made elsewhere"));
+            Recent(false, "carol@contoso.test", "Select");
+            Assert.Equal("carol@contoso.test", ((UGTreeNode)Tree().SelectedNode).NodeInfo.Name);
 
-        [Fact]
-        public void ServerEntriesRefreshSelectAndDisconnect()
-        {
-            Start(Mail, "mail/localhost");
-            Connect("mAttachToEs", "localhost", "alice");
-            Connect("mAttachToEs", "localhost", "bob");
-            Directory.CreateDirectory(Live("mail/localhost/alice/Made elsewhere"));
-            Entry("alice", "Refresh");
-            Pump(() => Names("localhost/alice").Contains("Made elsewhere"));
-            Entry("bob", "Select");
-            Assert.Equal("bob", ((UGTreeNode)Tree().SelectedNode).NodeInfo.Name);
-
-            Entry("alice", "Disconnect");
-            Assert.Equal(new[] { "bob" }, Names("localhost"));
+            Recent(false, "erin", "Disconnect");
+            Assert.Single(Tree().Nodes);
+            Connect(null, "erin");
+            Recent(true, "erin", "Connect");
+            Assert.Contains("Inbox", Names("localhost/erin"));
             On<UGYesNoForm>(f => Press(f, "Yes"));
-            Get<ToolStripMenuItem>(_form, "mNewConnection").DropDownItems.Cast<ToolStripItem>().First(i => i.Name == "DisconnectAll").PerformClick();
+            Recent(false).First(i => i.Name == "DisconnectAll").PerformClick();
             Assert.Empty(Tree().Nodes);
+            Recent(true, "erin", "Remove");
+            Assert.Equal(new[] { "carol@contoso.test" }, Recent().Where(i => i.Tag is ConnectInfo).Select(i => i.Text));
+            Recent().Last(i => i.Tag is string).PerformClick();
+            Assert.DoesNotContain(Recent(), i => i.Tag is ConnectInfo);
         }
 
         [Fact]
         public void CheckedAndDroppedFoldersAreWrittenAsTheEngineSentThem()
         {
-            Start(Mail, "mail/localhost");
-            Connect("mAttachToEs", "localhost", "alice");
-            Check("Contoso mailboxes/Alice Smith/Inbox");
+            Start(Mail, Box);
+            Connect("mAttachToEs", "alice", "_host", "localhost");
+            Check(Alice + "Inbox");
             ExportTo("localhost/alice/Inbox");
-            Pump(() => _ctl.CurrentState == State.ST_NONE && Subjects("mail/localhost/alice/Inbox/Inbox/Projects").Length == 1);
-            Assert.Equal(Source("Alice Smith/Inbox"), Subjects("mail/localhost/alice/Inbox/Inbox"));
-            Assert.Equal(Source("Alice Smith/Inbox/Projects"), Subjects("mail/localhost/alice/Inbox/Inbox/Projects"));
+            Same(Alice + "Inbox/Projects", Box + "alice/Inbox/Inbox/Projects");
+            Same(Alice + "Inbox", Box + "alice/Inbox/Inbox");
 
-            var target = Node(Tree(), "localhost/alice/Drafts");
-            Pump(() => !target.Bounds.IsEmpty);
-            var at = Tree().PointToScreen(new System.Drawing.Point(target.Bounds.X + 2, target.Bounds.Y + 2));
+            var target = Node(Tree(), "localhost/alice/Drafts").Bounds;
+            var at = Tree().PointToScreen(new System.Drawing.Point(target.X + 2, target.Y + 2));
             On<UGYesNoForm>(a => Press(a, "Yes"));
-            Call(Dest, "NodeTree_DragDrop", Tree(), new DragEventArgs(new DataObject(Node(Tree("workspaceMain"), "Contoso mailboxes/Alice Smith/Sent Items")), 0, at.X, at.Y, DragDropEffects.Move, DragDropEffects.Move));
-            Pump(() => _ctl.CurrentState == State.ST_NONE && Subjects("mail/localhost/alice/Drafts/Sent Items").Length > 0);
-            Assert.Equal(Source("Alice Smith/Sent Items"), Subjects("mail/localhost/alice/Drafts/Sent Items"));
+            Call("NodeTree_DragDrop", Tree(), new DragEventArgs(new DataObject(Node(Tree(true), Alice + "Sent Items")), 0, at.X, at.Y, DragDropEffects.Move, DragDropEffects.Move));
+            Same(Alice + "Sent Items", Box + "alice/Drafts/Sent Items");
         }
 
         [Fact]
         public void SqlExportCreatesTheTablesWithTheirRowsAndRefusesANameThatExists()
         {
-            Start(PreviewJobTests.Data("standin-sales.mdf"), "sql/localhost/Archive", "sql/localhost/Sales");
-            Connect("mAttachToSqlServer", "localhost", "sa");
+            var sales = PreviewJobTests.Data("standin-sales.mdf");
+            var db = "sql/localhost/Archive/";
+            Start(sales, db, "sql/localhost/Sales");
+            Connect("mAttachToSqlServer", "sa", "_host", "localhost");
             Assert.Equal(new[] { "Archive", "Sales" }, Names("localhost"));
             Check("Sales");
-            On<SqlInjectionForm>(f => Press(f, "Start"), f => Get<Button>(f, "btStart").Enabled);
+            Func<Form, bool> ready = f => Get<Button>(f, "btStart").Enabled;
+            On<SqlInjectionForm>(f => Press(f, "Start"), ready);
             Menu("saveToES");
-            Pump(() => _ctl.CurrentState == State.ST_NONE && File.Exists(Live("sql/localhost/Archive/dbo.Orders.rows.tsv")));
-
-            foreach (var table in XDocument.Load(PreviewJobTests.Data("standin-sales.mdf")).Root.Elements("Table"))
+            Pump(() => Idle && XDocument.Load(sales).Root.Elements("Table").All(t =>
             {
-                var columns = table.Elements("Column").Select(c => (string)c.Attribute("name")).ToList();
-                var rows = table.Elements("Row").Select(r => string.Join("\t", columns.Select(c => (string)r.Attribute(c) ?? "\\N")));
-                Assert.Equal(new[] { string.Join("\t", columns) }.Concat(rows), File.ReadAllLines(Live("sql/localhost/Archive/" + table.Attribute("name").Value + ".rows.tsv")));
-            }
+                var cols = t.Elements("Column").Select(c => (string)c.Attribute("name")).ToList();
+                var file = Live(db + t.Attribute("name").Value + ".rows.tsv");
+                return File.Exists(file) && t.Elements("Row").Select(r => string.Join("\t", cols.Select(c => (string)r.Attribute(c) ?? "\\N")))
+                    .Prepend(string.Join("\t", cols)).SequenceEqual(File.ReadAllLines(file));
+            }));
             Assert.Equal(new[] { "[dbo].[Customers]", "[dbo].[Orders]" }, Names("localhost/Archive"));
 
             string status = null;
-            var startEnabled = true;
-            Func<Form, DataGridViewCell> cell = f => Get<DataGridView>(f, "dgvTables").Rows[0].Cells[Get<DataGridViewColumn>(f, "colTableNewName").Index];
-            On<SqlInjectionForm>(f => Get<RadioButton>(f, "rbToSeparated").Checked = true, f => Get<Button>(f, "btStart").Enabled);
+            bool? start = null;
+            Func<Form, string, DataGridViewCell> cell = (f, c) => Get<DataGridView>(f, "dgvTables").Rows[0].Cells[Get<DataGridViewColumn>(f, c).Index];
+            On<SqlInjectionForm>(f => Get<RadioButton>(f, "rbToSeparated").Checked = true, ready);
             On<SqlInjectionForm>(f =>
             {
-                cell(f).Value = "[dbo].[Orders]";
-                status = (string)cell(f).OwningRow.Cells[Get<DataGridViewColumn>(f, "colStatus").Index].Value;
-                startEnabled = Get<Button>(f, "btStart").Enabled;
+                cell(f, "colTableNewName").Value = "[dbo].[Orders]";
+                status = (string)cell(f, "colStatus").Value;
+                start = ready(f);
                 f.Close();
-            }, f => (string)cell(f).Value == "[dbo].[Customers_(1)]" && Get<Button>(f, "btStart").Enabled);
+            }, f => (string)cell(f, "colTableNewName").Value == "[dbo].[Customers_(1)]" && ready(f));
             Menu("saveToES");
             Assert.Equal("A table with this name already exists", status);
-            Assert.False(startEnabled);
+            Assert.False(start);
         }
 
         [Fact]
         public void StandardExportPutsItemsBackIntoTheirFoldersOfTheOriginalMailbox()
         {
-            Start(Mail, "mail/localhost/Alice Smith");
+            Start(Mail, Box + "Alice Smith");
             Menu("mAllowConnections");
             try
             {
-                Check("Contoso mailboxes/Alice Smith/Inbox/Projects");
-                Check("Contoso mailboxes/Alice Smith/Sent Items");
+                Check(Alice + "Inbox/Projects");
+                Check(Alice + "Sent Items");
                 On<StandardInjectionForm>(f => { f.hostText.Text = "localhost"; Press(f, "Find"); Press(f, "OK"); }, f => f.FoundMailboxes.Count > 0);
                 Menu("standardSaveToES");
-                Pump(() => _ctl.CurrentState == State.ST_NONE && Subjects("mail/localhost/Alice Smith/Sent Items").Length > 0);
-                Assert.Equal(Source("Alice Smith/Inbox/Projects"), Subjects("mail/localhost/Alice Smith/Inbox/Projects"));
-                Assert.Equal(Source("Alice Smith/Sent Items"), Subjects("mail/localhost/Alice Smith/Sent Items"));
+                Same(Alice + "Sent Items", Box + "Alice Smith/Sent Items");
+                Same(Alice + "Inbox/Projects", Box + "Alice Smith/Inbox/Projects");
             }
             finally
             {
@@ -302,71 +278,48 @@ namespace LordaRio.Tests
         public void CancelStopsARunningExport()
         {
             Directory.CreateDirectory(_root);
-            new XElement("StandInSource", new XAttribute("kind", "mail"), new XElement("Mailbox", new XAttribute("name", "Big"), new XElement("Folder", new XAttribute("name", "Inbox"),
-                Enumerable.Range(0, 1000).Select(i => new XElement("Message", new XAttribute("subject", "M" + i)))))).Save(Live("big.edb"));
-            Start(Live("big.edb"), "mail/localhost");
-            Connect("mAttachToEs", "localhost", "alice");
+            File.WriteAllText(Live("big.edb"), "<StandInSource kind=\"mail\"><Mailbox name=\"Big\"><Folder name=\"Inbox\">"
+                + string.Concat(Enumerable.Range(0, 1000).Select(i => "<Message subject=\"M" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
+            Start(Live("big.edb"), Box);
+            Connect("mAttachToEs", "alice", "_host", "localhost");
             Check("big.edb/Big/Inbox");
             ExportTo("localhost/alice/Drafts");
-            var written = "mail/localhost/alice/Drafts/big.edb/Big/Inbox";
-            Pump(() => Subjects(written).Length > 0);
+            var written = Box + "alice/Drafts/big.edb/Big/Inbox";
+            Pump(() => Got(written).Length > 0);
             On<UGYesNoForm>(f => Press(f, "Yes"));
             Menu("mCancelOperation");
-            Pump(() => _ctl.CurrentState == State.ST_NONE);
-            var count = Subjects(written).Length;
+            Pump(() => Idle);
+            var count = Got(written).Length;
             Thread.Sleep(1000);
             Assert.InRange(count, 1, 999);
-            Assert.Equal(count, Subjects(written).Length);
+            Assert.Equal(count, Got(written).Length);
         }
 
         [Fact]
-        public void DestinationFoldersAreCreatedRenamedAndDeleted()
+        public void NewMailboxIsCreatedOnceAndItsFoldersAreMadeRenamedAndDeleted()
         {
-            Start(Mail, "mail/localhost");
-            Connect("mAttachToEs", "localhost", "alice");
-            var folder = Live("mail/localhost/alice/Reports");
-            Context("localhost/alice", "createFolderToolStripMenuItem");
-            Get<ToolStripMenuItem>(Dest, "createFolderToolStripMenuItem").DropDownItems[0].PerformClick();
-            Label("Reports");
-            Pump(() => Directory.Exists(folder) && Names("localhost/alice").Contains("Reports"));
-
-            Context("localhost/alice/Reports", "renameFolderToolStripMenuItem");
-            Label("Reports 2026");
-            Pump(() => Directory.Exists(folder + " 2026") && !Directory.Exists(folder));
-
-            On<UGYesNoForm>(f => Press(f, "Yes"));
-            Context("localhost/alice/Reports 2026", "deleteFolderToolStripMenuItem");
-            Pump(() => !Directory.Exists(folder + " 2026") && !Names("localhost/alice").Contains("Reports 2026"));
-        }
-
-        [Fact]
-        public void NewMailboxIsCreatedAndConnectedOnceAndAnExistingNameIsRefused()
-        {
-            Start(Mail, "mail/localhost");
+            Start(Mail, Box);
+            Func<string> messages = () => string.Join("\n", All(_form).OfType<UGMessageControl>().SelectMany(All).Select(c => c.Text));
             for (var i = 0; i < 2; i++)
             {
                 Step<ServerSettingsPage>(p => true, "tbHost", "localhost", "tbUserName", "admin", "tbPassword", "pw");
-                Step<UserInformationPage>(p => Get<ComboBox>(p, "cbUpnSuffix").Text == "localhost", "tbFirstName", "Dan", "tbLastName", "Lee", "tbUserLogonName", "dan", "tbPassword", "pw1", "tbConfirmPassword", "pw1");
+                Step<UserInformationPage>(p => p.Controls.Find("cbUpnSuffix", true)[0].Text == "localhost",
+                    "tbFirstName", "Dan", "tbLastName", "Lee", "tbUserLogonName", "dan", "tbPassword", "pw1", "tbConfirmPassword", "pw1");
                 Step<MailboxSettingsPage>(p => true, "tbAlias", "dan");
                 Menu("mCreateMailbox");
-                Pump(() => _acts.Count == 0 && Messages().Contains(i == 0 ? "was created" : "already exists"));
+                Pump(() => _acts.Count == 0 && messages().Contains(i == 0 ? "was created" : "already exists"));
             }
             Assert.Contains("Inbox", Names("localhost/dan"));
-            Assert.Contains("Upn=dan@localhost", File.ReadAllLines(Live("mail/localhost/dan/.mailbox")));
-            Assert.Contains("The mailbox could not be created. A mailbox named dan already exists.", Messages());
             Assert.Equal("dan", ((UGTreeNode)Tree().SelectedNode).NodeInfo.Name);
-        }
+            Assert.Contains("Upn=dan@localhost", File.ReadAllLines(Live(Box + "dan/.mailbox")));
+            Assert.Contains("The mailbox could not be created. A mailbox named dan already exists.", messages());
 
-        /// <summary>Fills a wizard page once it shows and goes on.</summary>
-        private void Step<T>(Func<T, bool> ready, params string[] fields) where T : WizardPage
-        {
-            Func<Form, T> page = f => All(f).OfType<T>().FirstOrDefault(p => p.Visible && p.Enabled);
-            On<WizardForm>(f =>
-            {
-                for (var i = 0; i < fields.Length; i += 2)
-                    Type(page(f), fields[i], fields[i + 1]);
-                ((Button)f.AcceptButton).PerformClick();
-            }, f => page(f) != null && ready(page(f)));
+            Context("", "createFolder", "Reports");
+            Context("/Reports", "renameFolder", "Reports 2026");
+            Assert.False(Directory.Exists(Live(Box + "dan/Reports")) || Names("localhost/dan").Contains("Reports"));
+            On<UGYesNoForm>(f => Press(f, "Yes"));
+            Context("/Reports 2026", "deleteFolder");
+            Pump(() => !Directory.Exists(Live(Box + "dan/Reports 2026")) && !Names("localhost/dan").Contains("Reports 2026"));
         }
     }
 }

@@ -60,6 +60,8 @@ namespace LordaRio.UI.UserForms
         {
             _error.Text = string.Empty;
             var ci = _initial;
+            // A saved entry (Recent) opens this dialog with FromFile set; the live connection is not one.
+            ci.FromFile = false;
             ci.InjectionType = _type;
             ci.Host = _host.Text.Trim();
             ci.Username = _user.Text.Trim();
