@@ -58,12 +58,12 @@ namespace LordaRio.Tests
             On<Form>(d => { Type(d, "_fileName", file); Press(d, "Open"); }, d => d.GetType().Name == "OpenDialog");
             _form.Show();
             Pump(() => Tree(true).Nodes.Count > 0 && Idle);
-            Tree(true).ExpandAll();
         }
 
         public void Dispose()
         {
             _timer.Dispose();
+            UGStartup.InitParams.RemoveAll(p => p.Key == "liveroot");
             Application.OpenForms.Cast<Form>().Where(f => f != _form).ToList().ForEach(f => f.Close());
             _form?.Dispose();
         }
@@ -119,7 +119,23 @@ namespace LordaRio.Tests
 
         private string[] Names(string path) => Node(Tree(), path).Nodes.Cast<UGTreeNode>().Select(n => n.NodeInfo.Name).Where(n => n != null).ToArray();
 
-        private void Check(string path) => Tree(true).SetNodeState(Node(Tree(true), path), true);
+        private void Check(string path)
+        {
+            UGTreeNode node = null;
+            Pump(() =>
+            {
+                Tree(true).ExpandAll();
+                try
+                {
+                    node = Node(Tree(true), path);
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                return node != null;
+            });
+            Tree(true).SetNodeState(node, true);
+        }
 
         private string Live(string path) => Path.Combine(_root, path);
 
@@ -278,7 +294,7 @@ namespace LordaRio.Tests
         public void CancelStopsARunningExport()
         {
             Directory.CreateDirectory(_root);
-            File.WriteAllText(Live("big.edb"), "<StandInSource kind=\"mail\"><Mailbox name=\"Big\"><Folder name=\"Inbox\">"
+            File.WriteAllText(Live("big.edb"), "<StandInSource kind=\"mail\" name=\"big.edb\"><Mailbox name=\"Big\"><Folder name=\"Inbox\">"
                 + string.Concat(Enumerable.Range(0, 1000).Select(i => "<Message subject=\"M" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
             Start(Live("big.edb"), Box);
             Connect("mAttachToEs", "alice", "_host", "localhost");
