@@ -105,7 +105,6 @@ namespace LordaRio.Tests
                 Menu(menu);
         }
 
-        /// <summary>Items of File > Recent (or New connection); with a text, clicks an action of that entry.</summary>
         private IEnumerable<ToolStripItem> Recent(bool recent = true, string text = null, string action = null)
         {
             var items = Get<ToolStripMenuItem>(_form, recent ? "mRecentConnections" : "mNewConnection").DropDownItems.Cast<ToolStripItem>();
@@ -114,8 +113,8 @@ namespace LordaRio.Tests
             return items;
         }
 
-        private static UGTreeNode Node(TreeView tree, string path)
-            => (UGTreeNode)path.Split('/').Aggregate((TreeNode)null, (n, name) => (n?.Nodes ?? tree.Nodes).Cast<UGTreeNode>().First(x => x.NodeInfo.Name == name));
+        private static UGTreeNode Node(TreeView tree, string path) => path.Split('/').Aggregate(new UGTreeNode[1].AsEnumerable(),
+            (nodes, name) => nodes.SelectMany(n => (n?.Nodes ?? tree.Nodes).Cast<UGTreeNode>()).Where(x => x.NodeInfo.Name == name).Take(1)).FirstOrDefault();
 
         private string[] Names(string path) => Node(Tree(), path).Nodes.Cast<UGTreeNode>().Select(n => n.NodeInfo.Name).Where(n => n != null).ToArray();
 
@@ -125,32 +124,22 @@ namespace LordaRio.Tests
             Pump(() =>
             {
                 Tree(true).ExpandAll();
-                try
-                {
-                    node = Node(Tree(true), path);
-                }
-                catch (InvalidOperationException)
-                {
-                }
-                return node != null;
+                return (node = Node(Tree(true), path)) != null;
             });
             Tree(true).SetNodeState(node, true);
         }
 
         private string Live(string path) => Path.Combine(_root, path);
 
-        /// <summary>Subjects of the items the stand-in server got in a folder.</summary>
         private string[] Got(string folder) => (Directory.Exists(Live(folder)) ? Directory.GetFiles(Live(folder), "*.xml") : new string[0])
             .Select(f => XDocument.Load(f).Root.Element("Subject").Value).OrderBy(s => s).ToArray();
 
-        /// <summary>Waits until the export ends with the server folder holding the messages of the input folder.</summary>
         private void Same(string input, string folder) => Pump(() => Idle && Got(folder).SequenceEqual(input.Split('/').Skip(1)
             .Aggregate(XDocument.Load(Mail).Root, (e, n) => e.Elements().First(x => (string)x.Attribute("name") == n))
             .Elements("Message").Where(m => (string)m.Attribute("deleted") != "true").Select(m => (string)m.Attribute("subject")).OrderBy(x => x)));
 
         private static string Mail => PreviewJobTests.Data("standin-mail.edb");
 
-        /// <summary>Export (Ctrl+E) into the folder picked in the dialog, with Yes to the mailbox mismatch warning.</summary>
         private void ExportTo(string path)
         {
             On<DialogTreeForm>(f =>
@@ -163,7 +152,6 @@ namespace LordaRio.Tests
             Menu("saveToES");
         }
 
-        /// <summary>Right-clicks a node of the new mailbox, clicks a menu entry, types the label asked for.</summary>
         private void Context(string path, string item, string label = null)
         {
             var node = Node(Tree(), "localhost/dan" + path);
