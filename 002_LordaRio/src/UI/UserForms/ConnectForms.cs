@@ -90,7 +90,10 @@ namespace LordaRio.UI.UserForms
                 {
                     error = ex;
                 }
-                BeginInvoke(new MethodInvoker(() => Connected(ci, error)));
+                if (!IsDisposed)
+                {
+                    BeginInvoke(new MethodInvoker(() => Connected(ci, error)));
+                }
             }) { IsBackground = true, Name = "ConnectToServer" }.Start();
         }
 
