@@ -21,7 +21,10 @@ namespace AsyncClient
 {
     public partial class UGClient
     {
-        private const string SwitchList = "-showdeleted=NonDeletedOnly|DeletedOnly|Both  which messages to list (all when not given)";
+        private const string SwitchList = "-showdeleted=NonDeletedOnly|DeletedOnly|Both  which messages to list (all when not given)\n" +
+                                          "-showincomplete=True|False  list incomplete messages (True when not given)\n" +
+                                          "-timezone=Local|Gmt  dates in local time or GMT (Local when not given)\n" +
+                                          "-restoreprefix=<text>  put before the names of the top folders saved";
         private const int MessageIcon = 3, AttachmentMessageIcon = 4, RootIcon = 6, FolderIcon = 7, MailboxIcon = 9, TableIcon = 10;
         private const uint TableNodeType = 0x101;
 
@@ -31,6 +34,10 @@ namespace AsyncClient
         private StandInSource _source;
         private string _fileName;
         private string _showDeleted;
+        private bool _hideIncomplete;
+        private bool _gmt;
+        private string _restorePrefix;
+        private bool _searchAttachments = true;
 
         /// <summary>The hits of one SQL search, listed under their own node.</summary>
         private sealed class SqlSearchNode
@@ -66,12 +73,24 @@ namespace AsyncClient
             }
             catch (InvalidDataException e)
             {
+                // The parse ends before the no-data report: the window ignores the engine after
+                // that report, so the end must come first to bring the toolbar back.
                 Notify(NotifyCode.ErrInitStorage, e.Message);
-                Notify(NotifyCode.Nxdf, e.Message);
                 Notify(NotifyCode.ParsingInterrupted);
+                Notify(NotifyCode.Nxdf, e.Message);
                 return;
             }
             _showDeleted = parameters.FirstOrDefault(p => p.Key == "showdeleted")?.Value;
+            _hideIncomplete = parameters.FirstOrDefault(p => p.Key == "showincomplete")?.Value == "False";
+            _gmt = parameters.FirstOrDefault(p => p.Key == "timezone")?.Value == "Gmt";
+            _restorePrefix = parameters.FirstOrDefault(p => p.Key == "restoreprefix")?.Value ?? "";
+            // A protected file opens only with its password.
+            if (source.Password != null && parameters.FirstOrDefault(p => p.Key == "pstpassword")?.Value != source.Password)
+            {
+                Notify(NotifyCode.PromptPassword);
+                return;
+            }
+            _searchAttachments = parameters.FirstOrDefault(p => p.Key == "searchbyattachments")?.Value != "0";
             ResetFile(source);
 
             Call(o => o.OnGotTreeRoot(Node(source.Root), init.Fname));
@@ -118,8 +137,13 @@ namespace AsyncClient
 
         private bool Visible(SourceItem item)
         {
-            return _showDeleted == "DeletedOnly" ? item.Deleted : _showDeleted != "NonDeletedOnly" || !item.Deleted;
+            return (_showDeleted == "DeletedOnly" ? item.Deleted : _showDeleted != "NonDeletedOnly" || !item.Deleted) && !(_hideIncomplete && item.Incomplete);
         }
+
+        /// <summary>A UTC date as shown: in local time, or as it is in GMT mode.</summary>
+        private DateTime Shown(DateTime date) => _gmt ? date : date.ToLocalTime();
+        /// <summary>False when the file was opened with -searchbyattachments=0.</summary>
+        internal bool SearchAttachments => _searchAttachments;
 
         /// <summary>The messages of a search scope: the given nodes and all below them; none or the root is the whole file.</summary>
         internal IEnumerable<SourceItem> Messages(List<ObjId> findIn)
@@ -161,6 +185,9 @@ namespace AsyncClient
         {
             var info = new NodeInfo { Name = node.Parent == null ? _source.Name : node.Name, ObjectSource = ObjectSourcesTypes.Storage };
             info.Description.obj_id = NodeId(node);
+            // The file is read whole, so the number of messages of a folder is known when it is sent.
+            if (node.Kind == SourceNodeKind.Folder)
+                info.ObjectsCount = ItemsOf(info.Description.obj_id).Count;
             switch (node.Kind)
             {
                 case SourceNodeKind.Root:
@@ -202,7 +229,7 @@ namespace AsyncClient
                 info.Data.Add(new Field { Name = "", Type = (int)FieldType.Icon, Icon = item.Attachments.Count > 0 ? AttachmentMessageIcon : MessageIcon, ColumnMask = { (int)FieldType.Icon } });
                 info.Data.Add(TextField("From", item.From));
                 info.Data.Add(TextField("Subject", item.Subject));
-                info.Data.Add(new Field { Name = "Date", Type = (int)FieldType.Time, Time = item.Date.ToLocalTime(), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
+                info.Data.Add(new Field { Name = "Date", Type = (int)(FieldType.Text | FieldType.Time), Time = Shown(item.Date), ColumnMask = { (int)FieldType.Time }, HasDefaultSort = true, HasReverseSort = true });
                 info.Data.Add(new Field
                 {
                     Name = "Size",
@@ -326,7 +353,7 @@ namespace AsyncClient
                 text.Append(Row("Items", ItemsOf(id).Count.ToString(CultureInfo.InvariantCulture)));
                 text.Append(Row("Items with subfolders", messages.Count.ToString(CultureInfo.InvariantCulture)));
                 if (messages.Count > 0 && !_source.IsSql)
-                    text.Append(Row("Dates", messages.Min(m => m.Date).ToLocalTime().ToString("g", CultureInfo.CurrentCulture) + " - " + messages.Max(m => m.Date).ToLocalTime().ToString("g", CultureInfo.CurrentCulture)));
+                    text.Append(Row("Dates", Shown(messages.Min(m => m.Date)).ToString("g", CultureInfo.CurrentCulture) + " - " + Shown(messages.Max(m => m.Date)).ToString("g", CultureInfo.CurrentCulture)));
                 data.Views.Add(Html("Folder", text.Append("</table>").ToString()));
             }
             else
@@ -358,7 +385,7 @@ namespace AsyncClient
                     if (!string.IsNullOrEmpty(value) || field == "From" || field == "Subject")
                         text.Append(Row(field + ":", value));
                 }
-                text.Append(Row("Date:", item.Date.ToLocalTime().ToString("F", CultureInfo.CurrentCulture)) + "</table>");
+                text.Append(Row("Date:", Shown(item.Date).ToString("F", CultureInfo.CurrentCulture)) + "</table>");
                 text.Append("<pre class=\"body\">" + Encode(item.Body) + "</pre>");
                 data.Views.Add(Html("Message", text.ToString()));
                 if (item.Attachments.Count > 0)
@@ -503,12 +530,12 @@ namespace AsyncClient
             Call(o => o.OnGotParams(list));
         }
 
-        /// <summary>The fields, primary key and foreign keys of a table; field ids are the 1-based column numbers.</summary>
+        /// <summary>The fields (type names without length), primary key and foreign keys of a table; field ids are the 1-based column numbers.</summary>
         private static string KeysXml(SourceNode table)
         {
             int Number(SourceNode t, string column) => t.Columns.FindIndex(c => string.Equals(c.Name, column, StringComparison.OrdinalIgnoreCase)) + 1;
             var fields = table.Columns.Select((c, i) => new XElement("Field",
-                new XElement("ID", i + 1), new XElement("Name", c.Name), new XElement("Type", c.Type),
+                new XElement("ID", i + 1), new XElement("Name", c.Name), new XElement("Type", c.Type.Split('(')[0].Trim()),
                 new XElement("Validation", !c.IsNumeric ? "No" : Regex.IsMatch(c.Type, "int|bit", RegexOptions.IgnoreCase) ? @"-?\d+" : @"-?\d+(\.\d+)?"),
                 new XElement("IsCalculated", 0), new XElement("IsNull", c.Nullable ? 1 : 0)));
             var key = table.Columns.Select((c, i) => c.Key ? new XElement("ID", i + 1) : null).Where(e => e != null).ToList();
@@ -646,8 +673,8 @@ namespace AsyncClient
 
         #region Save
 
-        /// <summary>Saves whole nodes (search nodes: their hits) and single items, less the excluded items.</summary>
-        private void Save(string folder, List<ObjId> ids, List<ObjId> excluded)
+        /// <summary>Saves whole nodes (search nodes: their hits) and single items, less the excluded items; <paramref name="ansi"/> writes mail text in the ANSI code page.</summary>
+        private void Save(string folder, List<ObjId> ids, List<ObjId> excluded, bool ansi)
         {
             if (_source == null)
             {
@@ -674,7 +701,9 @@ namespace AsyncClient
             }
             items.RemoveWhere(i => excluded.Any(e => e.Id == i.Id));
 
-            var writer = new RecoveryWriter(_source) { IsCancelled = () => _cancelRecover };
+            var writer = new RecoveryWriter(_source) { IsCancelled = () => _cancelRecover, FolderPrefix = _restorePrefix };
+            if (ansi)
+                writer.TextEncoding = Encoding.GetEncoding(1252);
             var watch = Stopwatch.StartNew();
             writer.Progress = (percent, action) => Call(o => o.OnProgressExChanged(new ProgressEx
             {

@@ -5,6 +5,7 @@ using AsyncClient;
 using AsyncClient.DataTypes.Full;
 using LordaRio.Resources;
 using LordaRio.ServiceClasses;
+using LordaRio.UI.Common;
 using LordaRio.UI.Controls;
 using LordaRio.UI.UserForms;
 using Control = System.Windows.Forms.Control;
@@ -114,10 +115,13 @@ namespace LordaRio.UI
         }
 
         /// <summary>
-        /// Starts a session: clears the stop marks of the last one and hands the request to the engine.
+        /// Starts a session: empties the browse panes of the last file (the tree keeps the first
+        /// root it gets), clears the stop marks of the last session and hands the request to the
+        /// engine.
         /// </summary>
         protected void Connect(Init init)
         {
+            Notify(UGCommand.ClearCtrl, null, ControlOwned.Main.ToString());
             _mInit = init;
             StopActions = false;
             StopSaving = false;
@@ -137,8 +141,10 @@ namespace LordaRio.UI
         }
 
         /// <summary>
-        /// The engine parameters of an open: the start parameters (-key=value, /switchlist) and
-        /// the deleted-items mode unless a start parameter already gives one.
+        /// The engine parameters of an open: the start parameters (-key=value, /switchlist), then
+        /// the deleted-items mode, the time zone, the incomplete-messages mode, the restore prefix
+        /// of saved folders (Options > Restore prefix: when saving) and the search options (Options
+        /// menu) unless a start parameter gives one.
         /// </summary>
         private List<InitParam> GetInitParams(string fileName, ShowDeletedItemsMode showDeletedItems, TimeZones timeZone)
         {
@@ -148,6 +154,16 @@ namespace LordaRio.UI
 
             if (showDeletedItems != ShowDeletedItemsMode.None && !initParams.Exists(p => p.Key == "showdeleted"))
                 initParams.Add(new InitParam { Key = "showdeleted", Value = showDeletedItems.ToString() });
+            if (!initParams.Exists(p => p.Key == "timezone"))
+                initParams.Add(new InitParam { Key = "timezone", Value = timeZone.ToString() });
+            if (!initParams.Exists(p => p.Key == "showincomplete"))
+                initParams.Add(new InitParam { Key = "showincomplete", Value = ShowIncompleteMessages.ToString() });
+            if ((RestorePrefixSelectedMenuItem == RestorePrefixMod.Pst || RestorePrefixSelectedMenuItem == RestorePrefixMod.Both) && !initParams.Exists(p => p.Key == "restoreprefix"))
+                initParams.Add(new InitParam { Key = "restoreprefix", Value = RestorePrefixOptions.RestorePrefix });
+            if (!initParams.Exists(p => p.Key == "searchbyattachments"))
+                initParams.Add(new InitParam { Key = "searchbyattachments", Value = SearchByAttachmentsEnabled ? "1" : "0" });
+            if (!initParams.Exists(p => p.Key == "extendedsearch"))
+                initParams.Add(new InitParam { Key = "extendedsearch", Value = ExtendedSearchEnabled ? "1" : "0" });
             return initParams;
         }
 
@@ -228,6 +244,16 @@ namespace LordaRio.UI
         public string RestorePrefixInjection { get { return "injection"; } }
         public string RestorePrefixPst { get { return "pst"; } }
         public string RestorePrefixBoth { get { return "both"; } }
+
+        /// <summary>
+        /// Name of a folder made by an export: the top folder gets the restore prefix when
+        /// Options > Restore prefix adds it on export.
+        /// </summary>
+        private string InjectionFolderName(UGTreeNode node, bool root)
+        {
+            bool prefix = root && (RestorePrefixSelectedMenuItem == RestorePrefixMod.Injection || RestorePrefixSelectedMenuItem == RestorePrefixMod.Both);
+            return prefix ? RestorePrefixOptions.RestorePrefix + node.NodeInfo.Name : node.NodeInfo.Name;
+        }
 
         /// <summary>
         /// Nodes whose items are being fetched before a save can start.

@@ -40,6 +40,9 @@ namespace AsyncClient.StandIn
         /// <summary>Items per page of a list.</summary>
         public int PageSize { get; private set; }
 
+        /// <summary>The password that opens the file; null when it has none.</summary>
+        public string Password { get; private set; }
+
         /// <summary>The root (Id 1).</summary>
         public SourceNode Root { get; private set; }
 
@@ -85,7 +88,8 @@ namespace AsyncClient.StandIn
                 IsSql = (string)top.Attribute("kind") == "sql" || top.Elements("Table").Any(),
                 Name = (string)top.Attribute("name") ?? fileName,
                 ServerVersion = (string)top.Attribute("serverVersion") ?? "Exchange Server 2013",
-                PageSize = Math.Max(1, (int?)top.Attribute("pageSize") ?? 100)
+                PageSize = Math.Max(1, (int?)top.Attribute("pageSize") ?? 100),
+                Password = (string)top.Attribute("password")
             };
             source.Root = source.AddNode(SourceNodeKind.Root, source.Name, null, 0);
             ulong rootIndex = 0;
@@ -209,6 +213,7 @@ namespace AsyncClient.StandIn
             message.Subject = (string)element.Attribute("subject") ?? "";
             message.Importance = (string)element.Attribute("importance") ?? "normal";
             message.Deleted = (bool?)element.Attribute("deleted") ?? false;
+            message.Incomplete = (bool?)element.Attribute("incomplete") ?? false;
             var date = (string)element.Attribute("date");
             if (date != null && !DateTime.TryParse(date, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out message.Date))
                 throw new InvalidDataException("Bad date " + date + " in " + folder.Name + ".");
@@ -305,6 +310,8 @@ namespace AsyncClient.StandIn
         /// <summary>Sent date, UTC.</summary>
         public DateTime Date;
         public bool Deleted;
+        /// <summary>Only partly recovered.</summary>
+        public bool Incomplete;
         public List<SourceAttachment> Attachments { get; } = new List<SourceAttachment>();
         /// <summary>Row values by column; null is NULL.</summary>
         public string[] Values;

@@ -986,9 +986,14 @@ namespace LordaRio.UI.Controls
                         var par = node.Parent;
                         if (par != null)
                         {
+                            // Inside an update Mono renumbers the rows from the top when it ends;
+                            // its own renumbering after a sorted remove or add below a collapsed
+                            // node starts from a stale row and draws later nodes over earlier ones.
+                            BeginUpdate();
                             node.Remove();
                             node.Text = text;
                             par.Nodes.Add(node);
+                            EndUpdate();
                         }
                     }
                 }
@@ -2702,6 +2707,9 @@ namespace LordaRio.UI.Controls
 
             newNode.SubnodesCountGot = true;
             newNode.TotalNodesCount = 0;
+            // The engine sends the number of rows found with the node.
+            if (node.ObjectsCount >= 0)
+                newNode.TotalItemsCount = node.ObjectsCount;
             newNode.StateImageIndex = 1;
 
             if (!NodeCache.Contains(newNode.NodeId))
