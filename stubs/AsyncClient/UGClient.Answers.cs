@@ -209,11 +209,15 @@ namespace AsyncClient
                     info.CountType = SubView.Item;
                     info.ListMode = ListMode.ListModePortion;
                     info.Type = TableNodeType;
-                    info.SpecificNames = new List<string> { _fileName, _source.Name };
+                    info.SpecificNames = SchemaAndName(node.Name);
                     break;
             }
             return info;
         }
+
+        /// <summary>The schema and the name of a table ("dbo.Orders"); a name without schema is in dbo.</summary>
+        private static List<string> SchemaAndName(string table)
+            => new List<string>(table.Contains(".") ? table.Split(new[] { '.' }, 2) : new[] { "dbo", table });
 
         private ItemInfo Item(SourceItem item, BaseId parent)
         {
@@ -253,11 +257,20 @@ namespace AsyncClient
             return new Field { Name = name, Text = text ?? "", Type = (int)FieldType.Text, ColumnMask = { (int)FieldType.Text } };
         }
 
+        /// <summary>The children of a node, each followed by its counts, then the end of the layer.</summary>
         private void SubLayer(ObjId id)
         {
             var node = FindNode(id);
             if (node != null && node.Nodes.Count > 0)
+            {
                 SendNodes(node);
+                foreach (var child in node.Nodes)
+                {
+                    var childId = NodeId(child);
+                    Call(o => o.OnGotSubCnt(childId, child.Nodes.Count));
+                    Call(o => o.OnGotItemsCnt(childId, ItemsOf(childId).Count));
+                }
+            }
             Call(o => o.OnGotSubLayer(id));
         }
 
@@ -566,7 +579,7 @@ namespace AsyncClient
                 ObjectSource = ObjectSourcesTypes.Storage,
                 SearchId = request.SqlRequestId,
                 Type = TableNodeType,
-                SpecificNames = new List<string> { _fileName, _source.Name }
+                SpecificNames = SchemaAndName(table.Name)
             };
             info.Description.obj_id = id;
             Call(o => o.OnGotNodes(new List<NodeInfo> { info }));
