@@ -38,6 +38,7 @@ namespace LordaRio.Tests
             TextWriter console = Console.Out;
             var writer = new StringWriter();
             Console.SetOut(writer);
+            using (new StartupState())
             try
             {
                 return Program.Run(UGStartup.ParseCommandLine("LordaRio.exe " + commandLine));

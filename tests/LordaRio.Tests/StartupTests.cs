@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
-using AsyncClient.DataTypes.Full;
 using LordaRio.ServiceClasses;
 using LordaRio.UI;
 using Xunit;
@@ -16,24 +14,9 @@ namespace LordaRio.Tests
     /// </summary>
     public class StartupTests : IDisposable
     {
-        // UGStartup's statics as they were before the test: put back after it, so the window
-        // tests that run later in this process start without these switches.
-        private readonly FieldInfo[] _fields = typeof(UGStartup).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly).ToArray();
-        private readonly object[] _values;
-        private readonly InitParam[] _initParams = UGStartup.InitParams.ToArray();
+        private readonly StartupState _startup = new StartupState();
 
-        public StartupTests()
-        {
-            _values = _fields.Select(f => f.GetValue(null)).ToArray();
-        }
-
-        public void Dispose()
-        {
-            for (int i = 0; i < _fields.Length; i++)
-                _fields[i].SetValue(null, _values[i]);
-            UGStartup.InitParams.Clear();
-            UGStartup.InitParams.AddRange(_initParams);
-        }
+        public void Dispose() => _startup.Dispose();
 
         [Fact]
         public void GroupsAreCutOutOfTheCommandLine()

@@ -1,6 +1,10 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using AsyncClient.DataTypes.Full;
+using LordaRio.ServiceClasses;
 using System.Runtime.CompilerServices;
 
 // The program keeps process-wide state (settings, the licence worker, Windows Forms), so tests run one at a time.
@@ -62,6 +66,30 @@ namespace LordaRio.Tests
                 output = stdout.Result + stderr.Result;
                 return ended ? process.ExitCode : -1;
             }
+        }
+    }
+
+    /// <summary>
+    /// UGStartup's statics (run mode, switches, start parameters) as they were when made; put back
+    /// on Dispose, so the window tests that run later in this process start without them.
+    /// </summary>
+    internal sealed class StartupState : IDisposable
+    {
+        private readonly FieldInfo[] _fields = typeof(UGStartup).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(f => !f.IsLiteral && !f.IsInitOnly).ToArray();
+        private readonly object[] _values;
+        private readonly InitParam[] _initParams = UGStartup.InitParams.ToArray();
+
+        public StartupState()
+        {
+            _values = _fields.Select(f => f.GetValue(null)).ToArray();
+        }
+
+        public void Dispose()
+        {
+            for (int i = 0; i < _fields.Length; i++)
+                _fields[i].SetValue(null, _values[i]);
+            UGStartup.InitParams.Clear();
+            UGStartup.InitParams.AddRange(_initParams);
         }
     }
 }

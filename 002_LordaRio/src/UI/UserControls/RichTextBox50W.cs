@@ -25,6 +25,7 @@ namespace LordaRio.UI.UserControls
         private readonly List<Tuple<int, int, string>> _links = new List<Tuple<int, int, string>>();
         private bool _lastVScrollVisible;
         private bool _settingPosition;
+        private bool _reportingScrollInfo;
 
         public event EventHandler VScrollEvent;
         public event EventHandler ScrollInfoChanged;
@@ -209,7 +210,21 @@ namespace LordaRio.UI.UserControls
 
         private void OnContentChanged(object sender, EventArgs e)
         {
-            ScrollInfoChanged?.Invoke(this, EventArgs.Empty);
+            // A resize made by a listener of ScrollInfoChanged is not reported back to it: the
+            // preview resizes the body while it handles the event.
+            if (_reportingScrollInfo)
+            {
+                return;
+            }
+            _reportingScrollInfo = true;
+            try
+            {
+                ScrollInfoChanged?.Invoke(this, EventArgs.Empty);
+            }
+            finally
+            {
+                _reportingScrollInfo = false;
+            }
             var visible = VerticalScrollBarVisible;
             if (visible != _lastVScrollVisible)
             {
