@@ -38,13 +38,14 @@ namespace LordaRio.Tests
             TextWriter console = Console.Out;
             var writer = new StringWriter();
             Console.SetOut(writer);
-            using (new StartupState())
+            var startup = new StartupState();
             try
             {
                 return Program.Run(UGStartup.ParseCommandLine("LordaRio.exe " + commandLine));
             }
             finally
             {
+                startup.Dispose();
                 Console.SetOut(console);
                 output = writer.ToString();
             }
