@@ -108,15 +108,25 @@ namespace LordaRio.Tests
             var folder = NewFolder("cancel");
             using (var w = new PreviewSaveWindow(BigStore()) { Folder = folder })
             {
-                StartSaving(w, "Big", "Inbox");
-                Assert.True(PreviewSaveWindow.Pump(() => Saved(folder) > 0));
-                // Ctrl+N, the toolbar or the dialog's link; the confirmation is answered Yes.
-                w.Buttons.CancelSaveFile();
+                // The controller's lock is held from the start: the engine writes its first message,
+                // then waits in its first progress report, so the cancel arrives before the end
+                // however fast the machine is.
+                var engineReports = typeof(UGController).GetField("_syncObj", Own).GetValue(w.Controller);
+                Assert.True(System.Threading.Monitor.TryEnter(engineReports));
+                try
+                {
+                    StartSaving(w, "Big", "Inbox");
+                    Assert.True(PreviewSaveWindow.Pump(() => Saved(folder) > 0));
+                    // Ctrl+N, the toolbar or the dialog's link; the confirmation is answered Yes.
+                    w.Buttons.CancelSaveFile();
+                }
+                finally
+                {
+                    System.Threading.Monitor.Exit(engineReports);
+                }
+                // The cancel ends the operation only after the save has stopped.
                 Assert.True(PreviewSaveWindow.Pump(() => !w.Busy));
-                var count = Saved(folder);
-                PreviewSaveWindow.Pump(() => false, 1000);
-                Assert.InRange(count, 1, 2999);
-                Assert.Equal(count, Saved(folder));
+                Assert.Equal(1, Saved(folder));
             }
         }
 

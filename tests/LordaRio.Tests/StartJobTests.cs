@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -42,11 +43,32 @@ namespace LordaRio.Tests
             return done();
         }
 
-        /// <summary>Runs a window job on its own thread: a job that stops answering fails, not hangs.</summary>
+        /// <summary>
+        /// The one thread of this class's windows. Mono's X11 driver hands the events of every window
+        /// to whichever thread pumps, so windows made on a thread per job were touched from later
+        /// jobs' threads (and crashed the process now and then).
+        /// </summary>
+        private static readonly BlockingCollection<Action> WindowJobs = StartWindowThread();
+
+        private static BlockingCollection<Action> StartWindowThread()
+        {
+            var jobs = new BlockingCollection<Action>();
+            new Thread(() =>
+            {
+                foreach (var job in jobs.GetConsumingEnumerable())
+                {
+                    job();
+                }
+            }) { IsBackground = true }.Start();
+            return jobs;
+        }
+
+        /// <summary>Runs a window job on the window thread: a job that stops answering fails, not hangs.</summary>
         private static void Bounded(Action job)
         {
             Exception error = null;
-            var thread = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            WindowJobs.Add(() =>
             {
                 try
                 {
@@ -60,10 +82,10 @@ namespace LordaRio.Tests
                 {
                     // A window left open by a failed job is dropped on its own thread.
                     Application.OpenForms.OfType<DbMainForm>().ToList().ForEach(f => f.Dispose());
+                    done.Set();
                 }
-            }) { IsBackground = true };
-            thread.Start();
-            Assert.True(thread.Join(TimeSpan.FromSeconds(90)), "The window stopped answering.");
+            });
+            Assert.True(done.Wait(TimeSpan.FromSeconds(90)), "The window stopped answering.");
             if (error != null)
             {
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();

@@ -32,6 +32,8 @@ namespace LordaRio.Tests
         internal static void Initialize()
         {
             Directory.CreateDirectory(Home);
+            // A control touched from a thread other than the one that made it throws, as on Windows under a debugger.
+            System.Windows.Forms.Control.CheckForIllegalCrossThreadCalls = true;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         }
 

@@ -217,8 +217,9 @@ namespace LordaRio.UI
             // before the close thread starts.
             StopActions = true;
             // Closing runs on its own STA thread so the wait loop and Client.Close do not block
-            // the caller; STA lets the thread touch Windows Forms objects and call
-            // Application.DoEvents.
+            // the caller. Its Application.DoEvents calls pump only on the main form's thread: the
+            // close thread has no windows, and under Mono it would handle the main form's window
+            // events from this thread.
             var thread = new Thread(InternalCloseThread) {Name = "InternalCloseThread"};
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
@@ -269,7 +270,7 @@ namespace LordaRio.UI
                     while (CurrentState != State.ST_NONE && (bool) objMainFormDisposed == false && (!FormClosing))
                     {
                         Thread.Sleep(50);
-                        Application.DoEvents();
+                        if (MainForm != null && !MainForm.InvokeRequired) Application.DoEvents();
                     }
                 }
                 Logger.Log(LogType.FileInfo, "[UGController]Disconnecting...");
@@ -279,7 +280,7 @@ namespace LordaRio.UI
                 if (Client != null)
                 {
                     Thread.Sleep(300);
-                    if (MainForm != null) Application.DoEvents();
+                    if (MainForm != null && !MainForm.InvokeRequired) Application.DoEvents();
                     Client.Close();
                 }
                 Logger.Log(LogType.FileInfo, "[UGController]Internal close end");

@@ -152,9 +152,17 @@ public class FilterPanel : UserControl
         return widest + SystemInformation.VerticalScrollBarWidth;
     }
 
-    /// <summary>Shows a list check state (0 unchecked, 1 checked, 2 mixed) without acting on the items.</summary>
+    /// <summary>
+    /// Shows a list check state (0 unchecked, 1 checked, 2 mixed) without acting on the items. The
+    /// list reports it from the thread that adds its items; the box is set on its own thread.
+    /// </summary>
     public void ChangeSelectCheckBoxState(int state)
     {
+        if (InvokeRequired)
+        {
+            BeginInvoke(new MethodInvoker(() => ChangeSelectCheckBoxState(state)));
+            return;
+        }
         SkipFilterCheckBoxCheckChange = true;
         FilterCheckBox.CheckState = state == 1 ? CheckState.Checked : state == 2 ? CheckState.Indeterminate : CheckState.Unchecked;
         SkipFilterCheckBoxCheckChange = false;
