@@ -124,5 +124,16 @@ namespace LordaRio.Tests
                 Assert.Equal(TVHITTESTINFOFLAGS.TVHT_ONITEMSTATEICON, position.flags);
             }
         }
+
+        [Fact]
+        public void TreeDrawsADifferentCheckBoxForEachCheckState()
+        {
+            using (var tree = new UGTree())
+            {
+                tree.CreateStateImageList();
+                var images = new[] { new Bitmap(16, 16) }.Concat(tree.StateImageList.Images.Cast<Image>()).Select(i => new Bitmap(i));
+                Assert.Equal(4, images.Select(b => string.Join(",", Enumerable.Range(0, 256).Select(p => b.GetPixel(p % 16, p / 16).ToArgb()))).Distinct().Count());
+            }
+        }
     }
 }

@@ -1,10 +1,12 @@
 using System.Drawing;
+using System.Windows.Forms;
 
 namespace LordaRio.Resources
 {
     /// <summary>
     /// Icons and images of the window. The product's art is not part of this build, so each is a
-    /// blank (transparent) placeholder of the right type and size.
+    /// blank (transparent) placeholder of the right type and size. The check boxes of the tree are
+    /// drawn as the system draws them.
     /// </summary>
     public static class Images
     {
@@ -36,9 +38,9 @@ namespace LordaRio.Resources
         public static Image ProductLogo => Blank(48, 48);
         public static Image Drive => Blank(16, 16);
         public static Image DriveNeedAdmin => Blank(16, 16);
-        public static Image CheckboxChecked => Blank(16, 16);
-        public static Image CheckboxMixed => Blank(16, 16);
-        public static Image CheckboxUnchecked => Blank(16, 16);
+        public static Image CheckboxChecked => CheckBox(ButtonState.Checked, false);
+        public static Image CheckboxMixed => CheckBox(ButtonState.Checked, true);
+        public static Image CheckboxUnchecked => CheckBox(ButtonState.Normal, false);
         public static Image StatusOk => Blank(16, 16);
         public static Image StatusError => Blank(16, 16);
         public static Image Filter => Blank(16, 16);
@@ -63,6 +65,24 @@ namespace LordaRio.Resources
         private static Icon BlankIcon()
         {
             return GetProductIcon(null, new Size(16, 16));
+        }
+
+        private static Bitmap CheckBox(ButtonState state, bool mixed)
+        {
+            var bitmap = Blank(16, 16);
+            using (var graphics = Graphics.FromImage(bitmap))
+            {
+                var box = new Rectangle(1, 1, 13, 13);
+                if (mixed)
+                {
+                    ControlPaint.DrawMixedCheckBox(graphics, box, state);
+                }
+                else
+                {
+                    ControlPaint.DrawCheckBox(graphics, box, state);
+                }
+            }
+            return bitmap;
         }
 
         private static Bitmap Blank(int width, int height)

@@ -1133,8 +1133,7 @@ namespace LordaRio.UI.Controls
 
         /// <summary>
         /// Builds three 16x16 state images in the order unchecked, checked, mixed, matching state
-        /// indices 0, 1 and 2. With visual styles on but no open theme handle it returns without
-        /// replacing StateImageList.
+        /// indices 0, 1 and 2: themed ones while a theme handle is open, else the standard ones.
         /// </summary>
         public void CreateStateImageList()
         {
@@ -1147,10 +1146,10 @@ namespace LordaRio.UI.Controls
                         _themePtr = NativeMethods.OpenThemeData(this.Handle, NativeMethods.BUTTON);
                     }
                 }
-                if (_themePtr == IntPtr.Zero)
-                {
-                    return;
-                }
+            }
+            // With no theme handle (always so off Windows) the standard images are used.
+            if (Application.RenderWithVisualStyles && _themePtr != IntPtr.Zero)
+            {
                 StateImageList = new ImageList
                                  {
                                      ColorDepth = ColorDepth.Depth32Bit,
