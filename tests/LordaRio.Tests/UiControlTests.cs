@@ -1,6 +1,8 @@
+using System;
 using System.Drawing;
 using System.Globalization;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -133,6 +135,26 @@ namespace LordaRio.Tests
                 tree.CreateStateImageList();
                 var images = new[] { new Bitmap(16, 16) }.Concat(tree.StateImageList.Images.Cast<Image>()).Select(i => new Bitmap(i));
                 Assert.Equal(4, images.Select(b => string.Join(",", Enumerable.Range(0, 256).Select(p => b.GetPixel(p % 16, p / 16).ToArgb()))).Distinct().Count());
+            }
+        }
+
+        [Fact]
+        public void SelectAllInAPreviewHeaderFieldSelectsItsText()
+        {
+            using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))
+            {
+                w.Select("Contoso", "Alice", "Inbox");
+                w.SelectRow(0);
+                Assert.True(PreviewSaveWindow.Pump(() => w.Ws.PreviewTab.CurrentItemPreview != null));
+                var field = (TextBoxBase)w.Ws.PreviewTab.CurrentItemPreview.Controls.Find("tFrom", true)[0];
+                // A right-click (button down and up) opens the field's menu with the field as its source.
+                foreach (var msg in new[] { 0x204, 0x205 })
+                {
+                    typeof(System.Windows.Forms.Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic)
+                        .Invoke(field, new object[] { Message.Create(field.Handle, msg, IntPtr.Zero, (IntPtr)0x50005) });
+                }
+                field.ContextMenuStrip.Items["menuSelectAll"].PerformClick();
+                Assert.Equal("bob@contoso.test", field.SelectedText);
             }
         }
     }

@@ -1164,7 +1164,8 @@ namespace LordaRio.UI.UserControls
             var strip = item.Owner as ContextMenuStrip;
             if (strip == null) return;
 
-            var textBoxControl = strip.SourceControl as TextBox;
+            // The header fields are rich text boxes, so both kinds of text box are taken.
+            var textBoxControl = strip.SourceControl as TextBoxBase;
             if (textBoxControl == null) return;
 
             textBoxControl.Select();
