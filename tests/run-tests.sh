@@ -11,7 +11,8 @@ export MONO_DEBUG=no-gdb-backtrace
 status=0
 failed=""
 for class in $(grep -ho "public class [A-Za-z]*Tests\b" tests/LordaRio.Tests/*.cs | cut -d' ' -f3 | sort); do
-    timeout -k 30 600 xvfb-run -a dotnet test "$project" --no-build --filter "FullyQualifiedName~LordaRio.Tests.$class." < /dev/null
+    timeout -k 30 600 xvfb-run -a dotnet test "$project" --no-build --filter "FullyQualifiedName~LordaRio.Tests.$class." \
+        --logger "console;verbosity=normal" < /dev/null
     code=$?
     if [ $code -ne 0 ]; then
         [ $code -eq 124 ] || [ $code -eq 137 ] && echo "$class: ended after ten minutes"

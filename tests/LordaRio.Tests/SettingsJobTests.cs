@@ -280,7 +280,8 @@ namespace LordaRio.Tests
             var buttons = form.Controls.Find("serviceButtons1", true)[0];
             buttons.GetType().GetMethod("SaveFile", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(string), typeof(ControlOwned) }, null)
                 .Invoke(buttons, new object[] { folder, ControlOwned.Main });
-            Pump(() => File.Exists(Path.Combine(folder, "recovery-report.txt")), 10000);
+            // The save has ended when the window is idle again: closing it before then would ask first.
+            Pump(() => File.Exists(Path.Combine(folder, "recovery-report.txt")) && Ctl(form).CurrentState == State.ST_NONE, 10000);
             return Directory.GetFiles(folder, "*.eml", SearchOption.AllDirectories);
         }
 
