@@ -84,9 +84,11 @@ namespace AsyncClient
             _hideIncomplete = parameters.FirstOrDefault(p => p.Key == "showincomplete")?.Value == "False";
             _gmt = parameters.FirstOrDefault(p => p.Key == "timezone")?.Value == "Gmt";
             _restorePrefix = parameters.FirstOrDefault(p => p.Key == "restoreprefix")?.Value ?? "";
-            // A protected file opens only with its password.
+            // A protected file opens only with its password. The parse ends before the prompt, as
+            // before the no-data report: the window ignores the engine after the prompt.
             if (source.Password != null && parameters.FirstOrDefault(p => p.Key == "pstpassword")?.Value != source.Password)
             {
+                Notify(NotifyCode.ParsingInterrupted);
                 Notify(NotifyCode.PromptPassword);
                 return;
             }

@@ -307,7 +307,7 @@ namespace LordaRio.UI
                 InvokeIfRequired(mi);
             }
             if (data.Code == NotifyCode.Error || data.Code == NotifyCode.UpdateSearch ||
-                data.Code == NotifyCode.DisablePageNavigation)
+                data.Code == NotifyCode.DisablePageNavigation || data.Code == NotifyCode.DeClient)
             {
                 _controller.ParseDbIsCompleted = false;
                 if ((data.Code == NotifyCode.UpdateSearch))
@@ -323,6 +323,21 @@ namespace LordaRio.UI
                 _controller.Notify(UGCommand.HideCtrl, "UGListControl", ControlOwned.Main.ToString());
                 _controller.Notify(UGCommand.ClearList, "UGPreviewTab", ControlOwned.Main.ToString());
                 _controller.Notify(UGCommand.HideCtrl, "UGPreviewTab", ControlOwned.Main.ToString());
+            }
+            // DeClient comes from UGController.CloseFile: the closed file also leaves the tree, the
+            // page bar, the caption and the Close and Reload items.
+            if (data.Code == NotifyCode.DeClient)
+            {
+                _controller.Notify(UGCommand.ClearCtrl, "UGTreeControl", ControlOwned.Main.ToString());
+                _controller.Notify(UGCommand.HideCtrl, "PageNavigation", ControlOwned.Main.ToString());
+                MethodInvoker mi =
+                    delegate
+                    {
+                        SetFormCaption();
+                        mCloseFile.Enabled = false;
+                        EnableFileReload(false);
+                    };
+                InvokeIfRequired(mi);
             }
             if (data.Code == NotifyCode.Progress)
             {

@@ -48,7 +48,7 @@ namespace LordaRio.UI
                     form.Controls.AddRange(new Control[] { ansi, unicode });
                     top += 54;
                 }
-                var ok = new Button { Text = Dialogs.Ok, DialogResult = DialogResult.OK, Location = new Point(256, top) };
+                var ok = new Button { Text = Dialogs.Ok, Location = new Point(256, top) };
                 var cancel = new Button { Text = Dialogs.Cancel, DialogResult = DialogResult.Cancel, Location = new Point(336, top) };
                 form.Controls.AddRange(new Control[] { ok, cancel });
                 form.ClientSize = new Size(420, top + 34);
@@ -72,11 +72,16 @@ namespace LordaRio.UI
                         }
                     }
                 };
+                // OK closes the dialog only for a folder that exists: a result set on the button
+                // would already have closed it under Mono.
                 ok.Click += (s, e) =>
                 {
-                    if (!Directory.Exists(path.Text.Trim()))
+                    if (Directory.Exists(path.Text.Trim()))
                     {
-                        form.DialogResult = DialogResult.None;
+                        form.DialogResult = DialogResult.OK;
+                    }
+                    else
+                    {
                         path.Focus();
                     }
                 };
