@@ -181,6 +181,40 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void ExpandedHeaderCollapsesAndTakesTheFindPanelWithTheWindowUp()
+        {
+            var file = Path.Combine(TestEnvironment.Home, "readers.pst");
+            File.WriteAllText(file, "<StandInSource kind=\"mail\" name=\"Readers\"><Folder name=\"Inbox\"><Message from=\"bob@contoso.test\" to=\""
+                + string.Join("; ", Enumerable.Range(0, 16).Select(i => "reader" + i + "@contoso.test"))
+                + "\" subject=\"To all\"><Body>Hi all.</Body><Attachment name=\"plan.txt\">plan</Attachment></Message></Folder></StandInSource>");
+            Exception thrown = null;
+            ThreadExceptionEventHandler record = (s, e) => thrown = e.Exception;
+            Application.ThreadException += record;
+            try
+            {
+                using (var w = new PreviewSaveWindow(file))
+                {
+                    w.Select("Readers", "Inbox");
+                    var preview = PreviewRow(w, 0);
+                    var expand = (Button)preview.Controls.Find("bExpand", true)[0];
+                    var collapse = (Button)preview.Controls.Find("bCollapse", true)[0];
+                    expand.PerformClick();
+                    Assert.True(PreviewSaveWindow.Pump(() => collapse.Visible, 3000));
+                    collapse.PerformClick();
+                    Assert.True(PreviewSaveWindow.Pump(() => expand.Visible, 3000));
+                    expand.PerformClick();
+                    preview.ShowFilterPanel();
+                    Assert.Null(thrown);
+                    Assert.True(preview.Controls.Find("FilterPanel", true)[0].Visible);
+                }
+            }
+            finally
+            {
+                Application.ThreadException -= record;
+            }
+        }
+
+        [Fact]
         public void AttachmentsAreSavedAndOpenedWithTheirBytes()
         {
             var folder = Path.Combine(TestEnvironment.Home, "attachments");

@@ -1459,6 +1459,11 @@ namespace LordaRio.UI.UserControls
                 // Pinned to the top left: a later resize of the panel must not move the body.
                 _bodyControl.Anchor = AnchorStyles.Top | AnchorStyles.Left;
                 _bodyControl.Location = new Point(0, 0);
+                // The body keeps at least 1 px of height. Under an expanded header taller than the
+                // pane the panel has none; a body of no height that is wider than the auto-scrolling
+                // panel gives the panel's own vertical bar the range 0..-1, and its next layout,
+                // which puts that bar back to 0, then fails.
+                var bodyHeight = Math.Max(BodyPanel.Height, 1);
 
                 if (IBodyControl.VerticalScrollBarVisible | vScrollVisibility)
                 {
@@ -1474,13 +1479,13 @@ namespace LordaRio.UI.UserControls
                     // The body control is made wider than its panel by one scrollbar width so that
                     // its own scrollbar falls outside the visible area. The shared bar stands in
                     // for it.
-                    _bodyControl.Size = new Size(BodyPanel.Width + offSet, BodyPanel.Height);
+                    _bodyControl.Size = new Size(BodyPanel.Width + offSet, bodyHeight);
                     _preventScrollInfoChanged = false;
                     _preventScrollInfoChangedWaitHandle.Set();
                 }
                 else
                 {                    
-                    _bodyControl.Size = new Size(BodyPanel.Width, BodyPanel.Height);
+                    _bodyControl.Size = new Size(BodyPanel.Width, bodyHeight);
                     // Resizing to the plain width can make the body show its scrollbar. In that
                     // case the method runs once more, forced into the wider branch.
                     if (IBodyControl.VerticalScrollBarVisible)
