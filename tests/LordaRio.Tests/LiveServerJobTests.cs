@@ -207,6 +207,26 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void ConnectionsSavedInAnEarlierStartConnectAgainAndStayListedOnce()
+        {
+            Start(Mail, Box, "cloud/outlook.office365.com");
+            Connect("mAttachToO365", "carol@contoso.test");
+            Connect("mAttachToEs", "erin", "_host", "localhost");
+            _form.Close();
+            _form.Dispose();
+
+            Start(Mail);
+            Connect(null, "carol@contoso.test");
+            Recent(true, "carol@contoso.test", "Connect");
+            Pump(() => Node(Tree(), "outlook.office365.com/carol@contoso.test") != null);
+            Connect(null, "erin");
+            Recent(true, "erin", "Connect");
+            Pump(() => Node(Tree(), "localhost/erin") != null);
+            var saved = Recent().Where(i => i.Tag is ConnectInfo).Select(i => i.Text).ToList();
+            Assert.Equal(saved.Distinct(), saved);
+        }
+
+        [Fact]
         public void CheckedAndDroppedFoldersAreWrittenAsTheEngineSentThem()
         {
             Start(Mail, Box);

@@ -249,13 +249,14 @@ namespace LordaRio.UI
 
                     case UGCommand.ConnectToSavedConnection:
                         ConnectInfo ciConnectToSavedConnection = (ConnectInfo)obj;
-                        if (ciConnectToSavedConnection.InjectionType == InjectionTypes.ExternalStore)
+                        if (ciConnectToSavedConnection.InjectionType == InjectionTypes.ExternalStore || ciConnectToSavedConnection.InjectionType == InjectionTypes.O365)
                         {
-                            // Saved external-store connections whose host is the Office 365
-                            // endpoint open the Office 365 dialog; any other host opens the
-                            // generic Exchange dialog. A type other than external store or SQL
-                            // Server opens nothing.
-                            if (String.Equals(ciConnectToSavedConnection.Host, "outlook.office365.com", StringComparison.OrdinalIgnoreCase))
+                            // Saved Office 365 connections (as the Office 365 dialog saves them)
+                            // and external-store ones whose host is the Office 365 endpoint open
+                            // the Office 365 dialog; any other host opens the generic Exchange
+                            // dialog. A type other than these or SQL Server opens nothing.
+                            if (ciConnectToSavedConnection.InjectionType == InjectionTypes.O365 ||
+                                String.Equals(ciConnectToSavedConnection.Host, "outlook.office365.com", StringComparison.OrdinalIgnoreCase))
                             {
                                 ConnectO365Form f365 = new ConnectO365Form(_controller, this.Icon, ciConnectToSavedConnection);
                                 f365.ShowDialog(this);

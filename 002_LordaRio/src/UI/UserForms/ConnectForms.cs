@@ -66,8 +66,10 @@ namespace LordaRio.UI.UserForms
             ci.Host = _host.Text.Trim();
             ci.Username = _user.Text.Trim();
             ci.Password = _password.Text;
-            ci.SourceName = _mailbox.Text.Trim();
-            ci.UseImpersonation = ci.SourceName.Length > 0;
+            // No mailbox leaves the name unset, as a saved entry without a mailbox owner reads
+            // back, so that the saved entry and this connection compare equal.
+            ci.SourceName = _mailbox.Text.Trim().Length > 0 ? _mailbox.Text.Trim() : null;
+            ci.UseImpersonation = ci.SourceName != null;
             ci.UseCurrentUserCredential = _currentUser.Checked;
             ci.KeepDomainInUsername = _type == InjectionTypes.O365;
             if (ci.Host.Length == 0)
