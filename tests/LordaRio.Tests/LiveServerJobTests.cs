@@ -309,16 +309,18 @@ namespace LordaRio.Tests
             Start(Live("big.edb"), Box);
             Connect("mAttachToEs", "alice", "_host", "localhost");
             Check("big.edb/Big/Inbox");
-            ExportTo("localhost/alice/Drafts");
-            var written = Box + "alice/Drafts/big.edb/Big/Inbox";
-            Pump(() => Got(written).Length > 0);
-            On<UGYesNoForm>(f => Press(f, "Yes"));
-            Menu("mCancelOperation");
+            var controller = Get<UGController>(_form, "_controller");
+            // The engine's items wait for the export's lock, held here from the start: the cancel
+            // arrives while the export runs, however fast the machine is.
+            lock (controller.InjectionNodes)
+            {
+                ExportTo("localhost/alice/Drafts");
+                Pump(() => controller.IsInjection);
+                On<UGYesNoForm>(f => Press(f, "Yes"));
+                Menu("mCancelOperation");
+            }
             Pump(() => Idle);
-            var count = Got(written).Length;
-            Thread.Sleep(1000);
-            Assert.InRange(count, 1, 999);
-            Assert.Equal(count, Got(written).Length);
+            Assert.Empty(Got(Box + "alice/Drafts/big.edb/Big/Inbox"));
         }
 
         [Fact]
