@@ -177,6 +177,27 @@ namespace LordaRio.Tests
         });
 
         [Fact]
+        public void J19_MailFolderPagesThroughThePageBar()
+        {
+            var paged = Temp("paged.edb", "<StandInSource name=\"Paged\" pageSize=\"3\"><Mailbox name=\"M\"><Folder name=\"Inbox\">" + string.Concat(Enumerable.Range(1, 7).Select(i => "<Message subject=\"S" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
+            Ui.Run(ui =>
+            {
+                ui.Open(paged, "Paged (1)");
+                ui.Select("Paged/M/Inbox", 3);
+                var bar = ui.Main.PageNavigationControl.Controls.OfType<ToolStrip>().First().Items;
+                var seen = new HashSet<string>(ui.Rows(3));
+                foreach (var click in new[] { "tbNext:3", "tbNext:1", "tbPrev:3", "tbFirst:3", "tbLast:1" })
+                {
+                    bar[click.Split(':')[0]].PerformClick();
+                    ui.Until(() => ui.Main.PageNavigationControl.Enabled && ui.List.Items.Count == int.Parse(click.Split(':')[1]));
+                    seen.UnionWith(ui.Rows(3));
+                }
+                Assert.Equal(7, seen.Count);
+                Assert.False(bar["tbNext"].Enabled);
+            });
+        }
+
+        [Fact]
         public void J20_ItemsPerPageIsCappedAtTheMaximum() => Ui.Run(ui =>
         {
             var nav = ui.Main.PageNavigationControl;

@@ -127,6 +127,34 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void SearchTabFolderPagesByTheItemsPerPageBox()
+        {
+            var file = System.IO.Path.Combine(TestEnvironment.Home, "paged.edb");
+            System.IO.File.WriteAllText(file, "<StandInSource name=\"Paged\"><Mailbox name=\"M\"><Folder name=\"Inbox\">" + string.Concat(Enumerable.Range(1, 7).Select(i => "<Message from=\"x@paged.test\" subject=\"S" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
+            using (var w = new PreviewSaveWindow(file))
+            {
+                Type(w, "from:paged");
+                Assert.True(PreviewSaveWindow.Pump(() => Tabs(w).SelectedTab.Text.EndsWith("(7)") && !w.Busy));
+                var tree = Active(w).TreeControl.NodeTree;
+                tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+                Rows(w, 7);
+                var nav = Active(w).PageNavigationControl;
+                var bar = nav.Controls.OfType<ToolStrip>().First().Items;
+                Assert.True(nav.Visible && bar["tItemsOnPage"].Enabled);
+                bar["tItemsOnPage"].Text = "3";
+                Call(nav, "tItemsOnPage_KeyPress", bar["tItemsOnPage"], new KeyPressEventArgs('\r'));
+                var seen = Rows(w, 3).ToList();
+                foreach (var rows in new[] { 3, 1 })
+                {
+                    Assert.True(PreviewSaveWindow.Pump(() => bar["tbNext"].Enabled));
+                    bar["tbNext"].PerformClick();
+                    seen.AddRange(Rows(w, rows));
+                }
+                Assert.Equal(7, seen.Distinct().Count());
+            }
+        }
+
+        [Fact]
         public void MalformedOrEmptyQueriesGiveTheProgramsAnswer()
         {
             using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))

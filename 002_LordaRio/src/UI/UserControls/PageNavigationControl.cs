@@ -144,6 +144,7 @@ namespace LordaRio.UI.UserControls
         protected override void InitDelegates()
         {
             if (ControlOwned == ControlOwned.VSS_Control ||
+                ControlOwned == ControlOwned.Main ||
                 ControlOwned == ControlOwned.Destination ||
                 (ControlOwned > 0 &&
                  UGController.IsSqlDllInited))
@@ -397,7 +398,7 @@ namespace LordaRio.UI.UserControls
             _isLastPage = false;
             _currentPageNum++;
             mPublisher.Notify(UGCommand.ClearList, null, ControlOwned.ToString());
-            if (ControlOwned == ControlOwned.VSS_Control)
+            if (ControlOwned == ControlOwned.VSS_Control || ControlOwned == ControlOwned.Main)
             {
                 Enabled = false;
                 mPublisher.GetItemsNextPage(_activeNode.NodeInfo.Description.obj_id, _activeNode.NodeInfo.ObjectSource);
@@ -432,7 +433,7 @@ namespace LordaRio.UI.UserControls
             _isLastPage = true;
             _currentPageNum = _pageCount;
             mPublisher.Notify(UGCommand.ClearList, null, ControlOwned.ToString());
-            if (ControlOwned == ControlOwned.VSS_Control)
+            if (ControlOwned == ControlOwned.VSS_Control || ControlOwned == ControlOwned.Main)
             {
                 Enabled = false;
 
@@ -468,7 +469,7 @@ namespace LordaRio.UI.UserControls
             _isLastPage = false;
             _currentPageNum--;
             mPublisher.Notify(UGCommand.ClearList, null, ControlOwned.ToString());
-            if (ControlOwned == ControlOwned.VSS_Control)
+            if (ControlOwned == ControlOwned.VSS_Control || ControlOwned == ControlOwned.Main)
             {
                 Enabled = false;
                 mPublisher.GetItemsPrevPage(_activeNode.NodeInfo.Description.obj_id);
@@ -504,7 +505,7 @@ namespace LordaRio.UI.UserControls
             _isLastPage = false;
             _currentPageNum = 1;
             mPublisher.Notify(UGCommand.ClearList, null, ControlOwned.ToString());
-            if (ControlOwned == ControlOwned.VSS_Control)
+            if (ControlOwned == ControlOwned.VSS_Control || ControlOwned == ControlOwned.Main)
             {
                 Enabled = false;
                 mPublisher.GetItemsFirstPage(_activeNode.NodeInfo.Description.obj_id, _activeNode.NodeInfo.ObjectSource);

@@ -1137,10 +1137,12 @@ namespace LordaRio.UI.UserControls
                         ShowItemList(true);                        
                         // Page navigation is shown only for id lists whose source is not loaded in
                         // portions. Portion-loaded sources fetch pages by scrolling instead.
+                        // The bar is shown from the UI thread: under Mono a bar with no window yet
+                        // would be shown on the calling thread and its window would belong there.
                         if (ItemList.CurrentNode.NodeInfo.ListMode == ListMode.lmObId && !UGController.DynamicallyLoadItemsInPortionMode(ItemList.CurrentNode.NodeInfo.ObjectSource))
                         {
-                            mPublisher.Notify(UGCommand.ShowPageNavigation, null,
-                                              ControlOwned.ToString());
+                            InvokeIfRequired(() => mPublisher.Notify(UGCommand.ShowPageNavigation, null,
+                                              ControlOwned.ToString()));
                         }
                         break;
                     case UGCommand.UnselectExportedItem:

@@ -262,9 +262,10 @@ namespace LordaRio.UI.UserControls
                         // (all items of the node have arrived), a delayed PST export is checked.
                         if (node.NodeInfo.Items.Count == node.TotalItemsCount && ControlOwned == 0 && !IsDialogTree)
                             CheckDelayedExportToPst();
-                        // In list mode the Checked flag is taken from the copy already held in
-                        // Items, so a re-delivered item keeps the state the user gave it.
-                        if (node.NodeInfo.ListMode == ListMode.List)
+                        // In list mode, and in portion mode when a page is asked again, the
+                        // Checked flag is taken from the copy already held in Items, so a
+                        // re-delivered item keeps the state the user gave it.
+                        if (node.NodeInfo.ListMode == ListMode.List || node.NodeInfo.ListMode == ListMode.ListModePortion)
                         {
                             IdSubId objId = new IdSubId
                             {
@@ -279,7 +280,7 @@ namespace LordaRio.UI.UserControls
                     }
                     // to prevent errors for items which came before node appears in cache and which has different UiId
 
-                    if (adding || node.NodeInfo.ListMode == ListMode.List)
+                    if (adding || node.NodeInfo.ListMode == ListMode.List || node.NodeInfo.ListMode == ListMode.ListModePortion)
                         mPublisher.Notify(UGCommand.AddItemInListControl, inf, ControlOwned.ToString());
                     try
                     {

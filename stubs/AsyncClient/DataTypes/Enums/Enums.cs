@@ -157,10 +157,14 @@ namespace AsyncClient.DataTypes.Enums
     {
         ListModeUndefined = 0,
         List,
+        /// <summary>
+        /// A list that comes in pages. The program names this one mode four ways: it asks pages
+        /// for ListModePortion, shows the page bar for lmObId, ends a search tab's page for Search
+        /// and marks a search tab's folders massMode.
+        /// </summary>
         ListModePortion,
-        lmObId,
-        Search = 5,
-        /// <summary>The folders of a search tab; their hits are paged like a portion list.</summary>
+        lmObId = ListModePortion,
+        Search = ListModePortion,
         massMode = ListModePortion
     }
 
