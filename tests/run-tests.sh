@@ -8,7 +8,6 @@ cd "$(dirname "$0")/.."
 project=tests/LordaRio.Tests/LordaRio.Tests.csproj
 dotnet build "$project" || exit 1
 export MONO_DEBUG=no-gdb-backtrace
-status=0
 failed=""
 for class in $(grep -ho "public class [A-Za-z]*Tests\b" tests/LordaRio.Tests/*.cs | cut -d' ' -f3 | sort); do
     timeout -k 30 600 xvfb-run -a dotnet test "$project" --no-build --filter "FullyQualifiedName~LordaRio.Tests.$class." \
@@ -16,9 +15,7 @@ for class in $(grep -ho "public class [A-Za-z]*Tests\b" tests/LordaRio.Tests/*.c
     code=$?
     if [ $code -ne 0 ]; then
         [ $code -eq 124 ] || [ $code -eq 137 ] && echo "$class: ended after ten minutes"
-        status=1
         failed="$failed $class"
     fi
 done
-[ -z "$failed" ] || echo "Failed classes:$failed"
-exit $status
+[ -z "$failed" ] || { echo "Failed classes:$failed"; exit 1; }

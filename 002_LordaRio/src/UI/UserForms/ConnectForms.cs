@@ -68,7 +68,8 @@ namespace LordaRio.UI.UserForms
             ci.Password = _password.Text;
             // No mailbox leaves the name unset, as a saved entry without a mailbox owner reads
             // back, so that the saved entry and this connection compare equal.
-            ci.SourceName = _mailbox.Text.Trim().Length > 0 ? _mailbox.Text.Trim() : null;
+            var mailbox = _mailbox.Text.Trim();
+            ci.SourceName = mailbox.Length > 0 ? mailbox : null;
             ci.UseImpersonation = ci.SourceName != null;
             ci.UseCurrentUserCredential = _currentUser.Checked;
             ci.KeepDomainInUsername = _type == InjectionTypes.O365;
