@@ -180,13 +180,16 @@ namespace LordaRio.Tests
             }
         }
 
-        [Fact]
-        public void ExpandedHeaderCollapsesAndTakesTheFindPanelWithTheWindowUp()
+        private static readonly string Readers = string.Join("; ", Enumerable.Range(0, 16).Select(i => "reader" + i + "@contoso.test"));
+
+        /// <summary>
+        /// Opens a mail file whose Inbox holds the one message given, shows the message and hands
+        /// its preview to the check; an exception raised in the window's messages fails the test.
+        /// </summary>
+        private static void WithMessage(string message, Action<UGItemPreview> check)
         {
             var file = Path.Combine(TestEnvironment.Home, "readers.pst");
-            File.WriteAllText(file, "<StandInSource kind=\"mail\" name=\"Readers\"><Folder name=\"Inbox\"><Message from=\"bob@contoso.test\" to=\""
-                + string.Join("; ", Enumerable.Range(0, 16).Select(i => "reader" + i + "@contoso.test"))
-                + "\" subject=\"To all\"><Body>Hi all.</Body><Attachment name=\"plan.txt\">plan</Attachment></Message></Folder></StandInSource>");
+            File.WriteAllText(file, "<StandInSource kind=\"mail\" name=\"Readers\"><Folder name=\"Inbox\">" + message + "</Folder></StandInSource>");
             Exception thrown = null;
             ThreadExceptionEventHandler record = (s, e) => thrown = e.Exception;
             Application.ThreadException += record;
@@ -195,23 +198,52 @@ namespace LordaRio.Tests
                 using (var w = new PreviewSaveWindow(file))
                 {
                     w.Select("Readers", "Inbox");
-                    var preview = PreviewRow(w, 0);
-                    var expand = (Button)preview.Controls.Find("bExpand", true)[0];
-                    var collapse = (Button)preview.Controls.Find("bCollapse", true)[0];
-                    expand.PerformClick();
-                    Assert.True(PreviewSaveWindow.Pump(() => collapse.Visible, 3000));
-                    collapse.PerformClick();
-                    Assert.True(PreviewSaveWindow.Pump(() => expand.Visible, 3000));
-                    expand.PerformClick();
-                    preview.ShowFilterPanel();
+                    check(PreviewRow(w, 0));
                     Assert.Null(thrown);
-                    Assert.True(preview.Controls.Find("FilterPanel", true)[0].Visible);
                 }
             }
             finally
             {
                 Application.ThreadException -= record;
             }
+        }
+
+        [Fact]
+        public void ExpandedHeaderCollapsesAndTakesTheFindPanelWithTheWindowUp()
+        {
+            WithMessage("<Message from=\"bob@contoso.test\" to=\"" + Readers + "\" subject=\"To all\"><Body>Hi all.</Body><Attachment name=\"plan.txt\">plan</Attachment></Message>", preview =>
+            {
+                var expand = (Button)preview.Controls.Find("bExpand", true)[0];
+                var collapse = (Button)preview.Controls.Find("bCollapse", true)[0];
+                expand.PerformClick();
+                Assert.True(PreviewSaveWindow.Pump(() => collapse.Visible, 3000));
+                collapse.PerformClick();
+                Assert.True(PreviewSaveWindow.Pump(() => expand.Visible, 3000));
+                expand.PerformClick();
+                preview.ShowFilterPanel();
+                Assert.True(preview.Controls.Find("FilterPanel", true)[0].Visible);
+            });
+        }
+
+        [Fact]
+        public void FindPanelOpensWithTheLayoutSettledAndFindMarksTheWordOnACrowdedHeader()
+        {
+            WithMessage("<Message from=\"bob@contoso.test\" to=\"" + Readers + "\" subject=\"Crowded header\"><Body>Many readers of kestrel news.\nLine two.</Body></Message>", preview =>
+            {
+                var body = (RichTextBox)preview._bodyControl;
+                var resizes = 0;
+                body.Resize += (s, e) => resizes++;
+                preview.ShowFilterPanel();
+                PreviewSaveWindow.Pump(() => false, 1000);
+                var panel = preview.Controls.Find("FilterPanel", true)[0];
+                panel.Controls.OfType<TextBox>().First().Text = "kestrel";
+                panel.Controls.OfType<Button>().First(b => b.Text == "Find").PerformClick();
+                // The body is resized a few times while the layout settles, not dozens of times
+                // back and forth.
+                Assert.InRange(resizes, 0, 10);
+                body.Select(body.Text.IndexOf("kestrel"), 7);
+                Assert.Equal(System.Drawing.Color.Red, body.SelectionColor);
+            });
         }
 
         [Fact]

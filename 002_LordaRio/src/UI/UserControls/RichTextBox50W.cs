@@ -26,6 +26,8 @@ namespace LordaRio.UI.UserControls
         private bool _lastVScrollVisible;
         private bool _settingPosition;
         private bool _reportingScrollInfo;
+        private bool _reportPending;
+        private bool _resizing;
 
         public event EventHandler VScrollEvent;
         public event EventHandler ScrollInfoChanged;
@@ -201,18 +203,51 @@ namespace LordaRio.UI.UserControls
             text.Append(plain);
         }
 
+        protected override void OnSizeChanged(EventArgs e)
+        {
+            // Mono moves the text within a resize and raises VScroll for it; the preview hears
+            // only scrolls made by the user or through VerticalPosition.
+            _resizing = true;
+            try
+            {
+                base.OnSizeChanged(e);
+            }
+            finally
+            {
+                _resizing = false;
+            }
+        }
+
         private void OnBodyVScroll(object sender, EventArgs e)
         {
-            if (_settingPosition)
+            if (_settingPosition || _resizing)
                 return;
             VScrollEvent?.Invoke(this, EventArgs.Empty);
         }
 
         private void OnContentChanged(object sender, EventArgs e)
         {
-            // A resize made by a listener of ScrollInfoChanged is not reported back to it: the
-            // preview resizes the body while it handles the event.
-            if (_reportingScrollInfo)
+            // The preview resizes the body while it handles these events, and waits for its own
+            // resize to end before it reads the scroll info. So a change is reported once, after
+            // the resize that made it has returned, and a resize made by a listener is not
+            // reported back to it.
+            if (_reportingScrollInfo || _reportPending)
+            {
+                return;
+            }
+            if (!IsHandleCreated)
+            {
+                ReportContentChanged();
+                return;
+            }
+            _reportPending = true;
+            BeginInvoke((MethodInvoker)ReportContentChanged);
+        }
+
+        private void ReportContentChanged()
+        {
+            _reportPending = false;
+            if (IsDisposed)
             {
                 return;
             }
@@ -220,16 +255,16 @@ namespace LordaRio.UI.UserControls
             try
             {
                 ScrollInfoChanged?.Invoke(this, EventArgs.Empty);
+                var visible = VerticalScrollBarVisible;
+                if (visible != _lastVScrollVisible)
+                {
+                    _lastVScrollVisible = visible;
+                    VisibleVScrollChanged?.Invoke(this, EventArgs.Empty);
+                }
             }
             finally
             {
                 _reportingScrollInfo = false;
-            }
-            var visible = VerticalScrollBarVisible;
-            if (visible != _lastVScrollVisible)
-            {
-                _lastVScrollVisible = visible;
-                VisibleVScrollChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
