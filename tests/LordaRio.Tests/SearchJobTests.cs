@@ -98,6 +98,47 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void TreeMenuAndSearchInDialogSearchOnlyTheChosenFolderWithAdditionalMailboxesOn()
+        {
+            using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))
+            {
+                // "budget" is in four messages of both mailboxes; one of them is in each chosen folder.
+                var tree = w.Ws.TreeControl;
+                typeof(UGTreeControl).GetField("_rtSearchNode", All).SetValue(tree, w.Select("Contoso", "Alice", "Sent"));
+                Call(tree, "NodeMenuItemClick", null, EventArgs.Empty);
+                var esr = Esr(w);
+                ((Control)F(esr, "tHasWords")).Text = "budget";
+                Call(esr, "bStartSearch_Click", null, EventArgs.Empty);
+                Assert.Equal(new[] { @"\\Alice Smith\\Sent Items" }, Rows(w, 1).Select(r => r.Split('|')[2]));
+
+                // Search in... with only Bob's Inbox ticked in the dialog, answered from the window's own timer.
+                Tabs(w).SelectedIndex = 0;
+                Call(w.Form, "OnHotKey", 1168);
+                var timer = (System.Windows.Forms.Timer)F(w, "_timer");
+                timer.Stop();
+                var answer = new System.Windows.Forms.Timer { Interval = 100 };
+                var dialogTree = ((UGTreeControl)F(w.Form, "_searchDialogTree")).NodeTree;
+                answer.Tick += (s, e) =>
+                {
+                    var dialog = dialogTree.FindForm();
+                    if (dialog == w.Form || !dialog.Visible) return;
+                    answer.Stop();
+                    var root = dialogTree.Nodes[0];
+                    dialogTree.SetNextState(root);
+                    if (root.StateImageIndex != 0) dialogTree.SetNextState(root);
+                    dialogTree.SetNextState(root.Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Bob")).Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Inbox")));
+                    dialog.AcceptButton.PerformClick();
+                };
+                answer.Start();
+                Call(esr, "bSearchIn_Click", null, EventArgs.Empty);
+                timer.Start();
+                ((Control)F(esr, "tHasWords")).Text = "budget";
+                Call(esr, "bStartSearch_Click", null, EventArgs.Empty);
+                Assert.Equal(new[] { @"\\Bob Jones\\Inbox" }, Rows(w, 1).Select(r => r.Split('|')[2]));
+            }
+        }
+
+        [Fact]
         public void SqlQueryBoxCompletesFindsRowsAndRelatedSearchFindsTheKeyRows()
         {
             using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-sales.mdf")))

@@ -337,6 +337,11 @@ namespace LordaRio.UI.UserControls
             // already been cleared at this point.
             if (mailboxes == null)
                 return;
+            // The mailboxes fill an empty selection only, the root's, which stands for the whole
+            // file. Nodes chosen in the tree menu or the Search in dialog stay the scope as chosen
+            // instead of being widened to their mailboxes.
+            if (_selectedNodes.Count > 0)
+                mailboxes.Clear();
             var parentSelectedNodes = new List<UGTreeNode>();
             foreach (var mailbox in mailboxes)
             {
