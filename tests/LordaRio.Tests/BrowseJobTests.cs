@@ -168,6 +168,18 @@ namespace LordaRio.Tests
         });
 
         [Fact]
+        public void J18_ClickedRowKeepsTheKeyboardWhileItsPreviewShows() => Ui.Run(ui =>
+        {
+            ui.Open(Mail);
+            ui.Select("Contoso/Alice/Inbox", 2);
+            ui.List.Focus();
+            ui.List.FocusedItem = ui.List.Items[0];
+            ui.List.Items[0].Selected = true;
+            ui.Until(() => ui.Main.PreviewTab.CurrentItemPreview != null);
+            Assert.True(ui.List.Focused);
+        });
+
+        [Fact]
         public void J19_TableRowsArriveInPages() => Ui.Run(ui =>
         {
             ui.Open(Sales, "Sales (2)");

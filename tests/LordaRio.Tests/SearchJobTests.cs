@@ -73,6 +73,22 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void QuickSearchBoxKeepsTheKeyboardWhenItsPanelOpens()
+        {
+            using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))
+            {
+                PreviewSaveWindow.Pump(() => w.Ws.PreviewTab.GetTabControl().TabPages.Count > 0);
+                // A click at (5, 5): WM_LBUTTONDOWN, then WM_LBUTTONUP.
+                foreach (var click in new[] { 0x201, 0x202 })
+                {
+                    Call(Box(w), "WndProc", Message.Create(Box(w).Handle, click, (IntPtr)1, (IntPtr)0x50005));
+                }
+                Assert.True(PreviewSaveWindow.Pump(() => (bool)F(Esr(w), "SearchFormVisible"), 3000));
+                Assert.True(Box(w).Focused);
+            }
+        }
+
+        [Fact]
         public void AdvancedSearchFromTheHotKeyAndTheTreeMenuSearchesItsFieldsInItsScope()
         {
             using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))

@@ -747,6 +747,7 @@ namespace LordaRio.UI.UserControls
 
             // The focused control is saved before Show, because showing the form can move focus.
             mPublisher.Notify(UGCommand.SaveFocusedControlBeforeShowSearch, null, "");
+            var focused = Application.OpenForms.Cast<Form>().Select(UGController.FocusedControl).FirstOrDefault(c => c != null);
 
             AdvancedSearchForm.Show(Application.OpenForms[0]);
 
@@ -756,6 +757,13 @@ namespace LordaRio.UI.UserControls
             {
                 SetActiveField(SearchField.HasWords);
                 AdvancedSearchForm.Activate();
+            }
+            else if (focused != null)
+            {
+                // Mono focuses the shown form's first control, and X gives the form the keyboard,
+                // whatever ShowWithoutActivation says: the control that had them takes them back.
+                focused.Focus();
+                AdvancedSearchForm.Owner.BeginInvoke((Action)AdvancedSearchForm.Owner.Activate);
             }
         }
 

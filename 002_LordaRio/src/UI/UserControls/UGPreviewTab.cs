@@ -515,7 +515,26 @@ namespace LordaRio.UI.UserControls
             var page = new TabPage(string.IsNullOrEmpty(caption) ? " " : caption) { BackColor = SystemColors.Window };
             content.Dock = DockStyle.Fill;
             page.Controls.Add(content);
+            var giveFocusBack = KeepFocus();
             _tabs.TabPages.Add(page);
+            giveFocusBack();
+        }
+
+        /// <summary>
+        /// Mono's TabControl takes the focus whenever its selected tab changes (the first page
+        /// added, the selection cleared): the action returned gives it back to the control of the
+        /// open forms that has it now, if still there, as on Windows.
+        /// </summary>
+        private static Action KeepFocus()
+        {
+            var focused = Application.OpenForms.Cast<Form>().Select(UGController.FocusedControl).FirstOrDefault(c => c != null);
+            return () =>
+            {
+                if (focused != null && !focused.IsDisposed && !focused.Focused)
+                {
+                    focused.Focus();
+                }
+            };
         }
 
         private void ShowText(string text)
@@ -542,6 +561,7 @@ namespace LordaRio.UI.UserControls
                 _itemPreview = null;
             }
             var pages = _tabs.TabPages.Cast<TabPage>().ToList();
+            var giveFocusBack = KeepFocus();
             // Mono keeps the old selection after Clear and then fails to paint.
             _tabs.SelectedIndex = -1;
             _tabs.TabPages.Clear();
@@ -549,6 +569,7 @@ namespace LordaRio.UI.UserControls
             {
                 page.Dispose();
             }
+            giveFocusBack();
         }
     }
 }
