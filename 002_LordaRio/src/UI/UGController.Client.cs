@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows.Forms;
 using AsyncClient;
 using AsyncClient.DataTypes.Full;
@@ -283,7 +284,7 @@ namespace LordaRio.UI
 
         /// <summary>
         /// The focused control of the active window. Without user32 (Mono) it is searched from the
-        /// active form.
+        /// active form, or from the open forms while none is active (X without a window manager).
         /// </summary>
         public static Control GetFocusedControl()
         {
@@ -293,7 +294,8 @@ namespace LordaRio.UI
             }
             catch (Exception e) when (e is DllNotFoundException || e is EntryPointNotFoundException)
             {
-                return FocusedControl(Form.ActiveForm);
+                return Form.ActiveForm != null ? FocusedControl(Form.ActiveForm)
+                    : Application.OpenForms.Cast<Form>().Select(FocusedControl).FirstOrDefault(c => c != null);
             }
         }
 

@@ -747,7 +747,7 @@ namespace LordaRio.UI.UserControls
 
             // The focused control is saved before Show, because showing the form can move focus.
             mPublisher.Notify(UGCommand.SaveFocusedControlBeforeShowSearch, null, "");
-            var focused = Application.OpenForms.Cast<Form>().Select(UGController.FocusedControl).FirstOrDefault(c => c != null);
+            var focused = UGController.GetFocusedControl();
 
             AdvancedSearchForm.Show(Application.OpenForms[0]);
 

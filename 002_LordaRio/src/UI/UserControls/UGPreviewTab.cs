@@ -522,12 +522,12 @@ namespace LordaRio.UI.UserControls
 
         /// <summary>
         /// Mono's TabControl takes the focus whenever its selected tab changes (the first page
-        /// added, the selection cleared): the action returned gives it back to the control of the
-        /// open forms that has it now, if still there, as on Windows.
+        /// added, the selection cleared): the action returned gives it back to the control that
+        /// has it now, if still there, as on Windows.
         /// </summary>
         private static Action KeepFocus()
         {
-            var focused = Application.OpenForms.Cast<Form>().Select(UGController.FocusedControl).FirstOrDefault(c => c != null);
+            var focused = UGController.GetFocusedControl();
             return () =>
             {
                 if (focused != null && !focused.IsDisposed && !focused.Focused)
