@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -233,6 +234,25 @@ namespace LordaRio.Tests
             ui.Until(() => ui.List.Items.Count == 1);
             Assert.Equal("Lunch on Friday?", ui.Rows(3)[0]);
         });
+
+        [Fact]
+        public void J21_LongListItsLastRowAndTheFilterTextLieInsideTheListPane()
+        {
+            var many = Temp("many.edb", "<StandInSource name=\"Many\"><Mailbox name=\"M\"><Folder name=\"Inbox\">" + string.Concat(Enumerable.Range(1, 40).Select(i => "<Message subject=\"S" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
+            Ui.Run(ui =>
+            {
+                ui.Open(many, "Many (1)");
+                ui.Select("Many/M/Inbox", 40);
+                Func<Control, Rectangle> screen = c => c.RectangleToScreen(c.ClientRectangle);
+                // The designer lets the list overlap the edges of its pane by a few pixels.
+                var pane = Rectangle.Inflate(screen(ui.Main.PreviewSplitter.Panel1), 4, 1);
+                ui.List.EnsureVisible(39);
+                Assert.True(pane.Contains(ui.List.RectangleToScreen(ui.List.GetItemRect(39))));
+                ui.Click("mShowFilterPanel");
+                var text = Ui.All(ui.Main.ListControl).OfType<orui_classic.src.WELVATOR.UserControls.FilterPanel>().First().FilterText;
+                ui.Until(() => pane.Contains(screen(text)));
+            });
+        }
 
         [Fact]
         public void J22_HeaderClicksSortAndCheckAllItems() => Ui.Run(ui =>

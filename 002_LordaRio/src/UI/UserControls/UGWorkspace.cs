@@ -83,6 +83,14 @@ namespace LordaRio.UI.UserControls
             TotalItemsCount = -1;
             SetColors();
             SetScalingOptions();
+            // Mono lays out no hidden anchored control while its pane resizes, and the window's font
+            // change then anchors the list, hidden until it has items, at the size it kept: it takes
+            // its margins to the pane again when it is shown.
+            Size listMargin = splitPreview.Panel1.ClientSize - ugListControl.Size;
+            ugListControl.VisibleChanged += (s, e) =>
+            {
+                if (ugListControl.Visible) ugListControl.Size = splitPreview.Panel1.ClientSize - listMargin;
+            };
 
             PreviewTab.GotFocus += PreviewTabOnGotFocus;
             InitFocusEvents();

@@ -56,6 +56,9 @@ public class FilterPanel : UserControl
         LoadingCircle.Size = new Size(16, 16);
         LoadingCircle.SizeMode = PictureBoxSizeMode.CenterImage;
         LoadingCircle.Visible = false;
+        // Shown with the panel by its owner. Mono gives a shown text box its window at once, and one
+        // made before the panel's own window stays outside the panel, unseen.
+        FilterText.Visible = false;
         FilterText.KeyDown += FilterText_KeyDown;
         Controls.AddRange(new Control[] { btCloseFilter, FilterText, FilterColumns, FilterButton, FilterCheckBox, LoadingCircle });
         DrawBorder = DrawBorderType.Top;
