@@ -235,6 +235,23 @@ namespace LordaRio.Tests
         });
 
         [Fact]
+        public void J21_EveryLetterTypedInTheListReachesTheFilter() => Ui.Run(ui =>
+        {
+            ui.Open(Mail);
+            ui.Select("Contoso/Alice/Inbox", 2);
+            var text = Ui.All(ui.Main.ListControl).OfType<orui_classic.src.WELVATOR.UserControls.FilterPanel>().First().FilterText;
+            // A key press as X hands it to the program: posted to the focused window's queue.
+            var post = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethods(BindingFlags.Static | BindingFlags.NonPublic).First(m => m.Name == "PostMessage" && m.GetParameters().Length == 4);
+            Action<Control, Keys> press = (c, key) => post.Invoke(null, new[] { c.Handle, Enum.ToObject(post.GetParameters()[1].ParameterType, 0x100), (IntPtr)key, IntPtr.Zero });
+            ui.List.Focus();
+            press(ui.List, Keys.L);
+            ui.Until(() => text.Focused);
+            press(text, Keys.U);
+            ui.Until(() => text.Text.EndsWith("u"));
+            Assert.Equal("lu", text.Text);
+        });
+
+        [Fact]
         public void J22_HeaderClicksSortAndCheckAllItems() => Ui.Run(ui =>
         {
             ui.Open(Mail);

@@ -155,6 +155,20 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void PreviewFollowsTheRowMovedByTheKeyboard()
+        {
+            using (var w = new PreviewSaveWindow(Data("standin-mail.edb")))
+            {
+                w.Select("Contoso", "Alice", "Inbox");
+                PreviewRow(w, 0);
+                // Down, as the window's message loop hands it to the list.
+                var down = Message.Create(w.List.Handle, 0x100, (IntPtr)Keys.Down, IntPtr.Zero);
+                w.List.PreProcessControlMessage(ref down);
+                Assert.True(PreviewSaveWindow.Pump(() => Text(w.Ws.PreviewTab.CurrentItemPreview, "tSubject") == "Lunch on Friday?"));
+            }
+        }
+
+        [Fact]
         public void FindMarksTheWordsAndCloseFoldsThePreviewAway()
         {
             using (var w = new PreviewSaveWindow(Data("standin-mail.edb")))

@@ -89,6 +89,18 @@ namespace LordaRio.Tests
         }
 
         [Fact]
+        public void QuickSearchBoxKeepsTheKeyboardWhenItsSearchTabOpens()
+        {
+            using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))
+            {
+                Box(w).Focus();
+                Type(w, "budget");
+                Rows(w, 4);
+                Assert.True(Box(w).Focused);
+            }
+        }
+
+        [Fact]
         public void AdvancedSearchFromTheHotKeyAndTheTreeMenuSearchesItsFieldsInItsScope()
         {
             using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -444,9 +445,16 @@ namespace Microsoft.API
             return IsWindows ? Native.CallNextHookEx(hook, code, wParam, lParam) : IntPtr.Zero;
         }
 
-        /// <summary>The managed keyboard hook: passes key presses to the hook procedure.</summary>
+        /// <summary>
+        /// The managed keyboard hook: passes key presses to the hook procedure. On Windows the hook
+        /// runs before the key reaches a window, so a key whose hook moved the focus is posted again
+        /// (through Mono's own focus and post calls) to the window that has the focus now.
+        /// </summary>
         private class KeyboardHookFilter : IMessageFilter
         {
+            private static readonly MethodInfo[] Xplat = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI").GetMethods(BindingFlags.Static | BindingFlags.NonPublic);
+            private static readonly MethodInfo GetFocus = Xplat.First(x => x.Name == "GetFocus");
+            private static readonly MethodInfo Post = Xplat.First(x => x.Name == "PostMessage" && x.GetParameters().Length == 4);
             private readonly HookProc _proc;
 
             public KeyboardHookFilter(HookProc proc)
@@ -458,7 +466,14 @@ namespace Microsoft.API
             {
                 if (m.Msg == WM_KEYDOWN)
                 {
+                    var focus = GetFocus.Invoke(null, null);
                     _proc(0, m.WParam, (IntPtr)1);
+                    var moved = GetFocus.Invoke(null, null);
+                    if (!moved.Equals(focus))
+                    {
+                        Post.Invoke(null, new[] { moved, Enum.ToObject(Post.GetParameters()[1].ParameterType, m.Msg), m.WParam, m.LParam });
+                        return true;
+                    }
                 }
                 return false;
             }

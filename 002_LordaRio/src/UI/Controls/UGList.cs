@@ -567,6 +567,21 @@ namespace LordaRio.UI.Controls
             }
         }
 
+        /// <summary>
+        /// Mono moves the row for a navigation key here, selecting the new row before it focuses
+        /// it, so the selection handler passed it over: it is handed the row once focused.
+        /// </summary>
+        public override bool PreProcessMessage(ref Message msg)
+        {
+            var focused = FocusedItem;
+            var processed = base.PreProcessMessage(ref msg);
+            if (FocusedItem != focused && FocusedItem != null && FocusedItem.Selected)
+            {
+                OnItemSelectionChanged(this, new ListViewItemSelectionChangedEventArgs(FocusedItem, FocusedItem.Index, true));
+            }
+            return processed;
+        }
+
         public void OnFilterChanged()
         {
             try

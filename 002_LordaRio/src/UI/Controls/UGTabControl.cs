@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using LordaRio.UI.UserControls;
 
@@ -15,6 +16,7 @@ namespace LordaRio.UI.Controls
         private const int CloseSize = 7;
         private const int CloseMargin = 6;
         private const int BorderWidth = 2;
+        private static readonly FieldInfo IsFocusing = typeof(Control).GetField("is_focusing", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private readonly HashSet<TabPage> _closablePages = new HashSet<TabPage>();
         private bool _displayDisabled;
@@ -108,6 +110,28 @@ namespace LordaRio.UI.Controls
                     return;
                 }
             }
+        }
+
+        /// <summary>
+        /// Mono's TabControl focuses itself whenever its selected tab changes, where Windows leaves
+        /// the focus unless the tab is clicked: while held, and the focus is outside the tab
+        /// control, Mono is kept from taking it.
+        /// </summary>
+        internal static void HoldFocus(TabControl tabs, bool hold)
+        {
+            IsFocusing?.SetValue(tabs, hold && !tabs.ContainsFocus);
+        }
+
+        protected override void OnDeselecting(TabControlCancelEventArgs e)
+        {
+            base.OnDeselecting(e);
+            HoldFocus(this, !e.Cancel && MouseButtons == MouseButtons.None);
+        }
+
+        protected override void OnSelecting(TabControlCancelEventArgs e)
+        {
+            HoldFocus(this, false);
+            base.OnSelecting(e);
         }
 
         protected override void OnControlRemoved(ControlEventArgs e)

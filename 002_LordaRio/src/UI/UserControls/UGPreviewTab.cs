@@ -522,19 +522,13 @@ namespace LordaRio.UI.UserControls
 
         /// <summary>
         /// Mono's TabControl takes the focus whenever its selected tab changes (the first page
-        /// added, the selection cleared): the action returned gives it back to the control that
-        /// has it now, if still there, as on Windows.
+        /// added, the selection cleared): it is kept from it until the action returned is run, so
+        /// a control outside the tabs keeps the focus, as on Windows.
         /// </summary>
-        private static Action KeepFocus()
+        private Action KeepFocus()
         {
-            var focused = UGController.GetFocusedControl();
-            return () =>
-            {
-                if (focused != null && !focused.IsDisposed && !focused.Focused)
-                {
-                    focused.Focus();
-                }
-            };
+            UGTabControl.HoldFocus(_tabs, true);
+            return () => UGTabControl.HoldFocus(_tabs, false);
         }
 
         private void ShowText(string text)

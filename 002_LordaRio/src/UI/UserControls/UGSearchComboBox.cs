@@ -189,11 +189,12 @@ namespace LordaRio.UI.UserControls
 
 		private void OnTextBoxEnter(object sender, EventArgs e)
 		{
-			// The advanced search opens only if it is not already visible. The colon is added to
-			// the scope each time, either way.
-			if (!SearchControl.SearchFormVisible)
+			// The advanced search opens only if it is not already visible (nor kept from opening).
+			// The colon is added to the scope each time, either way. Mono raises Enter before it
+			// moves the focus, so the search opens once the box has it, as on Windows.
+			if (!SearchControl.SearchFormVisible && !_preventShowSearch)
 			{
-				ShowAdvancedSearch();
+				BeginInvoke((MethodInvoker)delegate { ShowAdvancedSearch(); });
 			}
 			AddСolonToScope();
 		}
