@@ -171,6 +171,8 @@ namespace LordaRio.Tests
                 Assert.Equal(System.Drawing.Color.Red, body.SelectionColor);
                 body.Select(0, 2);
                 Assert.NotEqual(System.Drawing.Color.Red, body.SelectionColor);
+                panel.Controls.OfType<Button>().First(b => b.Text == "×").PerformClick();
+                Assert.False(panel.Visible);
 
                 var close = preview.Controls.Find("bCloseControl", true)[0];
                 typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(close, new object[] { EventArgs.Empty });

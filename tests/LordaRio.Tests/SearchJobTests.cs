@@ -49,8 +49,12 @@ namespace LordaRio.Tests
         private static string[] Rows(PreviewSaveWindow w, int count)
         {
             PreviewSaveWindow.Pump(() => Tabs(w).SelectedIndex > 0 && Active(w).ListControl.ItemList.ListItems.Count == count && !w.Busy, 10000);
-            return Active(w).ListControl.ItemList.ListItems.Cast<ListViewItem>()
-                .Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
+            // The list sorts its rows on the engine's thread, under the list's lock.
+            var items = Active(w).ListControl.ItemList.ListItems;
+            lock (items)
+            {
+                return items.Cast<ListViewItem>().Select(i => string.Join("|", i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).ToArray();
+            }
         }
 
         private static void Type(PreviewSaveWindow w, string text, bool enter = true)
@@ -114,43 +118,57 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void TreeMenuAndSearchInDialogSearchOnlyTheChosenFolderWithAdditionalMailboxesOn()
+        public void SearchInDialogTreeMenuAndAdditionalMailboxesBoxSearchTheScopeShown()
         {
             using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-mail.edb")))
             {
-                // "budget" is in four messages of both mailboxes; one of them is in each chosen folder.
-                var tree = w.Ws.TreeControl;
-                typeof(UGTreeControl).GetField("_rtSearchNode", All).SetValue(tree, w.Select("Contoso", "Alice", "Sent"));
-                Call(tree, "NodeMenuItemClick", null, EventArgs.Empty);
+                // "budget" is in four messages: Alice's Inbox, Projects and Sent Items, and Bob's Inbox.
                 var esr = Esr(w);
-                ((Control)F(esr, "tHasWords")).Text = "budget";
-                Call(esr, "bStartSearch_Click", null, EventArgs.Empty);
-                Assert.Equal(new[] { @"\\Alice Smith\\Sent Items" }, Rows(w, 1).Select(r => r.Split('|')[2]));
-
-                // Search in... with only Bob's Inbox ticked in the dialog, answered from the window's own timer.
-                Tabs(w).SelectedIndex = 0;
-                Call(w.Form, "OnHotKey", 1168);
+                Func<int, string[]> search = count =>
+                {
+                    ((Control)F(esr, "tHasWords")).Text = "budget";
+                    Call(esr, "bStartSearch_Click", null, EventArgs.Empty);
+                    var rows = Rows(w, count).Select(r => r.Split('|')[2]).OrderBy(l => l).ToArray();
+                    Tabs(w).SelectedIndex = 0;
+                    return rows;
+                };
+                // The panel opened by a click in the search box; Search in with the tree as it opens, Sent Items unticked.
+                foreach (var click in new[] { 0x201, 0x202 })
+                {
+                    Call(Box(w), "WndProc", Message.Create(Box(w).Handle, click, (IntPtr)1, (IntPtr)0x50005));
+                }
+                Assert.True(PreviewSaveWindow.Pump(() => (bool)F(esr, "SearchFormVisible"), 3000));
+                // The dialog is answered from this timer instead of the window's own.
                 var timer = (System.Windows.Forms.Timer)F(w, "_timer");
                 timer.Stop();
-                var answer = new System.Windows.Forms.Timer { Interval = 100 };
                 var dialogTree = ((UGTreeControl)F(w.Form, "_searchDialogTree")).NodeTree;
+                var answer = new System.Windows.Forms.Timer { Interval = 100 };
                 answer.Tick += (s, e) =>
                 {
                     var dialog = dialogTree.FindForm();
                     if (dialog == w.Form || !dialog.Visible) return;
                     answer.Stop();
-                    var root = dialogTree.Nodes[0];
-                    dialogTree.SetNextState(root);
-                    if (root.StateImageIndex != 0) dialogTree.SetNextState(root);
-                    dialogTree.SetNextState(root.Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Bob")).Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Inbox")));
+                    dialogTree.SetNextState(dialogTree.Nodes[0].Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text.StartsWith("Sent")));
                     dialog.AcceptButton.PerformClick();
                 };
                 answer.Start();
                 Call(esr, "bSearchIn_Click", null, EventArgs.Empty);
                 timer.Start();
-                ((Control)F(esr, "tHasWords")).Text = "budget";
-                Call(esr, "bStartSearch_Click", null, EventArgs.Empty);
-                Assert.Equal(new[] { @"\\Bob Jones\\Inbox" }, Rows(w, 1).Select(r => r.Split('|')[2]));
+                // The window manager gives the main window the keyboard again.
+                Call(w.Form, "WndProc", Message.Create(w.Form.Handle, 6, (IntPtr)1, IntPtr.Zero));
+                Assert.Equal(new[] { @"\\Alice Smith\\Inbox", @"\\Alice Smith\\Inbox\\Projects", @"\\Bob Jones\\Inbox" }, search(3));
+
+                // Search in this folder with the box ticked: Bob's mailbox, which holds none of it, is added.
+                var tree = w.Ws.TreeControl;
+                typeof(UGTreeControl).GetField("_rtSearchNode", All).SetValue(tree, w.Select("Contoso", "Alice", "Sent"));
+                Call(tree, "NodeMenuItemClick", null, EventArgs.Empty);
+                Assert.Equal(new[] { @"\\Alice Smith\\Sent Items", @"\\Bob Jones\\Inbox" }, search(2));
+
+                // The root with the box unticked is the whole file.
+                w.Select("Contoso");
+                ((CheckBox)F(esr, "cbAdditionalMailboxes")).Checked = false;
+                Assert.Equal("Entire database", ((Control)F(esr, "tSearchIn")).Text);
+                Assert.Equal(4, search(4).Length);
             }
         }
 

@@ -126,6 +126,11 @@ namespace LordaRio.UI.UserControls
                     AddAdditionalMailboxes(param.SaveCurrentSelection, false);
                     _acceptNotify = true;
                 }
+                // With nothing chosen (the root's scope) and no mailboxes added, the root stands
+                // for the whole file.
+                var root = mPublisher.Request(UGCommand.GetRootNode, null, ControlOwned.Main.ToString()) as UGTreeNode;
+                if (_selectedNodes.Count == 0)
+                    AddSelectedNodes(root);
 
                 // The count warning is checked before the Start button and the scope text are
                 // updated, so the messages match the new selection.
@@ -133,7 +138,6 @@ namespace LordaRio.UI.UserControls
 
                 UGContainer.InvokeIfRequired(delegate { bStartSearch.Enabled = _selectedNodes.Count != 0; }, this);
 
-                var root = mPublisher.Request(UGCommand.GetRootNode, null, ControlOwned.Main.ToString()) as UGTreeNode;
                 var nodesStr = GetSelectedNodesNames(_selectedNodes, false, UGController.IsEdbDllInited, root);
                 UGContainer.InvokeIfRequired(delegate { tSearchIn.Text = nodesStr; }, this);
 
@@ -159,6 +163,10 @@ namespace LordaRio.UI.UserControls
                 else if (args.Command == UGCommand.SetSelectedNodesUserDefined)
                 {
                     mPublisher.Notify(UGCommand.SetScopeTextUserDefined, new List<UGTreeNode>(_selectedNodes), "");
+                }
+                else
+                {
+                    mPublisher.Notify(UGCommand.SetScopeText, new List<UGTreeNode>(_selectedNodes), "");
                 }
             }
         }
@@ -275,8 +283,17 @@ namespace LordaRio.UI.UserControls
 
                     case UGCommand.SetSelectedNodes:
                     case UGCommand.SetSelectedNodesUserDefined:
+                    case UGCommand.SetSelectedNodesInfo:
                         var setSelectedNodesThreadArgs = new SetSelectedNodesThreadArgs((SetSelectedNodesParams) obj, command);
                         ThreadProcSetSelectedNodes(setSelectedNodesThreadArgs);
+                        break;
+
+                    // A page made active brings back its own scope: the nodes chosen for it, or
+                    // those of its selected node.
+                    case UGCommand.LoadStartingNodes:
+                    case UGCommand.DefaultScopeSelect:
+                        ThreadProcSetSelectedNodes(new SetSelectedNodesThreadArgs((SetSelectedNodesParams)obj,
+                            command == UGCommand.LoadStartingNodes ? UGCommand.SetSelectedNodesUserDefined : UGCommand.SetSelectedNodes));
                         break;
 
                     case UGCommand.OnSearchItemFound:
@@ -421,6 +438,7 @@ namespace LordaRio.UI.UserControls
                         break;
 
                     case UGCommand.AddAdditionalMailboxes:
+                    case UGCommand.AddAdditionalMailboxesToTree:
                         var nodes = obj as List<UGTreeNode>;
 
                         if (nodes != null)
@@ -444,6 +462,7 @@ namespace LordaRio.UI.UserControls
                         break;
 
                     case UGCommand.RemoveAdditionalMailboxes:
+                    case UGCommand.RemoveAdditionalMailboxesFromTree:
                         var listOfNodes = obj as List<UGTreeNode>;
 
                         if (listOfNodes != null)

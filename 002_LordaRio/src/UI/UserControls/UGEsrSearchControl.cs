@@ -337,11 +337,11 @@ namespace LordaRio.UI.UserControls
             // already been cleared at this point.
             if (mailboxes == null)
                 return;
-            // The mailboxes fill an empty selection only, the root's, which stands for the whole
-            // file. Nodes chosen in the tree menu or the Search in dialog stay the scope as chosen
-            // instead of being widened to their mailboxes.
-            if (_selectedNodes.Count > 0)
-                mailboxes.Clear();
+            // Only the mailboxes that hold none of the chosen nodes and lie under none of them are
+            // added: a chosen folder stays the scope as chosen instead of being widened to its
+            // mailbox, and a chosen root already stands for the whole file.
+            foreach (var node in _selectedNodes)
+                mailboxes.RemoveAll(m => UGTreeControl.CheckNodeParent(node, m.NodeInfo.Description.obj_id) || UGTreeControl.CheckNodeParent(m, node.NodeInfo.Description.obj_id));
             var parentSelectedNodes = new List<UGTreeNode>();
             foreach (var mailbox in mailboxes)
             {

@@ -298,6 +298,9 @@ namespace LordaRio.UI.UserControls
             attachmentsGrid.MouseDown += attachmentsGrid_MouseDown;
             vScrollBar1.VisibleChanged += vScrollBar1_VisibleChanged;
             FilterPanel.FilterButton.Click += FilterButtonOnClick;
+            // The × closes the find panel as Escape does. Nothing is activated: the preview cannot
+            // be its own active control, and Escape's attempt to make it one fails and is logged.
+            FilterPanel.btCloseFilter.Click += (sender, e) => CloseAndClearFilterPanel(false);
             vScrollBar1.Width = SystemInformation.VerticalScrollBarWidth;
 
             SetColors();

@@ -190,10 +190,12 @@ namespace LordaRio.UI.UserControls
 		private void OnTextBoxEnter(object sender, EventArgs e)
 		{
 			// The advanced search opens only if it is not already visible. The colon is added to
-			// the scope each time, either way.
+			// the scope each time, either way. Mono raises Enter before the box has the focus: the
+			// panel opens once it has it, so the control it gives the focus back to is the box, as
+			// on Windows, not the tree, whose focus would take the scope back to its node.
 			if (!SearchControl.SearchFormVisible)
 			{
-				ShowAdvancedSearch();
+				BeginInvoke((Action)(() => ShowAdvancedSearch()));
 			}
 			AddСolonToScope();
 		}

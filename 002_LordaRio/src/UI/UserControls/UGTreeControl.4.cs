@@ -846,6 +846,7 @@ namespace LordaRio.UI.UserControls
                     break;
                 case UGCommand.SetSelectedNodes:
                 case UGCommand.SetSelectedNodesUserDefined:
+                case UGCommand.SetSelectedNodesInfo:
                 case UGCommand.SetAdditionalNodes:
                     // Selection changes apply only to the active page's tree or to a dialog tree.
                     // Negative owners skip this.

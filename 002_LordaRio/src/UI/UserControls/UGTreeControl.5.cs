@@ -673,7 +673,10 @@ namespace LordaRio.UI.UserControls
             if (root.Parent == null)
             {
                 if(root.StateImageIndex == (int)NodeStateIcon.Checked)
+                {
                     list.Add(root);
+                    return;
+                }
             }
             foreach (UGTreeNode child in root.Nodes)
             {
