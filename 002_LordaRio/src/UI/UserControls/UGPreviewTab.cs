@@ -515,9 +515,9 @@ namespace LordaRio.UI.UserControls
             var page = new TabPage(string.IsNullOrEmpty(caption) ? " " : caption) { BackColor = SystemColors.Window };
             content.Dock = DockStyle.Fill;
             page.Controls.Add(content);
-            var giveFocusBack = KeepFocus();
+            var releaseFocus = KeepFocus();
             _tabs.TabPages.Add(page);
-            giveFocusBack();
+            releaseFocus();
         }
 
         /// <summary>
@@ -555,7 +555,7 @@ namespace LordaRio.UI.UserControls
                 _itemPreview = null;
             }
             var pages = _tabs.TabPages.Cast<TabPage>().ToList();
-            var giveFocusBack = KeepFocus();
+            var releaseFocus = KeepFocus();
             // Mono keeps the old selection after Clear and then fails to paint.
             _tabs.SelectedIndex = -1;
             _tabs.TabPages.Clear();
@@ -563,7 +563,7 @@ namespace LordaRio.UI.UserControls
             {
                 page.Dispose();
             }
-            giveFocusBack();
+            releaseFocus();
         }
     }
 }
