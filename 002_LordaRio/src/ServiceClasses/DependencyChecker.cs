@@ -54,7 +54,7 @@ internal class DependencyChecker
 
     [DllImport("kernel32.dll", EntryPoint = "LoadLibraryEx")]
     [SuppressUnmanagedCodeSecurity]
-    private static extern uint LoadLibraryEx(string fileName, uint notUsedMustBeZero, uint flags);
+    private static extern IntPtr LoadLibraryEx(string fileName, uint notUsedMustBeZero, uint flags);
 
     [DllImport("kernel32.dll", EntryPoint = "FreeLibrary", SetLastError = true)]
     public static extern bool FreeLibrary(IntPtr hModule);
@@ -63,7 +63,7 @@ internal class DependencyChecker
     {
         // 17 combines DONT_RESOLVE_DLL_REFERENCES (1) and LOAD_IGNORE_CODE_AUTHZ_LEVEL (16). The
         // module is mapped without loading its own imports or running its entry point.
-        uint moduleHandle = LoadLibraryEx(path, 0u, 17u);
+        IntPtr moduleHandle = LoadLibraryEx(path, 0u, 17u);
         List<string> imports = new List<string>();
         void* moduleBase = (void*)moduleHandle;
         if ((IntPtr)moduleBase != IntPtr.Zero)
@@ -72,7 +72,7 @@ internal class DependencyChecker
             IMAGE_IMPORT_DESCRIPTOR* descriptor = (IMAGE_IMPORT_DESCRIPTOR*)ImageDirectoryEntryToData(moduleBase, mappedAsImage, IMAGE_DIRECTORY_ENTRY_IMPORT, out Size);
             if (descriptor != null)
             {
-                uint baseAddress = moduleHandle;
+                byte* baseAddress = (byte*)moduleHandle;
                 // The import table ends with an all-zero descriptor, so a zero OriginalFirstThunk
                 // stops the walk.
                 while (descriptor->OriginalFirstThunk != 0)
@@ -94,7 +94,7 @@ internal class DependencyChecker
             }
         }
 
-        FreeLibrary((IntPtr)moduleHandle);
+        FreeLibrary(moduleHandle);
         return imports;
     }
 
@@ -117,14 +117,14 @@ internal class DependencyChecker
         {
             // Each import is loaded by bare name through the normal DLL search order, with the
             // same flags, and freed at once.
-            uint dependencyHandle = LoadLibraryEx(item, 0u, 17u);
-            if (dependencyHandle == 0)
+            IntPtr dependencyHandle = LoadLibraryEx(item, 0u, 17u);
+            if (dependencyHandle == IntPtr.Zero)
             {
                 Logger.Log(LogType.Error, "Dependency failed. " + item + " not found", writeFile: false);
                 throw new DllNotFoundException(Errors.ProductDllNotFoundMessage);
             }
 
-            FreeLibrary((IntPtr)dependencyHandle);
+            FreeLibrary(dependencyHandle);
         }
 
         return result;
