@@ -63,19 +63,24 @@ namespace LordaRio.Tests
         public void RecoversAFileWithReportsAndHashes()
         {
             string folder;
-            string source = NewSource(out folder);
+            NewSource(out folder);
+            // Source and result paths with an ampersand, which the XML report must escape.
+            Directory.Move(Path.Combine(folder, "in"), Path.Combine(folder, "R&D"));
+            string source = Win(Path.Combine(folder, "R&D", "standin-mail.edb"));
             string output;
-            int code = Start("\"" + source + "\" \"" + Win(folder) + "\\out\\\" /report=plain,xml /hash=md5,crc32", out output);
+            int code = Start("\"" + source + "\" \"" + Win(folder) + "\\R&D\\out\\\" /report=plain,xml /hash=md5,crc32", out output);
 
             Assert.Equal(0, code);
-            string result = Path.Combine(folder, "out", "Recovered standin-mail.edb");
+            string result = Path.Combine(folder, "R&D", "out", "Recovered standin-mail.edb");
             Assert.Equal(7, Directory.GetFiles(result, "*.eml", SearchOption.AllDirectories).Length);
             Assert.Equal("Invoice 1042: 300 EUR",
                 File.ReadAllText(Path.Combine(result, "Alice Smith", "Inbox", "0003_Invoice 1042.attachments", "invoice-1042.txt")));
             string report = File.ReadAllText(Path.Combine(result, "standin-mail.edb_report.txt"));
-            Assert.Contains("\"standin-mail.edb\" MD5: " + Md5(Path.Combine(folder, "in", "standin-mail.edb")), report);
+            Assert.Contains("\"standin-mail.edb\" MD5: " + Md5(Path.Combine(folder, "R&D", "standin-mail.edb")), report);
             Assert.Contains("CRC32:", report);
-            Assert.True(File.Exists(Path.Combine(result, "standin-mail.edb_report.xml")));
+            var xml = System.Xml.Linq.XDocument.Load(Path.Combine(result, "standin-mail.edb_report.xml")).Root;
+            Assert.Equal(source, xml.Element("file").Element("source").Value);
+            Assert.Equal(Win(result) + "\\", xml.Element("location").Value);
         }
 
         [Fact]

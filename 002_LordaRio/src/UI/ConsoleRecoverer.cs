@@ -3456,7 +3456,7 @@ namespace LordaRio.UI
                 {
                     textWritter.WriteStartElement("file");
                     textWritter.WriteStartElement("source");
-                    textWritter.WriteRaw(_reportTxt[i].ReportText[0]);
+                    textWritter.WriteString(_reportTxt[i].ReportText[0]);
                     textWritter.WriteEndElement();
                     textWritter.WriteStartElement("sourcemodified");
                     textWritter.WriteRaw(_reportTxt[i].ReportText[1]);
@@ -3543,7 +3543,7 @@ namespace LordaRio.UI
                 if (_reportTxt[i].ReportId == _reportTableResultLocationSectionName)
                 {
                     textWritter.WriteStartElement("location");
-                    textWritter.WriteRaw(_reportTxt[i].ReportText[0]);
+                    textWritter.WriteString(_reportTxt[i].ReportText[0]);
                     textWritter.WriteEndElement();
                 }
                 if (_reportTxt[i].ReportId == _reportTableRecoverabilitySectionName)
@@ -4614,7 +4614,7 @@ namespace LordaRio.UI
         }
 
         /// <summary>
-        /// The whole file is read into memory and hashed. If the file cannot be opened, for example
+        /// The file is read as a stream and hashed. If the file cannot be opened, for example
         /// because it is locked, it is copied to the temp folder and hashed once from there;
         /// tryCopy=false stops further attempts. Any failure returns "".
         /// </summary>
@@ -4625,10 +4625,8 @@ namespace LordaRio.UI
                 using (FileStream stream = ZlpIOHelper.OpenRead(path))
                 {
                     MD5CryptoServiceProvider algo = new MD5CryptoServiceProvider();
-                    byte[] hash = new byte[stream.Length];
-                    stream.Read(hash, 0, (int)stream.Length);
 
-                    return BitConverter.ToString(algo.ComputeHash(hash)).Replace("-", string.Empty);
+                    return BitConverter.ToString(algo.ComputeHash(stream)).Replace("-", string.Empty);
                 }
             }
             catch
@@ -4676,10 +4674,8 @@ namespace LordaRio.UI
                 using (FileStream stream = ZlpIOHelper.OpenRead(path))
                 {
                     SHA1CryptoServiceProvider algo = new SHA1CryptoServiceProvider();
-                    byte[] hash = new byte[stream.Length];
-                    stream.Read(hash, 0, (int)stream.Length);
 
-                    return BitConverter.ToString(algo.ComputeHash(hash)).Replace("-", string.Empty);
+                    return BitConverter.ToString(algo.ComputeHash(stream)).Replace("-", string.Empty);
                 }
             }
             catch
