@@ -2018,8 +2018,8 @@ namespace LordaRio.UI
 		}
 
 		/// <summary>
-		/// Runs the search and requests each hit. The operation ends here only when nothing was
-		/// found. Otherwise SearchItemGot ends it after the last requested item arrives.
+		/// Runs the search and requests each hit. The operation ends once the loop has finished and
+		/// every requested item has arrived, or here when nothing was found.
 		/// </summary>
 		private QueryState OnStartedSearch(Searcher searcher)
 		{
@@ -2033,7 +2033,14 @@ namespace LordaRio.UI
 					_searchFoundCount++;
 					_controller.GetSearchItem(item);
 				}
-				_isSearchCompleted = true;
+				lock (_lockObj)
+				{
+					_isSearchCompleted = true;
+					if (_searchFoundCount > 0 && _searchFoundCount == _searchReceivedCount)
+					{
+						_operationCompleted = true;
+					}
+				}
 				if (_searchFoundCount == 0)
 				{
 					WriteText(ProductManager.ReadResource("App/Strings/CommandLine/Testing/ItemsNotFound"));
@@ -2060,9 +2067,12 @@ namespace LordaRio.UI
 				WriteMessage(item);
 				// Completion needs both the search loop to have finished and every requested hit
 				// to have arrived. Results can arrive while the loop is still counting.
-				if (_isSearchCompleted && _searchFoundCount == _searchReceivedCount)
+				lock (_lockObj)
 				{
-					_operationCompleted = true;
+					if (_isSearchCompleted && _searchFoundCount == _searchReceivedCount)
+					{
+						_operationCompleted = true;
+					}
 				}
 			}
 			catch (Exception ex)
