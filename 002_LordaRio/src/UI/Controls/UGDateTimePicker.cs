@@ -127,7 +127,7 @@ namespace LordaRio.UI.Controls
                 SendKeys.Send("%{DOWN}");
             }
 
-            base.OnMouseUp(e);
+            base.OnMouseDown(e);
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -138,7 +138,7 @@ namespace LordaRio.UI.Controls
             {
                 DateTimeValue = DateTime.MinValue;
             }
-            else
+            else if (!_isNull)
             {
                 CustomFormat = _oldCustomFormatString;
             }
