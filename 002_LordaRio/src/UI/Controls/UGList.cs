@@ -2199,7 +2199,10 @@ namespace LordaRio.UI.Controls
             var inv = new MethodInvoker(() => SetVirtualListSize(itemCount));
             Invoke(inv);
 
-            ListItemsNonFilter.AddRange(_listItemsCache);
+            lock (ListItems)
+            {
+                ListItemsNonFilter.AddRange(_listItemsCache);
+            }
             FilteredItemsCheckedCountChanged();
             _listItemsCache.Clear();
         }
