@@ -411,22 +411,25 @@ namespace LordaRio.UI.Controls
                             del();
                     }                   
                 }
-                lock (_lockObj)
+                MethodInvoker addFakeDel = () =>
                 {
-                    // A node with a positive count but no children yet gets a FakeElem child so
-                    // the tree shows an expand glyph. The lock keeps two concurrent reports from
-                    // each adding a placeholder.
-                    if (count > 0 && node.Nodes.Count == 0)
+                    lock (_lockObj)
                     {
-                        var newElem = CreateFakeNodeInfo(node.NodeInfo.Description.obj_id);
-                        var processingNode = new UGTreeNode(UGTreeControl.ProcessingText, newElem);
-                        MethodInvoker del = () => node.Nodes.Add(processingNode);
-                        if (InvokeRequired)
-                            Invoke(del);
-                        else
-                            del();
+                        // A node with a positive count but no children yet gets a FakeElem child so
+                        // the tree shows an expand glyph. The lock keeps two concurrent reports from
+                        // each adding a placeholder.
+                        if (count > 0 && node.Nodes.Count == 0)
+                        {
+                            var newElem = CreateFakeNodeInfo(node.NodeInfo.Description.obj_id);
+                            var processingNode = new UGTreeNode(UGTreeControl.ProcessingText, newElem);
+                            node.Nodes.Add(processingNode);
+                        }
                     }
-                }
+                };
+                if (InvokeRequired)
+                    Invoke(addFakeDel);
+                else
+                    addFakeDel();
 
                 // A zero count means nothing will ever load, so the placeholder goes and the glyph
                 // disappears.
@@ -2301,7 +2304,7 @@ namespace LordaRio.UI.Controls
         }
 
         /// <summary>
-        /// Recomputes the check of hItem's parent from hItem's children and the parent's items.
+        /// Recomputes the check of hItem's parent from its child nodes, hItem included, and its items.
         /// Without bFromList, hItem's own entry is read inverted, so the result reflects the state
         /// hItem is about to take.
         /// </summary>
@@ -2314,7 +2317,7 @@ namespace LordaRio.UI.Controls
                     var check = true;
                     var mixed = false;
                     bool found;
-                    foreach (UGTreeNode treenode in hItem.Nodes)
+                    foreach (UGTreeNode treenode in hItem.Parent.Nodes)
                     {
                         if (bFromList)
                         {
