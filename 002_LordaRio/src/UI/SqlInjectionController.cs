@@ -285,7 +285,10 @@ namespace LordaRio.UI
                     return;
                 }
 
-                InjectionNodes.Add(node);
+                lock (InjectionNodes)
+                {
+                    InjectionNodes.Add(node);
+                }
                 if (!node.IsOriginal)
                 {
                     // A table or search whose script and new name match one already created reuses
@@ -607,15 +610,6 @@ namespace LordaRio.UI
         /// </summary>
         public void EndInjection(object objCancel)
         {
-            foreach (InjectionNodeStruct node in InjectionNodes)
-            {
-                // Buffers are unpinned and released first, then a collection is forced so the 1
-                // MiB arrays are reclaimed.
-                node.InjectionBuffer.DataBuffer = null;
-                node.InjectionBuffer.Dispose();
-            }
-            GC.Collect();
-
             bool cancel = (bool)objCancel;
 
             // A cancel that arrives during a create or export step only sets the abort flag and
@@ -632,6 +626,15 @@ namespace LordaRio.UI
 
                 return;
             }
+
+            foreach (InjectionNodeStruct node in InjectionNodes)
+            {
+                // Buffers are unpinned and released once the run is ending, then a collection is
+                // forced so the 1 MiB arrays are reclaimed.
+                node.InjectionBuffer.DataBuffer = null;
+                node.InjectionBuffer.Dispose();
+            }
+            GC.Collect();
 
             // Unselection must run before ClearStructures empties InjectionNodes, because it reads
             // their counts.
