@@ -604,11 +604,11 @@ namespace LordaRio.UI
                 if (MailboxNodeGot != null)
                     MailboxNodeGot(node, ControlOwned.Destination.ToString());
 
-                // The sublayer is fetched before the null check below, so a null result would
-                // throw in the loop above that check.
+                // The sublayer may be null, so its names are parsed only when one was returned.
                 var nodes = GetInjector(ci.InjectionType).GetSubLayer(node.Description.obj_id);
-                foreach (var n in nodes)
-                    n.Name = Utils.ParseString(n.Name, false, false);
+                if (nodes != null)
+                    foreach (var n in nodes)
+                        n.Name = Utils.ParseString(n.Name, false, false);
 
                 if (nodes != null && nodes.Count > 0 && NodesGot != null)
                     NodesGot(nodes, ControlOwned.Destination.ToString());
