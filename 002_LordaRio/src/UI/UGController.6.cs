@@ -296,9 +296,10 @@ namespace LordaRio.UI
 						var checkList = UGTreeControl.GetCheckedItemsList(injArgs.Node, injArgs.Ins.ControlOwned, this);
 						foreach (var id in checkList)
 						{
-							// Unlike the partly checked branch in StartStandardInjection, this
-							// raises only the node counter and leaves TotalMsgCount unchanged.
+							// As in the partly checked branch in StartStandardInjection, this
+							// raises both the node counter and TotalMsgCount.
 							injArgs.Ins.TotalInjectItemsCount++;
+							TotalMsgCount++;
 							GetItemXmlData(id);
 						}
 
