@@ -290,7 +290,7 @@ namespace LordaRio.UI
                 // A gone item with no body still counts toward its folder's total, so the folder
                 // can finish instead of waiting forever.
                 if (data.Description.DataState == DataState.DS_DATA_GONE && 
-                    data.Views[0].Files[0].Body == null)
+                    (data.Views.Count == 0 || data.Views[0].Files.Count == 0 || data.Views[0].Files[0].Body == null))
                 {
                     CreateItemIsProcessing = false;
                     for (int i = 0; i < InjectionNodes.Count; i++)
