@@ -165,7 +165,7 @@ namespace LordaRio.UI.UserControls
             if (!string.IsNullOrEmpty(Mailbox.Server) && !string.IsNullOrEmpty(Mailbox.ServerUserName) && !string.IsNullOrEmpty(Mailbox.ServerPassword)
                 && _databases.Count == 0)
             {
-                _databases = Mailbox.GetMailboxDatabases(Mailbox.Server, Mailbox.ServerUserName, Mailbox.ServerPassword);
+                _databases = Mailbox.GetMailboxDatabases(Mailbox.Server, Mailbox.ServerUserName, Mailbox.ServerPassword) ?? new List<MailboxCreator.MailboxDatabase>();
                 if (_databases != null && _databases.Count > 0)
                 {
                     cbMailboxDatabase.Items.Clear();
@@ -199,7 +199,7 @@ namespace LordaRio.UI.UserControls
         {
             if (!string.IsNullOrEmpty(Mailbox.Server) && !string.IsNullOrEmpty(Mailbox.ServerUserName) && !string.IsNullOrEmpty(Mailbox.ServerPassword))
             {
-                _databases = Mailbox.GetMailboxDatabases(Mailbox.Server, Mailbox.ServerUserName, Mailbox.ServerPassword);
+                _databases = Mailbox.GetMailboxDatabases(Mailbox.Server, Mailbox.ServerUserName, Mailbox.ServerPassword) ?? new List<MailboxCreator.MailboxDatabase>();
                 if (_databases != null && _databases.Count > 0)
                 {
                     cbMailboxDatabase.Items.Clear();
