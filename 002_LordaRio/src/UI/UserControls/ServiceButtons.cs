@@ -49,6 +49,7 @@ namespace LordaRio.UI.UserControls
 
         public ToolStripMenuItem MRecentConnections = new ToolStripMenuItem();
         private bool _useCacheAfterClose;
+        private string _logsPathAfterClose = "";
 
         #region splitButton that is used for swtching connection types
         private int _lastSplitterDistance;
@@ -665,9 +666,9 @@ namespace LordaRio.UI.UserControls
                                 }
                                 else
                                 {
-                                    // For a final code while saving, the state stays ST_SAVING
-                                    // only for a running injection. A file export resets to idle
-                                    // here, and the checked-items flag is cleared.
+                                    // For a final code while saving, the state moves to ST_SAVING,
+                                    // because the save continues, and the checked-items flag is
+                                    // cleared.
                                     if (
                                         (notify.Code == NotifyCode.ParsingFinished) ||
                                         (notify.Code == NotifyCode.ParsingCanceled) ||
@@ -675,10 +676,7 @@ namespace LordaRio.UI.UserControls
                                         (notify.Code == NotifyCode.ParsingInterrupted) ||
                                         (notify.Code == NotifyCode.InjectionCancelled))
                                     {
-                                        if (mPublisher.CurrentState != State.ST_SAVING || !mPublisher.IsInjection)
-                                        {
-                                            CurrentState = State.ST_NONE;
-                                        }
+                                        CurrentState = State.ST_SAVING;
                                         Notification(UGCommand.CheckStateInform, false);
                                     }
                                     else
@@ -781,9 +779,8 @@ namespace LordaRio.UI.UserControls
 
                     case UGCommand.CloseFile:
                         #region CloseFile
-                        // The state is set first, so the idle buttons appear right away. The flags
-                        // are then cleared, on the UI thread when called from elsewhere.
-                        CurrentState = State.ST_NONE;
+                        // The flags are cleared first, on the UI thread when called from elsewhere.
+                        // The state is then set, so the idle buttons are drawn from cleared flags.
                         {
                             EmptyDel del = () =>
                                 {
@@ -801,6 +798,7 @@ namespace LordaRio.UI.UserControls
                                 del();
                             }
                         }
+                        CurrentState = State.ST_NONE;
                         #endregion CloseFile
                         break;
                     
@@ -842,7 +840,14 @@ namespace LordaRio.UI.UserControls
                     case UGCommand.ReloadFile:
                             #region ReloadFile
                             ReloadFileArgs reloadFileArgs = (ReloadFileArgs)obj;
-                            OpenFile(reloadFileArgs.FileName, reloadFileArgs.UseCache, reloadFileArgs.LogFilesPath);
+                            OpenFile(new OpenFileParams()
+                            {
+                                FileName = reloadFileArgs.FileName,
+                                UseCache = reloadFileArgs.UseCache,
+                                ShowDeletedItemsMode = mPublisher.ShowDeletedItems,
+                                TimeZone = mPublisher.TimeZone,
+                                LogsPath = reloadFileArgs.LogFilesPath
+                            });
                             #endregion ReloadFile
                         break;
                     
@@ -1188,8 +1193,9 @@ namespace LordaRio.UI.UserControls
                     _filter += String.Format("{0} {1}|", ProductManager.ReadResource("App/Strings/OpenFileDialog/ExchangeMailStore"), GetExtensionsFilter(ext.Split(';')));
                     if (UGController.LogsTypesList.Contains(UGController.LogsType.Esr))
                     {
-                        LogsFilterIndexis.Add(index++);
+                        LogsFilterIndexis.Add(index);
                     }
+                    index++;
                 }
                 if (UGController.UseOlrDlls)
                 {
@@ -1213,8 +1219,9 @@ namespace LordaRio.UI.UserControls
 
                     if (UGController.LogsTypesList.Contains(UGController.LogsType.Sql))
                     {
-                        LogsFilterIndexis.Add(index++);
+                        LogsFilterIndexis.Add(index);
                     }
+                    index += 3;
                 }
                 // Filter indexes are 1-based. For example, with Exchange logs on and Outlook
                 // enabled, the entries are Exchange=1, Outlook=2 and Offline Outlook=3, so index
@@ -1397,7 +1404,14 @@ namespace LordaRio.UI.UserControls
             try
             {
                 Log(LogType.Info, "CloseProcessCompleted");
-                EmptyDel del = () => OpenFile(_openFileAfterClose, _useCacheAfterClose);
+                EmptyDel del = () => OpenFile(new OpenFileParams()
+                {
+                    FileName = _openFileAfterClose,
+                    UseCache = _useCacheAfterClose,
+                    ShowDeletedItemsMode = mPublisher.ShowDeletedItems,
+                    TimeZone = mPublisher.TimeZone,
+                    LogsPath = _logsPathAfterClose
+                });
                 if (InvokeRequired)
                 {
                     BeginInvoke(del);
@@ -1482,6 +1496,7 @@ namespace LordaRio.UI.UserControls
                         Program.CloseProcessEvent += CloseProcessCompleted;
                         _openFileAfterClose = fileName;
                         _useCacheAfterClose = openFileParams.UseCache;
+                        _logsPathAfterClose = openFileParams.LogsPath;
                         return false;
                 }
                 if (!mPublisher.UseMhdStream && !UGStartup.UseAwsStream && !UGStartup.UseAzure && IsFileLocked(fileName))
