@@ -660,7 +660,11 @@ namespace LordaRio.UI.UserControls
             dtTo.DateTimeValue = DateTime.MinValue;
             bClearAll.Enabled = false;
 
-            if (query == null) return;
+            if (query == null)
+            {
+                _suppressOnFieldChanged = false;
+                return;
+            }
 
             foreach (var field in query.FindFields)
             {
