@@ -252,7 +252,7 @@ namespace LordaRio.Tests
 
                 // A query the language cannot parse is searched as one phrase.
                 Type(w, "subject:(budget");
-                Assert.True(PreviewSaveWindow.Pump(() => Messages(w).Any(m => m.EndsWith("Search: «subject:(budget» is complete. No results"))));
+                Assert.True(PreviewSaveWindow.Pump(() => Messages(w).Any(m => m.EndsWith("Search: «\"subject:(budget\"» is complete. No results"))));
             }
             using (var w = new PreviewSaveWindow(PreviewJobTests.Data("standin-sales.mdf")))
             {

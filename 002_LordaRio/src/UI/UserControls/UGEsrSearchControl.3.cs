@@ -300,7 +300,7 @@ namespace LordaRio.UI.UserControls
             SetSelectedNodes(query);
 
             //only one Haves field
-            if (!string.IsNullOrEmpty(QueryString))
+            if (!string.IsNullOrEmpty(QueryString) && IsValidQuery(QueryString))
             {
                 query.FindFields.Add(new FindField { FieldName = "HaveWords", FindString = QueryString });
                 return query;
