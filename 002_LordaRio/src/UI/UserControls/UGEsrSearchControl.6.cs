@@ -152,6 +152,12 @@ namespace LordaRio.UI.UserControls
             // y]" gives from "x" and to "y".
             dateRange = dateRange.Trim(new char[] { '[', ']' });
             int dateRangeSeparator = dateRange.IndexOf(" ", StringComparison.OrdinalIgnoreCase);
+            if (dateRangeSeparator < 0)
+            {
+                dateFrom = "";
+                dateTo = "";
+                return false;
+            }
             dateFrom = dateRange.Substring(0, dateRangeSeparator);
             dateTo = dateRange.Substring(dateRangeSeparator + 1);
             DateTime dt = new DateTime();
