@@ -347,7 +347,7 @@ namespace LordaRio.UI.UserControls
         {
             try
             {
-                if (CanDrag)
+                if (!CanDrop)
                 {
                     return;
                 }
@@ -1708,7 +1708,7 @@ namespace LordaRio.UI.UserControls
 
         /// <summary>
         /// Runs on its own STA thread, started by InitRemoveItemsThread. Only the selection
-        /// snapshot and the virtual list resize are marshalled to the UI thread.
+        /// snapshot and each row's removal from the lists are marshalled to the UI thread.
         /// </summary>
         private void RemoveItems()
         {
@@ -1758,9 +1758,8 @@ namespace LordaRio.UI.UserControls
         }
 
         /// <summary>
-        /// Returns true both when the injector deletes the item and when it declines. RemoveItems
-        /// advances its index offset on every true, so it also advances for an item that was kept.
-        /// Only an exception returns false.
+        /// Returns true only when the injector deletes the item. RemoveItems advances its index
+        /// offset on every true. A declined deletion or an exception returns false.
         /// </summary>
         private bool RemoveItem(UGListItem item)
         {
@@ -1778,16 +1777,16 @@ namespace LordaRio.UI.UserControls
                                           ControlOwned.ToString());
                     }
                     mPublisher.Notify(UGCommand.HideCtrl, "UGPreviewTab", ControlOwned.ToString());
-                    // The item is removed from both the filtered list and the unfiltered list.
-                    // Otherwise it would return the next time the filter is applied or switched
-                    // off.
-                    ItemList.ListItems.Remove(item);
-                    ItemList.ListItemsNonFilter.Remove(item);
 
                     //сбросить значение в кеше, чтобы при генерации списка оно не восстанавливалось в UGList.CacheItemsChecking
                     ItemList.RemoveItemFromHashTable(item);
                     MethodInvoker mi = () =>
                                            {
+                                               // The item is removed from both the filtered list and the unfiltered list.
+                                               // Otherwise it would return the next time the filter is applied or switched
+                                               // off.
+                                               ItemList.ListItems.Remove(item);
+                                               ItemList.ListItemsNonFilter.Remove(item);
                                                // In virtual mode, the list shows only as many rows
                                                // as the virtual size reports. The size must follow
                                                // ListItems.Count, or the list would ask for a row
@@ -1812,6 +1811,10 @@ namespace LordaRio.UI.UserControls
                                                            idSubId);
                     mPublisher.Notify(UGCommand.RemoveItem,
                                       removeItemStruct, ControlOwned.Destination.ToString());
+                }
+                else
+                {
+                    return false;
                 }
             }
             catch (Exception ex)
