@@ -371,10 +371,9 @@ namespace LordaRio.UI.UserControls
             // Refresh rewrites the newest existing entry with the same injection id in place, so
             // it keeps its position in the list. The count in msg replaces the old one, the
             // original text is reused, and the timestamp is renewed.
-            if (msg.InjectionError.Refresh)
+            var foundedInjErrorMessage = msg.InjectionError.Refresh ? GetInjectionErrorMessage(injError.Id) : null;
+            if (foundedInjErrorMessage != null)
             {
-                var foundedInjErrorMessage = GetInjectionErrorMessage(injError.Id);
-
                 foundedInjErrorMessage.Message = msg.AddPrefix(string.Format(_injectionErrorMask, injError.Count, foundedInjErrorMessage.InjectionError.Message));
                 foundedInjErrorMessage.Message = AddTimeToMessage(foundedInjErrorMessage.Message);
 
