@@ -931,7 +931,7 @@ namespace LordaRio.UI.UserControls
 		private void ChangeBtOpenSearchFormVisibility(bool state)
 		{
 			cbSearchMod.Visible = state;
-			tSearchQuery.Width = (state ? cbSearchMod.Left : bStartSearch.Left) - tSearchQuery.Left - 4;
+			tSearchQuery.Width = (state ? cbSearchMod.Left : pText.Width) - tSearchQuery.Left - 4;
 		}
 
 		private void cbSearchMod_Click(object sender, EventArgs e)
