@@ -188,6 +188,8 @@ namespace LordaRio.UI.UserControls
                 _fKeys = DifferentFKeys[0];
                 cmbForeignKeys.SelectedIndex = 0;
             }
+            else
+                _fKeys = null;
         }
 
         public static string GetFieldsString(IEnumerable<RefKeyField> fields)
