@@ -316,7 +316,8 @@ namespace LordaRio.UI.UserControls
                 {
                     case UGCommand.ClearCtrl:
                         var name = (string)obj;
-                        if (!string.IsNullOrEmpty(name) && !string.Equals(name, ContainerName))
+                        if (!string.IsNullOrEmpty(name) && !string.Equals(name, ContainerName)
+                            && !string.Equals(name, "~" + ContainerName))
                             return;
                         if (!IsDisposed)
                         {
@@ -482,6 +483,7 @@ namespace LordaRio.UI.UserControls
                                         del2();
                                     var tmrSender = new Thread(TimeThread) { Name = "TimeThread" };
                                     tmrSender.SetApartmentState(ApartmentState.STA);
+                                    _timerThreadStarted = true;
                                     tmrSender.Start();
                                 }
                                 break;
@@ -740,11 +742,14 @@ namespace LordaRio.UI.UserControls
                 // thread.
                 lock (_thisLock)
                 {
-                    _timerThreadStarted = false;
-                    _saveStartTime = DateTime.MinValue;
-                    _parseStartTime = DateTime.MinValue;
-                    _workStartTime = DateTime.MinValue;
-                    _needPauseTimer = false;
+                    lock (_syncObjSendTimerInfo)
+                    {
+                        _timerThreadStarted = false;
+                        _saveStartTime = DateTime.MinValue;
+                        _parseStartTime = DateTime.MinValue;
+                        _workStartTime = DateTime.MinValue;
+                        _needPauseTimer = false;
+                    }
 
                     MethodInvoker updateTimer = () =>
                     {
