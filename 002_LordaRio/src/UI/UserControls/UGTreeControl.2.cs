@@ -447,7 +447,7 @@ namespace LordaRio.UI.UserControls
                             _listMissNodes.RemoveAt(i);
                             i--;
                             // to prevent dealock
-                            OnGetNode(node, ControlOwned.ToString());
+                            OnGetNode(node, fromHierarchy, ControlOwned.ToString());
                         }
                     }
 
