@@ -90,6 +90,18 @@ namespace LordaRio.Tests
         });
 
         [Fact]
+        public void LanguageSwitchReloadsTheSelectedFolderInItsPlace() => Ui.Run(ui =>
+        {
+            ui.Open(Mail);
+            // Sent Items has no subfolders, so its reload shows a wait node beneath it.
+            ui.Tree.SelectedNode = ui.Node("Contoso/Alice/Sent");
+            var languages = ((ToolStripMenuItem)ui.Form.MainMenuStrip.Items.Find("mOptions", false)[0]).DropDownItems.OfType<ToolStripMenuItem>().Single(i => i.Name == "Language");
+            languages.DropDownItems.Find("de", false)[0].PerformClick();
+            languages.DropDownItems.Find("en", false)[0].PerformClick();
+            Assert.Equal(new[] { "Contoso mailboxes (2)" }, ui.Tree.Nodes.Cast<TreeNode>().Select(n => n.Text).ToArray());
+        });
+
+        [Fact]
         public void J14_ReloadReadsTheFileAgain() => Ui.Run(ui =>
         {
             ui.Open(Mail);

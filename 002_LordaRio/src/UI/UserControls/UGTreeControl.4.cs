@@ -1119,7 +1119,7 @@ namespace LordaRio.UI.UserControls
                                         {
                                             // A childless node gets a wait node as a loading
                                             // placeholder.
-                                            NodeTree.Nodes.Add(new UGWaitNode());
+                                            selectedNodeInfo.Nodes.Add(new UGWaitNode());
                                         }
 
                                         selectedNodeInfo.AllNodesGot = false;
