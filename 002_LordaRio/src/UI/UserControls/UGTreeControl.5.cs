@@ -487,6 +487,9 @@ namespace LordaRio.UI.UserControls
             else
             {
                 search.IncludeAdditionalMailboxes = isAdditionalMailboxesChecked;
+                _selectedNodes.Clear();
+                foreach (UGTreeNode node in originalNodesList)
+                    _selectedNodes.Add(node);
                 ResetNodesCheckState(GetRootItem());
                 // With Cancel the saved checks are put back, after the dialog checks are cleared.
                 RestoreNodesChecks();
