@@ -44,7 +44,7 @@ namespace LordaRio.UI.UserControls
                 {
                     // An empty name abandons the new folder: the placeholder node is removed and
                     // nothing is created.
-                    if (string.IsNullOrEmpty(e.Node.Text))
+                    if (string.IsNullOrEmpty(e.Label != null ? e.Label : e.Node.Text))
                     {
                         // Removal is posted with BeginInvoke so the node is not removed while the
                         // tree is still inside its label-edit callback.
