@@ -104,6 +104,16 @@ namespace LordaRio.UI.UserControls
         /// </summary>
         public void Dispose()
         {
+            ReleaseSearchEntries();
+            base.Dispose();
+        }
+
+        private bool _searchEntriesReleased;
+
+        private void ReleaseSearchEntries()
+        {
+            if (_searchEntriesReleased || mPublisher == null) return;
+            _searchEntriesReleased = true;
             if (WorkspaceId > 0)
             {
                 // Keys are gathered first because removing from a Dictionary while enumerating it
@@ -123,7 +133,6 @@ namespace LordaRio.UI.UserControls
                 
             }
             mPublisher.RemoveControls(this);
-            base.Dispose();
         }
 
         private void PreviewTabOnGotFocus(object sender, EventArgs eventArgs)
@@ -162,6 +171,7 @@ namespace LordaRio.UI.UserControls
 
         void UGWorkspace_Disposed(object sender, EventArgs e)
         {
+            ReleaseSearchEntries();
             DeInitDelegates();
         }
 
