@@ -97,8 +97,13 @@ namespace LordaRio.UI.UserControls
                 }
             }
 
-            // This compare reads Text directly on the worker thread, unlike the reads above.
-            if (tbPassword.Text != tbConfirmPassword.Text)
+            // This compare reads Text through Invoke, like the reads above.
+            var passwordsDiffer = false;
+            Invoke((MethodInvoker) (() =>
+            {
+                passwordsDiffer = tbPassword.Text != tbConfirmPassword.Text;
+            }));
+            if (passwordsDiffer)
             {
                 Invoke((MethodInvoker) (() =>
                 {
