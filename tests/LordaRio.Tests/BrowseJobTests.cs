@@ -15,7 +15,7 @@ using Xunit;
 
 namespace LordaRio.Tests
 {
-    /// <summary>Open and browse a database (J9-J23) in the main window, on StandInSource files.</summary>
+    /// <summary>Open and browse a database in the main window, on StandInSource files.</summary>
     public class BrowseJobTests
     {
         private static readonly string Data = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../data"));
@@ -32,7 +32,7 @@ namespace LordaRio.Tests
         private static void Call(Type type, object target, string method, params object[] args) => type.GetMethod(method, Hidden).Invoke(target, args);
 
         [Fact]
-        public void J09_FileOpenListsMailboxesFoldersAndCounts() => Ui.Run(ui =>
+        public void FileOpenListsMailboxesFoldersAndCounts() => Ui.Run(ui =>
         {
             ui.When("OpenDialog", d => Ui.Accept(d, Mail));
             ui.Click("mOpenFile");
@@ -43,7 +43,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J10_RecentFileReopens() => Ui.Run(ui =>
+        public void RecentFileReopens() => Ui.Run(ui =>
         {
             ui.Open(Sales, "Sales (2)");
             ui.Open(Mail);
@@ -52,7 +52,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J11_AutoStartSavesTheOpenedFile()
+        public void AutoStartSavesTheOpenedFile()
         {
             var output = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "auto")).FullName;
             Ui.Run(ui =>
@@ -66,7 +66,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J12_CancelOpeningStopsTheParse()
+        public void CancelOpeningStopsTheParse()
         {
             var big = Temp("big.edb", "<StandInSource><Mailbox name=\"M\">" + string.Concat(Enumerable.Range(0, 600).Select(i => "<Folder name=\"F" + i + "\"/>")) + "</Mailbox></StandInSource>");
             Ui.Run(ui =>
@@ -80,7 +80,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J13_CloseFileDisconnectsAfterConfirming() => Ui.Run(ui =>
+        public void CloseFileDisconnectsAfterConfirming() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             ui.When("UGYesNoForm", f => Ui.Press(f, "Yes"));
@@ -102,7 +102,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J14_ReloadReadsTheFileAgain() => Ui.Run(ui =>
+        public void ReloadReadsTheFileAgain() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             var root = ui.Tree.Nodes[0];
@@ -112,7 +112,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J15_ReopenWithTransactionLogs()
+        public void ReopenWithTransactionLogs()
         {
             var logs = Directory.CreateDirectory(Path.Combine(TestEnvironment.Home, "logs")).FullName;
             Ui.Run(ui =>
@@ -128,7 +128,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J16_FileFoundOnDiskOpensFromTheSearchForm()
+        public void FileFoundOnDiskOpensFromTheSearchForm()
         {
             // A folder added earlier in the search form is listed again; /showsearchedb shows the form at start.
             LordaRio.UI.Common.XmlManager.SaveAddedDirectory(Data);
@@ -155,7 +155,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J17_ProtectedFileOpensWithItsPassword()
+        public void ProtectedFileOpensWithItsPassword()
         {
             var locked = Temp("locked.pst", "<StandInSource name=\"Archive\" password=\"s3cret\"><Folder name=\"Inbox\"><Message subject=\"Locked\"/></Folder></StandInSource>");
             var warned = false;
@@ -171,7 +171,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J18_FolderListsItsMessages() => Ui.Run(ui =>
+        public void FolderListsItsMessages() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             ui.Select("Contoso/Alice/Inbox", 2);
@@ -181,7 +181,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J18_ClickedRowKeepsTheKeyboardWhileItsPreviewShows() => Ui.Run(ui =>
+        public void ClickedRowKeepsTheKeyboardWhileItsPreviewShows() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             ui.Select("Contoso/Alice/Inbox", 2);
@@ -193,7 +193,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J19_TableRowsArriveInPages() => Ui.Run(ui =>
+        public void TableRowsArriveInPages() => Ui.Run(ui =>
         {
             ui.Open(Sales, "Sales (2)");
             ui.Select("Sales/dbo.Orders", 4);
@@ -202,7 +202,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J19_MailFolderPagesThroughThePageBar()
+        public void MailFolderPagesThroughThePageBar()
         {
             var paged = Temp("paged.edb", "<StandInSource name=\"Paged\" pageSize=\"3\"><Mailbox name=\"M\"><Folder name=\"Inbox\">" + string.Concat(Enumerable.Range(1, 7).Select(i => "<Message subject=\"S" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
             Ui.Run(ui =>
@@ -223,7 +223,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J20_ItemsPerPageIsCappedAtTheMaximum() => Ui.Run(ui =>
+        public void ItemsPerPageIsCappedAtTheMaximum() => Ui.Run(ui =>
         {
             var nav = ui.Main.PageNavigationControl;
             var box = nav.Controls.OfType<ToolStrip>().First().Items["tItemsOnPage"];
@@ -237,7 +237,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J21_FilterKeepsTheMatchingItems() => Ui.Run(ui =>
+        public void FilterKeepsTheMatchingItems() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             ui.Select("Contoso/Alice/Inbox", 2);
@@ -248,7 +248,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J21_LongListItsLastRowAndTheFilterTextLieInsideTheListPane()
+        public void LongListItsLastRowAndTheFilterTextLieInsideTheListPane()
         {
             var many = Temp("many.edb", "<StandInSource name=\"Many\"><Mailbox name=\"M\"><Folder name=\"Inbox\">" + string.Concat(Enumerable.Range(1, 40).Select(i => "<Message subject=\"S" + i + "\"/>")) + "</Folder></Mailbox></StandInSource>");
             Ui.Run(ui =>
@@ -267,7 +267,7 @@ namespace LordaRio.Tests
         }
 
         [Fact]
-        public void J21_EveryLetterTypedInTheListReachesTheFilter() => Ui.Run(ui =>
+        public void EveryLetterTypedInTheListReachesTheFilter() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             ui.Select("Contoso/Alice/Inbox", 2);
@@ -284,7 +284,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J22_HeaderClicksSortAndCheckAllItems() => Ui.Run(ui =>
+        public void HeaderClicksSortAndCheckAllItems() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             ui.Select("Contoso/Alice/Inbox", 2);
@@ -296,7 +296,7 @@ namespace LordaRio.Tests
         });
 
         [Fact]
-        public void J23_TreeMenuOffersSearchCollapseAndClear() => Ui.Run(ui =>
+        public void TreeMenuOffersSearchCollapseAndClear() => Ui.Run(ui =>
         {
             ui.Open(Mail);
             var menu = (ContextMenuStrip)typeof(UGTreeControl).GetField("_nodeContextMenu", Hidden).GetValue(ui.Main.TreeControl);

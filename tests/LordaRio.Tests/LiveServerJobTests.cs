@@ -17,7 +17,7 @@ using Control = System.Windows.Forms.Control;
 
 namespace LordaRio.Tests
 {
-    /// <summary>Export into live servers, J38-J49, on the injector stand-in's live root. Dialogs are answered from a
+    /// <summary>Export into live servers on the injector stand-in's live root. Dialogs are answered from a
     /// timer (On); one open for 10 s is closed.</summary>
     public class LiveServerJobTests : IDisposable
     {

@@ -32,7 +32,7 @@ namespace LordaRio.Tests
             }
         }
 
-        /// <summary>J17: the window answers the password prompt with Cancel.</summary>
+        /// <summary>The window answers the password prompt with Cancel.</summary>
         [Fact]
         public void CancelOnThePasswordPromptLeavesTheWindowIdleWithNoFileOpen()
         {
@@ -48,7 +48,7 @@ namespace LordaRio.Tests
             }
         }
 
-        /// <summary>J13: File > Close, answered Yes.</summary>
+        /// <summary>File > Close, answered Yes.</summary>
         [Fact]
         public void CloseFileClearsTheTreePreviewCaptionAndFileMenu()
         {
@@ -65,7 +65,7 @@ namespace LordaRio.Tests
             }
         }
 
-        /// <summary>J33: OK on a folder that does not exist keeps the folder dialog; the folder is made only then.</summary>
+        /// <summary>OK on a folder that does not exist keeps the folder dialog; the folder is made only then.</summary>
         [Fact]
         public void SaveToAFolderThatDoesNotExistKeepsTheFolderDialogOpen()
         {

@@ -117,7 +117,7 @@ namespace LordaRio.Tests
         }
     }
 
-    /// <summary>Preview jobs J24-J27 (issue 11) on the stand-in example files.</summary>
+    /// <summary>Preview jobs on the stand-in example files.</summary>
     public class PreviewJobTests
     {
         internal static string Data(string name) => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "data", name));

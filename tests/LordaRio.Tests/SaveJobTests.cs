@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LordaRio.Tests
 {
-    /// <summary>Saving to files, progress and logs: J33-J37 and J57 (issue 13).</summary>
+    /// <summary>Saving to files, progress and logs.</summary>
     public class SaveJobTests
     {
         private const BindingFlags Own = BindingFlags.NonPublic | BindingFlags.Instance;
@@ -188,7 +188,7 @@ namespace LordaRio.Tests
                 Assert.True(PreviewSaveWindow.Pump(() => !File.Exists(oldLog) && !File.Exists(temp)));
                 Assert.NotEmpty(Directory.GetFiles(ProductManager.GetLogFolder(), "*.log"));
                 Assert.True(PreviewSaveWindow.Pump(() => w.Tree.Nodes.Count > 0 && w.Tree.Nodes[0].Nodes.Count > 0 && !w.Busy));
-                // J37: the log folder is opened by the shell, which the plain path (no desktop
+                // The log folder is opened by the shell, which the plain path (no desktop
                 // browser) does not offer, so its menu item is off here.
                 Assert.Equal(!CommonUtils.CheckServerCoreOs(), Menu(w, "mOpenLogFolder").Enabled);
             }

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace LordaRio.Tests
 {
-    /// <summary>Search jobs J28-J32 (issue 12) in the main window on the stand-in example files.</summary>
+    /// <summary>Search jobs in the main window on the stand-in example files.</summary>
     public class SearchJobTests
     {
         private const BindingFlags All = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;

@@ -24,7 +24,7 @@ namespace LordaRio.Tests
 {
     /// <summary>
     /// Licence, demo, options, updates, help and the engine's dialogs, run from the main window
-    /// behind the licence check (issue 16).
+    /// behind the licence check.
     /// </summary>
     public class SettingsJobTests
     {

@@ -20,7 +20,7 @@ using Control = System.Windows.Forms.Control;
 namespace LordaRio.Tests
 {
     /// <summary>
-    /// The jobs of the start and the window, behind the licence check (J2-J8, J52, J65).
+    /// The jobs of the start and the window, behind the licence check.
     /// </summary>
     public class StartJobTests
     {
