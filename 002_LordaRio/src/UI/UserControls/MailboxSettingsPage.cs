@@ -254,7 +254,7 @@ namespace LordaRio.UI.UserControls
             // lbTitle
             // 
             this.lbTitle.AutoSize = true;
-            this.lbTitle.Font = new Font("Microsoft Sans Serif", 10F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(0)));
+            this.lbTitle.Font = new Font("Microsoft Sans Serif", 10F, FontStyle.Regular, GraphicsUnit.Point, 0);
             this.lbTitle.Location = new Point(12, 4);
             this.lbTitle.Name = "lbTitle";
             this.lbTitle.Size = new Size(108, 17);

@@ -47,7 +47,7 @@ namespace LordaRio.UI.UserControls
 
         private Control Body
         {
-            get { return _browser != null ? (Control)_browser : _text; }
+            get { return _browser != null ? _browser : _text; }
         }
 
         /// <summary>

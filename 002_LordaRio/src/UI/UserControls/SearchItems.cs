@@ -11,7 +11,7 @@ namespace LordaRio.UI.UserControls
         /// </summary>
         public int ItemId
         {
-            get { return String.Format("{0:X}{1:X}{2:X}", ((BaseId)this.ObjInfo).Id, ((BaseId)this.ObjInfo).SubId, ((BaseId)this.ObjInfo).RootId).GetHashCode(); }
+            get { return String.Format("{0:X}{1:X}{2:X}", this.ObjInfo.Id, this.ObjInfo.SubId, this.ObjInfo.RootId).GetHashCode(); }
         }
 
         public int Range;

@@ -250,7 +250,7 @@ namespace LordaRio.UI.UserControls
         private Win32.OpenFileName InitOpenFileName(string initialDirectory)
         {
             Win32.OpenFileName ofn = new Win32.OpenFileName();
-            ofn.structSize = (int)Marshal.SizeOf(ofn);
+            ofn.structSize = Marshal.SizeOf(ofn);
             ofn.file = new string(new char[256]);
             ofn.maxFile = ofn.file.Length;
             ofn.fileTitle = new string(new char[64]);
@@ -2866,7 +2866,7 @@ namespace LordaRio.UI.UserControls
             // 
             // productLogo
             // 
-            productLogo.Anchor = ((AnchorStyles)(AnchorStyles.Top | AnchorStyles.Right));
+            productLogo.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             productLogo.Image = ((Image)(resources.GetObject("productLogo.Image")));
             productLogo.Location = new Point(668, 5);
             productLogo.Name = "productLogo";
@@ -2878,7 +2878,7 @@ namespace LordaRio.UI.UserControls
             // productName
             // 
             productName.AutoSize = true;
-            productName.Font = new Font("Tahoma", 12F, FontStyle.Regular, GraphicsUnit.Point, ((byte)(204)));
+            productName.Font = new Font("Tahoma", 12F, FontStyle.Regular, GraphicsUnit.Point, 204);
             productName.ForeColor = Color.White;
             productName.Location = new Point(7, 8);
             productName.Name = "productName";
@@ -2888,7 +2888,7 @@ namespace LordaRio.UI.UserControls
             // 
             // cbSearch
             // 
-            cbSearch.Anchor = ((AnchorStyles)((AnchorStyles.Bottom | AnchorStyles.Left)));
+            cbSearch.Anchor = AnchorStyles.Bottom | AnchorStyles.Left;
             cbSearch.BackColor = SystemColors.Control;
             cbSearch.ControlOwned = ControlOwned.Main;
             cbSearch.Location = new Point(324, 50);

@@ -101,7 +101,7 @@ namespace LordaRio.UI.UserControls
             // 
             // tbValue
             // 
-            this.tbValue.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right));
+            this.tbValue.Anchor = (AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right;
             this.tbValue.Location = new Point(116, 3);
             this.tbValue.Name = "tbValue";
             this.tbValue.Size = new Size(213, 20);

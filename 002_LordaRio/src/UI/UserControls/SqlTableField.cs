@@ -103,7 +103,7 @@ namespace LordaRio.UI.UserControls
             // 
             // cbTableName
             // 
-            this.cbTableName.Anchor = ((AnchorStyles)((AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right));
+            this.cbTableName.Anchor = (AnchorStyles.Top | AnchorStyles.Left) | AnchorStyles.Right;
             this.cbTableName.AutoEllipsis = true;
             this.cbTableName.Location = new Point(9, 3);
             this.cbTableName.Name = "cbTableName";

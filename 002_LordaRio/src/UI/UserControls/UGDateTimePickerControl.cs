@@ -118,9 +118,9 @@ namespace LordaRio.UI.UserControls
             // 
             // emptyTextBox
             // 
-            emptyTextBox.Anchor = ((AnchorStyles)((((AnchorStyles.Top | AnchorStyles.Bottom)
+            emptyTextBox.Anchor = ((AnchorStyles.Top | AnchorStyles.Bottom)
                         | AnchorStyles.Left)
-                        | AnchorStyles.Right)));
+                        | AnchorStyles.Right;
             emptyTextBox.BorderStyle = BorderStyle.None;
             emptyTextBox.Location = new System.Drawing.Point(2, 3);
             emptyTextBox.Name = "emptyTextBox";
@@ -129,9 +129,9 @@ namespace LordaRio.UI.UserControls
             // 
             // dtPicker
             // 
-            dtPicker.Anchor = ((AnchorStyles)((((AnchorStyles.Top | AnchorStyles.Bottom)
+            dtPicker.Anchor = ((AnchorStyles.Top | AnchorStyles.Bottom)
                         | AnchorStyles.Left)
-                        | AnchorStyles.Right)));
+                        | AnchorStyles.Right;
             
             dtPicker.Format = DateTimePickerFormat.Short;
             dtPicker.Location = new System.Drawing.Point(0, 0);

@@ -786,7 +786,7 @@ namespace LordaRio.UI.UserControls
                 // Mono focuses the shown form's first control, and X gives the form the keyboard,
                 // whatever ShowWithoutActivation says: the control that had them takes them back.
                 focused.Focus();
-                AdvancedSearchForm.Owner.BeginInvoke((Action)AdvancedSearchForm.Owner.Activate);
+                AdvancedSearchForm.Owner.BeginInvoke(AdvancedSearchForm.Owner.Activate);
             }
         }
 

@@ -32,10 +32,10 @@ namespace LordaRio.UI.UserControls
             var allChildrenSelected = true;
             foreach (var node in nodes)
             {
-                if (node.Parent == null && ((BaseId)node.NodeInfo.Description).Id == 1)
+                if (node.Parent == null && node.NodeInfo.Description.Id == 1)
                     return true;
                 var p = node.Parent as UGTreeNode;
-                if (p != null && ((BaseId)p.NodeInfo.Description).Id == 1)
+                if (p != null && p.NodeInfo.Description.Id == 1)
                     wasFileSelected = true;
                 else
                     allChildrenSelected = false;
@@ -67,9 +67,9 @@ namespace LordaRio.UI.UserControls
 
                 var parentId = new DataId
                 {
-                    Id = ((BaseId)ncc.ObjId.NodeInfo.Description).Id,
-                    SubId = ((BaseId)ncc.ObjId.NodeInfo.Description).SubId,
-                    RootId = ((BaseId)ncc.ObjId.NodeInfo.Description).RootId
+                    Id = ncc.ObjId.NodeInfo.Description.Id,
+                    SubId = ncc.ObjId.NodeInfo.Description.SubId,
+                    RootId = ncc.ObjId.NodeInfo.Description.RootId
                 };
 
                 if (nodesCheckList.ContainsKey(parentId))
@@ -114,8 +114,8 @@ namespace LordaRio.UI.UserControls
             var retList = new List<ObjId>();
             try
             {
-                if (nodesItems.ContainsKey(((BaseId)node.NodeInfo.Description).Key))
-                    retList.AddRange(nodesItems[((BaseId)node.NodeInfo.Description).Key]);
+                if (nodesItems.ContainsKey(node.NodeInfo.Description.Key))
+                    retList.AddRange(nodesItems[node.NodeInfo.Description.Key]);
 				if (recursive)
                     foreach (UGTreeNode child in node.Nodes)
                         retList.AddRange(GetNodeItemsList(child, nodesItems));
@@ -136,8 +136,8 @@ namespace LordaRio.UI.UserControls
             int count = 0;
             try
             {
-                if (nodesItems.ContainsKey(((BaseId)node.NodeInfo.Description).Key))
-                    count += nodesItems[((BaseId)node.NodeInfo.Description).Key].Count;
+                if (nodesItems.ContainsKey(node.NodeInfo.Description.Key))
+                    count += nodesItems[node.NodeInfo.Description.Key].Count;
                 if (recursive)
                     foreach (UGTreeNode child in node.Nodes)
                         count += GetNodeItemsCount(child, nodesItems);
@@ -221,9 +221,9 @@ namespace LordaRio.UI.UserControls
                 var nodesCheckList = GetNodesCheckList(workspaceId);
                 var parentId = new DataId
                 {
-                    Id = ((BaseId)parentDescr.Description).Id,
-                    SubId = ((BaseId)parentDescr.Description).SubId,
-                    RootId = ((BaseId)parentDescr.Description).RootId
+                    Id = parentDescr.Description.Id,
+                    SubId = parentDescr.Description.SubId,
+                    RootId = parentDescr.Description.RootId
                 };
                 if (nodesCheckList.ContainsKey(parentId))
                 {
@@ -513,7 +513,7 @@ namespace LordaRio.UI.UserControls
 
                 // A scope of just the Id 1 node is cleared, so it stands for the whole file. The
                 // task below copies FindIn after this, so it gets the cleared list.
-                if (_currentQuery.FindIn.Count == 1 && ((BaseId)_currentQuery.FindIn[0]).Id == 1)
+                if (_currentQuery.FindIn.Count == 1 && _currentQuery.FindIn[0].Id == 1)
                     _currentQuery.FindIn.Clear();
 
                 _nodesItemsMap.Add(new Dictionary<DataId, ObjIdMap>());
@@ -615,7 +615,7 @@ namespace LordaRio.UI.UserControls
                                            SearchId = owner
                                        };
 
-                if (_currentQuery.FindIn.Count == 1 && ((BaseId)_currentQuery.FindIn[0]).Id == 1)
+                if (_currentQuery.FindIn.Count == 1 && _currentQuery.FindIn[0].Id == 1)
                     _currentQuery.FindIn.Clear();
 
 

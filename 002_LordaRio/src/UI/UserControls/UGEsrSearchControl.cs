@@ -163,11 +163,11 @@ namespace LordaRio.UI.UserControls
             SetColors();
             SetFontSettings();
 
-            tHasWords.ContextMenuStrip = (ContextMenuStrip)UGController.TextBoxMenu;
-            tDoesntHave.ContextMenuStrip = (ContextMenuStrip)UGController.TextBoxMenu;
-            tSubject.ContextMenuStrip = (ContextMenuStrip)UGController.TextBoxMenu;
-            tFrom.ContextMenuStrip = (ContextMenuStrip)UGController.TextBoxMenu;
-            tTo.ContextMenuStrip = (ContextMenuStrip)UGController.TextBoxMenu;
+            tHasWords.ContextMenuStrip = UGController.TextBoxMenu;
+            tDoesntHave.ContextMenuStrip = UGController.TextBoxMenu;
+            tSubject.ContextMenuStrip = UGController.TextBoxMenu;
+            tFrom.ContextMenuStrip = UGController.TextBoxMenu;
+            tTo.ContextMenuStrip = UGController.TextBoxMenu;
         }
         #endregion
 

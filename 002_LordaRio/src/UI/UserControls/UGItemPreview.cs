@@ -830,7 +830,7 @@ namespace LordaRio.UI.UserControls
                                 };
 
                                 var filesCount = string.Format(CultureInfo.CurrentCulture, "{0:N0}", view.Files.Count);
-                                var mainCell = new SourceGrid2.Cells.Real.Cell(filesCount + " " + _attachmentsText, (IDataModel)null, attachGridModel);
+                                var mainCell = new SourceGrid2.Cells.Real.Cell(filesCount + " " + _attachmentsText, null, attachGridModel);
                                 attachmentsGrid[0, 0] = mainCell;
                                 mainCell.RowSpan = 1; 
 
@@ -907,7 +907,7 @@ namespace LordaRio.UI.UserControls
                                     {
                                         s = ProductManager.ReadResource("App/Strings/ItemPreview/OleAttachName");
                                     }
-                                    var cell = new SourceGrid2.Cells.Real.Cell(s, (IDataModel)null, attachGridModel)
+                                    var cell = new SourceGrid2.Cells.Real.Cell(s, null, attachGridModel)
                                     {
                                         Tag = file,
                                         ToolTipText = s
@@ -2195,8 +2195,8 @@ namespace LordaRio.UI.UserControls
             // left as they are.
             foreach (var cell in _attachmentFileCells)
             {
-                ((SourceGrid2.VisualModels.Common)cell.VisualModel).FocusBackColor = backColor;
-                ((SourceGrid2.VisualModels.Common)cell.VisualModel).FocusForeColor = foreColor;
+                cell.VisualModel.FocusBackColor = backColor;
+                cell.VisualModel.FocusForeColor = foreColor;
             }
         }
 
@@ -2451,7 +2451,7 @@ namespace LordaRio.UI.UserControls
             tSubject.BackColor = SystemColors.Window;
             tSubject.BorderStyle = BorderStyle.None;
             tSubject.ContextMenuStrip = textboxCtxMenu;
-            tSubject.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold, GraphicsUnit.Point, (byte)204);
+            tSubject.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Bold, GraphicsUnit.Point, 204);
             tSubject.Location = new Point(3, 2);
             tSubject.MinimumSize = new Size(0, 18);
             tSubject.Name = "tSubject";
@@ -2533,7 +2533,7 @@ namespace LordaRio.UI.UserControls
             // 
             lBcc.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             lBcc.AutoSize = true;
-            lBcc.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            lBcc.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             lBcc.ForeColor = SystemColors.ControlDarkDark;
             lBcc.Location = new Point(3, 77);
             lBcc.Name = "lBcc";
@@ -2547,7 +2547,7 @@ namespace LordaRio.UI.UserControls
             tBccList.BackColor = SystemColors.Window;
             tBccList.BorderStyle = BorderStyle.None;
             tBccList.ContextMenuStrip = textboxCtxMenu;
-            tBccList.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            tBccList.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             tBccList.Location = new Point(42, 77);
             tBccList.MinimumSize = new Size(0, 16);
             tBccList.Name = "tBccList";
@@ -2562,7 +2562,7 @@ namespace LordaRio.UI.UserControls
             // 
             lCc.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             lCc.AutoSize = true;
-            lCc.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            lCc.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             lCc.ForeColor = SystemColors.ControlDarkDark;
             lCc.Location = new Point(3, 60);
             lCc.Name = "lCc";
@@ -2576,7 +2576,7 @@ namespace LordaRio.UI.UserControls
             tCcList.BackColor = SystemColors.Window;
             tCcList.BorderStyle = BorderStyle.None;
             tCcList.ContextMenuStrip = textboxCtxMenu;
-            tCcList.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            tCcList.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             tCcList.Location = new Point(42, 60);
             tCcList.MinimumSize = new Size(0, 16);
             tCcList.Name = "tCcList";
@@ -2590,7 +2590,7 @@ namespace LordaRio.UI.UserControls
             // lFrom
             // 
             lFrom.AutoSize = true;
-            lFrom.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            lFrom.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             lFrom.ForeColor = SystemColors.ControlDarkDark;
             lFrom.Location = new Point(3, 4);
             lFrom.Name = "lFrom";
@@ -2602,7 +2602,7 @@ namespace LordaRio.UI.UserControls
             // 
             lTo.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
             lTo.AutoSize = true;
-            lTo.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            lTo.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             lTo.ForeColor = SystemColors.ControlDarkDark;
             lTo.Location = new Point(3, 43);
             lTo.Name = "lTo";
@@ -2616,7 +2616,7 @@ namespace LordaRio.UI.UserControls
             tDateValue.BackColor = SystemColors.Window;
             tDateValue.BorderStyle = BorderStyle.None;
             tDateValue.ContextMenuStrip = textboxCtxMenu;
-            tDateValue.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            tDateValue.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             tDateValue.Location = new Point(42, 26);
             tDateValue.MinimumSize = new Size(0, 16);
             tDateValue.Name = "tDateValue";
@@ -2633,7 +2633,7 @@ namespace LordaRio.UI.UserControls
             tToList.BackColor = SystemColors.Window;
             tToList.BorderStyle = BorderStyle.None;
             tToList.ContextMenuStrip = textboxCtxMenu;
-            tToList.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            tToList.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             tToList.Location = new Point(42, 43);
             tToList.MinimumSize = new Size(0, 16);
             tToList.Name = "tToList";
@@ -2647,7 +2647,7 @@ namespace LordaRio.UI.UserControls
             // lDate
             // 
             lDate.AutoSize = true;
-            lDate.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            lDate.Font = new Font("Microsoft Sans Serif", 9F, FontStyle.Regular, GraphicsUnit.Point, 204);
             lDate.ForeColor = SystemColors.ControlDarkDark;
             lDate.Location = new Point(3, 25);
             lDate.Name = "lDate";
@@ -2661,7 +2661,7 @@ namespace LordaRio.UI.UserControls
             tFrom.BackColor = SystemColors.Window;
             tFrom.BorderStyle = BorderStyle.None;
             tFrom.ContextMenuStrip = textboxCtxMenu;
-            tFrom.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Regular, GraphicsUnit.Point, (byte)204);
+            tFrom.Font = new Font("Microsoft Sans Serif", 9.75F, FontStyle.Regular, GraphicsUnit.Point, 204);
             tFrom.Location = new Point(42, 4);
             tFrom.MinimumSize = new Size(0, 18);
             tFrom.Name = "tFrom";

@@ -842,7 +842,7 @@ namespace LordaRio.UI.UserControls
             // 
             // bCloseControl
             // 
-            this.bCloseControl.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right)));
+            this.bCloseControl.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right;
             this.bCloseControl.Image = ((System.Drawing.Image)(resources.GetObject("bCloseControl.Image")));
             this.bCloseControl.Location = new System.Drawing.Point(840, 1);
             this.bCloseControl.Name = "bCloseControl";

@@ -40,7 +40,7 @@ namespace LordaRio.UI.UserControls
 		{
 			InitializeComponent();
 
-			bStartSearch.Image = (Bitmap)Images.Search.ToBitmap();
+			bStartSearch.Image = Images.Search.ToBitmap();
 			bStartSearch.FlatAppearance.BorderSize = 0;
 
 			tSearchQuery.DetectUrls = false;
@@ -72,7 +72,7 @@ namespace LordaRio.UI.UserControls
 			bStartSearchTooltip.SetToolTip(bStartSearch, LordaRio.Resources.UGSearchControl.StartSearchTooltip);
 
 			tSearchScope.ContextMenuStrip = new ContextMenuStrip();
-			tSearchQuery.ContextMenuStrip = (ContextMenuStrip)UGController.TextBoxMenu;
+			tSearchQuery.ContextMenuStrip = UGController.TextBoxMenu;
 
 			tSearchQuery.KeyDown += tSearchQuery_KeyDown;
 
@@ -544,7 +544,7 @@ namespace LordaRio.UI.UserControls
 								if (status == SearchProperties.SearchStatuses.Completed ||
 									 status == SearchProperties.SearchStatuses.Cancelled)
 								{
-									bStartSearch.Image = (Bitmap)Images.Search.ToBitmap();
+									bStartSearch.Image = Images.Search.ToBitmap();
 									bStartSearchTooltip.SetToolTip(bStartSearch, LordaRio.Resources.UGSearchControl.StartSearchTooltip);
 									tSearchScope.BackColor = SystemColors.Window;
 									tSearchQuery.BackColor = SystemColors.Window;
@@ -553,7 +553,7 @@ namespace LordaRio.UI.UserControls
 								}
 								else
 								{
-									bStartSearch.Image = (Bitmap)Images.CancelSearch.ToBitmap();
+									bStartSearch.Image = Images.CancelSearch.ToBitmap();
 									bStartSearchTooltip.SetToolTip(bStartSearch, UGComboBox.CancelSearchTooltip);
 									tSearchScope.BackColor = SystemColors.ButtonFace;
 									tSearchQuery.BackColor = SystemColors.ButtonFace;
@@ -920,7 +920,7 @@ namespace LordaRio.UI.UserControls
 		{
 			try
 			{
-				cbSearchMod.Image = (Bitmap)((UGSearchControl.SqlSearchMode == UGSearchControl.SqlSearchMods.Simplified) ? Images.SqlOn.ToBitmap() : Images.SqlOff.ToBitmap());
+				cbSearchMod.Image = (UGSearchControl.SqlSearchMode == UGSearchControl.SqlSearchMods.Simplified) ? Images.SqlOn.ToBitmap() : Images.SqlOff.ToBitmap();
 			}
 			catch (Exception ex)
 			{
@@ -1002,9 +1002,9 @@ namespace LordaRio.UI.UserControls
 			// 
 			// pText
 			// 
-			this.pText.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+			this.pText.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right;
 			this.pText.BackColor = System.Drawing.Color.Transparent;
 			this.pText.Controls.Add(this.cbSearchMod);
 			this.pText.Controls.Add(this.tSearchScope);
@@ -1017,7 +1017,7 @@ namespace LordaRio.UI.UserControls
 			// 
 			// cbSearchMod
 			// 
-			this.cbSearchMod.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right))); 
+			this.cbSearchMod.Anchor = System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Right; 
             this.cbSearchMod.Appearance = System.Windows.Forms.Appearance.Button;
 			this.cbSearchMod.FlatAppearance.BorderSize = 0;
 			this.cbSearchMod.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
@@ -1043,8 +1043,8 @@ namespace LordaRio.UI.UserControls
 			// 
 			// tSearchQuery
 			// 
-			this.tSearchQuery.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)); 
+			this.tSearchQuery.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left) 
+            | System.Windows.Forms.AnchorStyles.Right; 
             this.tSearchQuery.AutoCompleteControl = null;
 
 			this.tSearchQuery.BorderStyle = System.Windows.Forms.BorderStyle.None;
@@ -1056,8 +1056,8 @@ namespace LordaRio.UI.UserControls
 			// 
 			// pStartButtonPanel
 			// 
-			this.pStartButtonPanel.Anchor = ((System.Windows.Forms.AnchorStyles)(((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+			this.pStartButtonPanel.Anchor = (System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            | System.Windows.Forms.AnchorStyles.Right;
 			this.pStartButtonPanel.BackColor = System.Drawing.Color.Transparent;
 			this.pStartButtonPanel.Controls.Add(this.bStartSearch);
 			this.pStartButtonPanel.Location = new System.Drawing.Point(426, 0);

@@ -1050,9 +1050,9 @@ namespace LordaRio.UI.UserControls
             // 
             // stStatusBar
             // 
-            this.stStatusBar.Anchor = ((System.Windows.Forms.AnchorStyles)((((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
+            this.stStatusBar.Anchor = ((System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Bottom) 
             | System.Windows.Forms.AnchorStyles.Left) 
-            | System.Windows.Forms.AnchorStyles.Right)));
+            | System.Windows.Forms.AnchorStyles.Right;
             this.stStatusBar.AutoSize = false;
             this.stStatusBar.Dock = System.Windows.Forms.DockStyle.None;
             this.stStatusBar.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {

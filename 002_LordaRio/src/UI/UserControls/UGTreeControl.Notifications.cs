@@ -163,7 +163,7 @@ namespace LordaRio.UI.UserControls
                                 // A single child whose Id is the reserved placeholder value means
                                 // the real children were never loaded. The node is then forced to
                                 // HALF rather than left showing a stale CHECKED state.
-                                if (childNode != null && ((BaseId)childNode.NodeInfo.Description.obj_id).Id == 0xFFFFFFFFFFFFFFFE)
+                                if (childNode != null && childNode.NodeInfo.Description.obj_id.Id == 0xFFFFFFFFFFFFFFFE)
                                 {
                                     allChildsChecked = false;
                                     oneChildChecked = false;
@@ -742,7 +742,7 @@ namespace LordaRio.UI.UserControls
                                 foreach (ListViewItem item in itemCollection)
                                 {
                                     var p = (UGListItem)item;
-                                    if (((BaseId)p.ItemInfo.Description.obj_id).Id == ((BaseId)ris.ObjId).Id)
+                                    if (p.ItemInfo.Description.obj_id.Id == ris.ObjId.Id)
                                     {
                                         item.Remove();
                                         NodeTree.ExpandNewlySelectedNode = true;
@@ -867,7 +867,7 @@ namespace LordaRio.UI.UserControls
                         var key = ((ObjId)obj).Key;
                         if (NodeTree.NodeCache.Contains(key))
                         {
-                            var node = (UGTreeNode)NodeTree.NodeCache[key];
+                            var node = NodeTree.NodeCache[key];
                             // A non-positive total, for example an unknown -1, becomes 1 rather
                             // than 0. For example, total 5 becomes "Name (6)".
                             if (node.TotalItemsCount <= 0)
