@@ -2982,7 +2982,7 @@ namespace LordaRio.UI
             ORWrapper wrp = new ORWrapper();
 
             IKey key = CommonUtils.GetKeyWorker();     
-            ((ORWrapperBase)wrp).InitWrapper(
+            wrp.InitWrapper(
                 ProductManager.InternalProductHandle,
                 key.ProductStringToCode(),
                 key.LicenseType,
@@ -4389,7 +4389,7 @@ namespace LordaRio.UI
             TimeSpan averageRecoveryTime = new TimeSpan(_totalRecoveryTime.Ticks / _statisticInformation.Count);
             _singleReportPlainText = _singleReportPlainText + _statisticInformationStr + Environment.NewLine;
             _singleReportPlainText = _singleReportPlainText + _numberOfRecoverableFiles + _statisticInformation.Count + Environment.NewLine;
-            _singleReportPlainText = _singleReportPlainText + _averageNumberOfRecoveredFiles + Math.Round((double)_totalRecoveredFiles / (double)_statisticInformation.Count) + Environment.NewLine;
+            _singleReportPlainText = _singleReportPlainText + _averageNumberOfRecoveredFiles + Math.Round((double)_totalRecoveredFiles / _statisticInformation.Count) + Environment.NewLine;
             _singleReportPlainText = _singleReportPlainText + _totalNumberOfRecoveredFiles + _totalRecoveredFiles + Environment.NewLine;
             _singleReportPlainText = _singleReportPlainText + _numberOfSuccessfulRecoveryResults + _successfullyResults + Environment.NewLine;
             _singleReportPlainText = _singleReportPlainText + _numberOfErrorsDuringRecovery + _errorResults + Environment.NewLine;
@@ -4423,7 +4423,7 @@ namespace LordaRio.UI
                     _wbSingleReport.Document.Body.AppendChild(fileHeader);
 
                     AppendTableSection(_numberOfRecoverableFiles, _statisticInformation.Count.ToString(CultureInfo.InvariantCulture), "", "numberrecoverablefiles", false);
-                    AppendTableSection(_averageNumberOfRecoveredFiles, Math.Round((double)_totalRecoveredFiles / (double)_statisticInformation.Count).ToString(CultureInfo.InvariantCulture), "", "avgrecoveredfiles", false);
+                    AppendTableSection(_averageNumberOfRecoveredFiles, Math.Round((double)_totalRecoveredFiles / _statisticInformation.Count).ToString(CultureInfo.InvariantCulture), "", "avgrecoveredfiles", false);
                     AppendTableSection(_totalNumberOfRecoveredFiles, _totalRecoveredFiles.ToString(CultureInfo.InvariantCulture), "", "totalrecoveredfiles", false);
                     AppendTableSection(_numberOfSuccessfulRecoveryResults, _successfullyResults.ToString(CultureInfo.InvariantCulture), "", "successfullyresults", false);
                     AppendTableSection(_numberOfErrorsDuringRecovery, _errorResults.ToString(CultureInfo.InvariantCulture), "", "errorresults", false);
@@ -4445,7 +4445,7 @@ namespace LordaRio.UI
             _singleReportXmlText = _singleReportXmlText + "    <NumberOfFilesToRecover>"
                                         + _statisticInformation.Count.ToString() + "</NumberOfFilesToRecover>" + Environment.NewLine;
             _singleReportXmlText = _singleReportXmlText + "    <AverageNumberOfRecoveredFiles>"
-                                        + Math.Round((double)_totalRecoveredFiles / (double)_statisticInformation.Count).ToString() + "</AverageNumberOfRecoveredFiles>" + Environment.NewLine;
+                                        + Math.Round((double)_totalRecoveredFiles / _statisticInformation.Count).ToString() + "</AverageNumberOfRecoveredFiles>" + Environment.NewLine;
             _singleReportXmlText = _singleReportXmlText + "    <TotalNumberOfRecoveredFiles>"
                                         + _totalRecoveredFiles.ToString() + "</TotalNumberOfRecoveredFiles>" + Environment.NewLine;
             _singleReportXmlText = _singleReportXmlText + "    <NumberOfSuccessfulRecoveryResults>"

@@ -1777,7 +1777,7 @@ namespace LordaRio.UI
 			// The subject is taken from the third data field when that field exists.
 			if (itemInfo.Data.Count > 2)
 			{
-				subject = ((SimpleField)itemInfo.Data[2]).Text;
+				subject = itemInfo.Data[2].Text;
 			}
 			string text = $"{ConstructID(itemInfo.Description.obj_id, true)}\t{subject}";
 			WriteText(text);

@@ -50,13 +50,13 @@ namespace LordaRio.UI
                     UGTreeNode selectedNode = (UGTreeNode)_destinationDialogTree.NodeTree.SelectedNode;
                     // The active page may have no root, for example a search tab without results.
                     // The first node of the main browse tree is used instead.
-                    UGTreeNode rootNode = (UGTreeNode)GetActivePageRootNode() ?? (UGTreeNode)workspaceMain.TreeControl.NodeTree.Nodes[0];
+                    UGTreeNode rootNode = GetActivePageRootNode() ?? (UGTreeNode)workspaceMain.TreeControl.NodeTree.Nodes[0];
 
                     // The node picked in the dialog tree is looked up by obj_id in the destination
                     // workspace tree. The injection must target that tree's node, not the dialog's
                     // copy.
                     UGTreeNode createdNode = selectedNode != null
-                        ? (UGTreeNode)workspaceDestination.TreeControl.NodeTree.FindNode(selectedNode.NodeInfo.Description.obj_id, workspaceDestination.TreeControl.NodeTree.Nodes)
+                        ? workspaceDestination.TreeControl.NodeTree.FindNode(selectedNode.NodeInfo.Description.obj_id, workspaceDestination.TreeControl.NodeTree.Nodes)
                         : null;
                     if (selectedNode != null && createdNode != null)
                     {
@@ -320,7 +320,7 @@ namespace LordaRio.UI
                 () =>
                 {
                     UGTreeNode rootNode =
-                        (UGTreeNode)GetActivePageRootNode() ?? (UGTreeNode)workspaceMain.TreeControl.NodeTree.Nodes[0];
+                        GetActivePageRootNode() ?? (UGTreeNode)workspaceMain.TreeControl.NodeTree.Nodes[0];
                     SqlInjectionForm.Icon = Icon;
                     SqlInjectionForm.Initialize(rootNode, _destinationDialogTree.NodeTree.Nodes);
                     SqlInjectionForm.ShowDialog(this);

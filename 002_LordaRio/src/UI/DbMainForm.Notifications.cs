@@ -407,7 +407,7 @@ namespace LordaRio.UI
                                 var connectInfo = (ConnectInfo)menuItem.Tag;
                                 // A connection matches when the disconnected id is either its
                                 // mailbox source node or its server node.
-                                if (connectInfo.MainSourceNode == (BaseId)simpleId || connectInfo.ServerNode == (BaseId)simpleId)
+                                if (connectInfo.MainSourceNode == simpleId || connectInfo.ServerNode == simpleId)
                                     ciToRemote.Add(connectInfo);
                             }
                         }

@@ -58,7 +58,7 @@ namespace LordaRio.UI
             // A missing, zero, negative or unparsable value leaves 0 from TryParse and falls back
             // to 100. Otherwise the value is capped, e.g. a stored 500 with a maximum of 200 gives
             // 200.
-            _controller.ItemsOnPage = maxMessagesNumber > 0 ? Math.Min(maxMessagesNumber, (int)_controller.MaxMessagesOnPage) : 100;
+            _controller.ItemsOnPage = maxMessagesNumber > 0 ? Math.Min(maxMessagesNumber, _controller.MaxMessagesOnPage) : 100;
 
             CheckInjectionMode();
             SetExportMode();
@@ -386,7 +386,7 @@ namespace LordaRio.UI
             if (_controller.Client.IsConnected && !_controller.ParseCanceled)
             {
                 if (_controller.ShowYesNoDialog(Resources.Dialogs.DeletedItemsDialogText,
-                    Resources.Common.WarningDialogTitle, Icon, SystemIcons.Question, (Form)this) == DialogResult.No)
+                    Resources.Common.WarningDialogTitle, Icon, SystemIcons.Question, this) == DialogResult.No)
                 {
                     return;
                 }
@@ -476,7 +476,7 @@ namespace LordaRio.UI
             if (_controller.Client.IsConnected && !_controller.ParseCanceled && !UGController.IsSqlDllInited)
             {
                 if (_controller.ShowYesNoDialog(ProductManager.ReadResource("App/Strings/DialogForms/TimeZoneSwitchWarning"),
-                    Resources.Common.WarningDialogTitle, Icon, SystemIcons.Question, (Form)this) == DialogResult.No)
+                    Resources.Common.WarningDialogTitle, Icon, SystemIcons.Question, this) == DialogResult.No)
                 {
                     return;
                 }

@@ -168,14 +168,14 @@ namespace LordaRio.UI
                         {
                             if (node.ItemsCount != node.TotalItemsCount)
                             {
-                                _controller.SetFilter(((AsyncClient.DataTypes.Full.BaseId)node.NodeInfo.Description.obj_id).Id, node.NodeInfo.ObjectSource);
+                                _controller.SetFilter(node.NodeInfo.Description.obj_id.Id, node.NodeInfo.ObjectSource);
                                 _controller.GetItems(node.NodeInfo.Description.obj_id, AsyncClient.DataTypes.Enums.ObjectSourcesTypes.Source);
                             }
                         }
                         else
                         {
                             //если поиск был остановлен, то перезапускаем для текущей закладки
-                            _controller.Notify(UGCommand.ProcessPendingSearchRequests, ((AsyncClient.DataTypes.Full.BaseId)node.NodeInfo.Description).Id, "");
+                            _controller.Notify(UGCommand.ProcessPendingSearchRequests, node.NodeInfo.Description.Id, "");
                         }
                         
                         var nodes = new List<UGTreeNode>();
@@ -547,7 +547,7 @@ namespace LordaRio.UI
                                             // sits exactly three parents below a preview tab that
                                             // is showing a node preview; a different nesting depth
                                             // skips it without error.
-                                            var ptab = ((Control)ctrl.Parent.Parent.Parent) as UGPreviewTab;
+                                            var ptab = ctrl.Parent.Parent.Parent as UGPreviewTab;
                                             if (ptab != null && ptab.LastPreviewIsNode)
                                             {
                                                 // The message is sent twice, so each wheel notch

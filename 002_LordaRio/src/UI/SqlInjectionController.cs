@@ -735,7 +735,7 @@ namespace LordaRio.UI
             try
             {
                 //find parent node in destination tree
-                UGTreeNode parentNode = (UGTreeNode)_controller.Request(UGCommand.FindNode, ((ObjId)node.Description).Parent, ControlOwned.Destination.ToString());
+                UGTreeNode parentNode = (UGTreeNode)_controller.Request(UGCommand.FindNode, node.Description.Parent, ControlOwned.Destination.ToString());
 
                 if (parentNode != null)
                 {

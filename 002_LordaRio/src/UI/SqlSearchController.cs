@@ -964,7 +964,7 @@ namespace LordaRio.UI
 
             // The source node is looked up through the parent of the search node; when it is
             // found, the search node takes its name for the tab.
-            var backNode = (UGTreeNode)_controller.Request(UGCommand.FindNode, ((ObjId)nodes[0].Description).Parent, ControlOwned.Main.ToString());
+            var backNode = (UGTreeNode)_controller.Request(UGCommand.FindNode, nodes[0].Description.Parent, ControlOwned.Main.ToString());
             if (backNode != null)
             {
                 nodes[0].SqlSearchSourceNode = backNode.NodeInfo;
@@ -974,8 +974,8 @@ namespace LordaRio.UI
 
             // Removes this parent from the list of pending related searches; the status is cleared
             // only once none are left.
-            if (RelatedSearchQueryIntKeys.Contains(((ObjId)nodes[0].Description).Parent.IntKey))
-                RelatedSearchQueryIntKeys.Remove(((ObjId)nodes[0].Description).Parent.IntKey);
+            if (RelatedSearchQueryIntKeys.Contains(nodes[0].Description.Parent.IntKey))
+                RelatedSearchQueryIntKeys.Remove(nodes[0].Description.Parent.IntKey);
 
             if (RelatedSearchQueryIntKeys.Count == 0)
             {
@@ -983,7 +983,7 @@ namespace LordaRio.UI
                 _controller.SetStatus(status);
             }
 
-            var node = (UGTreeNode)_controller.Request(UGCommand.GetNodeById, ((ObjId)nodes[0].Description).FullKey.ParentId, ControlOwned.Main.ToString());
+            var node = (UGTreeNode)_controller.Request(UGCommand.GetNodeById, nodes[0].Description.FullKey.ParentId, ControlOwned.Main.ToString());
             var text = string.Format(ProductManager.ReadResource("App/Strings/SearchStrings/drsql/SqlSearch/SearchComplete"),
                                      nodes[0].SearchId + (node != null ? " (" + node.Name + ")" : ""));
             // The message id is offset from the search id by 10000, so each search has its own
