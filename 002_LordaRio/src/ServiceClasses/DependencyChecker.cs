@@ -81,7 +81,7 @@ internal class DependencyChecker
                     {
                         // Name is an RVA, an offset from the module base, to the imported DLL's
                         // ANSI name.
-                        byte* name = (byte*)(baseAddress + descriptor->Name);
+                        byte* name = baseAddress + descriptor->Name;
                         // A name that cannot be read is skipped, not reported.
                         string importName = Marshal.PtrToStringAnsi((IntPtr)(void*)name);
                         imports.Add(importName);

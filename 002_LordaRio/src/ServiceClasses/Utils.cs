@@ -47,7 +47,7 @@ namespace LordaRio.ServiceClasses
         /// </summary>
         public static string FormatCultureStr(string mask, params object[] args)
         {
-            object[] texts = args.Select(a => a is IFormattable f && !(a is DateTime) ? (object)f.ToString("N0", CultureInfo.CurrentCulture) : a).ToArray();
+            object[] texts = args.Select(a => a is IFormattable f && !(a is DateTime) ? f.ToString("N0", CultureInfo.CurrentCulture) : a).ToArray();
             return string.Format(CultureInfo.CurrentCulture, mask, texts);
         }
 

@@ -107,7 +107,7 @@ namespace LordaRio.UI.Controls
                 for (var i = 0; i < count; i++)
                 {
                     Cells.Add(i == name || i == status ? new TextAndImageCell()
-                        : i == remove ? new DataGridViewLinkCell() : (DataGridViewCell)new DataGridViewTextBoxCell());
+                        : i == remove ? new DataGridViewLinkCell() : new DataGridViewTextBoxCell());
                 }
             }
             Cells[_removeIndex].Value = RemoveText;

@@ -37,7 +37,7 @@ namespace LordaRio.UI.Controls
                     Controls.Remove(ControlsPanel);
                     ControlsPanel.Dispose();
                 }
-                ControlsPanel = value == PanelsType.SqlTables ? new SqlTableFieldsPanel() : (DynamicallyControlsPanel)new SqlSimpleFieldsPanel();
+                ControlsPanel = value == PanelsType.SqlTables ? new SqlTableFieldsPanel() : new SqlSimpleFieldsPanel();
                 ControlsPanel.Dock = DockStyle.Fill;
                 ControlsPanel.RowsChanged += (s, e) => AdjustHeight();
                 Controls.Add(ControlsPanel);

@@ -160,7 +160,7 @@ namespace LordaRio.UI.Controls
                 WaitHandle = false;
                 var dwExStyle = Win32.GetWindowLong(this.Handle, Constants.GWL_EXSTYLE);
                 dwExStyle |= 0x02000000; // WS_EX_COMPOSITED
-                Win32.SetWindowLong(this.Handle, Constants.GWL_EXSTYLE, (int)dwExStyle);
+                Win32.SetWindowLong(this.Handle, Constants.GWL_EXSTYLE, dwExStyle);
             }
             catch (Exception ex)
             {
@@ -2832,7 +2832,7 @@ namespace LordaRio.UI.Controls
         /// <summary>The mailbox that holds the node with the id (the node itself when it is one).</summary>
         public UGTreeNode GetMailboxNodeFromObjId(ObjId id)
         {
-            for (var node = FindNode((BaseId)id); node != null; node = node.Parent as UGTreeNode)
+            for (var node = FindNode(id); node != null; node = node.Parent as UGTreeNode)
             {
                 if (NodeIsMailbox(node))
                 {
@@ -2862,7 +2862,7 @@ namespace LordaRio.UI.Controls
         /// <summary>Removes the node with the id, and its subtree, from the tree and the cache.</summary>
         public void RemoveNode(ObjId id)
         {
-            var node = FindNode((BaseId)id);
+            var node = FindNode(id);
             if (node == null)
             {
                 return;

@@ -59,7 +59,7 @@ namespace LordaRio.UI.UserForms
                 // Published before ShowDialog, because ShowDialog blocks until the form closes.
                 mPublisher.Notify(ServiceClasses.UGCommand.SetLastShownYesNoForm, yesNoForm);
 
-                ((Form)yesNoForm).ShowDialog(_parent);
+                yesNoForm.ShowDialog(_parent);
                 returnValue = yesNoForm.ReturnValue;
             }
 
@@ -69,7 +69,7 @@ namespace LordaRio.UI.UserForms
                 // Hotkeys stay off only while the settings form is modal and are switched back on
                 // after it closes.
                 mPublisher.Notify(ServiceClasses.UGCommand.EnableHotkeys, false);
-                ((Form)customYesNoForm).ShowDialog(_parent);
+                customYesNoForm.ShowDialog(_parent);
                 mPublisher.Notify(ServiceClasses.UGCommand.EnableHotkeys, true);
                 returnValue = customYesNoForm.ReturnValue;
             }

@@ -71,7 +71,7 @@ namespace UiCommon.src
             process.Exited += (sender, e) =>
             {
                 int code = process.ExitCode;
-                UpdateExitCodes = Enum.IsDefined(typeof(ExitCodes), code) ? (ExitCodes)code : (ExitCodes?)null;
+                UpdateExitCodes = Enum.IsDefined(typeof(ExitCodes), code) ? (ExitCodes)code : null;
                 _updater = null;
                 HasUpdateProcess = false;
                 TellOwner(owner => owner.CheckUpdaterExitCode());
