@@ -365,7 +365,7 @@ namespace SourceGrid2
             base.OnMouseDown(e);
             Focus();
             var position = PositionAtPoint(e.Location);
-            var cell = CellAt(position) as Cell;
+            var cell = CellAt(position);
             if (cell == null)
             {
                 return;

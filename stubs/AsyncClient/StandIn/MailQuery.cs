@@ -273,7 +273,7 @@ namespace AsyncClient.StandIn
                 case "larger":
                 case "smaller":
                     var size = Size(Next());
-                    return key == "smaller" ? (Func<SourceItem, bool>)(m => m.Size < size) : m => m.Size > size;
+                    return key == "smaller" ? m => m.Size < size : m => m.Size > size;
                 default:
                     // Keywords the messages have no field for (work times, unknown ones) match all.
                     Primary(field, false);

@@ -139,11 +139,11 @@ namespace AsyncClient.StandIn
             switch (element.Name.LocalName)
             {
                 case "Mailbox":
-                    return IsSql ? (SourceNodeKind?)null : SourceNodeKind.Mailbox;
+                    return IsSql ? null : SourceNodeKind.Mailbox;
                 case "Folder":
-                    return IsSql ? (SourceNodeKind?)null : SourceNodeKind.Folder;
+                    return IsSql ? null : SourceNodeKind.Folder;
                 case "Table":
-                    return IsSql ? SourceNodeKind.Table : (SourceNodeKind?)null;
+                    return IsSql ? SourceNodeKind.Table : null;
                 default:
                     return null;
             }
