@@ -482,8 +482,8 @@ namespace LordaRio.UI
 		{
 			_stopWatch.Stop();
 			TimeSpan elapsed = _stopWatch.Elapsed;
-			string text = $"{elapsed.Hours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}.{elapsed.Milliseconds / 10:00}";
-			WriteText(action + text);
+			string elapsedText = $"{elapsed.Hours:00}:{elapsed.Minutes:00}:{elapsed.Seconds:00}.{elapsed.Milliseconds / 10:00}";
+			WriteText(action + elapsedText);
 		}
 
 		private List<ObjId> GetItemsIdList()
@@ -642,12 +642,12 @@ namespace LordaRio.UI
 		{
 			try
 			{
-				bool flag = true;
+				bool notCheckEmailReply = true;
 				lock (_checkEmailItemsStruct)
 				{
 					if (_checkEmailItemsStruct.Contains(obj))
 					{
-						flag = false;
+						notCheckEmailReply = false;
 						_checkEmailItemsStruct.Remove(obj);
 						if (data.Views.Count == 0)
 						{
@@ -677,7 +677,7 @@ namespace LordaRio.UI
 						}
 					}
 				}
-				if (flag && _esrParameter == EsrParametrs.Ea)
+				if (notCheckEmailReply && _esrParameter == EsrParametrs.Ea)
 				{
 					foreach (Data view in data.Views)
 					{
@@ -695,7 +695,7 @@ namespace LordaRio.UI
 							UGController.SaveAttachFile(file2, file, _controller);
 						}
 					}
-					bool flag2 = false;
+					bool isRequestedEmail = false;
 					lock (_esrItems)
 					{
 						for (int j = 0; j < _esrItems.Count; j++)
@@ -707,14 +707,14 @@ namespace LordaRio.UI
 							}
 							value.IsCompleted = true;
 							_esrItems[j] = value;
-							flag2 = true;
+							isRequestedEmail = true;
 							break;
 						}
 					}
 					// If this is not a requested e-mail, it is an item of a requested folder, so
 					// the folder's extracted count goes up. CheckParams compares that count with
 					// the folder's total.
-					if (!flag2)
+					if (!isRequestedEmail)
 					{
 						TreeNodeStruct treeNodeStruct = FindNode(obj.Parent, _nodeList);
 						if (treeNodeStruct != null)
@@ -890,7 +890,7 @@ namespace LordaRio.UI
 		{
 			lock (_esrItems)
 			{
-				bool flag = true;
+				bool allFoldersCollected = true;
 				foreach (ItemStruct esrItem in _esrItems)
 				{
 					if (esrItem.Item == null || esrItem.Item.Items.Count < esrItem.Item.Node.TotalItemsCount)
@@ -899,11 +899,11 @@ namespace LordaRio.UI
 						{
 							continue;
 						}
-						flag = false;
+						allFoldersCollected = false;
 						break;
 					}
 				}
-				if (flag && _indexCompleted)
+				if (allFoldersCollected && _indexCompleted)
 				{
 					_stopWatch.Reset();
 					_stopWatch.Start();
@@ -954,12 +954,12 @@ namespace LordaRio.UI
 		{
 			// The batch always starts from the beginning of _pmItems, so every batch takes the
 			// first ids in the list.
-			ObjId[] array = new ObjId[itemsCount];
-			Array.Copy(_pmItems.ToArray(), array, itemsCount);
+			ObjId[] batchIds = new ObjId[itemsCount];
+			Array.Copy(_pmItems.ToArray(), batchIds, itemsCount);
 			Recover recover = new Recover
 			{
 				Fname = _esrOutDir,
-				Items = new List<ObjId>(array)
+				Items = new List<ObjId>(batchIds)
 			};
 			UGController.SetEncoding(ref recover, _controller);
 			_controller.Client.Recover(recover);
@@ -995,12 +995,12 @@ namespace LordaRio.UI
 		/// </summary>
 		private string ConstructID(ObjId objId, bool message = false)
 		{
-			int num = 0;
+			int emailFlag = 0;
 			if (message)
 			{
-				num = 1;
+				emailFlag = 1;
 			}
-			return $"{objId.Id:X}-{objId.RootId:X}-{objId.SubId:X}-{objId.Type:X}-{num}:{objId.Parent.Id:X}-{objId.Parent.RootId:X}-{objId.Parent.SubId:X}-{objId.Parent.Type:X}";
+			return $"{objId.Id:X}-{objId.RootId:X}-{objId.SubId:X}-{objId.Type:X}-{emailFlag}:{objId.Parent.Id:X}-{objId.Parent.RootId:X}-{objId.Parent.SubId:X}-{objId.Parent.Type:X}";
 		}
 
 		/// <summary>
@@ -1009,24 +1009,24 @@ namespace LordaRio.UI
 		/// </summary>
 		public override ConsoleResult CheckCmdParams(bool initConsole)
 		{
-			string[] array = new string[Arguments.Length];
-			Array.Copy(Arguments, array, Arguments.Length);
+			string[] args = new string[Arguments.Length];
+			Array.Copy(Arguments, args, Arguments.Length);
 			int i = 0;
-			ConsoleResult result = PrepareParams(ref array, initConsole, ref i);
+			ConsoleResult result = PrepareParams(ref args, initConsole, ref i);
 			if (result != ConsoleResult.Ok)
 			{
 				return result;
 			}
-			if (array.Length > i && array[i].StartsWith(AutoParam))
+			if (args.Length > i && args[i].StartsWith(AutoParam))
 			{
 				string parametrs = "";
-				for (int j = i + 1; j < array.Length; j++)
+				for (int j = i + 1; j < args.Length; j++)
 				{
-					parametrs = parametrs + array[j] + " ";
+					parametrs = parametrs + args[j] + " ";
 				}
 				return CheckEsrParametrs(parametrs);
 			}
-			result = ProcessParams(ref array, ref i);
+			result = ProcessParams(ref args, ref i);
 			return result;
 		}
 
@@ -1039,14 +1039,14 @@ namespace LordaRio.UI
 					License = (int)License
 				};
 				EsrRecoverer = true;
-				string[] array = ParseEsrParametrs(parametrs);
-				if (array.Length == 0)
+				string[] switches = ParseEsrParametrs(parametrs);
+				if (switches.Length == 0)
 				{
 					return ConsoleResult.InvalidParams;
 				}
-				for (int i = 0; i < array.Length; i++)
+				for (int i = 0; i < switches.Length; i++)
 				{
-					if (array[i].ToLower().StartsWith(LhParam))
+					if (switches[i].ToLower().StartsWith(LhParam))
 					{
 						if (_parametrIsSet)
 						{
@@ -1056,7 +1056,7 @@ namespace LordaRio.UI
 						_esrParameter = EsrParametrs.Lh;
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(LmParam))
+					if (switches[i].ToLower().StartsWith(LmParam))
 					{
 						if (_parametrIsSet)
 						{
@@ -1066,7 +1066,7 @@ namespace LordaRio.UI
 						_esrParameter = EsrParametrs.Lm;
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(FdParam))
+					if (switches[i].ToLower().StartsWith(FdParam))
 					{
 						if (_parametrIsSet)
 						{
@@ -1078,7 +1078,7 @@ namespace LordaRio.UI
 					}
 					// This one is an exact match rather than StartsWith. Any token beginning with
 					// "e" would otherwise also catch "ea".
-					if (array[i].ToLower() == EParam)
+					if (switches[i].ToLower() == EParam)
 					{
 						if (_parametrIsSet)
 						{
@@ -1088,7 +1088,7 @@ namespace LordaRio.UI
 						_esrParameter = EsrParametrs.E;
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(EaParam))
+					if (switches[i].ToLower().StartsWith(EaParam))
 					{
 						if (_parametrIsSet)
 						{
@@ -1098,7 +1098,7 @@ namespace LordaRio.UI
 						_esrParameter = EsrParametrs.Ea;
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(PmParam))
+					if (switches[i].ToLower().StartsWith(PmParam))
 					{
 						if (_parametrIsSet)
 						{
@@ -1111,7 +1111,7 @@ namespace LordaRio.UI
 					// This prefix test is only reached after every other mode has failed to match.
 					// Any leftover token starting with "s", such as "subject", selects search mode
 					// here.
-					if (array[i].ToLower().StartsWith(SEsrParam))
+					if (switches[i].ToLower().StartsWith(SEsrParam))
 					{
 						if (_parametrIsSet)
 						{
@@ -1124,46 +1124,46 @@ namespace LordaRio.UI
 						// warning: the mode is still accepted.
 						if (SearchFieldsIsNull())
 						{
-							string text = ProductManager.ReadResource("App/Strings/CommandLine/Testing/InvalitQueryParametr");
-							text = string.Format(text, QueryParam);
-							WriteText(text);
+							string warning = ProductManager.ReadResource("App/Strings/CommandLine/Testing/InvalitQueryParametr");
+							warning = string.Format(warning, QueryParam);
+							WriteText(warning);
 						}
 						continue;
 					}
 					// "/itemscount" also starts with "/items", so it has to be excluded here.
 					// Otherwise it would be parsed as an item list.
-					if (array[i].ToLower().StartsWith(ItemsParam) && !array[i].ToLower().StartsWith(ItemsCountParam))
+					if (switches[i].ToLower().StartsWith(ItemsParam) && !switches[i].ToLower().StartsWith(ItemsCountParam))
 					{
 						// "+ 1" skips the separator after "/items", so "/items={a, b}" yields "a,
 						// b" once the braces are trimmed. If the token is exactly "/items" with
 						// nothing after it, Substring throws and the outer catch returns
 						// InvalidParameter.
-						string text2 = array[i].Substring(ItemsParam.Length + 1);
-						text2 = text2.TrimStart('{').TrimEnd('}');
-						int num;
+						string itemsValue = switches[i].Substring(ItemsParam.Length + 1);
+						itemsValue = itemsValue.TrimStart('{').TrimEnd('}');
+						int commaIndex;
 						while (true)
 						{
-							num = text2.IndexOf(",");
-							if (num == -1)
+							commaIndex = itemsValue.IndexOf(",");
+							if (commaIndex == -1)
 							{
 								break;
 							}
-							ParseItem(text2.Substring(0, num));
-							text2 = text2.Substring(num + 1).TrimStart(' ');
+							ParseItem(itemsValue.Substring(0, commaIndex));
+							itemsValue = itemsValue.Substring(commaIndex + 1).TrimStart(' ');
 						}
-						ParseItem(text2);
+						ParseItem(itemsValue);
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(RParam))
+					if (switches[i].ToLower().StartsWith(RParam))
 					{
 						_isRecursive = true;
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(ItemsCountParam))
+					if (switches[i].ToLower().StartsWith(ItemsCountParam))
 					{
 						try
 						{
-							string s = array[i].Substring(ItemsCountParam.Length + 1);
+							string s = switches[i].Substring(ItemsCountParam.Length + 1);
 							_itemsCount = Convert.ToInt32(s);
 							_remainingItemsCount = _itemsCount;
 						}
@@ -1173,23 +1173,23 @@ namespace LordaRio.UI
 						}
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(IndexModeParam) || array[i].ToLower().StartsWith(QueryParam))
+					if (switches[i].ToLower().StartsWith(IndexModeParam) || switches[i].ToLower().StartsWith(QueryParam))
 					{
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(PstEncodingParam))
+					if (switches[i].ToLower().StartsWith(PstEncodingParam))
 					{
 						try
 						{
-							string text3 = array[i].Substring(PstEncodingParam.Length + 1);
+							string encodingValue = switches[i].Substring(PstEncodingParam.Length + 1);
 							// Both "ansi" and "unicode" come from the enum names. The controller
 							// codes are 1 for ANSI and 2 for Unicode, which differ from the enum
 							// values 1 and 0.
-							if (text3.ToLower() == EsrEncoding.Ansi.ToString().ToLower())
+							if (encodingValue.ToLower() == EsrEncoding.Ansi.ToString().ToLower())
 							{
 								_controller.PstEncoding = 1;
 							}
-							else if (text3.ToLower() == EsrEncoding.Unicode.ToString().ToLower())
+							else if (encodingValue.ToLower() == EsrEncoding.Unicode.ToString().ToLower())
 							{
 								_controller.PstEncoding = 2;
 							}
@@ -1204,13 +1204,13 @@ namespace LordaRio.UI
 						}
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(OutDirParam))
+					if (switches[i].ToLower().StartsWith(OutDirParam))
 					{
 						// If the switch has no value, _esrOutDir keeps whatever it held before,
 						// possibly null. The DirectoryExists call below then takes that value.
-						if (array[i].Length > OutDirParam.Length + 1)
+						if (switches[i].Length > OutDirParam.Length + 1)
 						{
-							_esrOutDir = array[i].Substring(OutDirParam.Length + 1);
+							_esrOutDir = switches[i].Substring(OutDirParam.Length + 1);
 						}
 						if (!ZlpIOHelper.DirectoryExists(_esrOutDir))
 						{
@@ -1228,21 +1228,21 @@ namespace LordaRio.UI
 						}
 						continue;
 					}
-					if (array[i].ToLower().StartsWith(OutputFileParam))
+					if (switches[i].ToLower().StartsWith(OutputFileParam))
 					{
-						string text4 = "";
-						if (array[i].Length > OutputFileParam.Length + 1)
+						string outputFile = "";
+						if (switches[i].Length > OutputFileParam.Length + 1)
 						{
-							text4 = array[i].Substring(OutputFileParam.Length + 1);
+							outputFile = switches[i].Substring(OutputFileParam.Length + 1);
 						}
-						if (!string.IsNullOrEmpty(text4))
+						if (!string.IsNullOrEmpty(outputFile))
 						{
-							if (!ZlpIOHelper.FileExists(text4))
+							if (!ZlpIOHelper.FileExists(outputFile))
 							{
 								try
 								{
-									File.Create(text4).Dispose();
-									_esrOutFile = text4;
+									File.Create(outputFile).Dispose();
+									_esrOutFile = outputFile;
 								}
 								catch (Exception ex4)
 								{
@@ -1251,7 +1251,7 @@ namespace LordaRio.UI
 							}
 							else
 							{
-								_esrOutFile = text4;
+								_esrOutFile = outputFile;
 							}
 							// Messages written before the output file was known were buffered by
 							// WriteFile. They are flushed now so the file holds the full log. The
@@ -1263,7 +1263,7 @@ namespace LordaRio.UI
 						}
 						continue;
 					}
-					ErrorParameter = array[i];
+					ErrorParameter = switches[i];
 					return ConsoleResult.InvalidParameter;
 				}
 				if (!_parametrIsSet)
@@ -1349,7 +1349,7 @@ namespace LordaRio.UI
 
 		private string[] ParseEsrParametrs(string parametrs)
 		{
-			bool flag = false;
+			bool queryExtracted = false;
 			List<string> list = new List<string>();
 			parametrs = parametrs.TrimEnd(' ').TrimStart(' ');
 			while (true)
@@ -1357,43 +1357,43 @@ namespace LordaRio.UI
 				// Splits the switch string at each '/'. The /query block is taken out first,
 				// because its value inside braces may contain '/' characters that would otherwise
 				// start a new token. The flag makes sure this happens only once.
-				int num = parametrs.IndexOf("/");
-				if (num != -1 && parametrs.Substring(num).ToLower().StartsWith(QueryParam) && !flag)
+				int slashIndex = parametrs.IndexOf("/");
+				if (slashIndex != -1 && parametrs.Substring(slashIndex).ToLower().StartsWith(QueryParam) && !queryExtracted)
 				{
 					// The "+ 2" skips the character after the switch name and the opening brace.
 					// For "/query={a=b}" the text becomes "a=b}", and the brace is cut off at the
 					// next step.
-					string text = parametrs.Substring(num + QueryParam.Length + 2);
-					int num2 = text.IndexOf("}");
-					if (num2 != -1)
+					string queryBody = parametrs.Substring(slashIndex + QueryParam.Length + 2);
+					int closingBraceIndex = queryBody.IndexOf("}");
+					if (closingBraceIndex != -1)
 					{
-						text = text.Substring(0, num2);
-						ParseQueryParam(text);
-						flag = true;
+						queryBody = queryBody.Substring(0, closingBraceIndex);
+						ParseQueryParam(queryBody);
+						queryExtracted = true;
 						// Rebuilds the string with the query body removed and only the bare
 						// "/query" name kept. The "+ 3" covers the separator and both braces, so
 						// "/query={a=b} /r" becomes "/query /r". CheckEsrParametrs then skips the
 						// leftover "/query" token.
-						parametrs = parametrs.Substring(0, num + QueryParam.Length) + parametrs.Substring(num + QueryParam.Length + 3 + text.Length);
+						parametrs = parametrs.Substring(0, slashIndex + QueryParam.Length) + parametrs.Substring(slashIndex + QueryParam.Length + 3 + queryBody.Length);
 					}
 				}
 				// A token that starts at index 0 is the current switch itself. The split point is
-				// the next '/' after it, and num is shifted back by one to match the full string.
-				if (num == 0)
+				// the next '/' after it, and slashIndex is shifted back by one to match the full string.
+				if (slashIndex == 0)
 				{
-					num = parametrs.Substring(1).IndexOf("/");
-					if (num != -1)
+					slashIndex = parametrs.Substring(1).IndexOf("/");
+					if (slashIndex != -1)
 					{
-						num++;
+						slashIndex++;
 					}
 				}
-				if (num == -1)
+				if (slashIndex == -1)
 				{
 					list.Add(parametrs);
 					break;
 				}
-				list.Add(parametrs.Substring(0, num).TrimStart(' ').TrimEnd(' '));
-				parametrs = parametrs.Substring(num);
+				list.Add(parametrs.Substring(0, slashIndex).TrimStart(' ').TrimEnd(' '));
+				parametrs = parametrs.Substring(slashIndex);
 			}
 			return list.ToArray();
 		}
@@ -1402,14 +1402,14 @@ namespace LordaRio.UI
 		{
 			foreach (string item in str.Split('|'))
 			{
-				string text = item;
-				text = text.Trim(' ').Trim(';');
-				if (string.IsNullOrEmpty(text))
+				string pair = item;
+				pair = pair.Trim(' ').Trim(';');
+				if (string.IsNullOrEmpty(pair))
 				{
 					continue;
 				}
-				string[] array = text.Split('=');
-				if (array.Length != 2)
+				string[] nameAndValue = pair.Split('=');
+				if (nameAndValue.Length != 2)
 				{
 					if (!_invalidSearchQueryParamMsgShown)
 					{
@@ -1419,20 +1419,20 @@ namespace LordaRio.UI
 					_esrResult = 1;
 					continue;
 				}
-				switch (array[0].ToLower())
+				switch (nameAndValue[0].ToLower())
 				{
 				case "has_words":
-					_searchFields.HasWords = array[1];
+					_searchFields.HasWords = nameAndValue[1];
 					break;
 				case "no_words":
-					_searchFields.NoWords = array[1];
+					_searchFields.NoWords = nameAndValue[1];
 					break;
 				case "has_attach":
-					if (array[1].ToLower().StartsWith("true"))
+					if (nameAndValue[1].ToLower().StartsWith("true"))
 					{
 						_searchFields.HasAttach = "1";
 					}
-					else if (array[1].ToLower().StartsWith("false"))
+					else if (nameAndValue[1].ToLower().StartsWith("false"))
 					{
 						_searchFields.HasAttach = "0";
 					}
@@ -1447,18 +1447,18 @@ namespace LordaRio.UI
 					}
 					break;
 				case "from":
-					_searchFields.From = array[1];
+					_searchFields.From = nameAndValue[1];
 					break;
 				case "to":
-					_searchFields.To = array[1];
+					_searchFields.To = nameAndValue[1];
 					break;
 				case "subject":
-					_searchFields.Subject = array[1];
+					_searchFields.Subject = nameAndValue[1];
 					break;
 				case "datefrom":
 					try
 					{
-						_searchFields.DateFrom = DateTime.Parse(array[1]);
+						_searchFields.DateFrom = DateTime.Parse(nameAndValue[1]);
 						_isDateFromSet = true;
 					}
 					catch
@@ -1475,7 +1475,7 @@ namespace LordaRio.UI
 				case "dateto":
 					try
 					{
-						_searchFields.DateTo = DateTime.Parse(array[1]);
+						_searchFields.DateTo = DateTime.Parse(nameAndValue[1]);
 						_isDateToSet = true;
 					}
 					catch
@@ -1511,31 +1511,31 @@ namespace LordaRio.UI
 		{
 			try
 			{
-				int num = item.IndexOf(":");
-				if (num > 0)
+				int colonIndex = item.IndexOf(":");
+				if (colonIndex > 0)
 				{
 					ObjId obj = new ObjId();
-					string[] array = item.Substring(0, num).Split('-');
-					string[] array2 = item.Substring(num + 1).Split('-');
-					if (array.Length < 5 || array2.Length < 4)
+					string[] idParts = item.Substring(0, colonIndex).Split('-');
+					string[] parentIdParts = item.Substring(colonIndex + 1).Split('-');
+					if (idParts.Length < 5 || parentIdParts.Length < 4)
 					{
 						throw new Exception();
 					}
-					obj.Id = ulong.Parse(array[0], NumberStyles.HexNumber);
-					obj.RootId = ulong.Parse(array[1], NumberStyles.HexNumber);
-					obj.SubId = ulong.Parse(array[2], NumberStyles.HexNumber);
-					obj.Type = uint.Parse(array[3], NumberStyles.HexNumber);
-					obj.Parent.Id = ulong.Parse(array2[0], NumberStyles.HexNumber);
-					obj.Parent.RootId = ulong.Parse(array2[1], NumberStyles.HexNumber);
-					obj.Parent.SubId = ulong.Parse(array2[2], NumberStyles.HexNumber);
-					obj.Parent.Type = uint.Parse(array2[3], NumberStyles.HexNumber);
-					ItemStruct item2 = new ItemStruct
+					obj.Id = ulong.Parse(idParts[0], NumberStyles.HexNumber);
+					obj.RootId = ulong.Parse(idParts[1], NumberStyles.HexNumber);
+					obj.SubId = ulong.Parse(idParts[2], NumberStyles.HexNumber);
+					obj.Type = uint.Parse(idParts[3], NumberStyles.HexNumber);
+					obj.Parent.Id = ulong.Parse(parentIdParts[0], NumberStyles.HexNumber);
+					obj.Parent.RootId = ulong.Parse(parentIdParts[1], NumberStyles.HexNumber);
+					obj.Parent.SubId = ulong.Parse(parentIdParts[2], NumberStyles.HexNumber);
+					obj.Parent.Type = uint.Parse(parentIdParts[3], NumberStyles.HexNumber);
+					ItemStruct esrItem = new ItemStruct
 					{
 						Id = obj
 					};
 					// E-mail items are rejected in listing and folder-detail modes, because those
 					// modes walk folders only.
-					if (int.Parse(array[4]) == 1)
+					if (int.Parse(idParts[4]) == 1)
 					{
 						if (_esrParameter == EsrParametrs.Lh || _esrParameter == EsrParametrs.Lm || _esrParameter == EsrParametrs.Fd)
 						{
@@ -1547,17 +1547,17 @@ namespace LordaRio.UI
 							_esrResult = 1;
 							return;
 						}
-						item2.Type = ItemType.Email;
+						esrItem.Type = ItemType.Email;
 					}
 					else
 					{
-						item2.Type = ItemType.Folder;
+						esrItem.Type = ItemType.Folder;
 					}
 					// ItemStruct is a struct, so Contains compares by value, and a repeated id is
 					// added only once.
-					if (!_esrItems.Contains(item2))
+					if (!_esrItems.Contains(esrItem))
 					{
-						_esrItems.Add(item2);
+						_esrItems.Add(esrItem);
 					}
 				}
 				else
@@ -1655,14 +1655,14 @@ namespace LordaRio.UI
 				{
 					return false;
 				}
-				bool flag = false;
+				bool countsComplete = false;
 				if (_esrParameter == EsrParametrs.Lh)
 				{
-					flag = item.SubNodes.Count >= item.Node.TotalNodesCount && item.Node.SubnodesCountGot;
+					countsComplete = item.SubNodes.Count >= item.Node.TotalNodesCount && item.Node.SubnodesCountGot;
 				}
 				else if (_esrParameter == EsrParametrs.Lm)
 				{
-					flag = item.Items.Count == item.Node.TotalItemsCount && item.Node.ItemsCountGot;
+					countsComplete = item.Items.Count == item.Node.TotalItemsCount && item.Node.ItemsCountGot;
 				}
 				else
 				{
@@ -1673,10 +1673,10 @@ namespace LordaRio.UI
 					}
 					if (_esrParameter == EsrParametrs.Ea)
 					{
-						flag = (item.ItemsAttachExtract == item.Node.TotalItemsCount && item.Node.ItemsCountGot);
+						countsComplete = (item.ItemsAttachExtract == item.Node.TotalItemsCount && item.Node.ItemsCountGot);
 					}
 				}
-				if (!flag)
+				if (!countsComplete)
 				{
 					return false;
 				}
@@ -1739,9 +1739,9 @@ namespace LordaRio.UI
 				}
 				if (_esrParameter == EsrParametrs.Lm)
 				{
-					foreach (ItemInfo item2 in item.Items)
+					foreach (ItemInfo message in item.Items)
 					{
-						WriteMessage(item2);
+						WriteMessage(message);
 					}
 					if (_isRecursive)
 					{
@@ -1760,8 +1760,8 @@ namespace LordaRio.UI
 					_isNoResults = false;
 					// The icon id is printed through the FolderType enum. An id that is not in the
 					// enum prints as a number.
-					string text = string.Format("{0}\t{1}\t{2}\t{3}", ConstructID(item.Node.NodeInfo.Description.obj_id), item.Node.NodeInfo.Name, item.Node.TotalItemsCount, (FolderType)item.Node.NodeInfo.IconId);
-					WriteText(text);
+					string folderDetails = string.Format("{0}\t{1}\t{2}\t{3}", ConstructID(item.Node.NodeInfo.Description.obj_id), item.Node.NodeInfo.Name, item.Node.TotalItemsCount, (FolderType)item.Node.NodeInfo.IconId);
+					WriteText(folderDetails);
 				}
 			}
 			catch (Exception ex)
@@ -1779,8 +1779,8 @@ namespace LordaRio.UI
 			{
 				subject = itemInfo.Data[2].Text;
 			}
-			string text = $"{ConstructID(itemInfo.Description.obj_id, true)}\t{subject}";
-			WriteText(text);
+			string line = $"{ConstructID(itemInfo.Description.obj_id, true)}\t{subject}";
+			WriteText(line);
 		}
 
 		private bool ItemInItemsList(ObjId objId)
@@ -1870,29 +1870,29 @@ namespace LordaRio.UI
 			AddSearchField(ref _searchQuery.FindFields, SearchField.To);
 			AddSearchField(ref _searchQuery.FindFields, SearchField.Subject);
 			AddSearchField(ref _searchQuery.FindFields, SearchField.HasAttach);
-			bool flag = true;
-			int num = 0;
+			bool addDates = true;
+			int emptyDateCount = 0;
 			if (string.IsNullOrEmpty(GetSearchFieldText(SearchField.DateTo)))
 			{
-				num++;
+				emptyDateCount++;
 			}
 			if (string.IsNullOrEmpty(GetSearchFieldText(SearchField.DateFrom)))
 			{
-				num++;
+				emptyDateCount++;
 			}
-			if (num == 1)
+			if (emptyDateCount == 1)
 			{
 				WriteText(ProductManager.ReadResource("App/Strings/CommandLine/Testing/InvalidDateFormatConsole"));
 				_esrResult = 1;
-				flag = false;
+				addDates = false;
 			}
-			else if (num == 2 && _searchFields.DateTo < _searchFields.DateFrom)
+			else if (emptyDateCount == 2 && _searchFields.DateTo < _searchFields.DateFrom)
 			{
 				WriteText(ProductManager.ReadResource("App/Strings/CommandLine/Testing/InvalidDateRangeConsole"));
 				_esrResult = 1;
-				flag = false;
+				addDates = false;
 			}
-			if (flag)
+			if (addDates)
 			{
 				AddSearchDateField(ref _searchQuery.FindFields, SearchField.DateFrom);
 				AddSearchDateField(ref _searchQuery.FindFields, SearchField.DateTo);

@@ -176,21 +176,21 @@ namespace LordaRio.UI.UserControls
                         // splitter is used instead of Preview.
                         if (containerName == "UGListControl")
                         {
-                            SplitterInfo obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 1, true);
+                            SplitterInfo splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 1, true);
                             if (ControlOwned == ControlOwned.Destination)
                             {
-                                obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 1, true);
+                                splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 1, true);
                             }
-                            mPublisher.Notify(UGCommand.SetSplitterInfo, obj1, ControlOwned.ToString());
+                            mPublisher.Notify(UGCommand.SetSplitterInfo, splitterInfo, ControlOwned.ToString());
                         }
                         if (containerName == "UGPreviewTab")
                         {
-                            SplitterInfo obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 2, true);
+                            SplitterInfo splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 2, true);
                             if (ControlOwned == ControlOwned.Destination)
                             {
-                                obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 2, true);
+                                splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 2, true);
                             }
-                            mPublisher.Notify(UGCommand.SetSplitterInfo, obj1, ControlOwned.ToString());
+                            mPublisher.Notify(UGCommand.SetSplitterInfo, splitterInfo, ControlOwned.ToString());
                         }
                     }
 
@@ -215,21 +215,21 @@ namespace LordaRio.UI.UserControls
                         }
                         if (containerName == "UGListControl")
                         {
-                            SplitterInfo obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 1, false);
+                            SplitterInfo splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 1, false);
                             if (ControlOwned == ControlOwned.Destination)
                             {
-                                obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 1, false);
+                                splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 1, false);
                             }
-                            mPublisher.Notify(UGCommand.SetSplitterInfo, obj1, ControlOwned.ToString());
+                            mPublisher.Notify(UGCommand.SetSplitterInfo, splitterInfo, ControlOwned.ToString());
                         }
                         if (containerName == "UGPreviewTab")
                         {
-                            SplitterInfo obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 2, false);
+                            SplitterInfo splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.Preview, 2, false);
                             if (ControlOwned == ControlOwned.Destination)
                             {
-                                obj1 = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 2, false);
+                                splitterInfo = ConstructSplitterInfo(SplitterInfo.SplitterId.EsPreview, 2, false);
                             }
-                            mPublisher.Notify(UGCommand.SetSplitterInfo, obj1, ControlOwned.ToString());
+                            mPublisher.Notify(UGCommand.SetSplitterInfo, splitterInfo, ControlOwned.ToString());
                         }
                     }
 

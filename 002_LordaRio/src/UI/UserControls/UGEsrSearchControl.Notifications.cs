@@ -330,17 +330,17 @@ namespace LordaRio.UI.UserControls
                         int.TryParse(toElement, out var nodeId);
                         if (nodeId > 0)
                         {
-                            var item2 = (ItemInfo)obj;
+                            var itemInfo = (ItemInfo)obj;
                             var treeNodesCheckList = GetNodesCheckList(nodeId);
 
-                            var dataId = new DataId() { Id = item2.Description.Parent.Id, SubId = item2.Description.Parent.SubId, RootId = item2.Description.Parent.RootId };
+                            var dataId = new DataId() { Id = itemInfo.Description.Parent.Id, SubId = itemInfo.Description.Parent.SubId, RootId = itemInfo.Description.Parent.RootId };
                             if (treeNodesCheckList.ContainsKey(dataId))
                             {
                                 var nodeItemsCheckList = treeNodesCheckList[dataId];
-                                var objId = item2.Description.obj_id;
+                                var objId = itemInfo.Description.obj_id;
                                 if (nodeItemsCheckList.ContainsKey(objId))
                                 {
-                                    nodeItemsCheckList[objId] = item2.Checked;
+                                    nodeItemsCheckList[objId] = itemInfo.Checked;
                                 }
                             }
                         }

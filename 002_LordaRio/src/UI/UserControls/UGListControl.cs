@@ -771,11 +771,11 @@ namespace LordaRio.UI.UserControls
                             ItemList.ClearList();
                             _itemCounter = 0;
                             _needShowList = true;
-                            object obj2 = mPublisher.Request(UGCommand.GetLastPreviewIsNode, null, ControlOwned.ToString());
+                            object lastPreviewIsNode = mPublisher.Request(UGCommand.GetLastPreviewIsNode, null, ControlOwned.ToString());
                             // Lists with ControlOwned above 0 always hide the preview. Otherwise
                             // the preview is hidden only when the last preview was not a node.
                             if (ControlOwned > 0 ||
-                                (obj2 != null && !(bool)obj2))
+                                (lastPreviewIsNode != null && !(bool)lastPreviewIsNode))
                             {
                                 mPublisher.Notify(UGCommand.HideCtrl, "UGPreviewTab", ControlOwned.ToString());
                             }
