@@ -162,7 +162,7 @@ namespace LordaRio.Tests
                 w.Select("Contoso", "Alice", "Inbox");
                 PreviewRow(w, 0);
                 // Down, as the window's message loop hands it to the list.
-                var down = Message.Create(w.List.Handle, 0x100, (IntPtr)Keys.Down, IntPtr.Zero);
+                var down = Message.Create(w.List.Handle, Microsoft.API.Win32.WM_KEYDOWN, (IntPtr)Keys.Down, IntPtr.Zero);
                 w.List.PreProcessControlMessage(ref down);
                 Assert.True(PreviewSaveWindow.Pump(() => Text(w.Ws.PreviewTab.CurrentItemPreview, "tSubject") == "Lunch on Friday?"));
             }

@@ -504,7 +504,7 @@ namespace LordaRio.UI
         {
             try
             {
-                if (m.Msg == 0x20A) //WM_MOUSEWHEEL
+                if (m.Msg == Microsoft.API.Win32.WM_MOUSEWHEEL)
                 {
                     // WM_MOUSEWHEEL carries the cursor position in screen coordinates packed into
                     // LParam (low word x, high word y), so the window under the cursor is found
@@ -552,8 +552,8 @@ namespace LordaRio.UI
                                             {
                                                 // The message is sent twice, so each wheel notch
                                                 // moves two line steps.
-                                                Microsoft.API.Win32.SendMessage(hWnd,0x0114 /* WM_HSCROLL */,(IntPtr)direction,IntPtr.Zero);
-                                                Microsoft.API.Win32.SendMessage(hWnd,0x0114 /* WM_HSCROLL */,(IntPtr)direction,IntPtr.Zero);
+                                                Microsoft.API.Win32.SendMessage(hWnd,Microsoft.API.Win32.WM_HSCROLL,(IntPtr)direction,IntPtr.Zero);
+                                                Microsoft.API.Win32.SendMessage(hWnd,Microsoft.API.Win32.WM_HSCROLL,(IntPtr)direction,IntPtr.Zero);
                                             }
                                         }
                                     }
@@ -810,7 +810,7 @@ namespace LordaRio.UI
                     // horizontal bar is hidden.
                     if (scrollInfo.nMax < scrollInfo.nPage)
                     {
-                        Microsoft.API.Win32.ShowScrollBar(listView.Handle, 0 /* SB_HORZ */, false);
+                        Microsoft.API.Win32.ShowScrollBar(listView.Handle, Microsoft.API.Win32.SB_HORZ, false);
                     }
                 }
             }

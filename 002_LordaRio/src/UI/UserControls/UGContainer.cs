@@ -325,14 +325,14 @@ namespace LordaRio.UI.UserControls
                     // sends nothing.
                     for (var i = 0; i < (Math.Abs(delta / 120) * SystemInformation.MouseWheelScrollLines); i++)
                     {
-                        Win32.SendMessage(control.Handle, 0X115, 0, 0);
+                        Win32.SendMessage(control.Handle, Win32.WM_VSCROLL, 0, 0);
                     }
                     break;
 
                 case ScrollDirection.Down:
                     for (var i = 0; i < (Math.Abs(delta / 120) * SystemInformation.MouseWheelScrollLines); i++)
                     {
-                        Win32.SendMessage(control.Handle, 0X115, 1, 0);
+                        Win32.SendMessage(control.Handle, Win32.WM_VSCROLL, Win32.SB_LINEDOWN, 0);
                     }
                     break;
             }

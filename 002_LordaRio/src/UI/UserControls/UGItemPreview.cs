@@ -1002,13 +1002,13 @@ namespace LordaRio.UI.UserControls
                     // messages.
                     for (int i = 0; i < Math.Abs(e.Delta / 120) * SystemInformation.MouseWheelScrollLines; i++)
                     {
-                        Win32.SendMessage(scrollParent.Handle, 277, 0, 0);
+                        Win32.SendMessage(scrollParent.Handle, Win32.WM_VSCROLL, 0, 0);
                     }
                     break;
                 case ScrollDirection.Down:  // DOWN SCROLL
                     for (int i = 0; i < Math.Abs(e.Delta / 120) * SystemInformation.MouseWheelScrollLines; i++)
                     {
-                        Win32.SendMessage(scrollParent.Handle, 277, 1, 0);
+                        Win32.SendMessage(scrollParent.Handle, Win32.WM_VSCROLL, Win32.SB_LINEDOWN, 0);
                     }
                     break;
             }

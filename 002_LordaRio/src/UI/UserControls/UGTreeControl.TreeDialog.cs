@@ -422,7 +422,7 @@ namespace LordaRio.UI.UserControls
             NodeTree.AfterSelect -= NodeTree_AfterSelect;
             // The scroll position of bar 1 is saved here and set again after the dialog, because
             // moving this control into the dialog and back loses it.
-            var hpos = Win32.GetScrollPos(NodeTree.Handle, 1);
+            var hpos = Win32.GetScrollPos(NodeTree.Handle, Win32.SB_VERT);
             // Check and expand states are saved before the dialog changes them, so Cancel can
             // bring them back.
             NodeTree.OriginalNodesChecks.Clear();
@@ -496,7 +496,7 @@ namespace LordaRio.UI.UserControls
             }
             _acceptNotify = true;
             NodeTree.RememberChecks = true;
-            Win32.SetScrollPos(NodeTree.Handle, 1, hpos, true);
+            Win32.SetScrollPos(NodeTree.Handle, Win32.SB_VERT, hpos, true);
             NodeTree.AfterSelect += NodeTree_AfterSelect;
             GetRootItem().Expand();
         }

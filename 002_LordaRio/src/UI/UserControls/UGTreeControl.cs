@@ -378,7 +378,7 @@ namespace LordaRio.UI.UserControls
                 // one line down (wParam 1). Near the top it scrolls one line up (wParam 0).
                 var mp = NodeTree.PointToClient(Cursor.Position);
                 if (mp.Y + 20 > NodeTree.Height)
-                    Win32.SendMessage(NodeTree.Handle, 277u/*wM_VSCROLL*/, 1, 0);
+                    Win32.SendMessage(NodeTree.Handle, 277u/*wM_VSCROLL*/, Win32.SB_LINEDOWN, 0);
                 else if (mp.Y < (NodeTree.Top + 20))
                     Win32.SendMessage(NodeTree.Handle, 277u/*wM_VSCROLL*/, 0, 0);
 			}
