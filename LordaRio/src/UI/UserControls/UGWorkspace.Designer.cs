@@ -6,6 +6,10 @@ namespace LordaRio.UI.UserControls
 
         protected override void Dispose(bool disposing)
         {
+            if (disposing)
+            {
+                ReleaseSearchEntries();
+            }
             if (disposing && (components != null))
             {
                 components.Dispose();

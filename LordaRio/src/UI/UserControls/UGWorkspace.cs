@@ -99,21 +99,12 @@ namespace LordaRio.UI.UserControls
         }
 
         /// <summary>
-        /// Search entries are removed only when WorkspaceId is positive, but the publisher always
-        /// drops this control and the base dispose always runs.
+        /// Runs from Dispose, before the children are disposed. Search entries are removed only
+        /// when WorkspaceId is positive, but the publisher always drops this control.
         /// </summary>
-        public void Dispose()
-        {
-            ReleaseSearchEntries();
-            base.Dispose();
-        }
-
-        private bool _searchEntriesReleased;
-
         private void ReleaseSearchEntries()
         {
-            if (_searchEntriesReleased || mPublisher == null) return;
-            _searchEntriesReleased = true;
+            if (mPublisher == null) return;
             if (WorkspaceId > 0)
             {
                 // Keys are gathered first because removing from a Dictionary while enumerating it
@@ -171,7 +162,6 @@ namespace LordaRio.UI.UserControls
 
         void UGWorkspace_Disposed(object sender, EventArgs e)
         {
-            ReleaseSearchEntries();
             DeInitDelegates();
         }
 
