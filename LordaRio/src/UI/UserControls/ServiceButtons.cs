@@ -840,14 +840,7 @@ namespace LordaRio.UI.UserControls
                     case UGCommand.ReloadFile:
                             #region ReloadFile
                             ReloadFileArgs reloadFileArgs = (ReloadFileArgs)obj;
-                            OpenFile(new OpenFileParams()
-                            {
-                                FileName = reloadFileArgs.FileName,
-                                UseCache = reloadFileArgs.UseCache,
-                                ShowDeletedItemsMode = mPublisher.ShowDeletedItems,
-                                TimeZone = mPublisher.TimeZone,
-                                LogsPath = reloadFileArgs.LogFilesPath
-                            });
+                            OpenFile(reloadFileArgs.FileName, true, reloadFileArgs.LogFilesPath, reloadFileArgs.UseCache);
                             #endregion ReloadFile
                         break;
                     
@@ -1373,12 +1366,12 @@ namespace LordaRio.UI.UserControls
             public string LogsPath = string.Empty;
         }
 
-        public void OpenFile(string fileName, bool checkNetwork = true, string logFilesPath = "")
+        public void OpenFile(string fileName, bool checkNetwork = true, string logFilesPath = "", bool useCache = true)
         {
             OpenFileParams ofp = new OpenFileParams()
             {
                 FileName = fileName,
-                UseCache = true,
+                UseCache = useCache,
                 ShowDeletedItemsMode = mPublisher.ShowDeletedItems,
                 TimeZone = mPublisher.TimeZone,
                 CheckNetwork = checkNetwork,
@@ -1404,14 +1397,7 @@ namespace LordaRio.UI.UserControls
             try
             {
                 Log(LogType.Info, "CloseProcessCompleted");
-                EmptyDel del = () => OpenFile(new OpenFileParams()
-                {
-                    FileName = _openFileAfterClose,
-                    UseCache = _useCacheAfterClose,
-                    ShowDeletedItemsMode = mPublisher.ShowDeletedItems,
-                    TimeZone = mPublisher.TimeZone,
-                    LogsPath = _logsPathAfterClose
-                });
+                EmptyDel del = () => OpenFile(_openFileAfterClose, true, _logsPathAfterClose, _useCacheAfterClose);
                 if (InvokeRequired)
                 {
                     BeginInvoke(del);
