@@ -187,6 +187,12 @@ namespace LordaRio.Tests
                 Assert.NotEqual(System.Drawing.Color.Red, body.SelectionColor);
                 panel.Controls.OfType<Button>().First(b => b.Text == "×").PerformClick();
                 Assert.False(panel.Visible);
+                // Escape with the panel already closed leaves the header where it is.
+                var subject = preview.Controls.Find("tSubject", true)[0];
+                var top = subject.Top;
+                var escape = Message.Create(preview.Handle, Microsoft.API.Win32.WM_KEYDOWN, (IntPtr)Keys.Escape, IntPtr.Zero);
+                preview.PreProcessControlMessage(ref escape);
+                Assert.Equal(top, subject.Top);
 
                 var close = preview.Controls.Find("bCloseControl", true)[0];
                 typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(close, new object[] { EventArgs.Empty });

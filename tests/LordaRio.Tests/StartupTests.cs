@@ -29,6 +29,10 @@ namespace LordaRio.Tests
             Assert.Equal(new[] { "a.edb", "c d\\e.edb", "b\\*.edb" }, UGStartup.ListParamList);
             Assert.Equal(new[] { "run.exe", "%name%", "x y" }, UGStartup.PreParamList.Single());
             Assert.Equal(new[] { "post.exe", "%outputpath%" }, UGStartup.PostParamList.Single());
+            // A braced file list split at its spaces is joined back with them; without a closing
+            // brace its tokens are left as they are.
+            Assert.Equal(new[] { "/fl={My Files\\a.edb}", "/s" }, UGStartup.ParseCommandLine("/fl={My Files\\a.edb} /s"));
+            Assert.Equal(new[] { "/fl={a", "b" }, UGStartup.ParseCommandLine("/fl={a b"));
         }
 
         [Fact]

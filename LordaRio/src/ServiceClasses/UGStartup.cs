@@ -585,16 +585,15 @@ namespace LordaRio.ServiceClasses
                 parameters.RemoveAt(0);
             }
 
-            // A braced /fl value split across several tokens is joined back into one; spaces
-            // between the parts are not restored. If no token ends with "}" the loop runs past the
-            // list and throws.
-            if (parameters.Count > 0 && parameters[0].IndexOf("/fl={") != -1)
+            // A braced /fl value split across several tokens is joined back into one, with a space
+            // between the parts. Without a token that ends with "}" the tokens are left as they are.
+            if (parameters.Count > 0 && parameters[0].IndexOf("/fl={") != -1 && parameters.Exists(p => p.EndsWith("}")))
             {
                 int i = 0;
                 string fullName = "";
                 while (!parameters[i].EndsWith("}"))
                 {
-                    fullName += parameters[i];
+                    fullName += parameters[i] + " ";
                     i++;
                 }
 

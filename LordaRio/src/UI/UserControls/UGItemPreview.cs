@@ -536,10 +536,12 @@ namespace LordaRio.UI.UserControls
             {
                 lDate.Visible = false;
                 tDateValue.Visible = false;
-                lTo.Location = new Point(lTo.Location.X, lFrom.Location.Y);
+                lTo.Location = new Point(lTo.Location.X, lDate.Location.Y);
             }
             else
             {
+                lDate.Visible = true;
+                tDateValue.Visible = true;
                 tDateValue.Location = new Point(textLeft, lDate.Location.Y);
                 tDateValue.Size = new Size(leftPanelWidth - tDateValue.Location.X, tDateValue.Size.Height);
                 UpdateTextBoxHeight(tDateValue);
@@ -2225,6 +2227,12 @@ namespace LordaRio.UI.UserControls
 
         public void CloseAndClearFilterPanel(bool activate = true)
         {
+            // The basic controls were shifted only when the panel opened, so a closed panel
+            // leaves them where they are.
+            if (!FilterPanel.Visible)
+            {
+                return;
+            }
             ChangeFilterVisibility(false);
             ShiftBasicControl(-FilterPanel.Height);
             // An empty query is sent to clear existing highlights before the text box is emptied.
